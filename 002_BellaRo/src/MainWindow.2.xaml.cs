@@ -1,0 +1,342 @@
+using CosmicTrialClient;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Automation;
+using Microsoft.VisualBasic;
+using System.Windows.Input;
+using System.Windows.Threading;
+using System.Windows.Markup;
+using System.Text.Json;
+using System.Formats.Nrbf;
+using System.IO;
+using System.Diagnostics;
+using System.Net.Http;
+using System.IO.Compression;
+using Velopack;
+using Velopack.Sources;
+
+namespace BellaRo;
+
+public partial class MainWindow : Window
+{
+    FrameworkElement AccessPanel()
+    {
+        var panel = new StackPanel();
+        // For Expired, an active pass takes precedence over trialFinished in choosing the message.
+        var status = accessMode switch
+        {
+            CosmicAccessMode.Checking => "Checking account access…",
+            CosmicAccessMode.Guest => "Connect a verified Starlane account to use BellaRo.",
+            CosmicAccessMode.Pending => $"Approve code {pendingCode ?? "shown in your browser"} on the Starlane sign-in page.",
+            CosmicAccessMode.Available => "Your account is connected. Start a 30-minute trial when you are ready to play.",
+            CosmicAccessMode.Unavailable => "This connection has already used its free trial. Paid access is still available.",
+            CosmicAccessMode.Trial => "Trial active. Only controls that reset automatically are available.",
+            CosmicAccessMode.Expired => gamePasses.Length > 0 ? "Your day pass is active for its selected game. Other games remain locked." : trialFinished ? "Thanks for trying BellaRo. Your trial effects are off." : "Trial ended. Your trial effects are off.",
+            _ => "BellaRo subscription active."
+        };
+        var statusText = Text(status, 12, Muted);
+        statusText.TextWrapping = TextWrapping.Wrap;
+        panel.Children.Add(statusText);
+        // Subscribers never see the pass line, even if passes are present.
+        if (gamePasses.Length > 0 && accessMode != CosmicAccessMode.Subscribed)
+        {
+            // Only reached when at least one pass exists, so Max never sees an empty array. With
+            // several passes the latest expiry is shown. ExpiresAt is read as Unix milliseconds.
+            panel.Children.Add(Text($"One-game access ends {DateTimeOffset.FromUnixTimeMilliseconds(gamePasses.Max(x => x.ExpiresAt)).ToLocalTime():g}. Save edits remain in the game after access ends. Back up saves before editing.", 11, Muted));
+        }
+        if (accessMode == CosmicAccessMode.Trial && trialExpiresAt.HasValue)
+        {
+            // Negative time left is clamped to zero, so an expired trial shows 00:00. The "mm"
+            // format shows only the minutes part, so 90,000 ms shows as "01:30" and a span of an
+            // hour or more would drop its hours.
+            var remaining = TimeSpan.FromMilliseconds(Math.Max(0, trialExpiresAt.Value - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+            countdownText = Text($"{remaining:mm\\:ss} remaining", 13);
+            countdownText.Margin = new Thickness(0, 6, 0, 0);
+            panel.Children.Add(countdownText);
+        }
+        else countdownText = null;
+        if (accessError is not null)
+        {
+            var errorText = Text(accessError, 11, Muted);
+            errorText.TextWrapping = TextWrapping.Wrap;
+            errorText.Margin = new Thickness(0, 6, 0, 0);
+            panel.Children.Add(errorText);
+        }
+        // Read once and reused for both the status text and the Trial and Expired buttons. Null
+        // means there is no backup to show or restore.
+        var backupLocations = TrialSaveBackup.ActiveLocations;
+        if (backupLocations is { } locations)
+        {
+            var locationText = Text($"Pretrial backup on this PC: {locations.Backup}\nGame save location: {locations.Source}", 11, Muted);
+            locationText.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(locationText);
+        }
+        actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        switch (accessMode)
+        {
+            case CosmicAccessMode.Guest:
+                Button("Register or sign in", () => OpenWebsite($"{CosmicTrial.DefaultApiBase}/app/account/"));
+                break;
+            case CosmicAccessMode.Pending:
+                Button("Open sign-in page", () => OpenWebsite(pendingVerificationUri ?? $"{CosmicTrial.DefaultApiBase}/app/account/"));
+                break;
+            case CosmicAccessMode.Available:
+                panel.Children.Add(Text("Choose one local 7 Days to Die world. BellaRo will make a verified backup on this PC before the timer starts. Close the game while it copies.", 11, Muted));
+                Button("Choose world to back up", () => ChooseTrialSave());
+                if (selectedTrialSave != null)
+                    panel.Children.Add(Text($"Selected: {selectedTrialSave}", 11, Muted));
+                Button("Start 30-minute trial", async () => await StartTrialAsync());
+                Button("One game for $1 · 24 hours", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=game-day#account"));
+                Button("Subscribe", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=cosmic#account"));
+                break;
+            case CosmicAccessMode.Unavailable:
+                Button("One game for $1 · 24 hours", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=game-day#account"));
+                Button("Get full library", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=cosmic#account"));
+                break;
+            case CosmicAccessMode.Trial:
+                Button("Continue this game for $1 · 24 hours", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=game-day&game=251570#account"));
+                Button("Subscribe", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=cosmic#account"));
+                if (backupLocations is not null)
+                    Button("Open pretrial backup", () => OpenTrialBackupFolder());
+                break;
+            case CosmicAccessMode.Expired:
+                if (gamePasses.Length > 0)
+                    Button("Get full library", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=cosmic#account"));
+                else
+                {
+                    // Manual and automatic restore are offered only when a backup exists and the
+                    // trial is not yet marked finished.
+                    if (!trialFinished && backupLocations is not null)
+                    {
+                        var restoreText = Text("To restore manually, close the game, rename the current world folder to keep its newer progress, then copy the pretrial backup folder into the same location using the world's original folder name. Or choose Restore for me; BellaRo keeps a separate copy of the newer save.", 11, Muted);
+                        restoreText.TextWrapping = TextWrapping.Wrap;
+                        panel.Children.Add(restoreText);
+                        Button("Restore for me", async () => await RestoreTrialSaveAsync());
+                        Button("Open pretrial backup", () => OpenTrialBackupFolder());
+                        Button("Open game save location", () => OpenOriginalSaveFolder());
+                    }
+                    Button("Continue this game for $1 · 24 hours", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=game-day&game=251570#account"));
+                    Button("Subscribe to continue", () => OpenWebsite("https://www.starlane.example/spacecraft/save-editor/account/?product=cosmic#account"));
+                    if (extensionAvailable)
+                    {
+                        // MaxLength enforces the 2000-character upper bound stated in the prompt
+                        // text above the box.
+                        var feedback = new TextBox
+                        {
+                            Height = 62,
+                            MinWidth = 270,
+                            MaxWidth = 500,
+                            MaxLength = 2000,
+                            TextWrapping = TextWrapping.Wrap,
+                            AcceptsReturn = true,
+                            Margin = new Thickness(0, 8, 0, 5),
+                            Foreground = Foreground,
+                            Background = Paint("#262837"),
+                            BorderBrush = Paint("#686B80")
+                        };
+                        SetAccessibleName(feedback, "BellaRo trial feedback");
+                        panel.Children.Add(Text("Want 10 more minutes? Tell us what worked or what to improve (20–2000 characters).", 11, Muted));
+                        panel.Children.Add(feedback);
+                        Button("Send feedback · 10 more minutes", () => GetTrialExtensionAsync(feedback.Text));
+                    }
+                    if (!trialFinished) Button("Continue after save choice", async () => await ContinueAfterTrialAsync());
+                    else
+                    {
+                        panel.Children.Add(Text("Thanks for trying BellaRo. Would you like help removing it from this PC?", 11, Muted));
+                        Button("Assist with uninstall", () => OfferAssistedUninstall());
+                        Button("Keep BellaRo installed", () => panel.Children.Remove(trialDecisionPanel!));
+                    }
+                }
+                break;
+        }
+        // Added after every status line so the action buttons sit at the bottom.
+        panel.Children.Add(actions);
+        return Row("\uE77B", "BellaRo access", "Registration is required. Trial controls return to default when time expires; save editors are not included.", panel);
+    }
+    FrameworkElement TrialControls(Game game)
+    {
+        var panel = new StackPanel();
+        var status = Text("Trial controls return to default when time expires. Item additions and save edits are unavailable.", 11, Muted);
+        status.TextWrapping = TextWrapping.Wrap;
+        status.Margin = new Thickness(8, 5, 0, 8);
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        panel.Children.Add(status);
+        // First throws if no option has the id "speed".
+        var speed = SevenDaysModifiers.Options.First(x => x.Id == "speed");
+        panel.Children.Add(PlayerModifierRow(game, speed, status));
+        var options = new[] { ("Unlimited ammo", "unlimited-ammo.on", "Ammo is not consumed in a local world."), ("Take no damage", "no-damage.on", "Blocks damage to the local player.") };
+        foreach (var (label, flag, detail) in options)
+        {
+            // The initial state comes from the flag file in the inbox, so a toggle left on in an
+            // earlier run still shows as on.
+            var toggle = new CheckBox { Style = (Style)Resources["Switch"], IsChecked = File.Exists(Path.Combine(SevenDaysInventory.Inbox, flag)) };
+            SetAccessibleName(toggle, label);
+            toggle.Click += (_, _) =>
+            {
+                // Clicks take effect only while the trial is active.
+                if (accessMode != CosmicAccessMode.Trial) return;
+                try
+                {
+                    // With the game already running, a control can load only if the running
+                    // session supports it. Throwing here routes the message through the catch
+                    // below.
+                    if (LootAbundance.IsGameRunning() && !SevenDaysInventory.SupportsCombat) throw new InvalidOperationException("Restart through Play with local mods to load this control.");
+                    // Install runs only when switching on with the game closed. Switching off
+                    // never installs.
+                    if (!LootAbundance.IsGameRunning() && toggle.IsChecked == true) SevenDaysInventory.Install();
+                    SevenDaysInventory.SetFlag(flag, toggle.IsChecked == true);
+                    status.Text = $"{label} is {(toggle.IsChecked == true ? "on" : "off")}.";
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
+                {
+                    // After a failure the toggle is reset from the flag file on disk, so what the
+                    // user sees matches what the game will read.
+                    toggle.IsChecked = File.Exists(Path.Combine(SevenDaysInventory.Inbox, flag));
+                    status.Text = ex.Message;
+                }
+            };
+            panel.Children.Add(Row("\uE7B8", label, detail, toggle));
+        }
+        panel.Children.Add(LocalEffectControls(game, status));
+        return panel;
+    }
+    FrameworkElement AlchemyControls(Game game)
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Offline save controls. Close Alchemy Factory before changing a value; changes appear on next launch. A backup is made before the first edit. Some larger saves may reject edits without changing the original.",
+            Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 4, 4, 8)
+        });
+        worlds = new ComboBox
+        { Width = 250, Height = 28, FontSize = 12, FontFamily = FontFamily, Foreground = Foreground, Template = (ControlTemplate)XamlReader.Parse(LootPickerTemplate) };
+        var itemStyle = new Style(typeof(ComboBoxItem));
+        itemStyle.Setters.Add(new Setter(ForegroundProperty, Foreground));
+        itemStyle.Setters.Add(new Setter(BackgroundProperty, Paint("#242735")));
+        worlds.ItemContainerStyle = itemStyle;
+        SetAccessibleName(worlds, "Alchemy Factory save slot");
+        refresh = Button("Refresh saves");
+        var saveRow = new WrapPanel { Margin = new Thickness(6, 3, 0, 5) };
+        saveRow.Children.Add(worlds);
+        saveRow.Children.Add(refresh);
+        panel.Children.Add(saveRow);
+        message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 3, 4, 6) };
+        AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
+        // Per-panel state is reset every time this panel is built, so nothing from an earlier
+        // build carries over.
+        selected = null;
+        busy = false;
+        loading = false;
+        rows = [];
+        for (var field = 0; field < AlchemyLore.Rules.Length; field++)
+        {
+            var rule = AlchemyLore.Rules[field];
+            var value = new TextBox
+            { Width = 88, Height = 27, MaxLength = 22, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White };
+            var current = Text("—", 11, Muted); current.Margin = new Thickness(0, 0, 4, 0); current.VerticalAlignment = VerticalAlignment.Center;
+            var apply = Button("Apply");
+            var toggle = new CheckBox { Style = (Style)Resources["Switch"] };
+            var state = Text("Off", 11, Muted); state.Margin = new Thickness(6, 0, 4, 0); state.VerticalAlignment = VerticalAlignment.Center;
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            controls.Children.Add(current); controls.Children.Add(value); controls.Children.Add(apply); controls.Children.Add(state); controls.Children.Add(toggle);
+            panel.Children.Add(Row("\uE7B8", rule.Label, rule.Detail, controls));
+            SetAccessibleName(value, $"{rule.Label} desired value");
+            SetAccessibleName(apply, $"Apply {rule.Label}");
+            SetAccessibleName(toggle, $"Enable {rule.Label}");
+            // Any edit clears acknowledged, so an earlier acknowledgement never applies to a new
+            // value.
+            value.TextChanged += (_, _) => acknowledged = false;
+            apply.Click += async (_, _) => await ApplyAlchemyEditAsync(field, value.Text);
+            toggle.Click += async (_, _) => await ToggleAlchemyEditAsync(field, toggle.IsChecked == true);
+            rows.Add(row => UpdateAlchemyRow(field, row, current, value, apply, toggle, state));
+        }
+        panel.Children.Add(message);
+        worlds.SelectionChanged += async (_, _) => await SelectAlchemyWorldAsync((worlds.SelectedItem as SaveSlot)?.Id);
+        refresh.Click += async (_, _) => await LoadAlchemyWorldsAsync();
+        // Loading starts without being awaited so the panel can return immediately. The refresh
+        // button runs the same load again.
+        _ = LoadAlchemyWorldsAsync();
+        return panel;
+
+        // This local helper hides the outer Button overload inside this method. It only creates
+        // the button; callers attach Click themselves.
+        Button Button(string label) => new Button { Content = label, FontSize = 11, Padding = new Thickness(5, 2, 5, 2), Margin = new Thickness(4, 0, 0, 0) };
+    }
+    FrameworkElement AlchemyInventoryControls(Game game)
+    {
+        var panel = new StackPanel { Margin = new Thickness(5, 7, 5, 10) };
+        panel.Children.Add(Text("Inventory tools · local world", 14));
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Search the game's item catalog and add a chosen quantity to an empty slot. To duplicate, choose a stack you carry; its source remains in place. Prepare tools before launching through BellaRo.",
+            Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 7)
+        });
+        search = new TextBox { Width = 255, Height = 28, MaxLength = 64, Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), VerticalContentAlignment = VerticalAlignment.Center };
+        SetAccessibleName(search, "Search Alchemy Factory items");
+        catalogPicker = new ListBox { Width = 255, Height = 118, FontSize = 11, Foreground = Foreground, Background = Paint("#242735"), BorderBrush = Paint("#686B80") };
+        SetAccessibleName(catalogPicker, "Alchemy Factory item catalog");
+        catalog = [];
+        search.TextChanged += (_, _) => RenderAlchemyCatalog();
+        picker = new ComboBox
+        { Width = 255, Height = 29, FontSize = 12, FontFamily = FontFamily, Foreground = Foreground, Template = (ControlTemplate)XamlReader.Parse(LootPickerTemplate) };
+        var itemStyle = new Style(typeof(ComboBoxItem));
+        itemStyle.Setters.Add(new Setter(ForegroundProperty, Foreground));
+        itemStyle.Setters.Add(new Setter(BackgroundProperty, Paint("#242735")));
+        picker.ItemContainerStyle = itemStyle;
+        SetAccessibleName(picker, "Alchemy Factory inventory stack");
+        // Four characters allow at most 9999 when only digits are entered.
+        amount = new TextBox { Width = 68, Height = 28, Text = "1", MaxLength = 4, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80") };
+        SetAccessibleName(amount, "Quantity to add");
+        var prepare = Button("Prepare tools");
+        var refreshInventory = Button("Refresh");
+        add = Button("Add selected item");
+        duplicate = Button("Duplicate stack");
+        catalogPicker.SelectionChanged += (_, _) => {
+            // Picking a catalog item overwrites whatever quantity was typed with that item's
+            // default quantity.
+            if (SelectedAlchemyCatalogItem() is { } item) amount.Text = item.DefaultQuantity.ToString();
+        };
+        var addRow = new WrapPanel { };
+        addRow.Children.Add(amount); addRow.Children.Add(add);
+        panel.Children.Add(search); panel.Children.Add(catalogPicker); panel.Children.Add(addRow);
+        var sourceRow = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
+        sourceRow.Children.Add(picker); sourceRow.Children.Add(duplicate);
+        panel.Children.Add(sourceRow);
+        var toolRow = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+        toolRow.Children.Add(prepare); toolRow.Children.Add(refreshInventory);
+        panel.Children.Add(toolRow);
+        status = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0) };
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        panel.Children.Add(status);
+        add.Click += async (_, _) => await AddAlchemyItemAsync();
+        duplicate.Click += async (_, _) => await DuplicateAlchemyStackAsync();
+        refreshInventory.Click += (_, _) => PublishAlchemyInventory();
+        prepare.Click += async (_, _) => {
+            // busy stops a second prepare from starting and makes the timer skip its reloads until
+            // this one finishes.
+            if (busy) return; busy = true;
+            try {
+                // Task.Run moves the copy and size check off the UI thread so the window stays
+                // responsive.
+                var banner = await Task.Run(() => AlchemyInventoryTuning.Prepare(game.Exe));
+                // The banner is matched case-insensitively. Any banner without "too small" is
+                // reported as success.
+                status.Text = banner.Contains("too small", StringComparison.OrdinalIgnoreCase) ? "This pack is too small for BellaRo tools." : "Tools copied and pack size checked.";
+            } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException) { status.Text = ex.Message; }
+            finally { busy = false; await LoadAlchemyInventoryAsync(); }
+        };
+        // Polls the inventory once a second. The busy check in Tick keeps a reload from
+        // overlapping a prepare.
+        timer = new() { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += async (_, _) => { if (!busy) await LoadAlchemyInventoryAsync(); };
+        // The timer starts only after the first load completes, and it stops when the panel leaves
+        // the tree. A later Loaded loads again and restarts it.
+        panel.Loaded += async (_, _) => { await LoadAlchemyInventoryAsync(); timer.Start(); };
+        panel.Unloaded += (_, _) => timer.Stop();
+        return panel;
+
+        Button Button(string label) => new Button { Content = label, FontSize = 11, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(4, 0, 0, 0) };
+    }
+}

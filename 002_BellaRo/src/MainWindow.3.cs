@@ -1,0 +1,1454 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.Xml.Linq;
+
+namespace BellaRo;
+
+public partial class MainWindow
+{
+    private FrameworkElement RaftControls(Game game)
+    {
+        var stack = new StackPanel();
+        var slots = new ComboBox { MinWidth = 112, MinHeight = 26 };
+        SetAccessibleName(slots, "Raft host world");
+        var browse = new Button { Content = "Browse…", Margin = new Thickness(5, 0, 0, 0), FontSize = 11 };
+        var refresh = new Button { Content = "Refresh", Margin = new Thickness(5, 0, 0, 0), FontSize = 11 };
+        var row = new WrapPanel { Margin = new Thickness(7, 3, 0, 4) };
+        row.Children.Add(slots);
+        row.Children.Add(browse);
+        row.Children.Add(refresh);
+        stack.Children.Add(row);
+        var note = new TextBlock
+        {
+            Foreground = Muted,
+            FontSize = 11,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(7, 1, 0, 5)
+        };
+        // Polite lets screen readers announce note changes without interrupting current speech.
+        AutomationProperties.SetLiveSetting(note, AutomationLiveSetting.Polite);
+        stack.Children.Add(note);
+        var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        // SelectedIndex is set before the handler is attached at the end, so the initial choice
+        // does not run ChoiceChanged.
+        var mode = new ComboBox
+        {
+            ItemsSource = RaftSettings.Choices,
+            DisplayMemberPath = nameof(RaftSettings.Choice.Label),
+            SelectedIndex = 0,
+            MinWidth = 78,
+            MinHeight = 25
+        };
+        SetAccessibleName(mode, "Raft world difficulty");
+        control.Children.Add(mode);
+        var state = Text("Off", 11, Muted);
+        state.VerticalAlignment = VerticalAlignment.Center;
+        state.Margin = new Thickness(5, 0, 5, 0);
+        control.Children.Add(state);
+        var toggle = new CheckBox { Style = (Style)Resources["Switch"] };
+        SetAccessibleName(toggle, "World difficulty");
+        control.Children.Add(toggle);
+        stack.Children.Add(Row("\uE9D5", "World difficulty",
+            "Change the survival rules for your local host world", control));
+        // busy is this panel's On state; refreshing guards the selection handlers during a list
+        // rebuild.
+        Game selectedGame = null;
+        bool busy = false;
+        bool refreshing = false;
+
+        void StartRender(string action)
+        {
+            // The shared rendering fields are set only when this game is the selected one;
+            // ApplyRaft runs either way.
+            if (ReferenceEquals(game, selected))
+            {
+                rendering = true;
+                renderingGame = game;
+                renderingAction = action;
+            }
+            ApplyRaft();
+        }
+
+        void ApplyRaft()
+        {
+            bool running = game.Status == GameStatus.Running;
+            bool local = slots.SelectedItem is RaftWorlds.World { Exists: true };
+            slots.IsEnabled = !busy && !rendering && !running && slots.Items.Count > 0;
+            browse.IsEnabled = !busy && !rendering && !running;
+            refresh.IsEnabled = !busy && !rendering && !running;
+            mode.IsEnabled = !busy && !rendering && !running && local;
+            toggle.IsEnabled = mode.IsEnabled && game.Folder != null;
+            mode.Opacity = mode.IsEnabled ? 1 : .55;
+            // The toggle mirrors busy, and is written only when a mode is selected and the value
+            // differs.
+            if (mode.SelectedItem != null && toggle.IsChecked != (bool?)busy)
+            {
+                toggle.IsChecked = busy;
+            }
+            state.Text = busy ? "On" : "Off";
+            // Two levels above mode is the element holding the difficulty row; it is disabled only
+            // when neither the slot list nor the mode can be used.
+            FrameworkElement row = mode.Parent as FrameworkElement;
+            if (row?.Parent is FrameworkElement container)
+            {
+                container.IsEnabled = slots.IsEnabled || mode.IsEnabled;
+            }
+            // Messages in priority order: game running, no usable local world, then the On or Off
+            // hint.
+            if (running)
+            {
+                note.Text = "Close Raft before changing world difficulty.";
+                return;
+            }
+            if (!local)
+            {
+                // Three cases: a selected world with no save yet, no install folder, or no host
+                // world found.
+                note.Text = slots.SelectedItem is RaftWorlds.World { HasSave: false }
+                    ? "Continue this world in Raft first, then return here to change its difficulty."
+                    : game.Folder == null
+                        ? "Install Raft on this PC before changing world difficulty."
+                        : "None of your Raft host worlds were found. Join a friend instead, or click Browse… to pick a folder.";
+                return;
+            }
+            note.Text = busy
+                ? "Off gives back All Bonus Cultivators and extra camp repairs. Effects stop when you close Raft."
+                : "Use a harder setting than the worlds you play with friends. Leave it off to use Raft's normal settings.";
+        }
+
+        void SelectChoice(string value, bool checked_)
+        {
+            RaftSettings.Choice raw = RaftSettings.Mode(value);
+            // Chooses the most recently played world that passes CanAct. Enabling needs a non-zero
+            // difficulty and SaveCount below Limit; disabling needs ResetIsEnabled. -1 means no
+            // world qualifies.
+            int match = slots.Items.Cast<RaftWorlds.World>()
+                .Select((local, index) => (local, index))
+                .Where(pair => RaftSettings.CanAct(pair.local))
+                .Where(pair => checked_
+                    ? raw.Difficulty != 0 && pair.local.SaveCount < RaftSettings.Limit
+                    : RaftSettings.ResetIsEnabled(pair.local))
+                .OrderByDescending(pair => pair.local.LastPlayed)
+                .Select(pair => pair.index)
+                .FirstOrDefault(-1);
+            if (match >= 0)
+            {
+                // The selection is set before busy because changing it runs ChooseSave right away,
+                // which clears busy; the other order would lose the On state.
+                slots.SelectedIndex = match;
+                busy = checked_;
+                StartRender(checked_ ? "Enabling" : "Disabling");
+                return;
+            }
+            ApplyRaft();
+            // A difficulty of 0 is the normal setting, so there is nothing to enable.
+            string message = checked_
+                ? raw.Difficulty == 0
+                    ? "Normal setting uses Raft's normal difficulty."
+                    : $"Another BellaRo Raft mode is in use. Turn it off before using {raw.Label}."
+                : "This host world does not have an active BellaRo difficulty to turn off.";
+            OpenSheet("Raft world mode", message);
+        }
+
+        void Enable(object sender, RoutedEventArgs args)
+        {
+            SelectChoice(((RaftSettings.Choice)mode.SelectedItem).Value, true);
+        }
+
+        void ChoiceChanged(object sender, SelectionChangedEventArgs args)
+        {
+            // Changing the mode resets the On state, then, outside a refresh, looks for a world
+            // that can be turned off.
+            selectedGame = null;
+            busy = false;
+            if (!refreshing)
+            {
+                SelectChoice(((RaftSettings.Choice)mode.SelectedItem).Value, false);
+            }
+        }
+
+        void ChooseSave(object sender, SelectionChangedEventArgs args)
+        {
+            if (refreshing)
+            {
+                return;
+            }
+            // Picking another world shows it as Off until it is enabled again.
+            busy = false;
+            ApplyRaft();
+        }
+
+        void Refresh(object sender, RoutedEventArgs args)
+        {
+            // With no install folder known, Refresh first asks for one and then runs again with
+            // it.
+            if (game.Folder == null)
+            {
+                ChooseFolder(game, 1086710u, result =>
+                {
+                    game.Folder = result;
+                    Refresh(null, null);
+                }, "RaftSave.xml");
+                return;
+            }
+            RaftWorlds.World previous = slots.SelectedItem as RaftWorlds.World;
+            // refreshing makes ChooseSave and ChoiceChanged return early while Items are cleared,
+            // refilled and reselected.
+            refreshing = true;
+            try
+            {
+                IReadOnlyList<RaftWorlds.World> worlds = RaftWorlds.Local(game.Folder);
+                slots.Items.Clear();
+                foreach (RaftWorlds.World world in worlds)
+                {
+                    slots.Items.Add(world);
+                }
+                if (worlds.Count == 0)
+                {
+                    // The placeholder keeps the list non-empty so the slot box stays enabled and
+                    // shows the Browse hint.
+                    slots.Items.Add(new RaftWorlds.World
+                    {
+                        Label = "No friend worlds found",
+                        Save = "Click Browse… to choose a world's RaftSave.xml"
+                    });
+                }
+                // Worlds are matched by SameSave on their Save path rather than by reference,
+                // since the list holds new objects after each load.
+                RaftWorlds.World match = previous == null
+                    ? null
+                    : worlds.FirstOrDefault(candidate => RaftWorlds.SameSave(candidate.Save, previous.Save));
+                // The index in worlds equals the index in slots because both were filled in the
+                // same order. With no match, index 0 picks the first world or the placeholder.
+                slots.SelectedIndex = match == null ? 0 : worlds.ToList().IndexOf(match);
+            }
+            catch (Exception ex)
+            {
+                slots.Items.Clear();
+                slots.SelectedIndex = -1;
+                note.Text = ex.Message;
+            }
+            refreshing = false;
+            busy = false;
+            ApplyRaft();
+        }
+
+        void Custom(object sender, RoutedEventArgs args)
+        {
+            ChooseFolder(game, 1086710u, result =>
+            {
+                game.Folder = result;
+                try
+                {
+                    // The first existing world is preferred; otherwise Choose picks from the
+                    // chosen folder. A failure is reported, but the list is still refreshed.
+                    RaftWorlds.World detected = RaftWorlds.Local(result).FirstOrDefault(local => local.Exists)
+                        ?? RaftWorlds.Choose(result);
+                    prefs.RaftSave = detected.Save;
+                    SavePreferences();
+                }
+                catch (Exception ex)
+                {
+                    OpenSheet("Raft world folder", ex.Message);
+                }
+                selected = game;
+                Refresh(null, null);
+            }, "RaftSave.xml");
+        }
+
+        // Handlers are attached after the controls are set up so that setup does not fire them;
+        // one Refresh fills the list before the panel is shown.
+        toggle.Click += Enable;
+        mode.SelectionChanged += ChoiceChanged;
+        slots.SelectionChanged += ChooseSave;
+        refresh.Click += Refresh;
+        browse.Click += Custom;
+        Refresh(null, null);
+        return stack;
+    }
+
+    private async void ResetGameClick(object sender, RoutedEventArgs args)
+    {
+        Game game = selected;
+        // Only a game with this SteamId and a known folder can be reset.
+        if (game is not { SteamId: 251570, Folder: not null })
+        {
+            return;
+        }
+        try
+        {
+            // Inspect runs off the UI thread; its counts fill the confirmation text so the user
+            // sees what will change.
+            SevenDaysReset.Preview preview = await Task.Run(() => SevenDaysReset.Inspect());
+            string body = $"Reset BellaRo controls for {game.Title}?\n\n" +
+                $"Disable {preview.EnabledMods} enabled mod folder(s) and {preview.ActiveFlags} local flag(s). " +
+                $"Restore saved original loot settings in {preview.LootWorlds} world(s) and death-drop settings in {preview.DeathWorlds} world(s).\n\n" +
+                "BellaRo backs up these files first. Other world settings and save progress are kept. If you changed loot or death-drop values yourself after BellaRo enabled them, their saved earlier values will replace those two values. Restart the game after resetting.";
+            // No is the default button, so pressing Enter does not reset.
+            if (MessageBox.Show(this, body, "Reset 7 Days to Die", MessageBoxButton.YesNo,
+                    MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            // The button is disabled only after confirmation; finally re-enables it on success,
+            // failure or a cancelled dialog.
+            ResetGameButton.IsEnabled = false;
+            string result = await Task.Run(() => SevenDaysReset.Apply(game.Folder));
+            RefreshDetail();
+            OpenSheet("7 Days reset", result);
+        }
+        catch (Exception error)
+        {
+            OpenSheet("7 Days reset", error.Message);
+        }
+        finally
+        {
+            ResetGameButton.IsEnabled = true;
+        }
+    }
+
+    private FrameworkElement ResourceStackControl(Game game, GameProfile profile)
+    {
+        var stack = new StackPanel { Margin = new Thickness(0, 0, 0, 7) };
+        var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var quantity = new TextBox
+        {
+            Width = 65,
+            Height = 28,
+            Padding = new Thickness(4, 2, 4, 2),
+            TextAlignment = TextAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            Foreground = Foreground,
+            CaretBrush = Brushes.White,
+            Background = Paint("#262837"),
+            BorderBrush = Paint("#686B80"),
+            MaxLength = 9
+        };
+        SetAccessibleName(quantity, "Items per stack");
+        // The 1–30,000 range is enforced the same way in Validity, NormalizeOnly and Apply.
+        quantity.ToolTip = "Items per stack (1–30,000)";
+        var apply = new Button { Content = "Apply", Padding = new Thickness(7, 2, 7, 2), FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
+        var label = Text("Off", 11, Muted);
+        label.Margin = new Thickness(10, 0, 3, 0);
+        label.VerticalAlignment = VerticalAlignment.Center;
+        var toggle = new CheckBox { Style = (Style)Resources["Switch"] };
+        SetAccessibleName(toggle, "Enable resource stack limit");
+        control.Children.Add(quantity);
+        control.Children.Add(apply);
+        control.Children.Add(label);
+        control.Children.Add(toggle);
+        stack.Children.Add(Row("\uE7B8", "Resource stack limit", "Items per stack · Wood, stone, clay and iron · Next launch", control));
+        var test = new DockPanel { Margin = new Thickness(9, 0, 4, 1) };
+        var details = new Button { Content = "Test details", FontSize = 11, Padding = new Thickness(5, 0, 5, 0), VerticalAlignment = VerticalAlignment.Top };
+        details.Click += (_, _) => OpenSheet("Test details", ResourceStacks.TestLog());
+        DockPanel.SetDock(details, Dock.Right);
+        test.Children.Add(details);
+        var message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap };
+        AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
+        test.Children.Add(message);
+        stack.Children.Add(test);
+        ResourceStacks.State state;
+        try
+        {
+            state = ResourceStacks.ReadState();
+        }
+        catch (Exception ex) when (StackFileError(ex))
+        {
+            quantity.IsEnabled = apply.IsEnabled = toggle.IsEnabled = false;
+            label.Text = "Unavailable";
+            message.Text = ex.Message;
+            return stack;
+        }
+        bool busy = false;
+        bool installed = game.Folder != null;
+        // A stored preference outside 1–30,000 falls back to 12000.
+        int preferred = prefs.ResourceStackLimit is >= 1 and <= 30000
+            ? prefs.ResourceStackLimit
+            : 12000;
+        // A single limit already in the file wins over the preference. ToString with no format
+        // writes no group separators, so the text parses back under NumberStyles.None.
+        quantity.Text = (state.Limit ?? preferred).ToString(CultureInfo.CurrentCulture);
+        message.Text = installed
+            ? state.Enabled && !state.Limit.HasValue
+                ? "On with individual resource limits. Apply a number to set one limit for all four."
+                : "Changes take effect next launch. Split oversized stacks before lowering the limit or switching it off."
+            : "Install 7 Days to Die on this PC to use this control.";
+
+        void Validity(object sender, EventArgs args)
+        {
+            // NumberStyles.None accepts digits only, so "12,000", "+5" or " 5" are invalid and
+            // "0042" parses as 42.
+            bool valid = uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
+                out uint value) && value is >= 1 and <= 30000;
+            quantity.BorderBrush = valid ? Paint("#686B80") : Brushes.OrangeRed;
+            apply.IsEnabled = !busy && valid;
+            // The toggle stays usable with invalid text if a single limit is already stored.
+            toggle.IsEnabled = !busy && installed && (valid || state.Limit.HasValue);
+        }
+
+        // When focus leaves, valid text is rewritten in canonical form ("0042" becomes "42") and
+        // remembered, but nothing is written to the game.
+        void NormalizeOnly(object sender, RoutedEventArgs args)
+        {
+            if (!uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
+                out uint value) || value is < 1 or > 30000)
+            {
+                Validity(null, null);
+                return;
+            }
+            quantity.Text = value.ToString(CultureInfo.CurrentCulture);
+            preferred = (int)value;
+            state.Limit = (int)value;
+            prefs.ResourceStackLimit = preferred;
+            Validity(null, null);
+        }
+
+        void Confirm(uint? queued)
+        {
+            prefs.ResourceStackLimit = preferred;
+            busy = false;
+            message.Text = "Will apply next launch. Values outside each item's own limit stay capped.";
+            OpenSheet("Resource limit scheduled", message.Text);
+        }
+
+        void Apply(object sender, RoutedEventArgs args)
+        {
+            if (!uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
+                out uint value) || value is < 1 or > 30000)
+            {
+                Validity(null, null);
+                return;
+            }
+            // busy is set before Validity so Apply and the toggle are disabled during the
+            // background call.
+            busy = true;
+            preferred = (int)value;
+            Validity(null, null);
+            message.Text = "Preparing scheduled change…";
+            VelopackRuntime.Run(() => ResourceStacks.Apply(value), result =>
+            {
+                busy = false;
+                if (string.IsNullOrWhiteSpace(result.Error))
+                {
+                    state = result.State;
+                    // State is read again from disk after the write. If that read fails, the
+                    // returned state is kept and a warning replaces the confirmation text.
+                    toggle.IsChecked = false;
+                    ResourceStacks.State inspected;
+                    string inspectWarning;
+                    try { inspected = ResourceStacks.ReadState(); inspectWarning = null; }
+                    catch (Exception inspectError) { inspected = state; inspectWarning = inspectError.Message; }
+                    state = inspected;
+                    toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
+                    Validity(null, null);
+                    Confirm(value);
+                    // The warning is set after Confirm because Confirm overwrites message.Text.
+                    if (inspectWarning != null)
+                    {
+                        message.Text = "Scheduled, but confirmation needs inspection: " + inspectWarning;
+                    }
+                    return;
+                }
+                // After a failure, Apply and the toggle stay disabled until editing the text runs
+                // Validity again.
+                message.Text = result.Error;
+                quantity.BorderBrush = Brushes.OrangeRed;
+                apply.IsEnabled = false;
+                toggle.IsEnabled = false;
+                toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
+                OpenSheet("Resource stack limit", result.Error);
+            }, ex =>
+            {
+                busy = false;
+                Validity(null, null);
+                message.Text = ex.Message;
+                OpenSheet("Resource stack limit", ex.Message);
+            });
+        }
+
+        void Toggle(object sender, RoutedEventArgs args)
+        {
+            busy = true;
+            message.Text = toggle.IsChecked == true ? "Preparing scheduled change…" : "Preparing scheduled return to defaults…";
+            Validity(null, null);
+            // The click has already flipped IsChecked: checked applies the typed quantity,
+            // unchecked restores defaults.
+            VelopackRuntime.Run(() => toggle.IsChecked == true
+                    ? ResourceStacks.Apply(uint.Parse(quantity.Text, CultureInfo.CurrentCulture))
+                    : ResourceStacks.Restore(),
+                result =>
+                {
+                    busy = false;
+                    if (string.IsNullOrWhiteSpace(result.Error))
+                    {
+                        state = result.State;
+                        ResourceStacks.State inspected;
+                        string inspectWarning;
+                        try { inspected = ResourceStacks.ReadState(); inspectWarning = null; }
+                        catch (Exception inspectError) { inspected = state; inspectWarning = inspectError.Message; }
+                        state = inspected;
+                        prefs.ResourceStackLimit = preferred;
+                        message.Text = toggle.IsChecked == true
+                            ? "Will apply next launch. Values outside each item's own limit stay capped."
+                            : "Reverts next launch. Split oversized stacks, move items between slots or sort your bags first.";
+                        toggle.IsChecked = toggle.IsChecked == true;
+                        Validity(null, null);
+                        OpenSheet(toggle.IsChecked == true ? "Resource limit scheduled" : "Reverts next launch", message.Text);
+                        // Set after OpenSheet so the sheet shows the scheduled message and the
+                        // panel keeps the warning.
+                        if (inspectWarning != null)
+                        {
+                            message.Text = "Scheduled, but confirmation needs inspection: " + inspectWarning;
+                        }
+                        return;
+                    }
+                    message.Text = result.Error;
+                    quantity.BorderBrush = Brushes.OrangeRed;
+                    apply.IsEnabled = false;
+                    toggle.IsEnabled = false;
+                    toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
+                    OpenSheet("Resource stack limit", result.Error);
+                },
+                ex =>
+                {
+                    busy = false;
+                    Validity(null, null);
+                    message.Text = ex.Message;
+                    OpenSheet("Resource stack limit", ex.Message);
+                });
+        }
+
+        quantity.TextChanged += Validity;
+        quantity.LostKeyboardFocus += NormalizeOnly;
+        // Enter uses the same validation as the button, because it only fires while Apply is
+        // enabled.
+        quantity.KeyDown += (_, key) =>
+        {
+            if (key.Key == Key.Enter && apply.IsEnabled)
+            {
+                Apply(apply, key);
+            }
+        };
+        apply.Click += Apply;
+        toggle.Click += Toggle;
+        // The first Validity call sets the border and the enabled state for the initial text.
+        Validity(null, null);
+        return stack;
+    }
+
+    /// <summary>
+    /// Exception types that count as an unreadable or unwritable stack file.
+    /// </summary>
+    private static bool StackFileError(Exception ex) => ex is IOException
+        or InvalidDataException or UnauthorizedAccessException
+        or System.Security.SecurityException or ArgumentException
+        or System.Xml.XmlException or InvalidOperationException;
+
+    private FrameworkElement SatisfactoryControls(Game game)
+    {
+        Button Small(string label)
+        {
+            return new Button
+            {
+                Content = label,
+                FontSize = 11,
+                Padding = new Thickness(5, 2, 5, 2),
+                Margin = new Thickness(4, 0, 0, 0)
+            };
+        }
+
+        var stack = new StackPanel();
+        var template = (ControlTemplate)XamlReader.Parse(LootPickerTemplate);
+        var worldPicker = PlayboxPicker("Satisfactory save", 232);
+        var playerPicker = PlayboxPicker("Pioneer inventory", 150);
+        var refresh = Small("Refresh saves");
+        var row = new WrapPanel { Margin = new Thickness(6, 4, 0, 4) };
+        row.Children.Add(worldPicker);
+        row.Children.Add(playerPicker);
+        row.Children.Add(refresh);
+        stack.Children.Add(row);
+        var feedback = new TextBlock
+        {
+            Foreground = Muted,
+            FontSize = 11,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(8, 4, 4, 6)
+        };
+        AutomationProperties.SetLiveSetting(feedback, AutomationLiveSetting.Polite);
+        var redraw = new List<Action<bool>>();
+        Game selectedGame = null;
+        bool busy = false;
+        bool loading = false;
+        foreach (var field in SatisfactorySaves.Fields)
+        {
+            var entry = new TextBox
+            {
+                Width = 66,
+                Height = 27,
+                MaxLength = 10,
+                TextAlignment = TextAlignment.Center,
+                VerticalContentAlignment = VerticalAlignment.Center,
+                Foreground = Foreground,
+                Background = Paint("#262837"),
+                BorderBrush = Paint("#686B80"),
+                CaretBrush = Brushes.White
+            };
+            var amount = Text("—", 11, Muted);
+            amount.Margin = new Thickness(0, 0, 5, 0);
+            amount.VerticalAlignment = VerticalAlignment.Center;
+            var apply = Small("Apply");
+            var toggle = new CheckBox { Style = (Style)Resources["Switch"], Margin = new Thickness(6, 0, 0, 0) };
+            var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            control.Children.Add(amount);
+            control.Children.Add(entry);
+            control.Children.Add(apply);
+            control.Children.Add(toggle);
+            SetAccessibleName(entry, field + " desired quantity");
+            SetAccessibleName(apply, "Set " + field);
+            SetAccessibleName(toggle, "Enable " + field);
+            stack.Children.Add(Row("\uE7B8", field, field == "AWESOME tickets" ? "Unprinted at the AWESOME Sink" : "One stack in the selected pioneer's inventory", control));
+
+            void ApplyRow(bool toggleChanged)
+            {
+                // Rows do not redraw while an operation for a different game is still busy.
+                if (selectedGame != null && !ReferenceEquals(selectedGame, game) && busy)
+                {
+                    return;
+                }
+                SatisfactorySaves.Player player = playerPicker.SelectedItem as SatisfactorySaves.Player;
+                // A null count (no player, or the field is absent) shows "Not in this save"
+                // instead of a number.
+                amount.Text = player?.Count(field) is { } count
+                    ? count.ToString("N0", CultureInfo.CurrentCulture) + " stacks"
+                    : "Not in this save";
+                bool running = game.Status == GameStatus.Running;
+                uint? desired = uint.TryParse(entry.Text, NumberStyles.None, CultureInfo.CurrentCulture, out uint parsed)
+                    ? parsed
+                    : null;
+                bool configured = player?.Enabled(field) ?? false;
+                // Apply is blocked when the avatar is not ready or a jetpack is in use, but the
+                // toggle can still turn off a field that is already configured.
+                bool unsafeLimit = player?.AvatarReady == false || player?.UsesJetpack == true;
+                // The upper bound is ushort.MaxValue because Apply casts the value to ushort;
+                // 70000 is rejected here rather than wrapping to 4464.
+                bool valid = player != null && desired is >= 1 and <= ushort.MaxValue && !unsafeLimit;
+                entry.IsEnabled = !busy && !rendering && !running && player != null;
+                apply.IsEnabled = entry.IsEnabled && valid;
+                toggle.IsEnabled = !busy && !rendering && !running && game.Folder != null && (valid || configured);
+                refresh.IsEnabled = !busy && !rendering && !running;
+                playerPicker.IsEnabled = refresh.IsEnabled;
+                toggle.IsChecked = configured;
+                // Out of range or unparsable input is orange-red. A value in range that is blocked
+                // by the avatar or jetpack gets a separate red.
+                entry.BorderBrush = desired is >= 1 and <= ushort.MaxValue
+                    ? Paint(unsafeLimit ? "#C7434A" : "#686B80") : Brushes.OrangeRed;
+                if (running)
+                {
+                    feedback.Text = "Close Satisfactory before changing Playbox settings.";
+                }
+                else if (game.Folder == null)
+                {
+                    feedback.Text = "Install Satisfactory on this PC before changing Playbox settings.";
+                }
+                else if (playerPicker.Items.Count == 0)
+                {
+                    feedback.Text = "No complete pioneer in the selected Playbox save. Open or create a world first.";
+                }
+                else if (unsafeLimit)
+                {
+                    feedback.Text = player?.AvatarReady == false
+                        ? "Rejoin the Playbox first. BellaRo stores this value in the pioneer's avatar, so an empty inventory does not pause this limit."
+                        : "Remove the Jetpack before changing this limit. Fuel does not stack; a larger one must be swapped in to take effect.";
+                }
+                else
+                {
+                    feedback.Text = $"{player.Name} · {player.FuelClass?.Split('.').Last() ?? "No Jetpack"}";
+                }
+                if (toggleChanged && !busy)
+                {
+                    VerifySelection(confirmTurnOff: true);
+                }
+            }
+
+            void ApplyConstraints()
+            {
+                ApplyRow(false);
+            }
+
+            void Apply(object sender, RoutedEventArgs args)
+            {
+                // Enabled state is recomputed first, so a button left enabled by an older render
+                // is not trusted.
+                ApplyConstraints();
+                if (apply.IsEnabled != true)
+                {
+                    return;
+                }
+                // Targets and the limit are captured before the background work, so picker changes
+                // during the call do not redirect the write.
+                Game targetGame = game;
+                SatisfactorySaves.World targetWorld = worldPicker.SelectedItem as SatisfactorySaves.World;
+                SatisfactorySaves.Player targetPlayer = playerPicker.SelectedItem as SatisfactorySaves.Player;
+                if (targetWorld == null || targetPlayer == null || uint.Parse(entry.Text, CultureInfo.CurrentCulture) is < 1 or > ushort.MaxValue)
+                {
+                    return;
+                }
+                string worldPath = targetWorld.Path;
+                string playerPath = targetPlayer.Path;
+                string worldName = targetWorld.ToString();
+                string playerName = targetPlayer.Name;
+                Satisfactory.Resource item = targetPlayer.Items[field];
+                ushort limit = (ushort)uint.Parse(entry.Text, CultureInfo.CurrentCulture);
+                prefs.SatisfactoryWorld = worldPath;
+                prefs.SatisfactoryPlayer = playerPath;
+                SavePreferences();
+                // busy and loading are set before ApplyRow so the row disables for the whole
+                // operation, and the picker handlers ignore selection changes meanwhile.
+                busy = true;
+                loading = true;
+                NoticeActivity(targetGame, "Limit");
+                ApplyRow(false);
+                // The write runs only after the inspection succeeds and is passed that
+                // inspection's digest. Each stage has its own error path that clears busy and
+                // loading.
+                VelopackRuntime.Run(() => SatisfactorySaves.InspectForTarget(game.Folder, worldPath, playerPath, item),
+                    preflight => VelopackRuntime.Run(() =>
+                        SatisfactorySaves.ChangeStack(worldPath, playerPath, item, limit, true, preflight.Digest),
+                        result =>
+                        {
+                            busy = false;
+                            loading = false;
+                            if (result.Error == null)
+                            {
+                                // null means unlimited, 1 gets its own wording, and other sizes
+                                // use N0, so 1500 reads "1,500 per stack" under en-US.
+                                feedback.Text = "Playbox " + result.NewStackSize switch
+                                {
+                                    null => "unlimited stacks",
+                                    1 => "one item per stack",
+                                    _ => result.NewStackSize.Value.ToString("N0", CultureInfo.CurrentCulture) + " per stack"
+                                } + ". Applies next time a copy of this save opens.";
+                                VerifySelection(confirmTurnOff: false);
+                                return;
+                            }
+                            feedback.Text = result.Error;
+                            OpenSheet("Satisfactory stack limit", result.Error);
+                            VerifySelection(confirmTurnOff: false);
+                        },
+                        error =>
+                        {
+                            busy = false;
+                            loading = false;
+                            feedback.Text = error.Message;
+                            OpenSheet("Satisfactory stack limit", error.Message);
+                            VerifySelection(confirmTurnOff: false);
+                        }),
+                    error =>
+                    {
+                        busy = false;
+                        loading = false;
+                        feedback.Text = error.Message;
+                        OpenSheet("Satisfactory stack limit", error.Message);
+                        VerifySelection(confirmTurnOff: false);
+                    });
+            }
+
+            void Toggle(object sender, RoutedEventArgs args)
+            {
+                if (loading)
+                {
+                    return;
+                }
+                Game targetGame = game;
+                SatisfactorySaves.World targetWorld = worldPicker.SelectedItem as SatisfactorySaves.World;
+                SatisfactorySaves.Player targetPlayer = playerPicker.SelectedItem as SatisfactorySaves.Player;
+                if (targetWorld == null || targetPlayer == null)
+                {
+                    return;
+                }
+                string worldPath = targetWorld.Path;
+                string playerPath = targetPlayer.Path;
+                string worldName = targetWorld.ToString();
+                string playerName = targetPlayer.Name;
+                Satisfactory.Resource item = targetPlayer.Items[field];
+                busy = true;
+                loading = true;
+                NoticeActivity(targetGame, "Limit");
+                ApplyRow(true);
+                VelopackRuntime.Run(() => SatisfactorySaves.InspectForTarget(game.Folder, worldPath, playerPath, item),
+                    preflight => VelopackRuntime.Run(() =>
+                        SatisfactorySaves.ChangeStack(worldPath, playerPath, item, null,
+                            false, preflight.Digest),
+                        result =>
+                        {
+                            busy = false;
+                            loading = false;
+                            // The result is shown only if the same game, world path and player
+                            // path are still selected; otherwise it is dropped silently.
+                            if (ReferenceEquals(selectedGame, targetGame)
+                                && worldPicker.SelectedItem is SatisfactorySaves.World current
+                                && current.Path == worldPath
+                                && playerPicker.SelectedItem is SatisfactorySaves.Player selectedPlayer
+                                && selectedPlayer.Path == playerPath)
+                            {
+                                if (string.IsNullOrEmpty(result.Error))
+                                {
+                                    feedback.Text = "Playbox unlimited stacks. Applies next time a copy of this save opens.";
+                                    VerifySelection(confirmTurnOff: false);
+                                }
+                                else
+                                {
+                                    // Line breaks are removed so each failure stays on one trace
+                                    // line.
+                                    Trace.TraceWarning("Satisfactory limit action failed: {0}", result.Error.Replace("\r", "").Replace("\n", " "));
+                                    feedback.Text = result.Error;
+                                    OpenSheet("Satisfactory stack limit", result.Error);
+                                    VerifySelection(confirmTurnOff: false);
+                                }
+                            }
+                        },
+                        ex =>
+                        {
+                            busy = false;
+                            loading = false;
+                            Trace.TraceWarning("Satisfactory limit action failed: {0}", ex.Message.Replace("\r", "").Replace("\n", " "));
+                            feedback.Text = ex.Message;
+                            OpenSheet("Satisfactory stack limit", ex.Message);
+                            VerifySelection(confirmTurnOff: false);
+                        }),
+                    ex =>
+                    {
+                        busy = false;
+                        loading = false;
+                        Trace.TraceWarning("Satisfactory limit action failed: {0}", ex.Message.Replace("\r", "").Replace("\n", " "));
+                        feedback.Text = ex.Message;
+                        OpenSheet("Satisfactory stack limit", ex.Message);
+                        VerifySelection(confirmTurnOff: false);
+                    });
+            }
+
+            entry.TextChanged += (_, _) => ApplyRow(false);
+            apply.Click += Apply;
+            toggle.Click += Toggle;
+            redraw.Add(update =>
+            {
+                // The row redraws when asked, or when the entered value already matches the
+                // player's current amount within .01.
+                if (update || (playerPicker.SelectedItem is SatisfactorySaves.Player player
+                    && uint.TryParse(entry.Text, NumberStyles.None, CultureInfo.CurrentCulture, out uint enteredLimit)
+                    && enteredLimit is >= 1 and <= ushort.MaxValue
+                    && Math.Abs(player.Amount(field) - enteredLimit) < .01))
+                {
+                    ApplyRow(false);
+                }
+            });
+        }
+        stack.Children.Add(feedback);
+
+        void WorldSelectionChanged(object sender, SelectionChangedEventArgs args)
+        {
+            // Clearing the items produces a null selection; that and any change during loading are
+            // ignored.
+            if (loading || null == worldPicker.SelectedItem)
+            {
+                return;
+            }
+            ApplyRows(false);
+        }
+
+        void ChoosePlayer(object sender, SelectionChangedEventArgs args)
+        {
+            if (loading)
+            {
+                return;
+            }
+            if (playerPicker.SelectedItem is SatisfactorySaves.Player player)
+            {
+                ApplyStoredValues(player);
+                prefs.SatisfactoryPlayer = player.Path;
+            }
+            else
+            {
+                prefs.SatisfactoryPlayer = null;
+            }
+            ApplyRows(false);
+        }
+
+        void VerifySelection(bool confirmTurnOff)
+        {
+            if (selectedGame == null)
+            {
+                return;
+            }
+            Game activeGame = selectedGame;
+            VelopackRuntime.Run(() =>
+            {
+                SatisfactorySaves.World[] worlds = SatisfactorySaves.Versions(activeGame.Folder).ToArray();
+                // Only the most recently modified world is checked, not the world chosen in the
+                // picker.
+                SatisfactorySaves.Player[] world = worlds.OrderByDescending(current => current.Modified).FirstOrDefault()
+                    is { } selectedWorld ? SatisfactorySaves.Players(selectedWorld.Path).ToArray() : [];
+                return (worlds, world);
+            }, result =>
+            {
+                // A result that arrives after another game was selected is discarded.
+                if (!ReferenceEquals(activeGame, selectedGame))
+                {
+                    return;
+                }
+                if (result.worlds.Length == 0)
+                {
+                    feedback.Text = "No Playbox world found. Create one in Satisfactory first.";
+                    OpenSheet("No Playbox world", feedback.Text);
+                }
+                else if (result.world.Length == 0)
+                {
+                    feedback.Text = "This world has no complete pioneer. Rejoin or load it in Satisfactory first.";
+                    OpenSheet("No pioneer inventory", feedback.Text);
+                }
+                else if (confirmTurnOff && !result.world.Any(player => player.AvatarReady
+                    && SatisfactorySaves.Fields.Any(current => player.Enabled(current))))
+                {
+                    feedback.Text = "Switched off. Stored from the pioneer's other worlds or the remembered settings returns the next time you join one.";
+                    OpenSheet("Satisfactory limit off", feedback.Text);
+                }
+            }, error =>
+            {
+                if (ReferenceEquals(activeGame, selectedGame))
+                {
+                    feedback.Text = error.Message;
+                }
+            });
+        }
+
+        void Refresh(object sender, RoutedEventArgs args)
+        {
+            // Refresh is ignored while a write is in progress, so the pickers cannot be rebuilt
+            // under it.
+            if (busy)
+            {
+                return;
+            }
+            selectedGame = game;
+            string previousWorld = (worldPicker.SelectedItem as SatisfactorySaves.World)?.Path;
+            string previousPlayer = (playerPicker.SelectedItem as SatisfactorySaves.Player)?.Path;
+            Game targetGame = game;
+            VelopackRuntime.Run(() =>
+            {
+                SatisfactorySaves.World[] worlds = SatisfactorySaves.Versions(game.Folder).ToArray();
+                // World to load: the current selection, then the stored preference, then the
+                // newest save.
+                string selectedPath = previousWorld
+                    ?? prefs.SatisfactoryWorld
+                    ?? worlds.OrderByDescending(world => world.Modified).FirstOrDefault()?.Path;
+                SatisfactorySaves.Player[] players = selectedPath == null ? [] : SatisfactorySaves.Players(selectedPath).ToArray();
+                return (worlds, players);
+            }, models =>
+            {
+                if (!ReferenceEquals(targetGame, selectedGame))
+                {
+                    return;
+                }
+                // loading is held around the rebuild so clearing and refilling the pickers does
+                // not run WorldSelectionChanged or ChoosePlayer.
+                loading = true;
+                worldPicker.Items.Clear();
+                playerPicker.Items.Clear();
+                foreach (var world in models.worlds)
+                {
+                    worldPicker.Items.Add(world);
+                }
+                // With no earlier selection the newest world is chosen; an earlier selection that
+                // no longer exists leaves the picker empty.
+                worldPicker.SelectedItem = previousWorld == null
+                    ? worldPicker.Items.Cast<SatisfactorySaves.World>().OrderByDescending(world => world.Modified).FirstOrDefault()
+                    : worldPicker.Items.Cast<SatisfactorySaves.World>().FirstOrDefault(world => world.Path == previousWorld);
+                foreach (var player in models.players)
+                {
+                    playerPicker.Items.Add(player);
+                }
+                playerPicker.SelectedItem = previousPlayer == null
+                    ? playerPicker.Items.Cast<SatisfactorySaves.Player>().FirstOrDefault()
+                    : playerPicker.Items.Cast<SatisfactorySaves.Player>().FirstOrDefault(player => player.Path == previousPlayer);
+                if (playerPicker.SelectedItem is SatisfactorySaves.Player selectedPlayer)
+                {
+                    ApplyStoredValues(selectedPlayer);
+                    prefs.SatisfactoryPlayer = selectedPlayer.Path;
+                }
+                else
+                {
+                    prefs.SatisfactoryPlayer = null;
+                }
+                loading = false;
+                ApplyRows(false);
+            }, error =>
+            {
+                if (ReferenceEquals(targetGame, selectedGame))
+                {
+                    feedback.Text = error.Message;
+                }
+            });
+        }
+
+        worldPicker.SelectionChanged += WorldSelectionChanged;
+        playerPicker.SelectionChanged += ChoosePlayer;
+        refresh.Click += Refresh;
+        Refresh(null, null);
+        return stack;
+    }
+
+    private FrameworkElement StrandedDeepControls(Game game)
+    {
+        var stack = new StackPanel();
+        var slots = new ComboBox { MinWidth = 125, MinHeight = 26 };
+        SetAccessibleName(slots, "Stranded Deep single-player slot");
+        var browse = new Button { Content = "Browse…", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
+        var refresh = new Button { Content = "Refresh", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
+        var row = new WrapPanel { Margin = new Thickness(7, 3, 0, 4) };
+        row.Children.Add(slots);
+        row.Children.Add(browse);
+        row.Children.Add(refresh);
+        stack.Children.Add(row);
+        var note = new TextBlock
+        {
+            Foreground = Muted,
+            FontSize = 11,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(7, 1, 0, 5)
+        };
+        AutomationProperties.SetLiveSetting(note, AutomationLiveSetting.Polite);
+        stack.Children.Add(note);
+        Game selectedGame = null;
+        bool busy = false;
+        bool populating = false;
+        var renders = new List<Action>();
+        foreach (var option in StrandedDeepSettings.Options)
+        {
+            var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            var state = Text("Off", 11, Muted);
+            state.Margin = new Thickness(3, 0, 5, 0);
+            state.VerticalAlignment = VerticalAlignment.Center;
+            var toggle = new CheckBox { Style = (Style)Resources["Switch"] };
+            SetAccessibleName(toggle, option.Label);
+            control.Children.Add(state);
+            control.Children.Add(toggle);
+            stack.Children.Add(Row("\uE9D5", option.Label,
+                option.Key == "Wildlife" ? "Use the game's passive wildlife rule" : "Use the game's Creative survival rules",
+                control));
+
+            void Render()
+            {
+                StrandedDeepSaves.Save selectedSave = slots.SelectedItem as StrandedDeepSaves.Save;
+                // rendering stays true only when this game is the selected one, and is reset to
+                // false at the end of Render.
+                rendering = true;
+                rendering &= ReferenceEquals(game, selected);
+                renderingGame = game;
+                renderingAction = busy ? null : toggle.IsChecked == true ? "Enabling" : "Disabling";
+                // Running only counts when the running copy uses this game's folder.
+                bool running = game.Status == GameStatus.Running && SteamGameScanner.SameFolder(runningFolder, game.Folder);
+                // busy survives only while this game is selected or running from the same folder;
+                // otherwise a leftover operation flag is dropped.
+                busy &= rendering || running;
+                bool locked = busy;
+                slots.IsEnabled = !locked && !populating && !running && slots.Items.Count > 0;
+                browse.IsEnabled = !locked && !populating && !running;
+                refresh.IsEnabled = !locked && !populating && !running;
+                bool applied = selectedSave?.Customizations is { } customizations && option.Enabled(customizations);
+                bool canChange = selectedSave is { CanModify: true } && !running;
+                // For AllowCreative the default state is "no customizations file". For the other
+                // options it is "not applied and the saved file still has individual defaults".
+                bool defaultState = canChange && (option.Key == "AllowCreative"
+                    ? selectedSave.Customizations == null
+                    : !applied && selectedSave.Customizations is { } saved
+                        && StrandedDeepSettings.IsIndividualDefault(saved));
+                // AllowCreative stays usable in its default state because turning it on is how the
+                // file gets created; the other options need it first.
+                bool available = canChange && (!defaultState || option.Key == "AllowCreative");
+                toggle.IsEnabled = !locked && available;
+                // While locked, busy is true, so the label reads On when the pending toggle was
+                // checked, even before the write is reported.
+                state.Text = applied || (locked && busy == (toggle.IsChecked == true)) ? "On" : "Off";
+                // The toggle shows unchecked during an operation and otherwise mirrors the saved
+                // customization; writing only on change avoids a redundant property change.
+                if (toggle.IsChecked != (!locked && applied))
+                {
+                    toggle.IsChecked = !locked && applied;
+                }
+                FrameworkElement parentRow = state.Parent as FrameworkElement;
+                if (parentRow?.Parent is FrameworkElement rowContainer)
+                {
+                    rowContainer.IsEnabled = available;
+                }
+                rendering = false;
+                renderingGame = null;
+                renderingAction = null;
+                if (running)
+                {
+                    note.Text = "Close Stranded Deep before changing CreativeSettings.";
+                }
+                else if (selectedSave == null)
+                {
+                    note.Text = "None of your Stranded Deep worlds were found. Click Browse… to choose CreativeSettings.";
+                }
+                else if (!canChange)
+                {
+                    note.Text = selectedSave.LockReason ?? "This save cannot be changed safely right now.";
+                }
+                else if (defaultState)
+                {
+                    note.Text = option.Key == "AllowCreative"
+                        ? "This world uses the game's vanilla settings. Turn Creative rules on before changing individual settings; the game creates the file on first save."
+                        : "Use the game's Creative survival rules before changing an individual setting. The game creates CreativeSettings.xml on next load or new game.";
+                }
+                else if (selectedSave.Customizations == null)
+                {
+                    note.Text = "Turn Creative rules on to save these settings.";
+                }
+                else
+                {
+                    note.Text = selectedSave.SafeWrite == null
+                        ? !selectedSave.Legacy
+                            ? "Changes are safely marked for this copy and later game updates."
+                            : "Changes are saved immediately. Restart a new game or save after using Menu or Esc."
+                        : "Changes are saved immediately and protected from the game's next save.";
+                }
+            }
+
+            renders.Add(Render);
+            toggle.Click += (_, _) =>
+            {
+                // A three-state click can leave IsChecked null; it is forced back to false and
+                // nothing is written.
+                if (toggle.IsChecked == null)
+                {
+                    toggle.IsChecked = false;
+                    return;
+                }
+                if (!(slots.SelectedItem is StrandedDeepSaves.Save save))
+                {
+                    return;
+                }
+                // Path, version and target are captured before the background call so later slot
+                // changes do not redirect the write.
+                Game operationGame = game;
+                string path = save.Path;
+                string version = save.Version;
+                bool legacy = save.Legacy;
+                bool desired = toggle.IsChecked == true;
+                busy = true;
+                NoticeActivity(operationGame, "Customizing");
+                VelopackRuntime.Run(() => StrandedDeepSaves.SetCustomization(
+                        game.Folder, path, new StrandedDeepSaves.Save(path, version, null, legacy), option.Label, desired),
+                    result =>
+                    {
+                        busy = false;
+                        // busy is cleared first so the panel unlocks even when the result is
+                        // dropped because another game is now selected.
+                        if (!ReferenceEquals(selectedGame, operationGame))
+                        {
+                            return;
+                        }
+                        if (result.Error == null && result.After is { } after)
+                        {
+                            // The selected entry is rebuilt with the returned customizations and
+                            // SafeWrite, then the same index is selected again.
+                            StrandedDeepSaves.Save updated = new StrandedDeepSaves.Save(save.Path, save.Version, after,
+                                save.Legacy) { SafeWrite = result.SafeWrite };
+                            int index = slots.SelectedIndex;
+                            slots.Items[index] = updated;
+                            slots.SelectedIndex = index;
+                            selected = game;
+                            Render();
+                            return;
+                        }
+                        // Any failure puts the toggle back to the state it had before the click.
+                        toggle.IsChecked = !desired;
+                        OpenSheet("Stranded Deep", result.Error ?? "Stranded Deep did not report the change.");
+                    },
+                    error =>
+                    {
+                        busy = false;
+                        if (!ReferenceEquals(selectedGame, operationGame))
+                        {
+                            return;
+                        }
+                        toggle.IsChecked = !desired;
+                        OpenSheet("Stranded Deep", error.Message);
+                    });
+            };
+        }
+
+        // Selection changes are ignored while the list is being filled. The slot preference is
+        // saved only when no write is running, and every option redraws.
+        void ChooseSlot(object sender, SelectionChangedEventArgs args)
+        {
+            if (populating)
+            {
+                return;
+            }
+            if (!busy)
+            {
+                prefs.StrandedSlot = (slots.SelectedItem as StrandedDeepSaves.Save)?.Version;
+                SavePreferences();
+            }
+            foreach (Action render in renders)
+            {
+                render();
+            }
+        }
+
+        void Refresh(object sender, RoutedEventArgs args)
+        {
+            if (busy)
+            {
+                return;
+            }
+            selectedGame = game;
+            StrandedDeepSaves.Save previous = slots.SelectedItem as StrandedDeepSaves.Save;
+            Game targetGame = game;
+            VelopackRuntime.Run(() => StrandedDeepSaves.Local(game.Folder).ToArray(), saves =>
+            {
+                if (!ReferenceEquals(targetGame, selectedGame))
+                {
+                    return;
+                }
+                populating = true;
+                slots.Items.Clear();
+                foreach (StrandedDeepSaves.Save save in saves)
+                {
+                    slots.Items.Add(save);
+                }
+                if (saves.Length == 0)
+                {
+                    // The placeholder has an empty Path, so the slot search skips it, and its
+                    // LockReason explains why nothing can change.
+                    slots.Items.Add(new StrandedDeepSaves.Save("", "No local slot found",
+                        new StrandedDeepSaves.Customizations(false, false, false), false)
+                    {
+                        LockReason = "Start or continue Single Player once in this game"
+                    });
+                }
+                // Once a slot was selected, a vanished version falls back to index 0 rather than
+                // -1, so the preference-based search below only runs on the first load.
+                int match = previous == null ? -1 : Math.Max(0, saves.ToList().FindIndex(save => save.Version == previous.Version));
+                // First load: choose the newest real slot (non-empty Path) with the stored
+                // version, or any version if none is stored. With no match, use 0 when only the
+                // placeholder exists, otherwise -1.
+                slots.SelectedIndex = match >= 0 ? match : slots.Items.Cast<StrandedDeepSaves.Save>().Select((save, index) => (save, index))
+                        .Where(pair => pair.save.Path.Length > 0
+                            && (prefs.StrandedSlot == null || pair.save.Version == prefs.StrandedSlot))
+                        .OrderByDescending(pair => pair.save.Modified)
+                        .Select(pair => pair.index)
+                        .DefaultIfEmpty(saves.Length == 0 ? 0 : -1)
+                        .First();
+                populating = false;
+                ChooseSlot(null, null);
+            }, error =>
+            {
+                if (ReferenceEquals(targetGame, selectedGame))
+                {
+                    note.Text = error.Message;
+                }
+            });
+        }
+
+        void Custom(object sender, RoutedEventArgs args)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new()
+            {
+                CheckFileExists = true,
+                Multiselect = false,
+                Title = "Select Stranded Deep CreativeSettings.xml",
+                Filter = "CreativeSettings.xml|CreativeSettings.xml|XML file|*.xml"
+            };
+            if (dialog.ShowDialog(this) == true)
+            {
+                string path = dialog.FileName;
+                Game targetGame = game;
+                VelopackRuntime.Run(() => StrandedDeepSaves.Custom(path).ToArray(), saves =>
+                {
+                    // The result is dropped if another game was selected while the file was read.
+                    if (!ReferenceEquals(targetGame, selectedGame))
+                    {
+                        return;
+                    }
+                    prefs.StrandedSave = path;
+                    SavePreferences();
+                    populating = true;
+                    slots.Items.Clear();
+                    foreach (StrandedDeepSaves.Save save in saves)
+                    {
+                        slots.Items.Add(save);
+                    }
+                    if (saves.Length == 0)
+                    {
+                        slots.Items.Add(new StrandedDeepSaves.Save("", "No local slot found",
+                            new StrandedDeepSaves.Customizations(false, false, false), false)
+                        {
+                            LockReason = "Start or continue Single Player once in this game"
+                        });
+                    }
+                    // A file chosen by hand always selects its first slot.
+                    slots.SelectedIndex = 0;
+                    populating = false;
+                    ChooseSlot(null, null);
+                }, error =>
+                {
+                    if (ReferenceEquals(targetGame, selectedGame))
+                    {
+                        note.Text = error.Message;
+                    }
+                });
+            }
+        }
+
+        slots.SelectionChanged += ChooseSlot;
+        browse.Click += Custom;
+        refresh.Click += Refresh;
+        Refresh(null, null);
+        return stack;
+    }
+
+    private bool IsStreamerMode(Game game) => prefs.StreamerGames.Contains(game.Id);
+
+    private void StreamerClick(object sender, RoutedEventArgs args)
+    {
+        Game current = selected;
+        if (current is null)
+        {
+            return;
+        }
+        // The toggle has already flipped on click, so its new value decides whether the game is
+        // added or removed.
+        if (StreamerToggle.IsChecked == true)
+        {
+            prefs.StreamerGames.Add(current.Id);
+        }
+        else
+        {
+            prefs.StreamerGames.Remove(current.Id);
+        }
+        SavePreferences();
+        UpdateStreamerUi(current);
+        RefreshDetail();
+    }
+
+    private void UpdateStreamerUi(Game game)
+    {
+        // A null game counts as not streaming; Streamer Mode forces the overlay off and disables
+        // it.
+        bool streamer = game is not null && IsStreamerMode(game);
+        StreamerToggle.IsChecked = streamer;
+        if (streamer)
+        {
+            OverlayToggle.IsChecked = false;
+        }
+        OverlayToggle.IsEnabled = !streamer;
+        OverlayToggle.ToolTip = streamer
+            ? "Streamer Mode disables overlay display for this game. There is no in-game hotkey overlay in this test build."
+            : "Shows a preview inside BellaRo. There is no in-game hotkey overlay in this test build.";
+    }
+
+    private FrameworkElement StreamerModeBanner(Game game)
+    {
+        string message = game.SteamId == 251570
+            ? "Streamer Mode is on. 7 Days inventory, next-loot and stack controls remain available. " +
+              "Settings-backed and unverified modifiers are locked. Existing enabled effects are unchanged; turn them off before streaming if they alter Sandbox Options."
+            : "Streamer Mode is on. No gameplay controls for this game have been verified to leave its visible settings unchanged. Existing enabled effects are unchanged.";
+        var text = Text(message, 11, Foreground);
+        text.TextWrapping = TextWrapping.Wrap;
+        return new Border
+        {
+            CornerRadius = new CornerRadius(6),
+            BorderThickness = new Thickness(1),
+            BorderBrush = Paint("#6769A4"),
+            Background = Paint("#E8262937"),
+            Padding = new Thickness(10, 8, 10, 8),
+            Margin = new Thickness(0, 0, 0, 8),
+            Child = text
+        };
+    }
+
+    private void InitializeUpdates()
+    {
+        UpdateButton.Visibility = Visibility.Visible;
+        UpdateButton.Click += UpdateClick;
+        UpdateAvailableButton.Click += UpdateClick;
+        var assembly = typeof(App).Assembly;
+        string semver = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            ?.InformationalVersion.Split('+')[0];
+        ClientVersion.Text = "BellaRo  " + (semver ?? assembly.GetName().Version?.ToString(3));
+        updateTimer.Tick += CheckOnTimer;
+        updateTimer.Start();
+        // The first check starts at once without waiting; the timer handles later checks.
+        _ = CheckAndStageAsync();
+    }
+
+    private async void CheckOnTimer(object sender, EventArgs args)
+    {
+        await CheckAndStageAsync();
+    }
+
+    private async void UpdateClick(object sender, RoutedEventArgs args)
+    {
+        // With nothing staged, the button checks for an update. Otherwise it marks a restart and
+        // closes, and OnClosing applies the update.
+        if (preparedUpdate is null)
+        {
+            await CheckAndStageAsync();
+            return;
+        }
+        restartRequested = true;
+        Close();
+    }
+
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        // The base call runs first so other closing handlers can cancel; trial effects are stopped
+        // and the update applied only when the close still goes ahead.
+        base.OnClosing(e);
+        if (!e.Cancel)
+        {
+            StopTrialEffectsOnClose();
+        }
+        if (!restartRequested)
+        {
+            return;
+        }
+        // The flag is cleared before the Cancel check so that a close cancelled elsewhere does not
+        // apply the update on a later, ordinary close.
+        restartRequested = false;
+        if (e.Cancel)
+        {
+            return;
+        }
+        try
+        {
+            updateManager.WaitExitThenApplyUpdates(preparedUpdate, silent: true, restart: true, restartArgs: null);
+        }
+        catch (Exception ex)
+        {
+            // If the update cannot be staged, the close is cancelled so the window stays open and
+            // shows the failure instead of exiting without it.
+            e.Cancel = true;
+            UpdateStatus.Text = "Restart failed. Try again.";
+            Trace.TraceWarning($"BellaRo restart: {ex.Message}");
+        }
+    }
+}

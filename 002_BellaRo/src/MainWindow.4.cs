@@ -1,0 +1,676 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace BellaRo
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class en
+        {
+            internal ComboBox auv(string name, double width)
+            {
+                ComboBox result = new ComboBox();
+                result.Width = width;
+                result.Height = 28.0;
+                result.FontSize = 12.0;
+                result.FontFamily = auu.FontFamily;
+                result.Foreground = auu.Foreground;
+                result.Template = pickerTemplate;
+                result.MaxDropDownHeight = 240.0;
+
+                Style itemStyle = new Style(typeof(ComboBoxItem));
+                itemStyle.Setters.Add(new Setter(Control.ForegroundProperty, auu.Foreground));
+                itemStyle.Setters.Add(new Setter(Control.BackgroundProperty, MainWindow.Paint("#242735")));
+                itemStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8.0, 4.0, 8.0, 4.0)));
+                result.ItemContainerStyle = itemStyle;
+                MainWindow.SetAccessibleName(result, name);
+                return result;
+            }
+
+            internal CheckBox auw(string name, StackPanel parent, TextBlock label)
+            {
+                label.Margin = new Thickness(8.0, 0.0, 3.0, 0.0);
+                label.VerticalAlignment = VerticalAlignment.Center;
+
+                CheckBox result = new CheckBox
+                {
+                    Style = (Style)auu.Resources["Switch"]
+                };
+                MainWindow.SetAccessibleName(result, name);
+                parent.Children.Add(label);
+                parent.Children.Add(result);
+                return result;
+            }
+
+            internal void aux(GameProfile option)
+            {
+                if (option == null)
+                {
+                    return;
+                }
+
+                Button details = new Button
+                {
+                    Content = "Test details"
+                };
+                details.HorizontalAlignment = HorizontalAlignment.Right;
+                details.Margin = new Thickness(0.0, -4.0, 4.0, 3.0);
+                details.Padding = new Thickness(5.0, 0.0, 5.0, 0.0);
+                details.FontSize = 11.0;
+                MainWindow.SetAccessibleName(details, option.Title + " test details");
+                details.Click += delegate (object _, RoutedEventArgs __)
+                {
+                    auu.ShowProfile(game, option);
+                };
+                panel.Children.Add(details);
+            }
+
+            internal LootWorld? auy()
+            {
+                return (worldPicker.SelectedItem as ComboBoxItem)?.Tag as LootWorld;
+            }
+
+            internal int? auz()
+            {
+                return (percent.SelectedItem as ComboBoxItem)?.Tag as int?;
+            }
+
+            internal void ava()
+            {
+                LootWorld? selected = auy();
+                bool active = selected != null && !busy;
+                bool liveMatches = selected != null && liveState?.Matches(selected) == true;
+                // While the game runs, the loot switch reflects the live override only when the
+                // live state matches this world. While the game is closed, it is on whenever an
+                // original percentage has been kept, meaning the file holds an applied change.
+                bool on = gameOpen
+                    ? liveMatches && liveState.Active
+                    : selected?.OriginalPercent != null;
+                bool hasLiveValue = selected?.OriginalDropNothing != null;
+                permadeath.Visibility = selected?.PermanentDeath == true ? Visibility.Visible : Visibility.Collapsed;
+                lootSwitch.IsChecked = on;
+                deathSwitch.IsChecked = hasLiveValue;
+                lootLabel.Text = selected == null ? "—" : on ? "On" : "Off";
+                deathLabel.Text = selected == null ? "—" : hasLiveValue ? "On" : "Off";
+                worldPicker.IsEnabled = !busy && worldPicker.Items.Count != 0;
+                refresh.IsEnabled = !busy;
+                percent.IsEnabled = active && (!gameOpen || liveMatches);
+                // The death-drop rule is changed only in the file, so it needs the game closed.
+                deathSwitch.IsEnabled = active && !gameOpen;
+                // The switch can always be turned off. Turning it on needs a percentage chosen.
+                lootSwitch.IsEnabled = active && (!gameOpen || liveMatches) && (on || auz() != null);
+                // Apply shows only while loot is on and the chosen percentage differs from the
+                // effective one: live when the game runs, saved otherwise.
+                apply.Visibility = on && auz() != (gameOpen ? liveState?.Percent : selected?.Percent)
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+                apply.IsEnabled = active && (!gameOpen || liveMatches) && auz() != null;
+            }
+
+            internal void avb()
+            {
+                LootWorld? selected = auy();
+                bool liveMatches = selected != null && liveState?.Matches(selected) == true;
+                // This picks the live percentage when an override is active for this world, else
+                // the saved percentage once changed, else 200. If no item is tagged with the
+                // chosen value, FirstOrDefault leaves nothing selected.
+                int desired = gameOpen && liveMatches && liveState.Active
+                    ? liveState.Percent
+                    : selected?.OriginalPercent != null ? selected.Percent : 200;
+                percent.SelectedItem = percent.Items.OfType<ComboBoxItem>()
+                    .FirstOrDefault((ComboBoxItem i) => Equals(i.Tag, desired));
+
+                if (selected != null)
+                {
+                    worldPicker.ToolTip = selected.FilePath;
+                    string death = selected.DropNothing ? "nothing" : "world’s drop rule";
+                    message.Text = gameOpen
+                        ? liveMatches
+                            ? $"Active local world. Current live loot: {liveState!.Percent}%. Changes affect newly generated loot only; the saved world setting stays {selected.Percent}%. Drop nothing on death requires closing the game."
+                            : "Load this saved world through Play with local mods to change loot live. Drop nothing on death requires closing the game."
+                        : $"Saved loot: {selected.Percent}%. Death drops: {death}. File changes take effect when you next load this world.";
+                }
+                else
+                {
+                    worldPicker.ToolTip = "Choose a saved world";
+                    message.Text = worldPicker.Items.OfType<ComboBoxItem>().Any((ComboBoxItem i) => i.Tag is LootWorld)
+                        ? "Choose the saved world to change."
+                        : "No local saved worlds found. Create a world, then refresh.";
+                }
+                // This always ends by updating controls so they follow the new selection and
+                // message.
+                ava();
+            }
+
+            internal async Task avc()
+            {
+                if (busy)
+                {
+                    return;
+                }
+
+                // The path is captured before the list is cleared so the same world can be
+                // reselected, ignoring case.
+                string? previous = auy()?.FilePath;
+                // Busy is set and controls refreshed before the await, so input stays locked
+                // during the read.
+                busy = true;
+                ava();
+                message.Text = "Reading saved worlds…";
+                try
+                {
+                    (IReadOnlyList<LootWorld> worlds, bool running, LiveLootState? live) = await Task.Run(() => (LootAbundance.FindWorlds(), LootAbundance.IsGameRunning(), SevenDaysLiveLoot.Read()));
+                    gameOpen = running;
+                    liveState = live;
+                    worldPicker.Items.Clear();
+                    ComboBoxItem placeholder = new ComboBoxItem
+                    {
+                        Content = worlds.Count == 0 ? "No saved worlds" : "Choose a world…",
+                        IsEnabled = false
+                    };
+                    worldPicker.Items.Add(placeholder);
+                    foreach (LootWorld world in worlds)
+                    {
+                        // Names repeated without regard to case get the name of the file's
+                        // grandparent folder appended. For example, a file at Saves\Region\Alpha\f
+                        // shows as "Name · Region".
+                        string title = worlds.Count(w => w.Name.Equals(world.Name, StringComparison.OrdinalIgnoreCase)) > 1
+                            ? world.Name + " · " + Directory.GetParent(world.FilePath)?.Parent?.Name
+                            : world.Name;
+                        ComboBoxItem option = new ComboBoxItem
+                        {
+                            Content = title,
+                            ToolTip = world.FilePath,
+                            Tag = world
+                        };
+                        worldPicker.Items.Add(option);
+                    }
+                    ComboBoxItem? restore = worldPicker.Items.OfType<ComboBoxItem>()
+                        .FirstOrDefault((ComboBoxItem i) => i.Tag is LootWorld w && w.FilePath.Equals(previous, StringComparison.OrdinalIgnoreCase));
+                    // The disabled placeholder sits at index 0, so a lone world is Items[1]. A
+                    // previous path that is null or gone restores nothing.
+                    worldPicker.SelectedItem = restore ?? (worlds.Count == 1 ? worldPicker.Items[1] : placeholder);
+                    avb();
+                }
+                catch (Exception ex) when (MainWindow.qm(ex))
+                {
+                    // After a failure nothing is selectable, and the error text is shown.
+                    worldPicker.Items.Clear();
+                    message.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    ava();
+                }
+            }
+
+            internal async Task avd(Func<LootWorld, LootWorld> change, Func<LootWorld, string> confirmation)
+            {
+                if (busy || auy() is not LootWorld target)
+                {
+                    ava();
+                    return;
+                }
+
+                busy = true;
+                ava();
+                try
+                {
+                    LootWorld updated = await Task.Run(() =>
+                    {
+                        // The running-game check repeats inside the background task, just before
+                        // the file change. A game started since the last poll still blocks the
+                        // write.
+                        if (LootAbundance.IsGameRunning())
+                        {
+                            throw new InvalidOperationException("Close 7 Days to Die, then apply the change to this world.");
+                        }
+                        return change(target);
+                    });
+                    ((ComboBoxItem)worldPicker.SelectedItem).Tag = updated;
+                    // The check inside the task just passed, so the game is known to be closed.
+                    gameOpen = false;
+                    avb();
+                    // This is set after avb, which overwrites message.Text.
+                    message.Text = updated.Name + " · " + confirmation(updated);
+                }
+                catch (Exception ex) when (MainWindow.qm(ex))
+                {
+                    message.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    ava();
+                }
+            }
+
+            internal async Task ave(bool enable)
+            {
+                // This checks the process at call time rather than the cached gameOpen, so the
+                // live or file route follows the game's current state.
+                if (LootAbundance.IsGameRunning())
+                {
+                    if (busy || auy() is not LootWorld target)
+                    {
+                        ava();
+                        return;
+                    }
+                    if (enable && auz() is not int)
+                    {
+                        ava();
+                        message.Text = "Choose a loot percentage.";
+                        return;
+                    }
+
+                    // A null amount tells Send to turn the live override off.
+                    int? selectedAmount = enable ? auz() : null;
+                    busy = true;
+                    ava();
+                    try
+                    {
+                        liveState = await Task.Run(() => SevenDaysLiveLoot.Send(target, selectedAmount));
+                        gameOpen = true;
+                        message.Text = liveState.Active
+                            ? $"Live loot is {liveState.Percent}% for newly generated loot. The saved world setting remains {target.Percent}%."
+                            : $"Live loot override off. The game resumed its {liveState.Percent}% setting.";
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is InvalidDataException || ex is TimeoutException || ex is UnauthorizedAccessException)
+                    {
+                        message.Text = ex.Message;
+                        // After a failed send, re-reading lets the switches show what the game
+                        // actually holds.
+                        liveState = SevenDaysLiveLoot.Read();
+                    }
+                    finally
+                    {
+                        busy = false;
+                        ava();
+                    }
+                    // The live route ends here and never falls through to editing the file.
+                    return;
+                }
+
+                if (!enable)
+                {
+                    await avd(LootAbundance.Restore, (LootWorld w) => $"Original loot abundance restored to {w.Percent}%.");
+                    return;
+                }
+
+                if (auz() is not int value)
+                {
+                    ava();
+                    message.Text = "Choose a loot percentage.";
+                    return;
+                }
+                await avd((LootWorld w) => LootAbundance.Apply(w, value), (LootWorld w) => $"Loot abundance set to {w.Percent}% for the next load.");
+            }
+
+            internal void avf(object sender, SelectionChangedEventArgs e)
+            {
+                // Clearing and refilling the list during a refresh raises SelectionChanged. Those
+                // events are skipped because avc calls avb itself once the list is rebuilt.
+                if (!busy)
+                {
+                    avb();
+                }
+            }
+
+            internal void avg(object sender, SelectionChangedEventArgs e)
+            {
+                ava();
+            }
+
+            internal async void avh(object sender, RoutedEventArgs e)
+            {
+                await ave(true);
+            }
+
+            internal async void avi(object sender, RoutedEventArgs e)
+            {
+                // The switch has already toggled, so its new state is the request.
+                await ave(lootSwitch.IsChecked == true);
+            }
+
+            internal async void avj(object sender, RoutedEventArgs e)
+            {
+                if (deathSwitch.IsChecked == true)
+                {
+                    await avd(LootAbundance.ApplyDropNothing, (LootWorld _) => "Drop nothing on death is set for the next load.");
+                }
+                else
+                {
+                    await avd(LootAbundance.RestoreDropNothing, (LootWorld _) => "Original death-drop setting restored.");
+                }
+            }
+
+            internal async void avk(object sender, RoutedEventArgs e)
+            {
+                await avc();
+            }
+
+            internal void avl(object sender, EventArgs e)
+            {
+                if (busy)
+                {
+                    return;
+                }
+
+                bool running = LootAbundance.IsGameRunning();
+                LiveLootState? live = running ? SevenDaysLiveLoot.Read() : null;
+                // Polling runs every tick, but the selection and message are rebuilt only when the
+                // running flag or the live state differs by Equals. avb resets the percentage
+                // picker, so rebuilding on every tick would discard a percentage the user chose
+                // but has not applied.
+                bool changed = running != gameOpen || !Equals(live, liveState);
+                gameOpen = running;
+                liveState = live;
+                if (changed)
+                {
+                    avb();
+                }
+            }
+
+            internal async void avm(object sender, RoutedEventArgs e)
+            {
+                // The timer restarts on every load, but worlds are read only on the first.
+                liveTimer.Start();
+                if (populated)
+                {
+                    return;
+                }
+                populated = true;
+                await avc();
+            }
+
+            internal void avn(object sender, RoutedEventArgs e)
+            {
+                // Polling stops while the window is unloaded.
+                liveTimer.Stop();
+            }
+        }
+        private sealed class ev
+        {
+            public ComboBox worlds = null!;
+
+            public TextBox amount = null!;
+
+            public int max;
+
+            public BonusState? wallet;
+
+            public CheckBox toggle = null!;
+
+            public TextBlock state = null!;
+
+            public bool busy;
+
+            public Button refresh = null!;
+
+            public Button apply = null!;
+
+            public TextBlock feedback = null!;
+
+            public Func<string, BonusState> read = null!;
+
+            public Func<string[]> find = null!;
+
+            public Func<string, string> slotLabel = null!;
+
+            public string units = string.Empty;
+
+            public Func<string, int, BonusState> write = null!;
+
+            internal string? avw()
+            {
+                return (worlds.SelectedItem as ComboBoxItem)?.Tag as string;
+            }
+
+            internal bool avx(out int value)
+            {
+                // NumberStyles.None accepts digits only, with no sign, spaces or group separators.
+                // So "1,000" and "-5" fail, as does anything beyond int range; the accepted range
+                // is 1 to max.
+                return int.TryParse(amount.Text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.CurrentCulture, out value)
+                    && value >= 1
+                    && value <= max;
+            }
+
+            internal void avy()
+            {
+                bool active = wallet?.Amount > 0;
+                toggle.IsChecked = active;
+                state.Text = active ? "On" : "Off";
+                worlds.IsEnabled = !busy && worlds.Items.Count > 0;
+                refresh.IsEnabled = !busy;
+                bool editable = !busy && wallet != null;
+                // Amount box, switch and Apply are enabled together, only once a slot has been
+                // read.
+                amount.IsEnabled = toggle.IsEnabled = apply.IsEnabled = editable;
+                // Apply shows while on and the text is invalid or differs from the stored amount.
+                apply.Visibility = active && (!avx(out int value) || value != wallet?.Amount)
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+            }
+
+            internal async Task avz()
+            {
+                string? path = avw();
+                // Clearing wallet first keeps the editing controls disabled if the read fails.
+                wallet = null;
+                busy = true;
+                avy();
+                try
+                {
+                    if (path == null)
+                    {
+                        feedback.Text = worlds.Items.Count == 0
+                            ? "No local saves found. Save your game, then refresh."
+                            : "Choose a save slot.";
+                        // Returning here still runs finally, which clears busy.
+                        return;
+                    }
+                    wallet = await Task.Run(() => read(path));
+                    // A zero amount pre-fills 10000, and format "0" drops any fraction.
+                    amount.Text = (wallet.Amount > 0m ? wallet.Amount : 10000m).ToString("0", System.Globalization.CultureInfo.CurrentCulture);
+                    feedback.Text = wallet.Status;
+                }
+                catch (Exception ex) when (MainWindow.qp(ex))
+                {
+                    feedback.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    avy();
+                }
+            }
+
+            internal async Task awa()
+            {
+                if (busy)
+                {
+                    return;
+                }
+                busy = true;
+                avy();
+                string? previous = avw();
+                try
+                {
+                    string[] slots = await Task.Run(find);
+                    worlds.Items.Clear();
+                    foreach (string slot in slots)
+                    {
+                        worlds.Items.Add(new ComboBoxItem
+                        {
+                            Content = slotLabel(slot),
+                            Tag = slot,
+                            ToolTip = slot
+                        });
+                    }
+                    // Slot paths match by exact string, unlike the case-insensitive world match.
+                    worlds.SelectedItem = worlds.Items.OfType<ComboBoxItem>()
+                        .FirstOrDefault((ComboBoxItem item) => Equals(item.Tag, previous));
+                    if (worlds.SelectedItem == null && worlds.Items.Count == 1)
+                    {
+                        worlds.SelectedIndex = 0;
+                    }
+                }
+                catch (Exception ex) when (MainWindow.qp(ex))
+                {
+                    // The catch clears busy itself and returns without reading a slot.
+                    wallet = null;
+                    feedback.Text = ex.Message;
+                    busy = false;
+                    avy();
+                    return;
+                }
+                // On success busy is cleared only after the list settles, so selection events
+                // raised above were ignored and the read happens once, here.
+                busy = false;
+                await avz();
+            }
+
+            internal async Task awb(bool on)
+            {
+                if (busy || wallet == null || avw() is not { } path)
+                {
+                    return;
+                }
+
+                // Turning the bonus off writes 0.
+                int value = 0;
+                if (on && !avx(out value))
+                {
+                    feedback.Text = $"Enter a whole number from 1 to {max:N0} {units}.";
+                    avy();
+                    return;
+                }
+
+                busy = true;
+                avy();
+                try
+                {
+                    wallet = await Task.Run(() => write(path, value));
+                    feedback.Text = wallet.Status;
+                }
+                catch (Exception ex) when (MainWindow.qp(ex))
+                {
+                    feedback.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    avy();
+                }
+            }
+            internal async void awc(object sender, SelectionChangedEventArgs e)
+            {
+                if (!busy)
+                {
+                    await avz();
+                }
+            }
+
+            internal async void awd(object sender, RoutedEventArgs e)
+            {
+                await awa();
+            }
+
+            internal void awe(object sender, TextChangedEventArgs e)
+            {
+                avy();
+            }
+
+            internal async void awf(object sender, KeyEventArgs e)
+            {
+                // Enter applies only while the bonus is already on, and Handled stops further
+                // processing of the key.
+                if (e.Key != Key.Enter || !(wallet?.Amount > 0))
+                {
+                    return;
+                }
+                e.Handled = true;
+                await awb(true);
+            }
+
+            internal async void awg(object sender, RoutedEventArgs e)
+            {
+                await awb(true);
+            }
+
+            internal async void awh(object sender, RoutedEventArgs e)
+            {
+                await awb(toggle.IsChecked == true);
+            }
+        }
+        private sealed partial class fa
+        {
+            public TextBox amount = null!;
+
+            public Button normal = null!;
+
+            public Button connect = null!;
+
+            public bool busy;
+
+            public Button apply = null!;
+
+            public TextBlock feedback = null!;
+
+            internal bool awn(out decimal percent)
+            {
+                // At most one decimal place is allowed, from 0 to 100. For example, "12.5" and
+                // "12.50" pass because decimal compares by value, while "12.55" fails since
+                // rounding changes it.
+                return decimal.TryParse(amount.Text, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.CurrentCulture, out percent)
+                    && percent >= 0.0m && percent <= 100.0m && decimal.Round(percent, 1) == percent;
+            }
+
+            internal void awo()
+            {
+                bool enabled = !busy;
+                normal.IsEnabled = connect.IsEnabled = amount.IsEnabled = enabled;
+                // Apply needs a valid percentage as well as an idle state.
+                apply.IsEnabled = enabled && awn(out _);
+            }
+
+            internal async Task awp(Action action, string success)
+            {
+                if (busy)
+                {
+                    return;
+                }
+                busy = true;
+                awo();
+                feedback.Text = "Connecting to Moose Miners…";
+                try
+                {
+                    await Task.Run(action);
+                    feedback.Text = success;
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is ArgumentException || ex is TimeoutException)
+                {
+                    feedback.Text = ex.Message;
+                }
+                finally
+                {
+                    busy = false;
+                    awo();
+                }
+            }
+
+            internal void awq(object sender, TextChangedEventArgs e)
+            {
+                awo();
+            }
+        }
+    }
+}
