@@ -10,18 +10,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 public partial class SaveModel
 {
-    List<BaseRecord> baseRecords;
-    Dictionary<string,List<SchemaField>> baseSchema;
-    public byte[] Bytes; public List<Item> Items; public Record Progress; public string Path; public string FarmError;
-    public string UpdateFeatureError;
-    public QuestCatalog Quests;
-    public Dictionary<string,int> Quantities;
-    public Dictionary<string,int[]> ProgressRanges;
-    Dictionary<string,string> BaseNames;
-    public List<CropInfo> Crops;
-    public List<BuildingLabel> BuildingLabels;
-    public HashSet<string> CompletedMissions;
-    public List<MissionState> ActiveMissions;
     public Dictionary<string,int> CropYield(CropInfo crop)
     {
         FarmPlant plant=new JavaScriptSerializer().Deserialize<List<FarmPlant>>(CosmicSpacecraftCatalog.Read(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"farm-plants.json"))).Single(x=>x.Id==crop.PlantId);

@@ -1,6 +1,3 @@
-using BellaRo.Controls;
-using BellaRo.Models;
-using BellaRo.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

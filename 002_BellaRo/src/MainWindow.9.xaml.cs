@@ -436,20 +436,5 @@ namespace BellaRo
 			}
 		}
 
-		[StructLayout(LayoutKind.Auto)]
-		private partial struct gs : IAsyncStateMachine
-		{
-			public int bdq;
-
-			public AsyncVoidMethodBuilder bdr;
-
-			public MainWindow bds;
-
-			private bq bdt;
-
-			private int bdu;
-
-			private TaskAwaiter<IReadOnlyList<ModLocation>> bdv;
-		}
 	}
 }

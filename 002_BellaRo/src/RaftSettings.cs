@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using SpacecraftSoloCodec;
 
 
 namespace BellaRo;

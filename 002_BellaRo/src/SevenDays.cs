@@ -8,9 +8,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
-using Windows.Win32;
-using Windows.Win32.System.SystemInformation;
-using static ModOrganizerArchive;
 
 internal static class SevenDaysLaunch
 {

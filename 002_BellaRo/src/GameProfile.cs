@@ -1,0 +1,3 @@
+namespace BellaRo;
+
+internal sealed record GameProfile(string Title, string Method, string Instructions, string SourceUrl);
