@@ -151,7 +151,7 @@ FrameworkElement PlayerModifierRow(Game game,SevenDaysModifiers.Option option,Te
 }
 
 FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
-  var preset=new ManagedPresetState{window=this,game=game,profile=profile};
+  var preset=new WorldPresetSection{owner=this,game=game,profile=profile};
   preset.id=preset.game.SteamId;
   preset.fields=ManagedWorldPreset.Fields(preset.id);
   // Only this id counts as a private world. Every other id is treated as a dedicated server, which
@@ -199,7 +199,7 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
     panel.Children.Add(Row("\uE9E9",field.Label,range,controls));
   }
   var details=new Button{Content="Test details",FontSize=11,Padding=new(5,0,5,0)};
-  details.Click+=preset.DetailsClicked;
+  details.Click+=preset.OnShowProfile;
   var infoRow=new DockPanel{Margin=new(8,1,3,1)};
   DockPanel.SetDock(details,Dock.Right);
   infoRow.Children.Add(details);
@@ -214,18 +214,18 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
   // throws. ElementAtOrDefault gives null for a one-field preset, which leaves the second default
   // null.
   preset.defaults=new ManagedWorldPreset.Values(preset.fields[0].Default,preset.fields.ElementAtOrDefault(1)?.Default);
-  preset.Show(preset.defaults);
-  preset.Refresh();
+  preset.ShowRates(preset.defaults);
+  preset.UpdateControls();
   // SelectionChanged is hooked before the list is filled, so the automatic SelectedIndex=0 below
   // loads that file through WorldChanged.
-  preset.world.SelectionChanged+=preset.WorldChanged;
-  preset.browse.Click+=preset.BrowseClicked;
+  preset.world.SelectionChanged+=preset.OnWorldChanged;
+  preset.browse.Click+=preset.OnBrowse;
   for(int i=0;i<preset.fields.Length;i++){
     // Each field gets its own handler object holding its index, so every toggle and apply button
     // acts on its own slot rather than on the loop variable.
-    var handler=new ManagedPresetField{preset=preset,index=i};
-    handler.preset.toggles[handler.index].Click+=handler.ToggleClicked;
-    handler.preset.applies[handler.index].Click+=handler.ApplyClicked;
+    var handler=new WorldPresetField{section=preset,field=i};
+    handler.section.toggles[handler.field].Click+=handler.OnToggle;
+    handler.section.applies[handler.field].Click+=handler.OnApply;
   }
   var found=WorldPresetDiscovery.Find(preset.id,library.Select(x=>x.Folder));
   foreach(var path in found)
@@ -233,7 +233,7 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
   // A remembered choice for this id wins only while the file still exists. Otherwise a single
   // discovered file is picked for the user, and with none or several the info line asks for an
   // action.
-  if(selectedWorldConfigs.TryGetValue(preset.id,out var chosen)&&File.Exists(chosen))preset.Load(chosen);
+  if(selectedWorldConfigs.TryGetValue(preset.id,out var chosen)&&File.Exists(chosen))preset.AddWorld(chosen);
   else if(found.Length==1)preset.world.SelectedIndex=0;
   else preset.info.Text=found.Length>1?"Select a world to see its settings.":"Browse to "+ManagedWorldPreset.FileName(preset.id)+".";
   return panel;
@@ -248,12 +248,12 @@ static bool PresetError(Exception ex)=>
      or JsonException or ArgumentException or InvalidOperationException or Win32Exception;
 
 void AddExportAction(Game game,StackPanel panel){
-  var export=new ExportActions{window=this,game=game};
+  var export=new ActionsSection{owner=this,game=game};
   export.actions=new WrapPanel();
   export.feedback=new TextBlock{FontSize=12,Foreground=Muted,TextWrapping=TextWrapping.Wrap,Margin=new(0,4,0,9)};
   panel.Children.Add(export.actions);
   panel.Children.Add(export.feedback);
-  export.AddAction("Export default config copy…",export.ExportDefault,true);
+  export.AddAction("Export default config copy…",export.ExportWorldSettings,true);
 }
 
 /// <summary>

@@ -76,10 +76,11 @@ public partial class MainWindow : Window
         switch (accessMode)
         {
             case CosmicAccessMode.Guest:
-                Button("Register or sign in", () => OpenWebsite($"{CosmicTrial.DefaultApiBase}/app/account/"));
+                Button("Register or sign in", () => OpenWebsite($"{CosmicTrialClient.DefaultApiBase}/app/account/"));
+                Button("Connect account", async () => await ConnectAccountAsync());
                 break;
             case CosmicAccessMode.Pending:
-                Button("Open sign-in page", () => OpenWebsite(pendingVerificationUri ?? $"{CosmicTrial.DefaultApiBase}/app/account/"));
+                Button("Open sign-in page", () => OpenWebsite(pendingVerificationUri ?? $"{CosmicTrialClient.DefaultApiBase}/app/account/"));
                 break;
             case CosmicAccessMode.Available:
                 panel.Children.Add(Text("Choose one local 7 Days to Die world. BellaRo will make a verified backup on this PC before the timer starts. Close the game while it copies.", 11, Muted));
@@ -138,12 +139,13 @@ public partial class MainWindow : Window
                         SetAccessibleName(feedback, "BellaRo trial feedback");
                         panel.Children.Add(Text("Want 10 more minutes? Tell us what worked or what to improve (20–2000 characters).", 11, Muted));
                         panel.Children.Add(feedback);
-                        Button("Send feedback · 10 more minutes", () => GetTrialExtensionAsync(feedback.Text));
+                        Button("Send feedback · 10 more minutes", async () => await SendFeedbackAsync(feedback.Text));
                     }
                     if (!trialFinished) Button("Continue after save choice", async () => await ContinueAfterTrialAsync());
                     else
                     {
-                        panel.Children.Add(Text("Thanks for trying BellaRo. Would you like help removing it from this PC?", 11, Muted));
+                        trialDecisionPanel = Text("Thanks for trying BellaRo. Would you like help removing it from this PC?", 11, Muted);
+                        panel.Children.Add(trialDecisionPanel);
                         Button("Assist with uninstall", () => OfferAssistedUninstall());
                         Button("Keep BellaRo installed", () => panel.Children.Remove(trialDecisionPanel!));
                     }

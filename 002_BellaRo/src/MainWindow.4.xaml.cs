@@ -100,6 +100,10 @@ public partial class MainWindow : Window
     TextBlock MakeGlyph(string glyph, int size = 15) => new() { Text = glyph, Style = (Style)Resources["IconText"], FontSize = size };
     TextBlock Text(string value, double size, Brush? color = null) => new() { Text = value, FontSize = size, Foreground = color ?? Foreground, TextTrimming = TextTrimming.CharacterEllipsis };
     static void SetAccessibleName(DependencyObject element, string name) => System.Windows.Automation.AutomationProperties.SetName(element, name);
+    /// <summary>
+    /// Screen readers announce how many entries a list holds, e.g. "3 items".
+    /// </summary>
+    static void SetCollectionSize(ItemsControl list, int size) => System.Windows.Automation.AutomationProperties.SetItemStatus(list, size == 1 ? "1 item" : $"{size} items");
 
     async void OnLoaded(object sender, RoutedEventArgs e)
     {

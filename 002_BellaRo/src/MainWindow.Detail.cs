@@ -21,7 +21,7 @@ public partial class MainWindow
     /// Rebuilds the detail pane for the current selection. It can be called again while an earlier
     /// call is still waiting on discovery.
     /// </summary>
-    async void UpdateDetail()
+    async void RefreshDetail()
     {
         // Each call takes a new version. The check after the discovery await compares against it,
         // so only the newest call adds folder rows.
@@ -176,7 +176,7 @@ public partial class MainWindow
                 guidesHeader = true;
             }
             var open = new Button { Content = preset ? "Open preset" : "View guide", FontSize = 11 };
-            open.Click += (_, _) => OpenProfile(game, profile);
+            open.Click += (_, _) => ShowProfile(game, profile);
             ModRows.Children.Add(Row("\uE9D5", profile.Title, profile.Method + "   ·   " + Result(game, profile), open));
         }
 
@@ -212,7 +212,7 @@ public partial class MainWindow
         // result.
         if (!discoveries.TryGetValue(game.Id, out var locations))
         {
-            locations = await Task.Run(() => ModLocation.Discover(game));
+            locations = await Task.Run(() => ModDiscovery.Find(game.Folder));
             discoveries[game.Id] = locations;
         }
         // The await above can outlast a selection change or a newer call, so stale locations are
@@ -227,5 +227,27 @@ public partial class MainWindow
             ModRows.Children.Add(row);
         }
         UpdateMotion(false);
+    }
+
+    /// <summary>
+    /// Opens the sheet with the compatibility review and a link to its source.
+    /// </summary>
+    void ShowCompatibility(Game game, ProfileCatalog.Review review)
+        => OpenSheet(game.Title + " compatibility", review.Scope + "\n\n" + review.Evidence, review.SourceUrl, "View source");
+
+    void OpenWorkshop(Game game) => OpenPath($"https://steamcommunity.com/app/{game.SteamId}/workshop/");
+
+    /// <summary>
+    /// Opens Explorer at a folder, or at a file's folder with the file selected.
+    /// </summary>
+    void ShowInFolder(string path)
+    {
+        try
+        {
+            var info = new System.Diagnostics.ProcessStartInfo("explorer.exe") { UseShellExecute = true, Arguments = File.Exists(path) ? $"/select,\"{path}\"" : $"\"{path}\"" };
+            System.Diagnostics.Process.Start(info);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        { GameStatus.Text = "Could not open the folder: " + ex.Message; }
     }
 }

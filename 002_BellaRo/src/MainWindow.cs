@@ -150,7 +150,7 @@ public partial class MainWindow
                 {
                     // Enter raises the same Click handler as the button. Marking it handled stops
                     // further processing of the key.
-                    apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    apply.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                     event_.Handled = true;
                 }
             };
@@ -297,7 +297,7 @@ public partial class MainWindow
             {
                 if (event_.Key == Key.Enter)
                 {
-                    apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    apply.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                     event_.Handled = true;
                 }
             };

@@ -251,7 +251,8 @@ public partial class MainWindow : Window
             pendingCode = device.Code;
             accessMode = MainWindow.CosmicAccessMode.Pending;
             RefreshDetail();
-            OpenWebsite("https://www.talmerio.com/spacecraft/save-editor/account/?cosmicDevice=" + Uri.EscapeDataString(device.Code));
+            pendingVerificationUri = "https://www.talmerio.com/spacecraft/save-editor/account/?cosmicDevice=" + Uri.EscapeDataString(device.Code);
+            OpenWebsite(pendingVerificationUri);
             // Polling runs in the background. The connect button is released as soon as the
             // browser opens.
             _ = PollPairingAsync(device.Secret);
@@ -276,6 +277,7 @@ public partial class MainWindow : Window
                     continue;
                 }
                 pendingCode = null;
+                pendingVerificationUri = null;
                 ApplyAccess(status);
                 return;
             }
@@ -489,6 +491,49 @@ public partial class MainWindow : Window
             accessError = "Uninstall could not start: " + Exception.Message;
             RefreshDetail();
         }
+    }
+
+    private WrapPanel actions;
+    private string? pendingVerificationUri;
+    private FrameworkElement? trialDecisionPanel;
+
+    /// <summary>
+    /// Adds a button that runs the action to the access panel's current row of actions.
+    /// </summary>
+    private void Button(string label, Action onClick)
+    {
+        var button = new Button { Content = label, FontSize = 11, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(0, 0, 5, 5) };
+        button.Click += (_, _) => onClick();
+        actions.Children.Add(button);
+    }
+
+    /// <summary>
+    /// Ends the trial after the save choice: the trial's effects are not resumed later, and the
+    /// expired panel moves on to the uninstall question.
+    /// </summary>
+    private async Task ContinueAfterTrialAsync()
+    {
+        if (accessBusy) return;
+        accessBusy = true;
+        try
+        {
+            await Task.Run(TrialEffects.ForgetResume);
+            trialFinished = true;
+        }
+        catch (Exception Exception) when (Exception is IOException or UnauthorizedAccessException)
+        { accessError = Exception.Message; }
+        finally { accessBusy = false; RefreshDetail(); }
+    }
+
+    /// <summary>
+    /// A trial's local effects end with the window; subscribers keep theirs.
+    /// </summary>
+    private void StopTrialEffectsOnClose()
+    {
+        if (accessMode != MainWindow.CosmicAccessMode.Trial) return;
+        try { TrialEffects.Disable(); }
+        catch (Exception Exception) when (Exception is IOException or UnauthorizedAccessException)
+        { Trace.TraceWarning("Trial cleanup on close: {0}", Exception.Message); }
     }
 
     private static void OpenWebsite(string url)

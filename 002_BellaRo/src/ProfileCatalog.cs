@@ -93,4 +93,10 @@ internal static class ProfileCatalog
     /// </summary>
     internal static bool IsPreset(uint id, GameProfile profile)
         => Presets.TryGetValue(id, out GameProfile? preset) && preset == profile;
+
+    /// <summary>
+    /// The presets are the guides BellaRo carries out and tests itself; no other guide is
+    /// playtested.
+    /// </summary>
+    internal static bool IsPlaytested(uint id, GameProfile profile) => IsPreset(id, profile);
 }
