@@ -74,6 +74,16 @@ internal static class CasualPractice
         return new(data, text[..(begin - 2)], text[(end + End.Length + 2)..], bom, created, values);
     }
 
+    /// <summary>
+    /// Succeeds only for a plain digit string within the rule's Minimum..Maximum range. Signs,
+    /// separators and spaces are rejected.
+    /// </summary>
+    internal static bool TryParse(string text, Rule rule, out int value)
+        => int.TryParse(text, NumberStyles.None, CultureInfo.CurrentCulture, out value) && value >= rule.Minimum && value <= rule.Maximum;
+
+    internal static int Parse(string text, Rule rule)
+        => TryParse(text, rule, out int value) ? value : throw new ArgumentException($"Enter a whole number from {rule.Minimum} to {rule.Maximum}.");
+
     internal static Dictionary<string, int> Read(string path)
     {
         if (File.Exists(path + ".bellaro.pending"))
