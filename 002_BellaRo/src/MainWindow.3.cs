@@ -340,7 +340,7 @@ public partial class MainWindow
             MaxLength = 9
         };
         SetAccessibleName(quantity, "Items per stack");
-        // The 1–30,000 range is enforced the same way in Validity, NormalizeOnly and Apply.
+        // The 1–30,000 range is enforced by ResourceStackSection.TryReadLimit.
         quantity.ToolTip = "Items per stack (1–30,000)";
         var apply = new Button { Content = "Apply", Padding = new Thickness(7, 2, 7, 2), FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
         var label = Text("Off", 11, Muted);
@@ -355,7 +355,6 @@ public partial class MainWindow
         stack.Children.Add(Row("\uE7B8", "Resource stack limit", "Items per stack · Wood, stone, clay and iron · Next launch", control));
         var test = new DockPanel { Margin = new Thickness(9, 0, 4, 1) };
         var details = new Button { Content = "Test details", FontSize = 11, Padding = new Thickness(5, 0, 5, 0), VerticalAlignment = VerticalAlignment.Top };
-        details.Click += (_, _) => OpenSheet("Test details", ResourceStacks.TestLog());
         DockPanel.SetDock(details, Dock.Right);
         test.Children.Add(details);
         var message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap };
@@ -389,165 +388,14 @@ public partial class MainWindow
                 : "Changes take effect next launch. Split oversized stacks before lowering the limit or switching it off."
             : "Install 7 Days to Die on this PC to use this control.";
 
-        void Validity(object sender, EventArgs args)
-        {
-            // NumberStyles.None accepts digits only, so "12,000", "+5" or " 5" are invalid and
-            // "0042" parses as 42.
-            bool valid = uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
-                out uint value) && value is >= 1 and <= 30000;
-            quantity.BorderBrush = valid ? Paint("#686B80") : Brushes.OrangeRed;
-            apply.IsEnabled = !busy && valid;
-            // The toggle stays usable with invalid text if a single limit is already stored.
-            toggle.IsEnabled = !busy && installed && (valid || state.Limit.HasValue);
-        }
-
-        // When focus leaves, valid text is rewritten in canonical form ("0042" becomes "42") and
-        // remembered, but nothing is written to the game.
-        void NormalizeOnly(object sender, RoutedEventArgs args)
-        {
-            if (!uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
-                out uint value) || value is < 1 or > 30000)
-            {
-                Validity(null, null);
-                return;
-            }
-            quantity.Text = value.ToString(CultureInfo.CurrentCulture);
-            preferred = (int)value;
-            state.Limit = (int)value;
-            prefs.ResourceStackLimit = preferred;
-            Validity(null, null);
-        }
-
-        void Confirm(uint? queued)
-        {
-            prefs.ResourceStackLimit = preferred;
-            busy = false;
-            message.Text = "Will apply next launch. Values outside each item's own limit stay capped.";
-            OpenSheet("Resource limit scheduled", message.Text);
-        }
-
-        void Apply(object sender, RoutedEventArgs args)
-        {
-            if (!uint.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture,
-                out uint value) || value is < 1 or > 30000)
-            {
-                Validity(null, null);
-                return;
-            }
-            // busy is set before Validity so Apply and the toggle are disabled during the
-            // background call.
-            busy = true;
-            preferred = (int)value;
-            Validity(null, null);
-            message.Text = "Preparing scheduled change…";
-            VelopackRuntime.Run(() => ResourceStacks.Apply(value), result =>
-            {
-                busy = false;
-                if (string.IsNullOrWhiteSpace(result.Error))
-                {
-                    state = result.State;
-                    // State is read again from disk after the write. If that read fails, the
-                    // returned state is kept and a warning replaces the confirmation text.
-                    toggle.IsChecked = false;
-                    ResourceStacks.State inspected;
-                    string inspectWarning;
-                    try { inspected = ResourceStacks.ReadState(); inspectWarning = null; }
-                    catch (Exception inspectError) { inspected = state; inspectWarning = inspectError.Message; }
-                    state = inspected;
-                    toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
-                    Validity(null, null);
-                    Confirm(value);
-                    // The warning is set after Confirm because Confirm overwrites message.Text.
-                    if (inspectWarning != null)
-                    {
-                        message.Text = "Scheduled, but confirmation needs inspection: " + inspectWarning;
-                    }
-                    return;
-                }
-                // After a failure, Apply and the toggle stay disabled until editing the text runs
-                // Validity again.
-                message.Text = result.Error;
-                quantity.BorderBrush = Brushes.OrangeRed;
-                apply.IsEnabled = false;
-                toggle.IsEnabled = false;
-                toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
-                OpenSheet("Resource stack limit", result.Error);
-            }, ex =>
-            {
-                busy = false;
-                Validity(null, null);
-                message.Text = ex.Message;
-                OpenSheet("Resource stack limit", ex.Message);
-            });
-        }
-
-        void Toggle(object sender, RoutedEventArgs args)
-        {
-            busy = true;
-            message.Text = toggle.IsChecked == true ? "Preparing scheduled change…" : "Preparing scheduled return to defaults…";
-            Validity(null, null);
-            // The click has already flipped IsChecked: checked applies the typed quantity,
-            // unchecked restores defaults.
-            VelopackRuntime.Run(() => toggle.IsChecked == true
-                    ? ResourceStacks.Apply(uint.Parse(quantity.Text, CultureInfo.CurrentCulture))
-                    : ResourceStacks.Restore(),
-                result =>
-                {
-                    busy = false;
-                    if (string.IsNullOrWhiteSpace(result.Error))
-                    {
-                        state = result.State;
-                        ResourceStacks.State inspected;
-                        string inspectWarning;
-                        try { inspected = ResourceStacks.ReadState(); inspectWarning = null; }
-                        catch (Exception inspectError) { inspected = state; inspectWarning = inspectError.Message; }
-                        state = inspected;
-                        prefs.ResourceStackLimit = preferred;
-                        message.Text = toggle.IsChecked == true
-                            ? "Will apply next launch. Values outside each item's own limit stay capped."
-                            : "Reverts next launch. Split oversized stacks, move items between slots or sort your bags first.";
-                        toggle.IsChecked = toggle.IsChecked == true;
-                        Validity(null, null);
-                        OpenSheet(toggle.IsChecked == true ? "Resource limit scheduled" : "Reverts next launch", message.Text);
-                        // Set after OpenSheet so the sheet shows the scheduled message and the
-                        // panel keeps the warning.
-                        if (inspectWarning != null)
-                        {
-                            message.Text = "Scheduled, but confirmation needs inspection: " + inspectWarning;
-                        }
-                        return;
-                    }
-                    message.Text = result.Error;
-                    quantity.BorderBrush = Brushes.OrangeRed;
-                    apply.IsEnabled = false;
-                    toggle.IsEnabled = false;
-                    toggle.IsChecked = state.Enabled && !state.Limit.HasValue;
-                    OpenSheet("Resource stack limit", result.Error);
-                },
-                ex =>
-                {
-                    busy = false;
-                    Validity(null, null);
-                    message.Text = ex.Message;
-                    OpenSheet("Resource stack limit", ex.Message);
-                });
-        }
-
-        quantity.TextChanged += Validity;
-        quantity.LostKeyboardFocus += NormalizeOnly;
-        // Enter uses the same validation as the button, because it only fires while Apply is
-        // enabled.
-        quantity.KeyDown += (_, key) =>
-        {
-            if (key.Key == Key.Enter && apply.IsEnabled)
-            {
-                Apply(apply, key);
-            }
-        };
-        apply.Click += Apply;
-        toggle.Click += Toggle;
-        // The first Validity call sets the border and the enabled state for the initial text.
-        Validity(null, null);
+        var section = new ResourceStackSection { owner = this, game = game, profile = profile, quantity = quantity, toggle = toggle, state = state, installed = installed, busy = busy, label = label, apply = apply, preferred = preferred, message = message };
+        details.Click += section.OnShowProfile;
+        quantity.TextChanged += section.OnQuantityChanged;
+        quantity.LostKeyboardFocus += section.OnQuantityLostFocus;
+        quantity.KeyDown += section.OnQuantityKeyDown;
+        apply.Click += section.OnApply;
+        toggle.Click += section.OnToggle;
+        section.UpdateControls();
         return stack;
     }
 
@@ -1033,10 +881,8 @@ public partial class MainWindow
         };
         AutomationProperties.SetLiveSetting(note, AutomationLiveSetting.Polite);
         stack.Children.Add(note);
-        Game selectedGame = null;
-        bool busy = false;
-        bool populating = false;
         var renders = new List<Action>();
+        var panel = new SlotPanel { slots = slots, browse = browse, refresh = refresh, note = note, renders = renders, window = this };
         foreach (var option in StrandedDeepSettings.Options)
         {
             var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -1051,277 +897,15 @@ public partial class MainWindow
                 option.Key == "Wildlife" ? "Use the game's passive wildlife rule" : "Use the game's Creative survival rules",
                 control));
 
-            void Render()
-            {
-                StrandedDeepSaves.Save selectedSave = slots.SelectedItem as StrandedDeepSaves.Save;
-                // rendering stays true only when this game is the selected one, and is reset to
-                // false at the end of Render.
-                rendering = true;
-                rendering &= ReferenceEquals(game, selected);
-                renderingGame = game;
-                renderingAction = busy ? null : toggle.IsChecked == true ? "Enabling" : "Disabling";
-                // Running only counts when the running copy uses this game's folder.
-                bool running = game.Status == GameStatus.Running && SteamGameScanner.SameFolder(runningFolder, game.Folder);
-                // busy survives only while this game is selected or running from the same folder;
-                // otherwise a leftover operation flag is dropped.
-                busy &= rendering || running;
-                bool locked = busy;
-                slots.IsEnabled = !locked && !populating && !running && slots.Items.Count > 0;
-                browse.IsEnabled = !locked && !populating && !running;
-                refresh.IsEnabled = !locked && !populating && !running;
-                bool applied = selectedSave?.Customizations is { } customizations && option.Enabled(customizations);
-                bool canChange = selectedSave is { CanModify: true } && !running;
-                // For AllowCreative the default state is "no customizations file". For the other
-                // options it is "not applied and the saved file still has individual defaults".
-                bool defaultState = canChange && (option.Key == "AllowCreative"
-                    ? selectedSave.Customizations == null
-                    : !applied && selectedSave.Customizations is { } saved
-                        && StrandedDeepSettings.IsIndividualDefault(saved));
-                // AllowCreative stays usable in its default state because turning it on is how the
-                // file gets created; the other options need it first.
-                bool available = canChange && (!defaultState || option.Key == "AllowCreative");
-                toggle.IsEnabled = !locked && available;
-                // While locked, busy is true, so the label reads On when the pending toggle was
-                // checked, even before the write is reported.
-                state.Text = applied || (locked && busy == (toggle.IsChecked == true)) ? "On" : "Off";
-                // The toggle shows unchecked during an operation and otherwise mirrors the saved
-                // customization; writing only on change avoids a redundant property change.
-                if (toggle.IsChecked != (!locked && applied))
-                {
-                    toggle.IsChecked = !locked && applied;
-                }
-                FrameworkElement parentRow = state.Parent as FrameworkElement;
-                if (parentRow?.Parent is FrameworkElement rowContainer)
-                {
-                    rowContainer.IsEnabled = available;
-                }
-                rendering = false;
-                renderingGame = null;
-                renderingAction = null;
-                if (running)
-                {
-                    note.Text = "Close Stranded Deep before changing CreativeSettings.";
-                }
-                else if (selectedSave == null)
-                {
-                    note.Text = "None of your Stranded Deep worlds were found. Click Browse… to choose CreativeSettings.";
-                }
-                else if (!canChange)
-                {
-                    note.Text = selectedSave.LockReason ?? "This save cannot be changed safely right now.";
-                }
-                else if (defaultState)
-                {
-                    note.Text = option.Key == "AllowCreative"
-                        ? "This world uses the game's vanilla settings. Turn Creative rules on before changing individual settings; the game creates the file on first save."
-                        : "Use the game's Creative survival rules before changing an individual setting. The game creates CreativeSettings.xml on next load or new game.";
-                }
-                else if (selectedSave.Customizations == null)
-                {
-                    note.Text = "Turn Creative rules on to save these settings.";
-                }
-                else
-                {
-                    note.Text = selectedSave.SafeWrite == null
-                        ? !selectedSave.Legacy
-                            ? "Changes are safely marked for this copy and later game updates."
-                            : "Changes are saved immediately. Restart a new game or save after using Menu or Esc."
-                        : "Changes are saved immediately and protected from the game's next save.";
-                }
-            }
-
-            renders.Add(Render);
-            toggle.Click += (_, _) =>
-            {
-                // A three-state click can leave IsChecked null; it is forced back to false and
-                // nothing is written.
-                if (toggle.IsChecked == null)
-                {
-                    toggle.IsChecked = false;
-                    return;
-                }
-                if (!(slots.SelectedItem is StrandedDeepSaves.Save save))
-                {
-                    return;
-                }
-                // Path, version and target are captured before the background call so later slot
-                // changes do not redirect the write.
-                Game operationGame = game;
-                string path = save.Path;
-                string version = save.Version;
-                bool legacy = save.Legacy;
-                bool desired = toggle.IsChecked == true;
-                busy = true;
-                NoticeActivity(operationGame, "Customizing");
-                VelopackRuntime.Run(() => StrandedDeepSaves.SetCustomization(
-                        game.Folder, path, new StrandedDeepSaves.Save(path, version, null, legacy), option.Label, desired),
-                    result =>
-                    {
-                        busy = false;
-                        // busy is cleared first so the panel unlocks even when the result is
-                        // dropped because another game is now selected.
-                        if (!ReferenceEquals(selectedGame, operationGame))
-                        {
-                            return;
-                        }
-                        if (result.Error == null && result.After is { } after)
-                        {
-                            // The selected entry is rebuilt with the returned customizations and
-                            // SafeWrite, then the same index is selected again.
-                            StrandedDeepSaves.Save updated = new StrandedDeepSaves.Save(save.Path, save.Version, after,
-                                save.Legacy) { SafeWrite = result.SafeWrite };
-                            int index = slots.SelectedIndex;
-                            slots.Items[index] = updated;
-                            slots.SelectedIndex = index;
-                            selected = game;
-                            Render();
-                            return;
-                        }
-                        // Any failure puts the toggle back to the state it had before the click.
-                        toggle.IsChecked = !desired;
-                        OpenSheet("Stranded Deep", result.Error ?? "Stranded Deep did not report the change.");
-                    },
-                    error =>
-                    {
-                        busy = false;
-                        if (!ReferenceEquals(selectedGame, operationGame))
-                        {
-                            return;
-                        }
-                        toggle.IsChecked = !desired;
-                        OpenSheet("Stranded Deep", error.Message);
-                    });
-            };
+            var rule = new RuleToggle { option = option, toggle = toggle, state = state, panel = panel };
+            renders.Add(rule.Render);
+            toggle.Click += rule.OnToggleClick;
         }
 
-        // Selection changes are ignored while the list is being filled. The slot preference is
-        // saved only when no write is running, and every option redraws.
-        void ChooseSlot(object sender, SelectionChangedEventArgs args)
-        {
-            if (populating)
-            {
-                return;
-            }
-            if (!busy)
-            {
-                prefs.StrandedSlot = (slots.SelectedItem as StrandedDeepSaves.Save)?.Version;
-                SavePreferences();
-            }
-            foreach (Action render in renders)
-            {
-                render();
-            }
-        }
-
-        void Refresh(object sender, RoutedEventArgs args)
-        {
-            if (busy)
-            {
-                return;
-            }
-            selectedGame = game;
-            StrandedDeepSaves.Save previous = slots.SelectedItem as StrandedDeepSaves.Save;
-            Game targetGame = game;
-            VelopackRuntime.Run(() => StrandedDeepSaves.Local(game.Folder).ToArray(), saves =>
-            {
-                if (!ReferenceEquals(targetGame, selectedGame))
-                {
-                    return;
-                }
-                populating = true;
-                slots.Items.Clear();
-                foreach (StrandedDeepSaves.Save save in saves)
-                {
-                    slots.Items.Add(save);
-                }
-                if (saves.Length == 0)
-                {
-                    // The placeholder has an empty Path, so the slot search skips it, and its
-                    // LockReason explains why nothing can change.
-                    slots.Items.Add(new StrandedDeepSaves.Save("", "No local slot found",
-                        new StrandedDeepSaves.Customizations(false, false, false), false)
-                    {
-                        LockReason = "Start or continue Single Player once in this game"
-                    });
-                }
-                // Once a slot was selected, a vanished version falls back to index 0 rather than
-                // -1, so the preference-based search below only runs on the first load.
-                int match = previous == null ? -1 : Math.Max(0, saves.ToList().FindIndex(save => save.Version == previous.Version));
-                // First load: choose the newest real slot (non-empty Path) with the stored
-                // version, or any version if none is stored. With no match, use 0 when only the
-                // placeholder exists, otherwise -1.
-                slots.SelectedIndex = match >= 0 ? match : slots.Items.Cast<StrandedDeepSaves.Save>().Select((save, index) => (save, index))
-                        .Where(pair => pair.save.Path.Length > 0
-                            && (prefs.StrandedSlot == null || pair.save.Version == prefs.StrandedSlot))
-                        .OrderByDescending(pair => pair.save.Modified)
-                        .Select(pair => pair.index)
-                        .DefaultIfEmpty(saves.Length == 0 ? 0 : -1)
-                        .First();
-                populating = false;
-                ChooseSlot(null, null);
-            }, error =>
-            {
-                if (ReferenceEquals(targetGame, selectedGame))
-                {
-                    note.Text = error.Message;
-                }
-            });
-        }
-
-        void Custom(object sender, RoutedEventArgs args)
-        {
-            Microsoft.Win32.OpenFileDialog dialog = new()
-            {
-                CheckFileExists = true,
-                Multiselect = false,
-                Title = "Select Stranded Deep CreativeSettings.xml",
-                Filter = "CreativeSettings.xml|CreativeSettings.xml|XML file|*.xml"
-            };
-            if (dialog.ShowDialog(this) == true)
-            {
-                string path = dialog.FileName;
-                Game targetGame = game;
-                VelopackRuntime.Run(() => StrandedDeepSaves.Custom(path).ToArray(), saves =>
-                {
-                    // The result is dropped if another game was selected while the file was read.
-                    if (!ReferenceEquals(targetGame, selectedGame))
-                    {
-                        return;
-                    }
-                    prefs.StrandedSave = path;
-                    SavePreferences();
-                    populating = true;
-                    slots.Items.Clear();
-                    foreach (StrandedDeepSaves.Save save in saves)
-                    {
-                        slots.Items.Add(save);
-                    }
-                    if (saves.Length == 0)
-                    {
-                        slots.Items.Add(new StrandedDeepSaves.Save("", "No local slot found",
-                            new StrandedDeepSaves.Customizations(false, false, false), false)
-                        {
-                            LockReason = "Start or continue Single Player once in this game"
-                        });
-                    }
-                    // A file chosen by hand always selects its first slot.
-                    slots.SelectedIndex = 0;
-                    populating = false;
-                    ChooseSlot(null, null);
-                }, error =>
-                {
-                    if (ReferenceEquals(targetGame, selectedGame))
-                    {
-                        note.Text = error.Message;
-                    }
-                });
-            }
-        }
-
-        slots.SelectionChanged += ChooseSlot;
-        browse.Click += Custom;
-        refresh.Click += Refresh;
-        Refresh(null, null);
+        slots.SelectionChanged += panel.OnSlotChanged;
+        browse.Click += panel.OnBrowseClick;
+        refresh.Click += panel.OnRefreshClick;
+        _ = panel.RefreshSlotsAsync();
         return stack;
     }
 
