@@ -38,11 +38,8 @@ namespace BellaRo
             AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
             page.Children.Add(message);
 
-            string selected = null;
             var rates = new List<Action>();
-            // chosen becomes true once a career loads. Until then switches and Apply only show a
-            // prompt.
-            bool busy = false, chosen = false;
+            var panel = new CareerPanel { careers = careers, browse = browse, refresh = refresh, updates = rates, feedback = message, owner = this };
             foreach (var option in FarmingSimulatorSettings.Options)
             {
                 var lineup = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -79,70 +76,16 @@ namespace BellaRo
                 lineup.Children.Add(toggle);
                 page.Children.Add(Row("\uE9D5", option.Label, option.Description, lineup));
 
-                // update() re-reads activeConfig, so after a failed save the switch returns to
-                // what is stored.
-                void update() { bool on = option.Read(activeConfig); status.Text = on ? "On" : "Off"; toggle.IsChecked = on; }
-                rates.Add(update);
-                toggle.Click += (_, __) =>
-                {
-                    // The click has already flipped the switch, so update() puts it back to the
-                    // stored state.
-                    if (!chosen) { Say(message, "Open a career first", Muted); update(); return; }
-                    option.Write(activeConfig, toggle.IsChecked == true);
-                    if (FarmingSimulatorSettings.Save(selected, activeConfig))
-                        Say(message, FarmingSimulatorSettings.ManagerRunning ? "Saved; new games use this" : "Saved; start a new game", ModeIndicator.GradientStart);
-                    else { update(); Say(message, FarmingSimulatorSettings.Error, Orange); }
-                };
-                if (save != null) save.Click += (_, __) =>
-                {
-                    if (!chosen) { Say(message, "Open a career first", Muted); return; }
-                    // When Write rejects the value, nothing is saved and no message is shown.
-                    if (!option.Write(activeConfig, StartingMoney.Parse(((ComboBoxItem)values.SelectedItem).Tag.ToString())))
-                        return;
-                    if (FarmingSimulatorSettings.Save(selected, activeConfig))
-                        Say(message, FarmingSimulatorSettings.ManagerRunning ? "Saved; new games use this" : "Saved; start a new game", ModeIndicator.GradientStart);
-                    else { update(); Say(message, FarmingSimulatorSettings.Error, Orange); }
-                };
+                var career = new CareerOption { option = option, toggle = toggle, status = status, choice = values, apply = save, panel = panel };
+                rates.Add(career.Draw);
+                toggle.Click += career.Toggle_Click;
+                if (save != null) save.Click += career.Apply_Click;
             }
 
-            void load()
-            {
-                if (busy || selected == null) return;
-                try
-                {
-                    // If Load throws, activeConfig and chosen keep their previous values.
-                    activeConfig = FarmingSimulatorSettings.Load(selected);
-                    chosen = true;
-                    foreach (var update in rates) update();
-                }
-                catch (Exception error) { Say(message, error.Message, Orange); }
-            }
-            void scan()
-            {
-                if (busy) return;
-                try
-                {
-                    var careerList = FarmingSimulatorSettings.Careers();
-                    selected = careers.SelectedItem as string;
-                    careers.Items.Clear();
-                    foreach (var career in careerList) careers.Items.Add(career);
-                    // When the previous career is gone, a career ending in "saveGame2" is
-                    // preferred. OrderByDescending on the bool puts true first and keeps list
-                    // order otherwise, so with no match the first career wins.
-                    var found = careers.Items.Contains(selected) ? selected : careerList.OrderByDescending(career => career.EndsWith("saveGame2", StringComparison.Ordinal)).FirstOrDefault();
-                    if (found != null) careers.SelectedItem = found;
-                    else if (SetExistingChoice(careers, selected)) selected = careers.SelectedItem as string;
-                    bool any = careers.Items.Count > 0;
-                    careers.IsEnabled = any;
-                    if (!any) Say(message, "Open a career first", Muted);
-                    else if (!chosen) Say(message, FarmingSimulatorSettings.ManagerRunning ? "Changes apply to new games" : "Ready for a new game", ReadyColor);
-                }
-                catch (Exception error) { careers.Items.Clear(); careers.IsEnabled = false; Say(message, error.Message, Orange); }
-            }
-            careers.SelectionChanged += (_, __) => { if (!busy) { selected = careers.SelectedItem as string; load(); } };
-            browse.Click += (_, __) => { string chosenFile = PickExistingFile("Select a Farming Simulator career folder", "Farming Simulator 22|*.xml"); if (chosenFile != null) { selected = chosenFile; scan(); } };
-            refresh.Click += (_, __) => scan();
-            scan();
+            careers.SelectionChanged += panel.Careers_SelectionChanged;
+            browse.Click += panel.Browse_Click;
+            refresh.Click += panel.Refresh_Click;
+            _ = panel.RefreshAsync();
             return page;
         }
 
@@ -182,10 +125,8 @@ namespace BellaRo
             page.Children.Add(pickers);
             var message = new TextBlock { Foreground = Muted, FontSize = 11, Margin = new Thickness(8, 2, 3, 9), TextWrapping = TextWrapping.Wrap };
             AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
-            string path = null;
-            PrivateWorldRates.Worlds loaded = null;
-            bool busy = false;
             var draws = new List<Action<bool>>();
+            var panel = new WorldRatesPanel { choose = choose, saves = saves, draws = draws, rates = rates, feedback = message, title = title, game = game, owner = this };
             foreach (var field in rates.Fields)
             {
                 // Min equal to Max means there is no numeric range, so the row shows only a
@@ -205,80 +146,17 @@ namespace BellaRo
                 // space when Unit is empty.
                 string range = (field.Min + "–" + field.Max + " " + field.Unit).Trim();
                 page.Children.Add(Row("\uE9D5", field.Label, field.Hint ?? range, controls));
-                void draw(bool fresh)
-                {
-                    // A fresh redraw always overwrites the box. Otherwise text the user is typing
-                    // is left alone. The (int) cast truncates the stored value.
-                    if (fresh || !edit.IsKeyboardFocusWithin) edit.Text = (int)field.Read(loaded) + "";
-                    decimal value;
-                    // On shows only for a whole number inside Min..Max, with empty text counted as
-                    // 0. With 1–10, "2.5" and "0" both show Off.
-                    bool on = decimal.TryParse(edit.Text == "" ? "0" : edit.Text, out value) && value >= field.Min && value <= field.Max && Math.Round(value) == value;
-                    label.Text = on ? "On" : "Off"; toggle.IsChecked = on;
-                }
-                draws.Add(draw);
-                edit.TextChanged += (_, __) =>
-                {
-                    if (busy || rates == null) return;
-                    decimal value;
-                    bool on = decimal.TryParse(edit.Text == "" ? "0" : edit.Text, out value) && value >= field.Min && value <= field.Max && Math.Round(value) == value;
-                    label.Text = on ? "On" : "Off"; toggle.IsChecked = on;
-                };
-                // Enter raises the Apply button's Click, so both share one path.
-                edit.KeyDown += (_, keyArgs) => { if (keyArgs.Key == Key.Return) apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
-                apply.Click += (_, __) => { if (rates == null) return;
-                    // A rejected value is replaced by the stored one instead of being left in the
-                    // box.
-                    if (!field.Write(loaded, StartingMoney.Parse(edit.Text))) { draw(true); return; }
-                    if (rates.Save(path, loaded)) Say(message, rates.Saved(loaded), ModeIndicator.GradientStart); else { draw(true); Say(message, rates.Error, Orange); } };
-                toggle.Click += (_, __) => { if (rates == null) return;
-                    field.Write(loaded, toggle.IsChecked == true);
-                    if (rates.Save(path, loaded)) Say(message, rates.Saved(loaded), ModeIndicator.GradientStart); else { draw(true); Say(message, rates.Error, Orange); } };
+                var rate = new WorldRateField { field = field, edit = edit, range = range, label = label, toggle = toggle, apply = apply, switchOnly = switchOnly, panel = panel };
+                draws.Add(rate.Draw);
+                edit.TextChanged += rate.Edit_TextChanged;
+                edit.KeyDown += rate.Edit_KeyDown;
+                apply.Click += rate.Apply_Click;
+                toggle.Click += rate.Toggle_Click;
             }
             page.Children.Add(message);
-            choose.Click += (_, __) => { var dialog = new Microsoft.Win32.OpenFileDialog
-            {
-                Title = "Select a " + game.Title + " save or configuration",
-                Filter = rates.TargetLabel + "|*.json;*.sol;*.sav|All files|*.*",
-                CheckFileExists = true
-            };
-            // A hand-picked file replaces the list, so the list is hidden and the chooser stays
-            // visible.
-            if (dialog.ShowDialog() == true) { path = dialog.FileName; saves.Visibility = Visibility.Collapsed; choose.Visibility = Visibility.Visible; title.Text = rates.Target(path); load(); } };
-            void load()
-            {
-                if (busy || path == null) return;
-                // Every row is redrawn with fresh set, so focused boxes also show the loaded
-                // values.
-                try { loaded = rates.Load(path); foreach (var draw in draws) draw(true); }
-                catch (Exception error) { Say(message, error.Message, Orange); }
-            }
-            void scan()
-            {
-                if (busy) return;
-                try
-                {
-                    var savesList = rates.Saves();
-                    // The selection is read before Clear, because clearing the list resets it.
-                    path = saves.SelectedItem as string;
-                    saves.Items.Clear();
-                    foreach (var save in savesList) saves.Items.Add(save);
-                    if (saves.Items.Contains(path)) saves.SelectedItem = path;
-                    else if (SetExistingChoice(saves, path)) path = (string)saves.SelectedItem;
-                    bool any = saves.Items.Count > 0;
-                    saves.Visibility = any ? Visibility.Visible : Visibility.Collapsed;
-                    choose.Visibility = any ? Visibility.Collapsed : Visibility.Visible;
-                    // ActualWidth stays 0 until the list has been laid out, as on the first scan
-                    // while the page is being built.
-                    if (saves.ActualWidth == 0) Say(message, "Finalizing " + game.Title + " picker width…", Muted);
-                    if (any) load();
-                    else { title.Text = rates.TargetLabel; Say(message, "Choose a " + game.Title + (rates == FeudalSettings.Instance || rates == SpacecraftSoloSettings.Instance ? " save" : " configuration") + " to begin.", Muted); }
-                }
-                catch (Exception error) { path = null; loaded = null; saves.Items.Clear(); saves.Visibility = Visibility.Collapsed;
-                    choose.Visibility = Visibility.Visible; title.Text = rates.TargetLabel; Say(message, error.Message, Orange); }
-            }
-            saves.SelectionChanged += (_, __) => { if (!busy) { path = saves.SelectedItem as string; load(); } };
-            scan();
+            choose.Click += panel.Choose_Click;
+            saves.SelectionChanged += panel.Saves_SelectionChanged;
+            _ = panel.FindAsync();
             return page;
         }
 
@@ -308,100 +186,13 @@ namespace BellaRo
             control.Children.Add(capacity); control.Children.Add(apply); control.Children.Add(status); control.Children.Add(toggle);
             page.Children.Add(Row("\uE7B8", "Barn storage capacity", "1,000–15,000 units · applied when your mod loads", control));
 
-            // populating stops SelectionChanged from loading while the list is refilled. busy
-            // blocks loads during a save.
-            bool busy = false, populating = false;
-            string modsFile = null;
-            VillageMod state = null;
-            void draw()
-            {
-                // 15,000, the top of the range, counts as unlimited. The switch is on only at
-                // exactly that value.
-                bool unlimited = state.Capacity == 15000;
-                status.Text = unlimited ? "On" : "Off"; toggle.IsChecked = unlimited; toggle.IsEnabled = true;
-                // The box is locked while unlimited, unless the mod is Missing.
-                capacity.Text = state.Capacity + ""; capacity.IsEnabled = !unlimited || state.Kind == VillageKind.Missing;
-                apply.IsEnabled = true; apply.Content = "Apply";
-            }
-            void scan()
-            {
-                if (busy) return;
-                try
-                {
-                    var mods = VillageMods.Found();
-                    modsFile = modPicker.SelectedItem as string;
-                    populating = true;
-                    modPicker.Items.Clear(); foreach (var folder in mods) modPicker.Items.Add(folder);
-                    // The previous file is kept if it is still listed. Otherwise the first found
-                    // mod is used.
-                    var pick = modPicker.Items.Contains(modsFile) ? modsFile : mods.FirstOrDefault();
-                    if (pick != null) { modPicker.SelectedItem = pick; modsFile = pick; }
-                    else if (SetExistingChoice(modPicker, modsFile)) modsFile = (string)modPicker.SelectedItem;
-                    populating = false;
-                    bool any = modPicker.Items.Count > 0;
-                    // This uses the state from the previous load. A Kind of None keeps Apply and
-                    // the switch disabled.
-                    modPicker.IsEnabled = any; apply.IsEnabled = toggle.IsEnabled = any && state != null && state.Kind != VillageKind.None;
-                    if (!any) { capacity.Text = "1000"; Idle(info, "Install your Forest Village mod to enable barn storage.", Muted); }
-                    else load();
-                }
-                catch (Exception error) { populating = false; modPicker.Items.Clear(); modPicker.IsEnabled = false; Say(info, error.Message, Orange); }
-            }
-            void load()
-            {
-                if (busy || modsFile == null) return;
-                try
-                {
-                    state = VillageMods.Load(modsFile);
-                    draw();
-                    // The label is the folder two levels above the file. For example,
-                    // "C:\Mods\Village\Config\modSettings.xml" gives "Village".
-                    var label = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(modsFile)));
-                    info.Text = (state.Mods.Length == 1 ? label : label + " · " + state.Mods.Length + " candidates") +
-                        (state.Folder == null ? "" : " · " + state.Folder);
-                    // These warnings replace the summary text set just above.
-                    if (FileMonitor.GameRunning) Say(info, "Close Foundry before changing storage", Orange);
-                    else if (!state.UnlimitedAllowsVehicles) Say(info, "Unlimited storage would strip vehicles, so every earlier barn stage stays below it.", Orange);
-                }
-                catch (Exception error) { state = null; Say(info, error.Message, Orange); }
-            }
-            modPicker.SelectionChanged += (_, __) => { if (!busy && !populating) { modsFile = modPicker.SelectedItem as string; load(); } };
-            refresh.Click += (_, __) => scan();
-            browse.Click += (_, __) => { string chosen = PickExistingFile("Select your Foundry modSettings.xml", "Foundry mod settings|modSettings.xml|XML|*.xml"); if (chosen != null) { modsFile = chosen; scan(); } };
-            toggle.Click += (_, __) =>
-            {
-                if (state == null) return;
-                void setCapacity()
-                {
-                    // Switching off writes the 4,000 default. Switching on writes the current
-                    // capacity clamped into 1,000–15,000.
-                    bool restore = toggle.IsChecked != true; busy = true; int value = state.Capacity;
-                    try { state = VillageMods.Save(modsFile, restore ? 4000 : Math.Clamp(value, 1000, 15000), state.Folder);
-                        // Clearing optionLoaded makes the next cached option load read its file
-                        // again.
-                        busy = false; optionLoaded = null; draw(); optionCheckedAt = DateTime.Now; Say(info, restore ? "Saved the 4,000-unit default." : state.Applied ? "Savings left the storage value unchanged." : "Saved; starts with your mod.", ReadyColor); }
-                    catch (Exception error) { busy = false; Say(info, error.Message, Orange); }
-                }
-                setCapacity();
-            };
-            apply.Click += (_, __) =>
-            {
-                if (state == null) return;
-                // Out-of-range or non-numeric input is refused before anything is written.
-                int value; if (!int.TryParse(capacity.Text, out value) || value < 1000 || value > 15000) { Say(info, "Enter 1,000 to 15,000 units", Orange); return; }
-                busy = true; try
-                {
-                    state = VillageMods.Save(modsFile, value, state.Folder); capacity.Text = value + "";
-                    string message = value == 15000 && state.UnlimitedAllowsVehicles
-                        ? (state.Applied ? "Savings left the storage value unchanged." : "Saved; Unlimited starts with your mod.")
-                        : state.Applied ? "Saved this loaded value to your file." : "Saved; starts with your mod.";
-                    Say(info, message, ReadyColor);
-                }
-                catch (Exception error) { Say(info, error.Message, Orange); }
-                // busy is cleared after both success and failure.
-                busy = false;
-            };
-            scan();
+            var barn = new BarnPanel { mods = modPicker, pick = browse, refresh = refresh, toggle = toggle, capacity = capacity, apply = apply, status = status, info = info, game = game, owner = this };
+            modPicker.SelectionChanged += barn.OnModChanged;
+            refresh.Click += barn.OnRefresh;
+            browse.Click += barn.OnPick;
+            toggle.Click += barn.OnToggle;
+            apply.Click += barn.OnApply;
+            barn.Populate();
             return page;
         }
 

@@ -13,7 +13,7 @@ namespace BellaRo;
 
 public partial class MainWindow
 {
-    private sealed partial class dq
+    private sealed partial class BarnPanel
     {
         internal void Draw(bool reset)
         {
@@ -143,7 +143,7 @@ public partial class MainWindow
         internal void OnPick(object sender, RoutedEventArgs e)
         {
             var dialog = new OpenFolderDialog { Title = "Choose your numbered Forest Village mod folder" };
-            if (dialog.ShowDialog(arw) == true) Select(dialog.FolderName);
+            if (dialog.ShowDialog(owner) == true) Select(dialog.FolderName);
         }
 
         internal async void OnToggle(object sender, RoutedEventArgs e) => await SaveAsync(toggle.IsChecked == true);
