@@ -210,11 +210,8 @@ namespace BellaRo
                 Margin = new Thickness(7, 2, 2, 5) };
             AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
             page.Children.Add(message);
-            string path = null;
             var draws = new List<Action<bool>>();
-            // loading is true only while an async read is pending. busy guards writes and list
-            // rebuilds.
-            bool busy = false, loading = false;
+            var server = new ServerSettingsPage { servers = servers, browse = browse, refresh = refresh, draws = draws, feedback = message, owner = this };
             foreach (var option in FoundryServerSettings.Options)
             {
                 var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -243,117 +240,15 @@ namespace BellaRo
                 SetAccessibleName(toggle, option.Title);
                 controls.Children.Add(label); controls.Children.Add(toggle);
                 page.Children.Add(Row("\uE9D5", option.Title, option.Description, controls));
-                void draw(bool fresh)
-                {
-                    if (edit != null && (fresh || !edit.IsKeyboardFocusWithin)) edit.Text = FoundryServerSettings.Initial(ValueText(option));
-                    if (planets != null)
-                    {
-                        if (fresh || !planets.IsKeyboardFocusWithin) SelectChoice(planets, ValueText(option), true);
-                        planets.IsEnabled = !FoundryServerSettings.Running && !loading;
-                    }
-                    // Apply needs a chosen server, a finished load and a stopped server.
-                    save.IsEnabled = !FoundryServerSettings.Running && !loading && path != null;
-                    toggle.IsChecked = option.Enabled(configuration);
-                    label.Text = option.Enabled(configuration) ? "On" : "Off";
-                    // A null TogglePayload means the current configuration has no switch write for
-                    // this option, so the switch stays disabled.
-                    toggle.IsEnabled = option.TogglePayload(configuration) != null && !FoundryServerSettings.Running && !loading && path != null;
-                }
-                draws.Add(draw);
-                // The success text is built from option.Enabled before the write, so it reflects
-                // the state at click time.
-                toggle.Click += (_, __) => Apply(label, toggle, false, option.TogglePayload(configuration), FoundryServerSettings.Saved(path, option.Enabled(configuration)));
-                save.Click += (_, __) =>
-                {
-                    // "Random", or any entry that is not a whole number, is written as "random". A
-                    // number is rewritten in invariant form, for example "3" becomes "3".
-                    int selected; string value = edit == null
-                        ? (planets.SelectedItem as string == "Random" ? "random" : int.TryParse(planets.SelectedItem as string, out selected) ? selected.ToString(System.Globalization.CultureInfo.InvariantCulture) : "random")
-                        : FoundryServerSettings.Seed(edit.Text);
-                    Apply(label, toggle, true, option.Payload(configuration, value), FoundryServerSettings.Saved(path, false));
-                };
+                var row = new ServerOptionRow { option = option, toggle = toggle, label = label, save = save, edit = edit, planets = planets, page = server };
+                draws.Add(row.Draw);
+                toggle.Click += row.OnToggle;
+                save.Click += row.OnSave;
             }
-            servers.SelectionChanged += (_, __) => { if (!busy) { path = servers.SelectedItem as string; load(); } };
-            void browseServers()
-            {
-                var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Select the local FOUNDRY dedicated server", FileName = "FoundryDedicatedServer.exe", CheckFileExists = true };
-                if (dialog.ShowDialog() != true) return;
-                // busy suppresses the SelectionChanged raised by Clear and SelectedIndex. busy is
-                // cleared first and load() is called once, explicitly.
-                busy = true;
-                try
-                {
-                    path = dialog.FileName;
-                    var found = FoundryServers.Selected(path);
-                    servers.Items.Clear();
-                    servers.Items.Add(found);
-                    servers.SelectedIndex = 0;
-                    busy = false;
-                    load();
-                }
-                catch (Exception error) { busy = false; Say(message, error.Message, Orange); }
-            }
-            browse.Click += (_, __) => browseServers();
-            refresh.Click += (_, __) => scan();
-            void scan()
-            {
-                if (busy) return;
-                try
-                {
-                    var found = FoundryServers.Found();
-                    path = servers.SelectedItem as string;
-                    // busy is set while the list is refilled so that clearing it does not trigger
-                    // a load of a null path.
-                    busy = true;
-                    servers.Items.Clear(); foreach (var server in found) servers.Items.Add(server);
-                    busy = false;
-                    // Setting the selection raises SelectionChanged, which loads the server.
-                    if (servers.Items.Contains(path)) servers.SelectedItem = path;
-                    else if (found.Length > 0) servers.SelectedIndex = 0;
-                    bool any = servers.Items.Count > 0; servers.IsEnabled = any;
-                    if (!any) { foreach (var draw in draws) draw(true); Say(message, "Start your local Foundry server once, then refresh.", Muted); }
-                    else load();
-                }
-                catch (Exception error) { busy = false; servers.Items.Clear(); foreach (var draw in draws) draw(true); servers.IsEnabled = false; Say(message, error.Message, Orange); }
-            }
-            // async void: the file is read on a worker thread. configuration and the redraw are
-            // set after the await, back on the UI thread.
-            async void load()
-            {
-                if (busy || path == null) return;
-                loading = true;
-                // The first redraw runs with loading set, which disables every Apply button and
-                // switch until the read finishes or fails.
-                foreach (var draw in draws) draw(true);
-                try
-                {
-                    var result = await Task.Run(() => FoundryServerSettings.Load(path));
-                    configuration = result;
-                    loading = false;
-                    foreach (var draw in draws) draw(true);
-                    if (FoundryServerSettings.Running)
-                        Say(message, "Stop FOUNDRYDedicatedServer before applying changes", Orange);
-                    else Idle(message, "Local server settings loaded", Muted);
-                }
-                catch (Exception error) { loading = false; foreach (var draw in draws) draw(true); Say(message, error.Message, Orange); }
-            }
-            void Apply(TextBlock statusLabel, CheckBox switchControl, bool saveButton, byte[] bytes, string okMessage)
-            {
-                // busy stops a second write while one is in progress. A null payload means there
-                // is nothing to write for this option.
-                if (busy || path == null || bytes == null) return;
-                busy = true; try
-                {
-                    FoundrySave.WriteValue(path, bytes);
-                    optionLoaded = null;
-                    load();
-                    Say(message, FoundryServerSettings.Running ? "Stop FOUNDRYDedicatedServer before applying changes" : okMessage, ReadyColor);
-                }
-                catch (UnauthorizedAccessException) { Say(message, "Permission denied. Close Foundry and try again.", Orange); }
-                catch (Exception) { Say(message, "FOUNDRY was in use. Close it and try again.", Orange); }
-                busy = false;
-            }
-            scan();
+            servers.SelectionChanged += server.OnServerChanged;
+            browse.Click += server.OnBrowse;
+            refresh.Click += server.OnRefresh;
+            _ = server.RefreshAsync();
             return page;
         }
 
@@ -362,7 +257,7 @@ namespace BellaRo
             var page = new StackPanel();
             var pickerTemplate = (ControlTemplate)XamlReader.Parse(LootPickerTemplate);
             var prospects = Picker("Local Icarus prospect", 215);
-            var refresh = IconButton("Refresh prospects");
+            var refresh = CreateActionButton("Refresh prospects");
             var label = new WrapPanel { Margin = new Thickness(7, 4, 0, 4) };
             label.Children.Add(prospects); label.Children.Add(refresh);
             page.Children.Add(label);
@@ -371,8 +266,7 @@ namespace BellaRo
             var rows = new List<Action>();
             var level = Picker("Prospect difficulty", 88);
             foreach (var difficulty in IcarusProspects.Difficulties) ((ItemsControl)level).Items.Add(difficulty);
-            string selected = null;
-            bool busy = false, refreshing = false;
+            var icarus = new dz { owner = this, pickerTemplate = pickerTemplate, prospects = prospects, refresh = refresh, rows = rows, level = level, message = message, panel = page };
             // This local function is called above its declaration. That compiles only while
             // pickerTemplate is assigned before the first call, so line 499 must stay ahead of
             // those calls.
@@ -382,145 +276,15 @@ namespace BellaRo
                 SetAccessibleName(picker, name);
                 return picker;
             }
-            void option(string key, string title, string description)
-            {
-                var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-                if (key == "Difficulty")
-                {
-                    controls.Children.Add(level);
-                    rows.Add(() =>
-                    {
-                        if (selected != null) SelectChoice(level, IcarusProspects.Value(programOptions, key));
-                        level.IsEnabled = selected != null && !IcarusSettings.Running;
-                    });
-                }
-                else
-                {
-                    var status = Text("Off", 11, Muted); status.VerticalAlignment = VerticalAlignment.Center; status.Margin = new Thickness(6, 0, 4, 0);
-                    var toggle = new CheckBox { Style = (Style)Resources["Switch"] };
-                    SetAccessibleName(toggle, title);
-                    controls.Children.Add(status); controls.Children.Add(toggle);
-                    rows.Add(() =>
-                    {
-                        bool on = selected != null && IcarusProspects.Enabled(programOptions, key);
-                        status.Text = on ? "On" : "Off"; toggle.IsChecked = on;
-                        toggle.IsEnabled = selected != null && !IcarusSettings.Running;
-                    });
-                    toggle.Click += (_, __) =>
-                    {
-                        if (busy || selected == null) return;
-                        save(() => IcarusProspects.SetOption(IcarusSave(), IcarusSettings.Running, key, toggle.IsChecked == true),
-                            title + " saved", title + " change did not save");
-                    };
-                }
-                page.Children.Add(Row("\uE9D5", title, description, controls));
-            }
-            void save(Action action, string success, string failure)
-            {
-                if (selected == null) return;
-                busy = true;
-                // An IOException is reported as the game holding the file. Any other failure shows
-                // the caller's failure text.
-                try { action(); optionLoaded = null; Say(message, success, ReadyColor); }
-                catch (IOException) { Say(message, "Icarus is running. Close it to save this prospect.", Orange); }
-                catch (Exception) { Say(message, failure, Orange); }
-                // busy is cleared before load(), because load() sets and clears busy itself around
-                // the row refresh.
-                busy = false;
-                load();
-            }
-            void load()
-            {
-                if (selected != null)
-                    try
-                    {
-                        string program = IcarusSave();
-                        // Options are cached per prospect. The file is read again only when the
-                        // prospect changes, when the last read is 750 ms old or more, or when
-                        // nothing is cached yet. For example, two switch clicks 300 ms apart on
-                        // the same prospect reuse programOptions.
-                        if (optionLoaded != program || DateTime.Now - optionCheckedAt >= TimeSpan.FromMilliseconds(750) || programOptions == null)
-                        { optionLoaded = program; optionCheckedAt = DateTime.Now; programOptions = IcarusProspects.Load(program); }
-                    }
-                    catch (Exception error) { Say(message, error.Message, Orange); return; }
-                // busy is held while rows redraw, so the SelectionChanged that SelectChoice raises
-                // on the difficulty picker is ignored and does not save.
-                busy = true;
-                for (int index = 0; index < rows.Count; index++) rows[index]();
-                busy = false;
-            }
-            void scan()
-            {
-                if (busy || refreshing) return;
-                refreshing = true;
-                Say(message, "Finding Icarus prospects…", Muted);
-                // The requested prospect is captured now, because the list is cleared later on the
-                // UI thread and that would change selected. It is reselected by name once the new
-                // list arrives.
-                string requested = selected, currentProspect;
-                // IcarusSave() runs on the UI thread before the background task starts. A failure
-                // here ends the refresh and clears refreshing.
-                try { currentProspect = IcarusSave(); } catch (Exception error) { refreshing = false; Say(message, error.Message, Orange); return; }
-                Task.Run(() =>
-                {
-                    List<string> names;
-                    string error = null;
-                    // Names runs off the UI thread. Its result or error is handed back through the
-                    // dispatcher, and all control updates happen there.
-                    try { names = IcarusProspects.Names(currentProspect); }
-                    catch (Exception exception) { names = null; error = exception.Message; }
-                    message.Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        try
-                        {
-                            if (error != null)
-                            {
-                                Say(message, error, Orange);
-                                // refreshing is cleared on every path: error, success and
-                                // exception. Otherwise later refreshes would be refused.
-                                refreshing = false; return;
-                            }
-                            prospects.Items.Clear();
-                            foreach (string name in names) prospects.Items.Add(IcarusProspects.ListName(name));
-                            bool any = prospects.Items.Count > 0;
-                            prospects.IsEnabled = any && !IcarusSettings.Running;
-                            if (!any) { selected = null; load(); Say(message, "Start an Icarus prospect, then Refresh.", Muted); }
-                            else
-                            {
-                                if (!SelectListName(prospects, requested)) prospects.SelectedIndex = 0;
-                                selected = IcarusLabel(prospects.SelectedItem);
-                                // Clearing optionLoaded forces the next load() to read the newly
-                                // selected prospect instead of using the cache.
-                                optionLoaded = null;
-                                load();
-                                if (IcarusSettings.Running) Say(message, "Close Icarus to change starting items", Orange);
-                                else Say(message, "Ready", ReadyColor);
-                            }
-                            refreshing = false;
-                        }
-                        catch (Exception exception) { Say(message, exception.Message, Orange); refreshing = false; }
-                    }));
-                });
-            }
+            void option(string key, string title, string description) => icarus.AddRow(key, title, description);
             option("Difficulty", "Prospect difficulty", "Difficulty for this prospect");
             option("NoRespawns", "Allow self-respawns", "Allow revival in this prospect; switch off to restore its original rule.");
             option("Arachnophobia", "Disable spider spawns", "Arachnophobia mode for this prospect");
             page.Children.Add(message);
-            // This ignores changes made while rows are redrawn (busy), before a prospect is
-            // chosen, or while the game runs.
-            level.SelectionChanged += (_, __) => { if (busy || selected == null || IcarusSettings.Running) return;
-                save(() => IcarusProspects.SetDifficulty(IcarusSave(), IcarusSettings.Running, (string)level.SelectedItem),
-                    "Prospect difficulty saved", "Prospect difficulty change did not save"); };
-            prospects.SelectionChanged += (_, __) =>
-            {
-                // Selection changes raised while the list is being rebuilt are ignored, and the
-                // refresh callback loads explicitly.
-                if (busy || refreshing) return;
-                selected = IcarusLabel(prospects.SelectedItem);
-                load();
-            };
-            refresh.Click += (_, __) => scan();
-            scan(); return page;
+            level.SelectionChanged += icarus.OnLevelChanged;
+            prospects.SelectionChanged += icarus.OnProspectChanged;
+            refresh.Click += icarus.OnRefresh;
+            _ = icarus.ati(); return page;
         }
     }
 }

@@ -198,7 +198,7 @@ namespace BellaRo
                     worldPicker.SelectedItem = restore ?? (worlds.Count == 1 ? worldPicker.Items[1] : placeholder);
                     avb();
                 }
-                catch (Exception ex) when (MainWindow.qm(ex))
+                catch (Exception ex) when (MainWindow.IsSettingsError(ex))
                 {
                     // After a failure nothing is selectable, and the error text is shown.
                     worldPicker.Items.Clear();
@@ -241,7 +241,7 @@ namespace BellaRo
                     // This is set after avb, which overwrites message.Text.
                     message.Text = updated.Name + " · " + confirmation(updated);
                 }
-                catch (Exception ex) when (MainWindow.qm(ex))
+                catch (Exception ex) when (MainWindow.IsSettingsError(ex))
                 {
                     message.Text = ex.Message;
                 }
@@ -482,7 +482,7 @@ namespace BellaRo
                     amount.Text = (wallet.Amount > 0m ? wallet.Amount : 10000m).ToString("0", System.Globalization.CultureInfo.CurrentCulture);
                     feedback.Text = wallet.Status;
                 }
-                catch (Exception ex) when (MainWindow.qp(ex))
+                catch (Exception ex) when (MainWindow.IsSaveValueError(ex))
                 {
                     feedback.Text = ex.Message;
                 }
@@ -523,7 +523,7 @@ namespace BellaRo
                         worlds.SelectedIndex = 0;
                     }
                 }
-                catch (Exception ex) when (MainWindow.qp(ex))
+                catch (Exception ex) when (MainWindow.IsSaveValueError(ex))
                 {
                     // The catch clears busy itself and returns without reading a slot.
                     wallet = null;
@@ -561,7 +561,7 @@ namespace BellaRo
                     wallet = await Task.Run(() => write(path, value));
                     feedback.Text = wallet.Status;
                 }
-                catch (Exception ex) when (MainWindow.qp(ex))
+                catch (Exception ex) when (MainWindow.IsSaveValueError(ex))
                 {
                     feedback.Text = ex.Message;
                 }

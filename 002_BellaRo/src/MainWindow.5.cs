@@ -248,7 +248,7 @@ public partial class MainWindow : Window
                 selected = await Task.Run(() => RaftSettings.Set(world, on, choice.Value));
                 note.Text = (on ? "Applied " : "Restored ") + RaftSettings.Describe(selected.Mode) + " difficulty. Load the world in Raft to play.";
             }
-            catch (Exception exception) when (IsRaftError(exception))
+            catch (Exception exception) when (IsArchiveSaveError(exception))
             {
                 note.Text = exception.Message;
             }
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
                 if (selected.On) mode.SelectedItem = RaftSettings.Choices.FirstOrDefault(x => x.Value == selected.Mode);
                 note.Text = selected.Conflict ? "The difficulty changed outside BellaRo." : selected.Mode == RaftSettings.PresetMode.Creative ? "Creative worlds use different generation rules." : "Current difficulty: " + RaftSettings.Describe(selected.Mode) + ". Close Raft before editing.";
             }
-            catch (Exception exception) when (IsRaftError(exception))
+            catch (Exception exception) when (IsArchiveSaveError(exception))
             {
                 note.Text = exception.Message;
             }

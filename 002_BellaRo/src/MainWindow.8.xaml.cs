@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                 }
                 feedback.Text = "Close the game to edit your local career. Turning an override off restores its saved value.";
             }
-            catch (Exception exception) when (MainWindow.IsCareerError(exception))
+            catch (Exception exception) when (MainWindow.IsProfileTextError(exception))
             {
                 feedback.Text = exception.Message;
             }
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
                     careers.SelectedIndex = 0;
                 }
             }
-            catch (Exception exception) when (MainWindow.IsCareerError(exception))
+            catch (Exception exception) when (MainWindow.IsProfileTextError(exception))
             {
                 feedback.Text = exception.Message;
                 return;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                 panel.selected = await Task.Run(() => FarmingSimulatorSettings.Set(world, option, next));
                 panel.feedback.Text = option.Label + (on ? " applied to the career." : " restored to its previous value.");
             }
-            catch (Exception exception) when (MainWindow.IsCareerError(exception))
+            catch (Exception exception) when (MainWindow.IsProfileTextError(exception))
             {
                 panel.feedback.Text = exception.Message;
             }
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
                 ComboBoxItem choice = saves.Items.OfType<ComboBoxItem>().FirstOrDefault(x => string.Equals((string)x.Tag, dialog.FileName, StringComparison.OrdinalIgnoreCase));
                 if (choice == null)
                 {
-                    choice = MainWindow.SaveItem(dialog.FileName);
+                    choice = MainWindow.CreatePathItem(dialog.FileName);
                     saves.Items.Add(choice);
                 }
                 if (saves.SelectedItem != choice)
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
                 {
                     foreach (string path in found)
                     {
-                        saves.Items.Add(MainWindow.SaveItem(path));
+                        saves.Items.Add(MainWindow.CreatePathItem(path));
                     }
                     saves.Visibility = Visibility.Visible;
                     // The title is hidden while the list is shown, because the list shows the

@@ -322,7 +322,7 @@ namespace BellaRo
 					selected = await Task.Run(() => StrandedDeepSettings.Read(path));
 					note.Text = "Close the game before editing. Rules take effect when you load the solo save.";
 				}
-				catch (Exception ex) when (MainWindow.qt(ex))
+				catch (Exception ex) when (MainWindow.IsSaveTextError(ex))
 				{
 					note.Text = ex.Message;
 				}
@@ -424,7 +424,7 @@ namespace BellaRo
 					panel.selected = await Task.Run(() => StrandedDeepSettings.Set(slot, option, apply));
 					panel.note.Text = option.Label + (apply ? " applied to the solo save." : " restored to its previous value.");
 				}
-				catch (Exception exception) when (MainWindow.qt(exception))
+				catch (Exception exception) when (MainWindow.IsSaveTextError(exception))
 				{
 					panel.note.Text = exception.Message;
 				}

@@ -202,7 +202,7 @@ public partial class MainWindow
                 server = await Task.Run(() => FoundryServerSettings.Read(path));
                 feedback.Text = "Seed and planet apply when the server generates a new world. Empty-server simulation applies on restart.";
             }
-            catch (Exception e) when (qj(e))
+            catch (Exception e) when (IsConfigValueError(e))
             {
                 feedback.Text = e.Message;
             }
@@ -227,7 +227,7 @@ public partial class MainWindow
                 if (previous != null && File.Exists(previous)) Select(previous);
                 else if (servers.Items.Count > 1) servers.SelectedIndex = -1;
             }
-            catch (Exception e) when (qj(e))
+            catch (Exception e) when (IsConfigValueError(e))
             {
                 feedback.Text = e.Message;
                 // Returns before LoadAsync, which would overwrite this error message.
@@ -317,7 +317,7 @@ public partial class MainWindow
                 page.server = await Task.Run(() => FoundryServerSettings.Set(selected, option, target));
                 page.feedback.Text = option.Title + (on ? " applied to the server configuration." : " restored.");
             }
-            catch (Exception e) when (qj(e))
+            catch (Exception e) when (IsConfigValueError(e))
             {
                 page.feedback.Text = e.Message;
             }
@@ -390,7 +390,7 @@ public partial class MainWindow
                 // A null value means the rule was reset to its original.
                 message.Text = next == null ? "Original rule restored for " + selected.Name + "." : "Rule saved for " + selected.Name + ".";
             }
-            catch (Exception e) when (ql(e))
+            catch (Exception e) when (IsJsonOrFormatError(e))
             {
                 message.Text = e.Message;
             }
@@ -409,7 +409,7 @@ public partial class MainWindow
             row.actual = owner.Text("Off", 11, owner.Muted);
             row.actual.VerticalAlignment = VerticalAlignment.Center;
             row.actual.Margin = new Thickness(0, 0, 4, 0);
-            row.apply = qk("Apply");
+            row.apply = CreateActionButton("Apply");
             SetAccessibleName(row.toggle, "Enable " + title.ToLowerInvariant());
             // Only the difficulty row shows the level picker and Apply button; the other rules
             // have only a toggle.
@@ -450,7 +450,7 @@ public partial class MainWindow
                 level.SelectedItem = selected.Settings["Difficulty"].Value;
                 message.Text = selected.Settings.Values.Any(s => s.Conflict) ? "A rule changed outside BellaRo. Its saved value was preserved." : "Changes take effect when this prospect reopens.";
             }
-            catch (Exception e) when (ql(e))
+            catch (Exception e) when (IsJsonOrFormatError(e))
             {
                 message.Text = e.Message;
             }
@@ -467,6 +467,64 @@ public partial class MainWindow
             if (!busy && !refreshing) await LoadAsync();
         }
 
+        /// <summary>
+        /// Lists the local prospects, newest first, keeping the earlier choice when it is still
+        /// there, then loads the chosen one.
+        /// </summary>
+        internal async Task ati()
+        {
+            string previous = (prospects.SelectedItem as ComboBoxItem)?.Tag as string;
+            refreshing = true;
+            try
+            {
+                prospects.Items.Clear();
+                foreach (string file in await Task.Run(() => IcarusProspects.Find()))
+                    prospects.Items.Add(new ComboBoxItem { Content = Path.GetFileNameWithoutExtension(file), Tag = file, ToolTip = file });
+                var items = prospects.Items.OfType<ComboBoxItem>();
+                prospects.SelectedItem = items.FirstOrDefault(x => string.Equals(x.Tag as string, previous, StringComparison.OrdinalIgnoreCase)) ?? items.FirstOrDefault();
+            }
+            catch (Exception e) when (IsJsonOrFormatError(e))
+            {
+                message.Text = e.Message;
+                return;
+            }
+            finally
+            {
+                refreshing = false;
+            }
+            await LoadAsync();
+        }
+
         internal async void OnRefresh(object sender, RoutedEventArgs e) => await ati();
+    }
+
+    /// <summary>
+    /// One prospect rule: the difficulty row applies the picked level, the other rules switch
+    /// "On", and switching off restores the rule's original value.
+    /// </summary>
+    private sealed class eb
+    {
+        public dz atm;
+        public string key;
+        public CheckBox toggle;
+        public TextBlock actual;
+        public Button apply;
+        public Border row;
+
+        internal void atn()
+        {
+            var setting = atm.selected?.Settings.GetValueOrDefault(key);
+            bool usable = setting != null && !setting.Conflict && !atm.busy;
+            toggle.IsChecked = setting?.Modified ?? false;
+            toggle.IsEnabled = apply.IsEnabled = usable;
+            if (key == "Difficulty") atm.level.IsEnabled = usable;
+            actual.Text = setting == null ? "Off" : setting.Conflict ? "Changed outside BellaRo" : (setting.Modified ? "On · " : "Off · ") + setting.Value;
+            apply.Visibility = setting?.Modified == true ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        internal async void ato(object sender, RoutedEventArgs e) => await atm.SaveAsync(key, atm.level.SelectedItem as string);
+
+        internal async void atp(object sender, RoutedEventArgs e)
+            => await atm.SaveAsync(key, toggle.IsChecked != true ? null : key == "Difficulty" ? atm.level.SelectedItem as string : "On");
     }
 }
