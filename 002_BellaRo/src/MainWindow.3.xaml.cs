@@ -94,6 +94,11 @@ namespace BellaRo
             return PrivateWorldControls(game, FeudalSettings.Instance);
         }
 
+        FrameworkElement MedievalDynastyControls(Game game)
+        {
+            return PrivateWorldControls(game, MedievalDynastySettings.Instance);
+        }
+
         FrameworkElement SunkenlandControls(Game game)
         {
             return PrivateWorldControls(game, SunkenlandSettings.Instance);

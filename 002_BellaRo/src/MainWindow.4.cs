@@ -396,6 +396,68 @@ namespace BellaRo
                 liveTimer.Stop();
             }
         }
+        private FrameworkElement DragonwildsControls() => BonusControls(new ev
+        {
+            find = DragonwildsTraining.Find,
+            read = path => TrainingBonus(DragonwildsTraining.Read(path)),
+            write = (path, bonus) => TrainingBonus(DragonwildsTraining.Set(path, bonus)),
+            slotLabel = Path.GetFileNameWithoutExtension,
+            max = DragonwildsTraining.MaxBonus,
+            units = "experience"
+        }, "Dragonwilds character", "Training bonus", "Experience added to the skills this character has trained · switch off to remove it");
+
+        private FrameworkElement MoonControls() => BonusControls(new ev
+        {
+            find = MoonWallet.Find,
+            read = path => WalletBonus(MoonWallet.Read(path)),
+            write = (path, bonus) => WalletBonus(MoonWallet.Set(path, bonus)),
+            slotLabel = Path.GetFileNameWithoutExtension,
+            max = MoonWallet.MaxBonus,
+            units = "credits"
+        }, "Team save", "Credit bonus", "Credits added to the saved team balance · switch off to remove them");
+
+        /// <summary>
+        /// Builds the slot picker, the amount box, Apply and the switch of a bonus panel, hooks
+        /// them to the panel and starts its first listing.
+        /// </summary>
+        private FrameworkElement BonusControls(ev bonus, string slotName, string title, string description)
+        {
+            var page = new StackPanel();
+            bonus.worlds = new ComboBox { MinWidth = 170, MaxWidth = 290, MinHeight = 26 };
+            SetAccessibleName(bonus.worlds, slotName);
+            bonus.refresh = new Button { Content = "Refresh", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
+            var picker = new WrapPanel { Margin = new Thickness(7, 4, 2, 5) };
+            picker.Children.Add(bonus.worlds);
+            picker.Children.Add(bonus.refresh);
+            page.Children.Add(picker);
+            bonus.amount = new TextBox { Width = 80, Height = 26, MaxLength = 9, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+                Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White };
+            SetAccessibleName(bonus.amount, title + " in " + bonus.units);
+            bonus.apply = new Button { Content = "Apply", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
+            bonus.state = Text("Off", 11, Muted);
+            bonus.state.Margin = new Thickness(6, 0, 4, 0);
+            bonus.state.VerticalAlignment = VerticalAlignment.Center;
+            bonus.toggle = new CheckBox { Style = (Style)Resources["Switch"] };
+            SetAccessibleName(bonus.toggle, title);
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            controls.Children.Add(bonus.amount);
+            controls.Children.Add(bonus.apply);
+            controls.Children.Add(bonus.state);
+            controls.Children.Add(bonus.toggle);
+            page.Children.Add(Row("\uE7B8", title, description, controls));
+            bonus.feedback = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(7, 1, 3, 5) };
+            System.Windows.Automation.AutomationProperties.SetLiveSetting(bonus.feedback, System.Windows.Automation.AutomationLiveSetting.Polite);
+            page.Children.Add(bonus.feedback);
+            bonus.worlds.SelectionChanged += bonus.awc;
+            bonus.refresh.Click += bonus.awd;
+            bonus.amount.TextChanged += bonus.awe;
+            bonus.amount.KeyDown += bonus.awf;
+            bonus.apply.Click += bonus.awg;
+            bonus.toggle.Click += bonus.awh;
+            _ = bonus.awa();
+            return page;
+        }
+
         private sealed class ev
         {
             public ComboBox worlds = null!;
