@@ -412,7 +412,7 @@ namespace BellaRo
             read = path => WalletBonus(MoonWallet.Read(path)),
             write = (path, bonus) => WalletBonus(MoonWallet.Set(path, bonus)),
             slotLabel = Path.GetFileNameWithoutExtension,
-            max = MoonWallet.MaxBonus,
+            max = int.MaxValue,
             units = "credits"
         }, "Team save", "Credit bonus", "Credits added to the saved team balance · switch off to remove them");
 

@@ -6,8 +6,6 @@ namespace BellaRo;
 /// </summary>
 internal static class MoonWallet
 {
-    internal const int MaxBonus = 1_000_000;
-
     internal sealed record State(decimal Bonus, decimal Balance);
 
     internal static string[] Find() => throw Unsupported();
