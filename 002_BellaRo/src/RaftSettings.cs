@@ -169,6 +169,43 @@ internal static partial class RaftSettings
 	internal static string Describe(int value) => Choices.FirstOrDefault(x => x.Value == value)?.Label ?? (value == 1 ? "Hard" : "Creative");
 	internal static bool IsGameClass(ClassRecord? r, string name) => r?.TypeName.FullName == name && r.TypeName.AssemblyName?.Name == "Assembly-CSharp";
 
+	/// <summary>
+	/// Reads a host world: the root must be the game's RGD_Game with one System.Guid member (the
+	/// world's Id) and one GameMode; the mode's Int32 is located through ModeDefinition, which must
+	/// occur exactly once.
+	/// </summary>
+	static Document Decode(byte[] bytes)
+	{
+		SerializationRecord root;
+		IReadOnlyDictionary<SerializationRecordId, SerializationRecord> records;
+		try { root = NrbfDecoder.Decode(new MemoryStream(bytes, false), out records); }
+		catch (Exception e) when (e is System.Runtime.Serialization.SerializationException or EndOfStreamException or NotSupportedException or System.Text.DecoderFallbackException)
+		{ throw new InvalidDataException("The selected file is not a Raft world.", e); }
+		var game = root as ClassRecord;
+		var members = IsGameClass(game, "RGD_Game") ? game!.MemberNames.Select(game.GetRawValue).OfType<ClassRecord>().ToArray() : [];
+		var ids = members.Where(r => r.TypeName.FullName == "System.Guid").ToArray();
+		var modes = records.Values.OfType<ClassRecord>().Where(r => IsGameClass(r, "GameMode")).ToArray();
+		if (ids.Length != 1 || modes.Length != 1 || !members.Contains(modes[0]))
+			throw new InvalidDataException("The selected file is not a Raft host world.");
+		var g = ids[0];
+		var id = new Guid(g.GetInt32("_a"), g.GetInt16("_b"), g.GetInt16("_c"), g.GetByte("_d"), g.GetByte("_e"), g.GetByte("_f"),
+			g.GetByte("_g"), g.GetByte("_h"), g.GetByte("_i"), g.GetByte("_j"), g.GetByte("_k"));
+		var mode = modes[0].GetInt32("value__");
+		// The definition is followed by the enum's library id, then its value.
+		var at = bytes.AsSpan().IndexOf(ModeDefinition);
+		var offset = at + ModeDefinition.Length + 4;
+		if (id == Guid.Empty || at < 0 || bytes.AsSpan(at + 1).IndexOf(ModeDefinition) >= 0 || offset + 4 > bytes.Length
+			|| BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(offset)) != mode)
+			throw new InvalidDataException("The world's game mode cannot be located exactly once.");
+		return new Document(bytes, id, mode, offset);
+	}
+
+	/// <summary>The GameMode value of Creative worlds, which Set never edits.</summary>
+	internal static class PresetMode
+	{
+		internal const int Creative = 2;
+	}
+
 	sealed record Document(byte[] Bytes, Guid Id, int Mode, int Offset);
 	sealed record Receipt(Guid Id, int Original, int Target, int? Before, bool On, bool WasOn);
 }
