@@ -460,4 +460,122 @@ public partial class MainWindow : Window
             foreach (var update in redraw) update(inputs);
         }
     }
+
+    sealed class PlanetCrafterPanel
+    {
+        internal ComboBox choices;
+        internal Button refresh;
+        internal TextBlock feedback;
+        internal PlanetCrafterSettings.World? selected;
+        internal bool busy;
+        internal bool picking;
+        internal List<Action<bool>> drawRows;
+        /// <summary>
+        /// Reads the chosen slot again; with rescan the slot list is rebuilt first, keeping the
+        /// earlier choice while it is still listed.
+        /// </summary>
+        internal void Reload(bool rescan)
+        {
+            string? path = (choices.SelectedItem as ComboBoxItem)?.Tag as string;
+            selected = null;
+            try
+            {
+                if (rescan)
+                {
+                    picking = true;
+                    choices.Items.Clear();
+                    foreach (string slot in PlanetCrafterSettings.FindPaths()) choices.Items.Add(CreatePathItem(slot));
+                    var items = choices.Items.OfType<ComboBoxItem>();
+                    choices.SelectedItem = items.FirstOrDefault(x => Equals(x.Tag, path)) ?? items.FirstOrDefault();
+                    path = (choices.SelectedItem as ComboBoxItem)?.Tag as string;
+                }
+                if (path != null) selected = PlanetCrafterSettings.Read(path);
+                feedback.Text = path == null ? "No saved worlds found. Save a world in The Planet Crafter, then refresh." : "Close the game before changing a modifier. The world reads it when it loads.";
+            }
+            catch (Exception exception) when (IsSaveTextError(exception))
+            {
+                feedback.Text = exception.Message;
+            }
+            finally { picking = false; }
+        }
+        internal void Draw()
+        {
+            choices.IsEnabled = !busy && choices.Items.Count > 0;
+            refresh.IsEnabled = !busy;
+            foreach (var draw in drawRows) draw(true);
+        }
+        public void WorldChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (picking || busy) return;
+            Reload(false);
+            Draw();
+        }
+        public void RefreshClicked(object sender, RoutedEventArgs e)
+        {
+            if (busy) return;
+            Reload(true);
+            Draw();
+        }
+    }
+
+    sealed class PlanetCrafterRateRow
+    {
+        internal PlanetCrafterPanel panel;
+        internal PlanetCrafterSettings.Rate rate;
+        internal TextBox edit;
+        internal Button apply;
+        internal CheckBox enable;
+        internal TextBlock state;
+        /// <summary>
+        /// 0.0 to 2.0 in steps of 0.1, in the user's culture, as PlanetCrafterSettings.Set accepts.
+        /// </summary>
+        bool TryRead(out decimal value) => decimal.TryParse(edit.Text.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out value) && value <= 2 && decimal.Round(value, 1) == value;
+        internal void Draw(bool reset)
+        {
+            var world = panel.selected;
+            bool on = world?.Enabled.Contains(rate.Key) ?? false;
+            decimal current = world?.Values.GetValueOrDefault(rate.Key) ?? rate.Suggested;
+            if (reset) edit.Text = (on ? current : rate.Suggested).ToString(CultureInfo.CurrentCulture);
+            enable.IsChecked = on;
+            enable.IsEnabled = edit.IsEnabled = apply.IsEnabled = world != null && !panel.busy;
+            state.Text = on ? "On" : "Off";
+            apply.Visibility = on && (!TryRead(out decimal typed) || typed != current) ? Visibility.Visible : Visibility.Collapsed;
+        }
+        async Task SetAsync(bool on)
+        {
+            if (panel.selected is not { } world || panel.busy) return;
+            decimal value = 0;
+            if (on && !TryRead(out value))
+            {
+                panel.feedback.Text = "Choose 0.0 to 2.0 in steps of 0.1.";
+                Draw(false);
+                return;
+            }
+            panel.busy = true;
+            panel.Draw();
+            try
+            {
+                panel.selected = await Task.Run(() => PlanetCrafterSettings.Set(world, rate, on ? value : null));
+                panel.feedback.Text = rate.Label + (on ? " set for this world." : " restored to its earlier value.");
+            }
+            catch (Exception exception) when (IsSaveTextError(exception))
+            {
+                panel.feedback.Text = exception.Message;
+            }
+            finally
+            {
+                panel.busy = false;
+                panel.Draw();
+            }
+        }
+        public void EditChanged(object sender, TextChangedEventArgs e) => Draw(false);
+        public async void EditKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || enable.IsChecked != true) return;
+            e.Handled = true;
+            await SetAsync(true);
+        }
+        public async void EnableClicked(object sender, RoutedEventArgs e) => await SetAsync(enable.IsChecked == true);
+        public async void ApplyClicked(object sender, RoutedEventArgs e) => await SetAsync(true);
+    }
 }
