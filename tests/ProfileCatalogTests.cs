@@ -19,4 +19,15 @@ public class ProfileCatalogTests
         Assert.Equal(GameProfiles.For("No Man's Sky"), GameProfiles.For("  no man’s sky "));
         Assert.Empty(GameProfiles.For("   "));
     }
+
+    [Fact]
+    public void StoreData_ReadsTheShippedResources()
+    {
+        foreach (var name in new[] { "BellaRo.SteamFeatures", "BellaRo.LibraryCompatibility", "BellaRo.CompetitorCatalog" })
+            Assert.NotNull(typeof(ProfileCatalog).Assembly.GetManifestResourceStream(name));
+        Assert.Contains("Steam Workshop", ProfileCatalog.Features(346110)!.Categories);
+        Assert.Null(ProfileCatalog.Compatibility(0, true));
+        Assert.True(ProfileCatalog.HasGameControls(251570));
+        Assert.NotNull(CompetitorCatalog.Read());
+    }
 }
