@@ -165,7 +165,7 @@ internal static class SevenDaysReset
         }
     }
 
-    private static void CopyTree(string source, string destination)
+    internal static void CopyTree(string source, string destination)
     {
         // Linked directories abort the backup instead of being followed.
         if ((File.GetAttributes(source) & FileAttributes.ReparsePoint) != 0)
