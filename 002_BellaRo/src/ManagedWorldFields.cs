@@ -10,9 +10,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace BellaRo;
 
@@ -102,10 +99,10 @@ static class ManagedWorldFields
     /// Duplicate keys or a non-object root are treated as an outside edit.
     /// </summary>
     static JsonObject ReadJson(byte[] bytes) => JsonNode.Parse(Decode(bytes), null, new() { AllowDuplicateProperties = false }) as JsonObject ?? throw Conflict();
-    static string Decode(byte[] bytes) { Encoding encoding = WorldPresetExport.GetEncoding(bytes); int offset = bytes.AsSpan().StartsWith(encoding.Preamble) ? encoding.Preamble.Length : 0; return encoding.GetString(bytes, offset, bytes.Length - offset); }
+    internal static string Decode(byte[] bytes) { Encoding encoding = WorldPresetExport.GetEncoding(bytes); int offset = bytes.AsSpan().StartsWith(encoding.Preamble) ? encoding.Preamble.Length : 0; return encoding.GetString(bytes, offset, bytes.Length - offset); }
     /// <summary>
     /// A byte order mark is written back only if the original had one.
     /// </summary>
-    static byte[] Write(byte[] original, string text) { Encoding encoding = WorldPresetExport.GetEncoding(original); var output = encoding.GetBytes(text); return original.AsSpan().StartsWith(encoding.Preamble) ? [.. encoding.Preamble, .. output] : output; }
+    internal static byte[] Write(byte[] original, string text) { Encoding encoding = WorldPresetExport.GetEncoding(original); var output = encoding.GetBytes(text); return original.AsSpan().StartsWith(encoding.Preamble) ? [.. encoding.Preamble, .. output] : output; }
     static byte[] Pal(byte[] original, IReadOnlyDictionary<string, string> changes, IDictionary<string, string>? capture = null) => Write(original, WorldPresetExport.ChangePalSettings(Decode(original), changes, capture));
 }

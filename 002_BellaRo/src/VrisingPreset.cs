@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
 
 namespace BellaRo;
 
@@ -70,5 +72,73 @@ internal static class VrisingPreset
         stream.Write(bytes);
         stream.Flush(true);
         return temporary;
+    }
+
+    const string Gathering = "MaterialYieldModifier_Global", Crafting = "CraftRateModifier";
+
+    /// <summary>
+    /// Reads a private world's flat settings object: strict UTF-8 with or without a BOM; duplicate
+    /// keys or another root are refused.
+    /// </summary>
+    internal static JsonObject Parse(byte[] bytes)
+    {
+        int bom = bytes.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? 3 : 0;
+        return JsonNode.Parse(new UTF8Encoding(false, true).GetString(bytes, bom, bytes.Length - bom), null, new() { AllowDuplicateProperties = false }) as JsonObject
+            ?? throw new InvalidDataException("ServerGameSettings.json does not hold a settings object.");
+    }
+
+    /// <summary>Writes the settings indented, with a BOM only when the template had one.</summary>
+    internal static byte[] Encode(JsonObject json, byte[] template)
+    {
+        var body = Encoding.UTF8.GetBytes(json.ToJsonString(new() { WriteIndented = true }));
+        return template.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? [.. Encoding.UTF8.Preamble, .. body] : body;
+    }
+
+    /// <summary>Puts back the source's value, or removes the key when the source had none.</summary>
+    internal static void RestoreRate(JsonObject target, JsonObject source, string key)
+    {
+        if (source.TryGetPropertyValue(key, out var value)) target[key] = value?.DeepClone();
+        else target.Remove(key);
+    }
+
+    /// <summary>The settings with both rates set; it throws for a file that is no settings object.</summary>
+    internal static byte[] WithRates(byte[] settings, double gathering, double crafting)
+    {
+        var json = Parse(settings);
+        json[Gathering] = gathering;
+        json[Crafting] = crafting;
+        return Encode(json, settings);
+    }
+
+    /// <summary>
+    /// Both rates at 2 are the values of the older fixed preset "2× gathering and crafting", which
+    /// kept a full backup beside the file.
+    /// </summary>
+    internal static bool HasLegacyRates(byte[] settings)
+    {
+        var json = Parse(settings);
+        return new[] { Gathering, Crafting }.All(key => json[key] is JsonValue value && value.TryGetValue(out double rate) && rate == 2);
+    }
+
+    /// <summary>
+    /// Puts the older preset's full backup back over the file and deletes it. The caller holds the
+    /// lock and has recovered any pending swap.
+    /// </summary>
+    internal static void RestoreLocked(string path)
+    {
+        var backup = path + ".bellaro.bak";
+        ReplaceIfUnchanged(path, File.ReadAllBytes(path), File.ReadAllBytes(backup));
+        File.Delete(backup);
+    }
+
+    /// <summary>
+    /// A private world's ServerGameSettings.json as a full path. It may be missing while a pending
+    /// copy stands in for it.
+    /// </summary>
+    internal static string ValidatePath(string path)
+    {
+        if (!Path.IsPathFullyQualified(path) || !Path.GetFileName(path).Equals("ServerGameSettings.json", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("Choose the ServerGameSettings.json file in your private world's save folder.");
+        return Path.GetFullPath(path);
     }
 }
