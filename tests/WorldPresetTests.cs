@@ -94,8 +94,15 @@ public class WorldPresetTests : IDisposable
         WorldPresetExport.Write(ManagedWorldPreset.Palworld, source, copy);
         Assert.Equal("OptionSettings=(ExpRate=2.000000,PlayerStaminaDecreaceRate=0.500000)\n", File.ReadAllText(copy));
         Assert.Throws<IOException>(() => WorldPresetExport.Write(ManagedWorldPreset.Palworld, source, copy));
-        // A file it cannot edit is refused.
-        Assert.Throws<InvalidDataException>(() => WorldPresetExport.Write(ManagedWorldPreset.Palworld, Write("PalWorldSettings.ini", "[/Script/Pal.PalGameWorldSettings]\n"), Path.Combine(folder, "other.ini")));
+    }
+
+    [Fact]
+    public void Read_RefusesFilesItCannotEdit()
+    {
+        Assert.Throws<InvalidDataException>(() => ManagedWorldPreset.Read(ManagedWorldPreset.VRising, Write("world/settings.json", "{}")));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ManagedWorldPreset.Read(ManagedWorldPreset.VRising, Write("world/ServerGameSettings.json", """{"CraftRateModifier":1,"CraftRateModifier":2}""")));
+        Assert.Throws<InvalidDataException>(() => ManagedWorldPreset.Read(ManagedWorldPreset.Enshrouded, Write("server/enshrouded_server.json", "null")));
+        Assert.Throws<InvalidDataException>(() => ManagedWorldPreset.Read(ManagedWorldPreset.Palworld, Write("server/PalWorldSettings.ini", "[/Script/Pal.PalGameWorldSettings]\n")));
     }
 
     [Fact]

@@ -10,7 +10,10 @@ internal static class WorldPresetDiscovery
 {
     static readonly string PalworldServer = Path.Combine("Pal", "Saved", "Config", "WindowsServer");
 
-    /// <summary>Missing folders give an empty array.</summary>
+    /// <summary>
+    /// Missing folders give an empty array. saves is V Rising's folder in the user's LocalLow unless
+    /// given.
+    /// </summary>
     internal static string[] Find(uint id, IEnumerable<string?> installFolders, string? saves = null)
     {
         if (id == ManagedWorldPreset.VRising)

@@ -8,7 +8,7 @@ namespace BellaRo;
 
 /// <summary>
 /// The dedicated-server edits of Enshrouded and Palworld, and the edited copy with the default rates
-/// that the older export-only presets wrote.
+/// ("Export default config copy…").
 /// </summary>
 internal static class WorldPresetExport
 {
