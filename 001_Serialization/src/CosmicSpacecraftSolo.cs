@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 
-// SpaceCraft stores NXT and the Personal Credit account in one progress object.
+// SpaceCraft stores NXT in the progress object and Personal credits in the personal corporation record.
 // Refuse saves that do not round-trip cleanly instead of guessing.
 static class CosmicSpacecraftCatalog
 {

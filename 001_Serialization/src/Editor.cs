@@ -111,6 +111,14 @@ public class CropInfo
     /// not.
     /// </summary>
     public bool CanComplete { get { return Duration > 0 && Progress >= 0 && Progress < Duration; } }
+    /// <summary>
+    /// Set from the plant's flags: 3 is an empty plot (flag 2), 4 a crop ready to gather (flag 4), else 0.
+    /// </summary>
+    public int State;
+    /// <summary>
+    /// Only a ready crop can be harvested.
+    /// </summary>
+    public bool Ready => State == 4;
 }
 public class FarmOutcomeCatalog
 {
@@ -127,7 +135,10 @@ public class FarmOutcome
     public string[] Supplements, NoSupplements;
     public List<FarmEffect> Adjacency;
 }
-public class FarmEffect { public string attr, target; public double value; public bool once; }
+/// <summary>
+/// Rate is the death-speed change an adjacency gives, as NeedsSpacing tests it; other attributes give 0.
+/// </summary>
+public class FarmEffect { public string attr, target; public double value; public bool once; public double Rate => attr == "FarmPlantDeathSpeed" ? value : 0; }
 public class OutcomeChoice
 {
     public FarmOutcome Crop;
@@ -148,6 +159,11 @@ public class FarmZoneInfo
     public string[] Supplements;
     public int Light;
     public BaseRecord Farm, Zone;
+    /// <summary>
+    /// The crop ids of every plot in the zone. Unknown marks a zone holding a plant the catalog lists as
+    /// Unknown, which is never planned on.
+    /// </summary>
+    public string[] Plots; public bool Unknown;
 }
 public class FarmSettingsCatalog
 {
@@ -254,13 +270,17 @@ public class ResearchPermitRequirement
 public class ResearchPermit
 {
     public string Id, Guid, PlantGuid;
+    /// <summary>
+    /// "Plant" permits add their PlantGuid to the known plants.
+    /// </summary>
+    public string Type;
     public List<ResearchPermitRequirement> Requires;
 }
 public class QuestGrant { public string Event; public Dictionary<string, int> Items; }
 public class Mission {
-    public string Id, Name, Guid, Attribute, Permit, Custo, DisabledReason;
+    public string Id, Name, Guid, XpKind, Permit, Custo, DisabledReason;
     public List<string> Requires, Events;
-    public int Credits, XP, NXT;
+    public int Credits, Xp, Nxt;
     public List<QuestGrant> Grants;
     public byte[] Key;
 }

@@ -183,6 +183,11 @@ public partial class SaveModel {
     static List<object> Arr(object x)=>x==null?new List<object>():(List<object>)x;
     static string UID(byte[] bytes,int offset)=>Convert.ToBase64String(bytes,offset,8);
     static List<string> UIDs(object x)=>Arr(x).Cast<string>().ToList();
+    /// <summary>
+    /// The ids of existing base records found at any byte offset of bytes[start, end), scanned as
+    /// HasRemoved scans.
+    /// </summary>
+    List<string> UIDs(byte[] bytes,int start,int end){var ids=new HashSet<string>(baseRecords.Select(x=>x.Id));var found=new List<string>();for(int i=start;i<=end-8;i++)if(ids.Contains(UID(bytes,i)))found.Add(UID(bytes,i));return found;}
     object ReadWorld(SchemaType t,ref int p) {
         switch(t.tag) {
             case 1: case 17: return ReadInt(Bytes,ref p);

@@ -258,8 +258,10 @@ void FindFarms()
       if(duration<0||progress<0)throw new Exception("Unsupported farm growth value");
       // Unknown plants are still read fully so the position stays aligned, but they are not
       // listed.
+      if(plant.Id=="Unknown")FarmZones[^1].Unknown=true;
       if(plant.Id=="Unknown")continue;
       Crops.Add(new CropInfo{Id=zone.Id+":"+i,BaseId=root.Id,BaseName=rootName,FarmId=farm.Id,ZoneId=zone.Id,Plot=i+1,Name=plant.Name,PlantId=plant.Id,Start=recordOffset,End=p,Duration=duration,DurationExtra=durationExtra,DurationFruit=durationFruit,ProgressExtra=progressExtra,ProgressFruit=progressFruit,Death=death,Progress=progress,Offset=start,Width=width,Record=zone});
+      Crops[^1].State=(plant.Flags&2)!=0?3:(plant.Flags&4)!=0?4:0;
      }
      if(p!=plotRange[1])throw new Exception("Farm plot boundary mismatch");
     }
@@ -358,4 +360,24 @@ Dictionary<string,int> FarmStock(BaseRecord farm,out BaseRecord store)
   result[id]=checked(result.ContainsKey(id)?result[id]+amount:amount);
  }
  if(p!=r[1])throw new Exception("Farm stock boundary mismatch");return result;
+}
+
+/// <summary>
+/// Lists one farm zone of a base, with the crop ids its plots take in Crops.
+/// </summary>
+void ReadFarmZone(BaseRecord root,string rootName,BaseRecord farm,BaseRecord zone)
+{
+ int p=BaseRanges(zone,"plots")["plots"][0],count=ReadInt(Bytes,ref p);
+ FarmZones.Add(new FarmZoneInfo{Id=zone.Id,BaseId=root.Id,BaseName=rootName,FarmId=farm.Id,Farm=farm,Zone=zone,Plots=Enumerable.Range(0,Math.Max(count-1,0)).Select(i=>zone.Id+":"+i).ToArray()});
+}
+
+/// <summary>
+/// Reads one st.ItemBase as ParseInventory does (kind byte, 8-byte key, then what the kind carries)
+/// and returns the catalog item id of its key, or null when the catalog lacks it.
+/// </summary>
+string ReadFarmItem(ref int p)
+{
+ int kind=Bytes[p++];byte[] key=Slice(Bytes,p,8);p+=8;
+ if(kind==4)p+=8;else if(kind!=1){p-=9;SkipInventoryItem(Bytes,ref p);}
+ return Items.FirstOrDefault(x=>Same(x.Key,key))?.Id;
 }}

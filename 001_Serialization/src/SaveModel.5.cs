@@ -23,14 +23,14 @@ public partial class SaveModel
         // only from the first zone's farm.
         var zones = FarmZones.Where(x => farmId == "*" || x.Farm.Id == farmId).ToArray();
         if (zones.Length == 0) throw new Exception("Select an owned xenic farm");
-        var crops = Crops.Where(x => farmId == "*" || x.Farm.Id == farmId).ToArray();
+        var crops = Crops.Where(x => farmId == "*" || x.FarmId == farmId).ToArray();
         if (zones.Any(x => x.Unknown)) throw new Exception("Unknown plot layout; no changes staged");
         var farm = zones[0].Farm;
         int[] enabled = BaseRanges(farm, "enabled")["enabled"];
         // Only the first byte of the "enabled" range is read; zero means the farm is disabled.
         if (Bytes[enabled[0]] == 0) throw new Exception("Enable this farm in-game before using guided planting");
         // A null selection becomes an empty set, which the next check rejects.
-        HashSet<string> allowed = new HashSet<string>(wholeFarm ? crops.Where(x => farmId == "*" || x.Farm.Id == farmId).Select(x => x.Id) : (selected ?? new string[0]));
+        HashSet<string> allowed = new HashSet<string>(wholeFarm ? crops.Where(x => farmId == "*" || x.FarmId == farmId).Select(x => x.Id) : (selected ?? new string[0]));
         if (allowed.Count == 0) throw new Exception("Select empty plots, or use the whole-farm button");
         if (allowed.Any(id => zones.All(z => !z.Plots.Contains(id)))) throw new Exception("Selected plots belong to a different farm");
         if (!wholeFarm && replace) throw new Exception("Replacing crops is available only for an explicit whole-farm plan");
@@ -97,7 +97,7 @@ public partial class SaveModel
         if (required > 0 && occupied + required > 20.000001) throw new Exception("The farm's supplement storage has insufficient free space. Move unused supplies out before guided planting; existing supplies will not be deleted or overfilled.");
         string water = null;
         int waterTarget = zoneIds.Length * 49;
-        var cisterns = Cisterns.Where(x => x.BaseId == farm.BaseId).ToArray();
+        var cisterns = Cisterns.Where(x => StorageBaseId(x.Id) == zones[0].BaseId).ToArray();
         // Water is summed across all of the base's cisterns before any top-up is chosen.
         if (cisterns.Where(x => x.Item != null && x.Item.Id == "Water").Sum(x => x.Quantity) < waterTarget)
         {

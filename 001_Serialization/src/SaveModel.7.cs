@@ -14,7 +14,7 @@ public partial class SaveModel {
     foreach(string kind in syncLevels?kinds:new string[0]){Field level=Fields.Single(x=>x.Name==kind+" level");decimal value=values.ContainsKey(level.Name)?values[level.Name]:level.Value;if(value<0||value>MaxProgressionLevel(kind+" level")||value!=decimal.Truncate(value))throw new Exception("Progression levels must be within the available game level caps");foreach(var feat in feats.Where(x=>x.Kind==kind).OrderBy(x=>x.Level)){int lv=feat.Level;string id=Convert.ToBase64String(GuidBytes(feat.Guid));
       // Dropping a level permit above the new level cascades through the tree so that permits
       // depending on it are removed too.
-      if(lv>value&&keys.Contains(id)){List<TreePermit> nodes=TreeCatalog();TreePermit node=nodes.SingleOrDefault(x=>x.PermitGuid==feat.Guid);if(node!=null)keys=Cascade(node,false,new HashSet<string>(keys),nodes.Where(x=>x.Guid!=null).ToList()).ToList();else keys.Remove(id);}
+      if(lv>value&&keys.Contains(id)){List<TreePermit> nodes=TreeCatalog();TreePermit node=nodes.SingleOrDefault(x=>x.Guid==feat.Guid);if(node!=null)keys=Cascade(node,false,new HashSet<string>(keys),nodes.Where(x=>x.Guid!=null).ToList()).ToList();else keys.Remove(id);}
       if(lv<=value&&!keys.Contains(id))keys.Add(id);}}
     var discovered=new Dictionary<string,int>(Research);foreach(var kv in research)discovered[kv.Key]=kv.Value;
     var researchPermits=new JavaScriptSerializer().Deserialize<List<ResearchPermit>>(CosmicSpacecraftCatalog.Read(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"research-permits.json")));
@@ -22,7 +22,7 @@ public partial class SaveModel {
     // and every requirement count must be met.
     bool added;do{added=false;
       foreach(var permit in researchPermits){string id=Convert.ToBase64String(GuidBytes(permit.Guid));
-        if(!keys.Contains(id)&&permit.Requires.Count>0&&permit.Requires.All(r=>discovered.ContainsKey(r.Id)&&discovered[r.Id]>=r.Count)){keys.Add(id);added=true;}
+        if(!keys.Contains(id)&&permit.Requires.Count>0&&permit.Requires.All(r=>discovered.ContainsKey(r.Item)&&discovered[r.Item]>=r.Level)){keys.Add(id);added=true;}
       }
     }while(added);
     int total=0;int[] known=ProgressRanges["knownPlants"];int offset=known[0];int known_count=ReadInt(Bytes,ref offset);
@@ -110,7 +110,7 @@ public partial class SaveModel {
       // The file is reparsed after Build because the rewrite moves offsets. All later ranges must
       // come from the rebuilt model.
       output=model.Build(values,research,items,false);System.IO.File.WriteAllBytes(tempPath,output);model=new SaveModel(tempPath,Items);
-      var patches=new List<Patch>();var ids=new HashSet<string>(plan.Select(x=>x.Id));
+      var patches=new List<Patch>();var ids=new HashSet<string>(plan.Select(x=>Convert.ToBase64String(x.Key)));
       RangePatchFor(model,patches,"completedMissions",model.AppendGuids("completedMissions",plan.Select(x=>x.Key)));
       int o=model.ProgressRanges["completedMissionsFlags"][0];int n=ReadInt(model.Bytes,ref o);
       var flags=new List<byte>(model.Bytes.Skip(o).Take(model.ProgressRanges["completedMissionsFlags"][1]-o));
@@ -118,10 +118,10 @@ public partial class SaveModel {
       // clamped to int.MaxValue, because the shift would go negative or wrap.
       foreach(var q in plan){flags.AddRange(IntBytes(q.Events.Count>=31?int.MaxValue:(1<<q.Events.Count)-1));}
       RangePatchFor(model,patches,"completedMissionsFlags",IntBytes(n+plan.Count).Concat(flags).ToArray());
-      var active=model.ActiveMissions.Where(s=>!ids.Contains(s.Id)).ToList();
+      var active=model.ActiveMissions.Where(s=>!ids.Contains(s.Key)).ToList();
       RangePatchFor(model,patches,"staticMissions",IntBytes(active.Count+1).Concat(active.SelectMany(s=>model.Bytes.Skip(s.Start).Take(s.End-s.Start))).ToArray());
-      RangePatchFor(model,patches,"permits",model.AppendGuids("permits",plan.Where(x=>x.HasPermitGrant).Select(q=>GuidBytes(q.PermitGuid))));
-      RangePatchFor(model,patches,"unlockedCustos",model.AppendGuids("unlockedCustos",plan.Where(x=>x.HasCustoGrant).Select(q=>GuidBytes(q.CustoGuid))));
+      RangePatchFor(model,patches,"permits",model.AppendGuids("permits",plan.Where(x=>!string.IsNullOrEmpty(x.Permit)).Select(q=>GuidBytes(model.Quests.Permits[q.Permit]))));
+      RangePatchFor(model,patches,"unlockedCustos",model.AppendGuids("unlockedCustos",plan.Where(x=>!string.IsNullOrEmpty(x.Custo)).Select(q=>GuidBytes(model.Quests.Custos[q.Custo]))));
       // checked makes a credit total past int range throw instead of wrapping.
       o=model.ProgressRanges["softMoney"][0];n=ReadInt(model.Bytes,ref o);RangePatchFor(model,patches,"softMoney",IntBytes(checked(n+(int)plan.Sum(x=>x.Nxt))));
       int progressDelta=patches.Sum(x=>x.Bytes.Length-x.Width);
@@ -129,7 +129,7 @@ public partial class SaveModel {
       int[] trackedRange=model.AccountRanges(progress,"475a1c7f4bd0","pinnedMissions")["pinnedMissions"];
       o=trackedRange[0];int count=ReadInt(model.Bytes,ref o);
       // Pinned entries for restored missions are dropped by UID, and all other pins are kept.
-      var remaining=new List<int>();var restoredUids=new HashSet<int>(model.ActiveMissions.Where(s=>ids.Contains(s.Id)).Select(s=>s.UID));
+      var remaining=new List<int>();var restoredUids=new HashSet<int>(model.ActiveMissions.Where(s=>ids.Contains(s.Key)).Select(s=>s.UID));
       for(int i=0;i<count-1;i++){int uid=ReadInt(model.Bytes,ref o);if(!restoredUids.Contains(uid))remaining.Add(uid);}
       byte[] trackedBytes=IntBytes(remaining.Count+1).Concat(remaining.SelectMany(IntBytes)).ToArray();
       patches.Add(new Patch{Offset=trackedRange[0],Width=trackedRange[1]-trackedRange[0],Bytes=trackedBytes});

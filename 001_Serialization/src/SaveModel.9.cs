@@ -59,7 +59,7 @@ public partial class SaveModel
                 // length is corrected in the second pass.
                 if (r[1] - r[0] == 8 && UID(Bytes, r[0]) == root.Id) patches.Add(new Patch { Offset = r[0], Width = 8, Bytes = new byte[1] });
             }
-            else if (baseSchema.ContainsKey(rec.Hash) && baseSchema[rec.Hash].Any(f => f.Tag == 23 && f.Name == "st.cShip"))
+            else if (baseSchema.ContainsKey(rec.Hash) && baseSchema[rec.Hash].Any(f => f.type.tag == 23 && f.type.name == "st.cShip"))
             {
                 var r = BaseRanges(rec, "landedShip")["landedShip"];
                 if (r[1] - r[0] != 8 || UID(Bytes, r[0]) != root.Id) continue;
@@ -108,10 +108,10 @@ public partial class SaveModel
             File.WriteAllBytes(path, output);
             var first = new SaveModel(path, Items);
             if (first.ShipError != null) throw new Exception(first.ShipError);
-            // Check up front that every sector keeps at least one ship. For example, deleting both
-            // ships of a two-ship sector leaves 0 and is refused.
-            foreach (var group in ids.Distinct().Select(id => first.Ships.Single(s => s.Id == id)).GroupBy(s => s.Sector))
-                if (first.Ships.Count(s => s.Sector == group.Key) - group.Count() < 1) throw new Exception("Cannot delete the last owned ship");
+            // Check up front that every owner keeps at least one ship. For example, deleting both
+            // ships of a two-ship owner leaves 0 and is refused.
+            foreach (var group in ids.Distinct().Select(id => first.Ships.Single(s => s.Id == id)).GroupBy(s => s.Owner))
+                if (first.Ships.Count(s => s.Owner == group.Key) - group.Count() < 1) throw new Exception("Cannot delete the last owned ship");
             // Each ship is re-parsed from the current output, because earlier deletions shift
             // every later offset.
             foreach (var id in ids.Distinct())
