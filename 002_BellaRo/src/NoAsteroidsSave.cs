@@ -81,8 +81,9 @@ internal static class NoAsteroidsSave
         catch (System.ComponentModel.Win32Exception exception) { throw new IOException("The bundled No Asteroids runtime could not start. Reinstall BellaRo.", exception); }
         using (process)
         {
-            var output = process.StandardOutput.ReadToEnd();
-            var error = process.StandardError.ReadToEnd();
+            // Both pipes are drained asynchronously while waiting, so a hung helper still meets the timeout.
+            var outputRead = process.StandardOutput.ReadToEndAsync();
+            var errorRead = process.StandardError.ReadToEndAsync();
             // Killing after a short wait keeps a damaged helper from
             // hanging the UI indefinitely.
             if (!process.WaitForExit(30000))
@@ -91,6 +92,7 @@ internal static class NoAsteroidsSave
                 process.Kill(true);
                 throw new IOException("No Asteroids bridge timed out.");
             }
+            var output = outputRead.Result; var error = errorRead.Result;
             // A nonzero exit surfaces the helper's trimmed stderr as the message, or a generic
             // text if stderr is empty.
             if (process.ExitCode != 0) throw new IOException(string.IsNullOrWhiteSpace(error) ? "No Asteroids bridge failed." : error.Trim());
