@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 
 namespace BellaRo
 {
@@ -732,6 +734,572 @@ namespace BellaRo
             internal void awq(object sender, TextChangedEventArgs e)
             {
                 awo();
+            }
+        }
+
+        /// <summary>
+        /// Builds the world picker and the loot and death-drop switches of the loot panel and
+        /// hooks them to it. The worlds are read when the panel is first shown.
+        /// </summary>
+        private FrameworkElement LootAbundanceControl(Game game, GameProfile profile)
+        {
+            var loot = new en { auu = this, game = game, pickerTemplate = (ControlTemplate)Xaml.Parse(LootPickerTemplate) };
+            loot.panel = new StackPanel { Margin = new Thickness(0, 0, 0, 7) };
+            loot.worldPicker = loot.auv("7 Days to Die saved world", 230.0);
+            loot.refresh = new Button { Content = "Refresh worlds", FontSize = 11, Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(6, 0, 0, 0) };
+            var picker = new WrapPanel { Margin = new Thickness(8, 4, 0, 4) };
+            picker.Children.Add(loot.worldPicker);
+            picker.Children.Add(loot.refresh);
+            loot.panel.Children.Add(picker);
+            loot.percent = loot.auv("Loot percentage", 80.0);
+            foreach (int value in LootAbundance.Supported)
+            {
+                loot.percent.Items.Add(new ComboBoxItem { Content = value + "%", Tag = value });
+            }
+            loot.apply = new Button { Content = "Apply", FontSize = 11, Padding = new Thickness(5, 2, 5, 2), Margin = new Thickness(4, 0, 0, 0) };
+            var lootControls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            lootControls.Children.Add(loot.percent);
+            lootControls.Children.Add(loot.apply);
+            loot.lootLabel = Text("—", 11, Muted);
+            loot.lootSwitch = loot.auw(profile.Title, lootControls, loot.lootLabel);
+            loot.panel.Children.Add(Row("\uE7B8", profile.Title, "Loot percentage · Live in a loaded local world, otherwise next load", lootControls));
+            loot.aux(profile);
+            var deathControls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            loot.deathLabel = Text("—", 11, Muted);
+            loot.deathSwitch = loot.auw("Drop nothing on death", deathControls, loot.deathLabel);
+            loot.panel.Children.Add(Row("\uE7B8", "Drop nothing on death", "Keep carried items when you die · Game closed · Next load", deathControls));
+            loot.permadeath = new TextBlock { Text = "This world uses permanent death. Dropping nothing does not change the death penalty.", Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 0, 4, 3) };
+            loot.panel.Children.Add(loot.permadeath);
+            loot.message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 3, 4, 6) };
+            AutomationProperties.SetLiveSetting(loot.message, AutomationLiveSetting.Polite);
+            loot.panel.Children.Add(loot.message);
+            loot.liveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            loot.worldPicker.SelectionChanged += loot.avf;
+            loot.percent.SelectionChanged += loot.avg;
+            loot.apply.Click += loot.avh;
+            loot.lootSwitch.Click += loot.avi;
+            loot.deathSwitch.Click += loot.avj;
+            loot.refresh.Click += loot.avk;
+            loot.liveTimer.Tick += loot.avl;
+            loot.panel.Loaded += loot.avm;
+            loot.panel.Unloaded += loot.avn;
+            loot.ava();
+            return loot.panel;
+        }
+
+        private sealed partial class en
+        {
+            public MainWindow auu = null!;
+
+            public ControlTemplate pickerTemplate = null!;
+
+            public Game game = null!;
+
+            public StackPanel panel = null!;
+
+            public ComboBox worldPicker = null!;
+
+            public ComboBox percent = null!;
+
+            public bool busy;
+
+            public bool gameOpen;
+
+            public bool populated;
+
+            public LiveLootState? liveState;
+
+            public CheckBox lootSwitch = null!;
+
+            public CheckBox deathSwitch = null!;
+
+            public TextBlock lootLabel = null!;
+
+            public TextBlock deathLabel = null!;
+
+            public TextBlock message = null!;
+
+            public TextBlock permadeath = null!;
+
+            public Button refresh = null!;
+
+            public Button apply = null!;
+
+            public DispatcherTimer liveTimer = null!;
+        }
+
+        private sealed class PlayerModifierState
+        {
+            public SevenDaysModifiers.Option option = null!;
+
+            public Game game = null!;
+
+            public TextBlock feedback = null!;
+
+            public CheckBox toggle = null!;
+
+            public TextBlock label = null!;
+
+            public SevenDaysModifiers.State state = null!;
+
+            public TextBox? speed;
+
+            public Button? apply;
+
+            public Button? slower;
+
+            public Button? faster;
+
+            public bool writing;
+
+            /// <summary>
+            /// Text that does not parse reads as 0, which SetEnabled refuses with its own message.
+            /// </summary>
+            internal bool TryReadSpeed(out double value)
+            {
+                return double.TryParse(speed?.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
+            }
+
+            internal void Refresh()
+            {
+                toggle.IsChecked = state.Enabled;
+                label.Text = state.Enabled ? "On" : "Off";
+                toggle.IsEnabled = !writing;
+                if (speed == null)
+                {
+                    return;
+                }
+                speed.IsEnabled = slower!.IsEnabled = faster!.IsEnabled = apply!.IsEnabled = !writing;
+                // Apply shows while speed is on and the typed multiplier differs from the active one.
+                apply.Visibility = state.Enabled && (!TryReadSpeed(out double value) || value != state.Multiplier)
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+            }
+
+            internal async Task SetAsync(bool enable)
+            {
+                if (writing)
+                {
+                    return;
+                }
+                double multiplier = SevenDaysModifiers.DefaultSpeed;
+                if (speed != null)
+                {
+                    TryReadSpeed(out multiplier);
+                }
+                writing = true;
+                Refresh();
+                try
+                {
+                    // The state is read again after the change, so the switch shows what is stored.
+                    (string text, SevenDaysModifiers.State current) = await Task.Run(() =>
+                        (SevenDaysModifiers.SetEnabled(game.Folder, option.Id, enable, multiplier), SevenDaysModifiers.ReadState(option.Id)));
+                    feedback.Text = text;
+                    state = current;
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    feedback.Text = ex.Message;
+                }
+                finally
+                {
+                    writing = false;
+                    Refresh();
+                }
+            }
+
+            /// <summary>
+            /// Moves the typed multiplier one step, kept on the 0.25 grid within the allowed range.
+            /// </summary>
+            internal void Step(double steps)
+            {
+                double value = TryReadSpeed(out double typed) ? typed : state.Multiplier ?? SevenDaysModifiers.DefaultSpeed;
+                value = Math.Round(value / SevenDaysModifiers.SpeedStep + steps) * SevenDaysModifiers.SpeedStep;
+                speed!.Text = Math.Clamp(value, SevenDaysModifiers.MinSpeed, SevenDaysModifiers.MaxSpeed).ToString(CultureInfo.CurrentCulture);
+            }
+
+            internal async void ToggleClicked(object sender, RoutedEventArgs e)
+            {
+                await SetAsync(toggle.IsChecked == true);
+            }
+
+            internal async void ApplyClicked(object sender, RoutedEventArgs e)
+            {
+                await SetAsync(true);
+            }
+
+            internal void SlowerClicked(object sender, RoutedEventArgs e)
+            {
+                Step(-1);
+            }
+
+            internal void FasterClicked(object sender, RoutedEventArgs e)
+            {
+                Step(1);
+            }
+
+            internal void SpeedChanged(object sender, TextChangedEventArgs e)
+            {
+                Refresh();
+            }
+
+            internal async void SpeedKeyDown(object sender, KeyEventArgs e)
+            {
+                // Enter applies only while speed is already on.
+                if (e.Key != Key.Enter || !state.Enabled)
+                {
+                    return;
+                }
+                e.Handled = true;
+                await SetAsync(true);
+            }
+        }
+
+        /// <summary>
+        /// Builds a multiplier and a switch for each local effect of the trial.
+        /// </summary>
+        private FrameworkElement LocalEffectControls(Game game, TextBlock status)
+        {
+            var panel = new StackPanel();
+            var effects = new[] { ("melee", "Melee damage", "Multiplies melee damage in a local world."), ("ranged", "Ranged damage", "Multiplies ranged damage in a local world."), ("harvest", "Harvesting", "Multiplies the harvesting effect in a local world."), ("craft", "Crafting", "Multiplies the crafting effect in a local world.") };
+            foreach (var (name, label, detail) in effects)
+            {
+                var effect = new LocalEffectRow { owner = this, name = name, label = label, status = status };
+                effect.multiplier = new ComboBox { Width = 64, Height = 28, FontSize = 12, FontFamily = FontFamily, Foreground = Foreground, Margin = new Thickness(0, 0, 6, 0), Template = (ControlTemplate)Xaml.Parse(LootPickerTemplate) };
+                for (int times = 1; times <= 5; times++)
+                {
+                    effect.multiplier.Items.Add(times + "×");
+                }
+                // The item index is the multiplier less one. A stored multiplier shows at its
+                // nearest whole step.
+                effect.multiplier.SelectedIndex = (int)Math.Round(SevenDaysInventory.EffectMultiplier(name)) - 1;
+                effect.toggle = new CheckBox { Style = (Style)Resources["Switch"], IsChecked = SevenDaysInventory.EffectEnabled(name) };
+                SetAccessibleName(effect.multiplier, label + " multiplier, 1 to 5");
+                SetAccessibleName(effect.toggle, label);
+                var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                controls.Children.Add(effect.multiplier);
+                controls.Children.Add(effect.toggle);
+                effect.toggle.Click += effect.ToggleClicked;
+                effect.multiplier.SelectionChanged += effect.MultiplierChanged;
+                panel.Children.Add(Row("\uE7B8", label, detail, controls));
+            }
+            return panel;
+        }
+
+        private sealed class LocalEffectRow
+        {
+            public MainWindow owner = null!;
+
+            public string name = string.Empty;
+
+            public string label = string.Empty;
+
+            public TextBlock status = null!;
+
+            public ComboBox multiplier = null!;
+
+            public CheckBox toggle = null!;
+
+            internal void Apply()
+            {
+                // As with the trial flags beside it, a click takes effect only while the trial is
+                // active. SetEffect itself refuses a running game whose mod lacks the effects.
+                if (owner.accessMode != CosmicAccessMode.Trial)
+                {
+                    return;
+                }
+                bool on = toggle.IsChecked == true;
+                try
+                {
+                    if (!LootAbundance.IsGameRunning() && on)
+                    {
+                        SevenDaysInventory.Install();
+                    }
+                    SevenDaysInventory.SetEffect(name, on, multiplier.SelectedIndex + 1);
+                    status.Text = on ? $"{label} is on at {multiplier.SelectedIndex + 1}×." : $"{label} is off.";
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    // The switch is reset from the effect file, so it matches what the game reads.
+                    toggle.IsChecked = SevenDaysInventory.EffectEnabled(name);
+                    status.Text = ex.Message;
+                }
+            }
+
+            internal void ToggleClicked(object sender, RoutedEventArgs e)
+            {
+                Apply();
+            }
+
+            internal void MultiplierChanged(object sender, SelectionChangedEventArgs e)
+            {
+                // A new multiplier is written at once only while the effect is on.
+                if (toggle.IsChecked == true)
+                {
+                    Apply();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Builds the inventory panel: catalog search, add and next loot with quantity and quality,
+        /// and the local switches. The catalog is read and the results are polled while it is shown.
+        /// </summary>
+        private FrameworkElement InventoryControls(Game game)
+        {
+            var inventory = new InventoryPanel { game = game, catalog = [] };
+            var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+            var heading = Text("INVENTORY · LOCAL WORLD", 11, Muted);
+            heading.Margin = new Thickness(1, 8, 0, 5);
+            panel.Children.Add(heading);
+            inventory.search = new TextBox { Width = 255, Height = 28, MaxLength = 64, HorizontalAlignment = HorizontalAlignment.Left, VerticalContentAlignment = VerticalAlignment.Center,
+                Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White };
+            SetAccessibleName(inventory.search, "Search 7 Days to Die items");
+            inventory.items = new ListBox { Width = 255, Height = 118, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Left, Foreground = Foreground, Background = Paint("#242735"), BorderBrush = Paint("#686B80") };
+            SetAccessibleName(inventory.items, "7 Days to Die item catalog");
+            inventory.quantity = new TextBox { Width = 68, Height = 28, Text = "1", MaxLength = 5, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+                Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White };
+            SetAccessibleName(inventory.quantity, "Quantity, 1 to 30,000");
+            inventory.quality = new ComboBox { Width = 92, Height = 28, FontSize = 12, FontFamily = FontFamily, Foreground = Foreground, Margin = new Thickness(4, 0, 0, 0), Template = (ControlTemplate)Xaml.Parse(LootPickerTemplate) };
+            for (int level = 1; level <= 6; level++)
+            {
+                inventory.quality.Items.Add("Quality " + level);
+            }
+            // The item index is the quality less one; the highest quality is preselected.
+            inventory.quality.SelectedIndex = 5;
+            SetAccessibleName(inventory.quality, "Item quality");
+            inventory.add = CreateActionButton("Add to inventory");
+            inventory.arm = CreateActionButton("Next loot");
+            inventory.arm.ToolTip = "Put the chosen item into the next loot container you open.";
+            inventory.cancel = CreateActionButton("Cancel next loot");
+            var actions = new WrapPanel { Margin = new Thickness(0, 5, 0, 0) };
+            actions.Children.Add(inventory.quantity);
+            actions.Children.Add(inventory.quality);
+            actions.Children.Add(inventory.add);
+            actions.Children.Add(inventory.arm);
+            actions.Children.Add(inventory.cancel);
+            panel.Children.Add(inventory.search);
+            panel.Children.Add(inventory.items);
+            panel.Children.Add(actions);
+            inventory.status = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 6) };
+            AutomationProperties.SetLiveSetting(inventory.status, AutomationLiveSetting.Polite);
+            panel.Children.Add(inventory.status);
+            inventory.duplicate = Switch("Duplicate items", "Duplicates items in a local world while on.", "duplicate.on");
+            inventory.ammo = Switch("Unlimited ammo", "Ammo is not consumed in a local world.", "unlimited-ammo.on");
+            inventory.noDamage = Switch("Take no damage", "Blocks damage to the local player.", "no-damage.on");
+            inventory.search.TextChanged += inventory.SearchChanged;
+            inventory.items.SelectionChanged += inventory.ItemChanged;
+            inventory.add.Click += inventory.AddClicked;
+            inventory.arm.Click += inventory.ArmClicked;
+            inventory.cancel.Click += inventory.CancelClicked;
+            inventory.duplicate.Click += inventory.DuplicateClicked;
+            inventory.ammo.Click += inventory.FlagClicked;
+            inventory.noDamage.Click += inventory.FlagClicked;
+            inventory.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            inventory.timer.Tick += inventory.Poll;
+            panel.Loaded += inventory.PanelLoaded;
+            panel.Unloaded += inventory.PanelUnloaded;
+            inventory.Draw();
+            return panel;
+
+            CheckBox Switch(string label, string detail, string flag)
+            {
+                var toggle = new CheckBox { Style = (Style)Resources["Switch"], Tag = flag };
+                SetAccessibleName(toggle, label);
+                panel.Children.Add(Row("\uE7B8", label, detail, toggle));
+                return toggle;
+            }
+        }
+
+        private sealed class InventoryPanel
+        {
+            public Game game = null!;
+
+            public IReadOnlyList<SevenDaysInventory.CatalogItem> catalog = null!;
+
+            public bool populated;
+
+            public TextBox search = null!;
+
+            public ListBox items = null!;
+
+            public TextBox quantity = null!;
+
+            public ComboBox quality = null!;
+
+            public Button add = null!;
+
+            public Button arm = null!;
+
+            public Button cancel = null!;
+
+            public CheckBox duplicate = null!;
+
+            public CheckBox ammo = null!;
+
+            public CheckBox noDamage = null!;
+
+            public TextBlock status = null!;
+
+            public DispatcherTimer timer = null!;
+
+            internal SevenDaysInventory.CatalogItem? Selected()
+            {
+                return (items.SelectedItem as ListBoxItem)?.Tag as SevenDaysInventory.CatalogItem;
+            }
+
+            internal void Draw()
+            {
+                SevenDaysInventory.CatalogItem? item = Selected();
+                // Quality is offered only for items the catalog shows with a quality.
+                quality.Visibility = item?.HasQuality == true ? Visibility.Visible : Visibility.Collapsed;
+                add.IsEnabled = item != null;
+                arm.IsEnabled = item != null && !SevenDaysInventory.NextLootArmed;
+                cancel.IsEnabled = SevenDaysInventory.NextLootArmed;
+                // The switches follow the flag files, so they show what the game reads.
+                duplicate.IsChecked = SevenDaysInventory.Duplicate;
+                ammo.IsChecked = SevenDaysInventory.UnlimitedAmmo;
+                noDamage.IsChecked = SevenDaysInventory.NoDamage;
+            }
+
+            internal void Render()
+            {
+                string text = search.Text.Trim();
+                items.Items.Clear();
+                foreach (SevenDaysInventory.CatalogItem item in catalog.Where(i => i.DisplayName.Contains(text, StringComparison.CurrentCultureIgnoreCase) || i.Name.Contains(text, StringComparison.OrdinalIgnoreCase)))
+                {
+                    items.Items.Add(new ListBoxItem { Content = item.DisplayName, ToolTip = item.Name + " · " + string.Join(", ", item.Categories), Tag = item });
+                }
+                SetCollectionSize(items, items.Items.Count);
+                Draw();
+            }
+
+            /// <summary>
+            /// Sends the chosen item with the typed quantity. A quantity that does not parse reads
+            /// as 0, which the request refuses with its own message.
+            /// </summary>
+            internal void Send(Action<string, int, int> request, string sent)
+            {
+                if (Selected() is not SevenDaysInventory.CatalogItem item)
+                {
+                    return;
+                }
+                int.TryParse(quantity.Text, NumberStyles.None, CultureInfo.CurrentCulture, out int count);
+                try
+                {
+                    request(item.Name, count, item.HasQuality ? quality.SelectedIndex + 1 : 0);
+                    status.Text = sent;
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    status.Text = ex.Message;
+                }
+                Draw();
+            }
+
+            internal void Change(Action change, string done)
+            {
+                try
+                {
+                    change();
+                    status.Text = done;
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    status.Text = ex.Message;
+                }
+                Draw();
+            }
+
+            internal void SearchChanged(object sender, TextChangedEventArgs e)
+            {
+                Render();
+            }
+
+            internal void ItemChanged(object sender, SelectionChangedEventArgs e)
+            {
+                Draw();
+            }
+
+            internal void AddClicked(object sender, RoutedEventArgs e)
+            {
+                Send(SevenDaysInventory.Add, "Item requested. Keep the local world open.");
+            }
+
+            internal void ArmClicked(object sender, RoutedEventArgs e)
+            {
+                Send(SevenDaysInventory.ArmNextLoot, "Next loot armed. Open a loot container in the local world.");
+            }
+
+            internal void CancelClicked(object sender, RoutedEventArgs e)
+            {
+                Change(SevenDaysInventory.CancelNextLoot, "Next loot cancelled.");
+            }
+
+            internal void DuplicateClicked(object sender, RoutedEventArgs e)
+            {
+                Change(() => SevenDaysInventory.SetDuplicate(duplicate.IsChecked == true), $"Duplicate items is {(duplicate.IsChecked == true ? "on" : "off")}.");
+            }
+
+            internal void FlagClicked(object sender, RoutedEventArgs e)
+            {
+                var toggle = (CheckBox)sender;
+                Change(() =>
+                {
+                    // As in the trial panel, a running game must have loaded the combat controls.
+                    if (LootAbundance.IsGameRunning() && !SevenDaysInventory.SupportsCombat) throw new InvalidOperationException("Restart through Play with local mods to load this control.");
+                    SevenDaysInventory.SetFlag((string)toggle.Tag, toggle.IsChecked == true);
+                }, $"{AutomationProperties.GetName(toggle)} is {(toggle.IsChecked == true ? "on" : "off")}.");
+            }
+
+            internal void Poll(object? sender, EventArgs e)
+            {
+                try
+                {
+                    // Each result is consumed when read, so it is shown once.
+                    string? result = SevenDaysInventory.Result() ?? SevenDaysInventory.NextLootResult();
+                    if (result != null)
+                    {
+                        status.Text = result;
+                    }
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    status.Text = ex.Message;
+                }
+                Draw();
+            }
+
+            internal async void PanelLoaded(object sender, RoutedEventArgs e)
+            {
+                // The timer restarts on every load, but the catalog is read only on the first.
+                timer.Start();
+                if (populated)
+                {
+                    return;
+                }
+                populated = true;
+                if (game.Folder == null)
+                {
+                    status.Text = "Install 7 Days to Die on this PC to load its item catalog.";
+                    return;
+                }
+                status.Text = "Reading the item catalog…";
+                try
+                {
+                    catalog = await Task.Run(() => SevenDaysInventory.CatalogItems(game.Folder));
+                    status.Text = $"{catalog.Count:N0} items. Search, choose one, then add it or arm it for the next loot container.";
+                    Render();
+                }
+                catch (Exception ex) when (StackFileError(ex))
+                {
+                    status.Text = ex.Message;
+                }
+            }
+
+            internal void PanelUnloaded(object sender, RoutedEventArgs e)
+            {
+                timer.Stop();
             }
         }
     }
