@@ -17,7 +17,7 @@ namespace BellaRo
 {
 	public partial class MainWindow : Window, IComponentConnector
 	{
-		private sealed partial class fy
+		private sealed partial class SatisfactorySavesSection
 		{
 			internal async Task ReadWorldAsync()
 			{
@@ -32,12 +32,12 @@ namespace BellaRo
 				}
 				else
 				{
-					bap(true);
+					UpdateControls(true);
 					feedback.Text = worldPicker.Items.Count == 0 ? "No local saves found. Save a world, then refresh." : "Choose a save to read its resources.";
 					return;
 				}
 				busy = true;
-				bap(true);
+				UpdateControls(true);
 				feedback.Text = "Reading the save…";
 				try
 				{
@@ -64,7 +64,7 @@ namespace BellaRo
 				finally
 				{
 					busy = false;
-					bap(true);
+					UpdateControls(true);
 				}
 			}
 
@@ -79,7 +79,7 @@ namespace BellaRo
 				// while the list is rebuilt. One read follows below.
 				loading = busy = true;
 				selected = null;
-				bap(true);
+				UpdateControls(true);
 				try
 				{
 					string[] found = await Task.Run(() => SatisfactorySaves.Find(null));
@@ -110,7 +110,7 @@ namespace BellaRo
 				finally
 				{
 					loading = busy = false;
-					bap(true);
+					UpdateControls(true);
 				}
 				await ReadWorldAsync();
 			}
@@ -125,7 +125,7 @@ namespace BellaRo
 
 			internal void OnPlayerChanged(object sender, SelectionChangedEventArgs e)
 			{
-				bap(true);
+				UpdateControls(true);
 			}
 
 			internal async void OnRefreshClick(object sender, RoutedEventArgs e)
@@ -146,7 +146,7 @@ namespace BellaRo
 
 			public CheckBox toggle;
 
-			public fy owner;
+			public SatisfactorySavesSection owner;
 
 			internal bool TryReadEntry(out int n)
 			{
@@ -157,7 +157,7 @@ namespace BellaRo
 
 			internal void Render(bool inputs)
 			{
-				SatisfactorySaves.Target target = ((owner.selected == null) ? null : SatisfactorySaves.For(owner.selected, field, owner.bao()));
+				SatisfactorySaves.Target target = ((owner.selected == null) ? null : SatisfactorySaves.For(owner.selected, field, owner.SelectedPlayer()));
 				bool flag = target != null && !target.Conflict && !owner.busy;
 				if (inputs && target != null)
 				{
@@ -196,15 +196,15 @@ namespace BellaRo
 				if (!revert && !TryReadEntry(out value))
 				{
 					owner.feedback.Text = "Enter a whole number.";
-					owner.bap(false);
+					owner.UpdateControls(false);
 					return;
 				}
 				// Captured before going busy so the background Set works on this snapshot even if
 				// the selection changes meanwhile.
 				SatisfactorySaves.World before = owner.selected;
-				string pioneer = owner.bao();
+				string pioneer = owner.SelectedPlayer();
 				owner.busy = true;
-				owner.bap(false);
+				owner.UpdateControls(false);
 				owner.feedback.Text = "Verifying the world and preparing a backup…";
 				try
 				{
@@ -227,7 +227,7 @@ namespace BellaRo
 				finally
 				{
 					owner.busy = false;
-					owner.bap(true);
+					owner.UpdateControls(true);
 				}
 			}
 
