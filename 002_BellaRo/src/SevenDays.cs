@@ -35,6 +35,33 @@ internal static partial class SevenDaysLiveLoot
 		return Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
 	}
 
+	/// <summary>
+	/// The live loot state the mod publishes in loot-state.txt while a world is loaded, or null when
+	/// there is none. It is polled on every timer tick, so it reads one small file and never throws.
+	/// </summary>
+	internal static LiveLootState? Read()
+	{
+		string path = PathFor("loot-state.txt");
+		try
+		{
+			if (!File.Exists(path))
+			{
+				return null;
+			}
+
+			// The same form as loot-request.txt: Base64 map and game names, then the percent and
+			// 0|1 for whether the override is active, tab-separated.
+			string[] parts = File.ReadAllText(path).Trim().Split('\t');
+			return parts.Length == 4 && int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int percent) && parts[3] is "0" or "1"
+				? new(Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])), Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])), percent, parts[3] == "1")
+				: null;
+		}
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
+		{
+			return null;
+		}
+	}
+
 	internal static LiveLootState Send(LootWorld world, int? percent)
 	{
 		LiveLootState? state = Read();

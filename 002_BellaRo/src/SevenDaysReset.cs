@@ -37,7 +37,10 @@ internal static class SevenDaysReset
         // Each source adds at most 1: resource stacks, each enabled modifier option, and the
         // inventory mod. For example, stacks plus two enabled options gives 3.
         int mods = (ResourceStacks.ReadState(Path.Combine(paths.ModsRoot, "BellaRoResourceStacks")).Enabled ? 1 : 0)
-            + SevenDaysModifiers.Options.Count(option => SevenDaysModifiers.ReadState(option.Id, paths.ModsRoot).Enabled)
+            // Speed also reads as enabled from the live flag file, which is counted with the flags
+            // below, so only an existing modifier folder counts here.
+            + SevenDaysModifiers.Options.Count(option => SevenDaysModifiers.ReadState(option.Id, paths.ModsRoot).Enabled
+                && Directory.Exists(Path.Combine(paths.ModsRoot, "BellaRoPlayer_" + option.Id)))
             + (InventoryModActive(paths) ? 1 : 0);
         IReadOnlyList<LootWorld> worlds = LootAbundance.FindWorlds(paths.SavesRoot);
         return new(mods,
