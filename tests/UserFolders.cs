@@ -16,6 +16,9 @@ static class UserFolders
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        // The folders are taken now, so no test that redirects them for a moment can move them.
+        foreach (var type in new[] { typeof(SevenDaysInventory), typeof(SevenDaysModifiers), typeof(ResourceStacks), typeof(TrialEffects) })
+            RuntimeHelpers.RunClassConstructor(type.TypeHandle);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
     }
 }
