@@ -79,12 +79,16 @@ static class DigboundRuntime
     internal static bool Running => Process.GetProcessesByName("DigboundGame-Win64-Shipping").Length > 0;
 
     internal static string Run(string action)
+        => Run(action, GameDiscovery.Find());
+
+    /// <summary>Runs the action in the Digbound install found among games.</summary>
+    internal static string Run(string action, IReadOnlyList<InstalledGame> games)
     {
         if (action is not ("clear" or "collect"))
             throw new ArgumentException("Unknown Digbound action.");
         if (!Running)
             throw new IOException("Load your Digbound save in the game before using this action.");
-        var game = GameDiscovery.Find().FirstOrDefault(x => x.AppId == 5130880);
+        var game = games.FirstOrDefault(x => x.AppId == 5130880);
         var mod = game == null ? null : Path.Combine(game.InstallPath, "DigboundGame", "Binaries", "Win64", "ue4ss", "Mods", "BellaRoDigbound", "Scripts", "main.lua");
         if (mod == null || !File.Exists(mod))
             throw new IOException("Prepare Digbound's in-game tools while the game is closed, then relaunch it.");

@@ -570,6 +570,16 @@ internal static partial class DigboundSave
         return MarkCollectibles(path);
     }
 
+    /// <summary>
+    /// The skulls-and-door-keys step of CollectAll: a save without a Missions block gets the player
+    /// template's one in front of Money. A save that already has one is left as it is.
+    /// </summary>
+    private static Slot MarkCollectibles(string path)
+    {
+        EnsureMissions(path);
+        return Read(path);
+    }
+
     private static void EnsureMissions(string path)
     {
         var original = File.ReadAllBytes(path);
