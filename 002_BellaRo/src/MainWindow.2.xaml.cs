@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.IO.Compression;
 using Velopack;
 using Velopack.Sources;
+using System.Globalization;
 
 namespace BellaRo;
 
@@ -227,7 +228,7 @@ public partial class MainWindow : Window
         AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
         // Per-panel state is reset every time this panel is built, so nothing from an earlier
         // build carries over.
-        selected = null;
+        alchemyWorld = null;
         busy = false;
         loading = false;
         rows = [];
@@ -339,5 +340,188 @@ public partial class MainWindow : Window
         return panel;
 
         Button Button(string label) => new Button { Content = label, FontSize = 11, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(4, 0, 0, 0) };
+    }
+
+    ComboBox worlds;
+    Button refresh;
+    TextBlock message;
+    AlchemyLore.World? alchemyWorld;
+    bool busy, loading, acknowledged;
+    List<Action<AlchemyLore.World?>> rows = [];
+    readonly Dictionary<int, TextBox> alchemyEntries = [];
+    TextBox search, amount;
+    ListBox catalogPicker;
+    AlchemyInventory.Item[] catalog = [];
+    ComboBox picker;
+    Button add, duplicate;
+    TextBlock status;
+    DispatcherTimer timer;
+
+    sealed record SaveSlot(string Id, string Label)
+    {
+        public override string ToString() => Label;
+    }
+
+    /// <summary>
+    /// Lists the Alchemy Factory saves, newest first, keeping the chosen one while it is still
+    /// there, then reads it.
+    /// </summary>
+    async Task LoadAlchemyWorldsAsync()
+    {
+        if (busy || loading) return;
+        string? previous = alchemyWorld?.Path ?? (worlds.SelectedItem as SaveSlot)?.Id;
+        loading = true;
+        try
+        {
+            string[] found = await Task.Run(() => AlchemyLore.Find());
+            worlds.Items.Clear();
+            foreach (string path in found) worlds.Items.Add(new SaveSlot(path, Path.GetFileNameWithoutExtension(path)));
+            worlds.SelectedItem = worlds.Items.OfType<SaveSlot>().FirstOrDefault(x => x.Id == previous) ?? worlds.Items.OfType<SaveSlot>().FirstOrDefault();
+            message.Text = found.Length == 0 ? "No Alchemy Factory saves found on this PC." : message.Text;
+        }
+        catch (Exception ex) when (IsSaveOrLaunchError(ex)) { message.Text = ex.Message; }
+        finally { loading = false; }
+        await SelectAlchemyWorldAsync((worlds.SelectedItem as SaveSlot)?.Id);
+    }
+
+    async Task SelectAlchemyWorldAsync(string? id)
+    {
+        // Selection changes raised while the list is rebuilt are ignored; the rebuild reads once.
+        if (busy || loading) return;
+        alchemyWorld = null;
+        busy = id != null;
+        DrawAlchemyRows();
+        if (id == null) return;
+        try
+        {
+            alchemyWorld = await Task.Run(() => AlchemyLore.Read(id));
+            message.Text = "Close Alchemy Factory before changing a value. Switching a value off restores it.";
+        }
+        catch (Exception ex) when (IsSaveOrLaunchError(ex)) { message.Text = ex.Message; }
+        finally { busy = false; DrawAlchemyRows(); }
+    }
+
+    void DrawAlchemyRows()
+    {
+        worlds.IsEnabled = refresh.IsEnabled = !busy;
+        foreach (var row in rows) row(alchemyWorld);
+    }
+
+    void UpdateAlchemyRow(int field, AlchemyLore.World? world, TextBlock current, TextBox value, Button apply, CheckBox toggle, TextBlock state)
+    {
+        alchemyEntries[field] = value;
+        var rule = AlchemyLore.Rules[field];
+        double saved = world?.Values[field] ?? -1;
+        var mark = world?.Override(rule.Key);
+        // A negative value means the field is not in this save. Currency fields can only be
+        // switched off, as AlchemyLore.Set accepts no value for them.
+        bool usable = world != null && !busy && saved >= 0;
+        current.Text = saved < 0 ? "—" : saved.ToString("#,0.##", CultureInfo.CurrentCulture);
+        value.IsEnabled = apply.IsEnabled = usable && field < 4;
+        toggle.IsEnabled = usable && (field < 4 || mark != null);
+        toggle.IsChecked = mark != null;
+        state.Text = mark == null ? "Off" : mark.Expected == saved ? "On" : "Changed in game";
+        apply.Visibility = mark != null ? Visibility.Visible : Visibility.Collapsed;
+        if (!value.IsKeyboardFocusWithin) value.Text = (mark?.Expected ?? rule.Suggested).ToString(CultureInfo.CurrentCulture);
+    }
+
+    async Task ApplyAlchemyEditAsync(int field, string text)
+    {
+        var rule = AlchemyLore.Rules[field];
+        if (!double.TryParse(text.Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out double value))
+        {
+            message.Text = "Enter a nonnegative number for " + rule.Label.ToLowerInvariant() + ".";
+            return;
+        }
+        // A value whose in-game effect is untested is written only after a second Apply.
+        if (rule.Label.EndsWith("(test)", StringComparison.Ordinal) && !acknowledged)
+        {
+            acknowledged = true;
+            message.Text = rule.Detail + " Select Apply again to write it.";
+            return;
+        }
+        await SetAlchemyValueAsync(field, value);
+    }
+
+    async Task ToggleAlchemyEditAsync(int field, bool on)
+    {
+        if (on) await ApplyAlchemyEditAsync(field, alchemyEntries[field].Text);
+        else await SetAlchemyValueAsync(field, null);
+        DrawAlchemyRows();
+    }
+
+    async Task SetAlchemyValueAsync(int field, double? value)
+    {
+        if (alchemyWorld is not { } world || busy) return;
+        busy = true;
+        DrawAlchemyRows();
+        try
+        {
+            alchemyWorld = await Task.Run(() => AlchemyLore.Set(world, field, value));
+            message.Text = AlchemyLore.Rules[field].Label + (value == null ? " restored." : " saved. It appears the next time the save loads.");
+        }
+        catch (Exception ex) when (IsSaveOrLaunchError(ex)) { message.Text = ex.Message; }
+        finally { busy = false; DrawAlchemyRows(); }
+    }
+
+    void RenderAlchemyCatalog()
+    {
+        string text = search.Text.Trim();
+        catalogPicker.ItemsSource = catalog.Where(item => item.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)).ToArray();
+    }
+
+    AlchemyInventory.Item? SelectedAlchemyCatalogItem() => catalogPicker.SelectedItem as AlchemyInventory.Item;
+
+    async Task LoadAlchemyInventoryAsync()
+    {
+        try
+        {
+            var state = await Task.Run(AlchemyInventory.Read);
+            catalog = state.Catalog;
+            RenderAlchemyCatalog();
+            picker.ItemsSource = state.Stacks;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            // Polling stops until the panel is shown again.
+            status.Text = ex.Message;
+            timer.Stop();
+        }
+    }
+
+    async Task AddAlchemyItemAsync()
+    {
+        if (busy || SelectedAlchemyCatalogItem() is not { } item) return;
+        if (!int.TryParse(amount.Text, NumberStyles.None, CultureInfo.CurrentCulture, out int quantity) || quantity < 1)
+        {
+            status.Text = "Enter a quantity from 1 to 9999.";
+            return;
+        }
+        await RunAlchemyInventoryAsync(() => AlchemyInventory.Add(item.Id, quantity));
+    }
+
+    async Task DuplicateAlchemyStackAsync()
+    {
+        if (busy || picker.SelectedItem is not AlchemyInventory.Stack stack) return;
+        await RunAlchemyInventoryAsync(() => AlchemyInventory.Duplicate(stack.Id));
+    }
+
+    async Task RunAlchemyInventoryAsync(Func<string> action)
+    {
+        busy = true;
+        try { status.Text = await Task.Run(action); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { status.Text = ex.Message; }
+        finally { busy = false; }
+        await LoadAlchemyInventoryAsync();
+    }
+
+    void PublishAlchemyInventory()
+    {
+        try
+        {
+            AlchemyInventory.Publish();
+            status.Text = "The game was asked to publish its inventory.";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { status.Text = ex.Message; }
     }
 }

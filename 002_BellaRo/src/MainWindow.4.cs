@@ -675,6 +675,47 @@ namespace BellaRo
                 await awb(toggle.IsChecked == true);
             }
         }
+        private FrameworkElement MooseMinersControls()
+        {
+            var page = new StackPanel();
+            var live = new fa
+            {
+                amount = new TextBox { Width = 60, Height = 26, MaxLength = 5, Text = "100", TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+                    Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White },
+                connect = CreateActionButton("Connect"),
+                normal = CreateActionButton("Normal"),
+                apply = CreateActionButton("Apply"),
+                feedback = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(7, 1, 3, 5) }
+            };
+            SetAccessibleName(live.amount, "Percentage, 0 to 100 in steps of 0.1");
+            System.Windows.Automation.AutomationProperties.SetLiveSetting(live.feedback, System.Windows.Automation.AutomationLiveSetting.Polite);
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            controls.Children.Add(live.connect);
+            controls.Children.Add(live.amount);
+            controls.Children.Add(live.apply);
+            controls.Children.Add(live.normal);
+            page.Children.Add(Row("\uE7B8", "Live percentage", "0–100% · sent to the running game · Normal returns the game's own value", controls));
+            page.Children.Add(live.feedback);
+            live.amount.TextChanged += live.awq;
+            live.connect.Click += live.OnConnect;
+            live.normal.Click += live.OnNormal;
+            live.apply.Click += live.OnApply;
+            live.awo();
+            return page;
+        }
+
+        private sealed partial class fa
+        {
+            internal async void OnConnect(object sender, RoutedEventArgs e) => await awp(MooseMiners.Connect, "Connected to Moose Miners.");
+
+            internal async void OnNormal(object sender, RoutedEventArgs e) => await awp(MooseMiners.Normal, "Moose Miners is back to its own value.");
+
+            internal async void OnApply(object sender, RoutedEventArgs e)
+            {
+                if (awn(out decimal percent)) await awp(() => MooseMiners.SetPercent(percent), $"Sent {percent}% to Moose Miners.");
+            }
+        }
+
         private sealed partial class fa
         {
             public TextBox amount = null!;

@@ -527,4 +527,98 @@ public partial class MainWindow
         internal async void atp(object sender, RoutedEventArgs e)
             => await atm.SaveAsync(key, toggle.IsChecked != true ? null : key == "Difficulty" ? atm.level.SelectedItem as string : "On");
     }
+
+    /// <summary>
+    /// No Asteroids Demo: a save folder the user chooses, its slots, one row per control with its
+    /// limit, "Max all", the backups with restore, and an edited export copy per control.
+    /// </summary>
+    private FrameworkElement NoAsteroidsControls()
+    {
+        var page = new StackPanel();
+        var choose = CreateActionButton("Choose save folder…");
+        var slots = new ComboBox { MinWidth = 220, MaxWidth = 320, MinHeight = 26, DisplayMemberPath = nameof(NoAsteroidsSave.Slot.Display) };
+        SetAccessibleName(slots, "No Asteroids save slot");
+        var refresh = CreateActionButton("Refresh");
+        var maxAll = CreateActionButton("Max all");
+        var picker = new WrapPanel { Margin = new Thickness(7, 4, 2, 5) };
+        picker.Children.Add(choose); picker.Children.Add(slots); picker.Children.Add(refresh); picker.Children.Add(maxAll);
+        page.Children.Add(picker);
+        var backups = new ComboBox { MinWidth = 220, MaxWidth = 320, MinHeight = 26, DisplayMemberPath = nameof(NoAsteroidsSave.Backup.Display) };
+        SetAccessibleName(backups, "No Asteroids backup");
+        var restore = CreateActionButton("Restore backup");
+        var backupRow = new WrapPanel { Margin = new Thickness(7, 0, 2, 5) };
+        backupRow.Children.Add(backups); backupRow.Children.Add(restore);
+        page.Children.Add(backupRow);
+        var message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(7, 1, 3, 5), Text = "Choose the game's save folder." };
+        System.Windows.Automation.AutomationProperties.SetLiveSetting(message, System.Windows.Automation.AutomationLiveSetting.Polite);
+        page.Children.Add(message);
+        string? folder = null;
+        bool busy = false;
+        NoAsteroidsSave.Slot? Slot() => slots.SelectedItem as NoAsteroidsSave.Slot;
+
+        // Every call runs off the UI thread; its answer or error becomes the message, then the
+        // slots and backups are listed again.
+        async Task RunAsync(Func<string> action)
+        {
+            if (busy || folder == null) return;
+            busy = true;
+            page.IsEnabled = false;
+            string? key = Slot()?.Key;
+            try
+            {
+                message.Text = await Task.Run(action);
+                var found = await Task.Run(() => NoAsteroidsSave.ListSlots(folder));
+                slots.ItemsSource = found;
+                slots.SelectedItem = found.FirstOrDefault(x => x.Key == key) ?? found.FirstOrDefault(x => x.Selected) ?? found.FirstOrDefault();
+                backups.ItemsSource = Slot() is { } slot ? await Task.Run(() => NoAsteroidsSave.Backups(slot.Key)) : null;
+            }
+            catch (Exception ex) when (IsSaveOrLaunchError(ex)) { message.Text = ex.Message; }
+            finally { busy = false; page.IsEnabled = true; }
+        }
+
+        foreach (var control in NoAsteroidsSave.Controls)
+        {
+            var value = new TextBox { Width = 70, Height = 26, MaxLength = 10, Text = control.Max.ToString(CultureInfo.CurrentCulture), TextAlignment = TextAlignment.Center,
+                VerticalContentAlignment = VerticalAlignment.Center, Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80") };
+            SetAccessibleName(value, control.Label);
+            var apply = CreateActionButton("Apply");
+            var export = CreateActionButton("Export copy…");
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            if (!control.Unlock) controls.Children.Add(value);
+            controls.Children.Add(apply); controls.Children.Add(export);
+            page.Children.Add(Row("\uE7B8", control.Label, control.Unlock ? "Unlock" : $"0–{control.Max:N0}", controls));
+            int Wanted() => control.Unlock ? 1 : int.TryParse(value.Text, NumberStyles.None, CultureInfo.CurrentCulture, out int number) ? number : -1;
+            // The wanted value is read on the UI thread, before the call moves off it.
+            apply.Click += async (_, _) => { if (Slot() is { } slot && Wanted() is var wanted) await RunAsync(() => "Saved. A backup was kept at " + NoAsteroidsSave.Apply(folder!, slot.Key, control.Id, wanted)); };
+            export.Click += async (_, _) =>
+            {
+                var target = new OpenFolderDialog { Title = "Choose a folder for the edited copy" };
+                if (Slot() is not { } slot || target.ShowDialog(this) != true) return;
+                int wanted = Wanted();
+                await RunAsync(() => "Edited copy saved in " + NoAsteroidsSave.Export(NoAsteroidsSave.Read(folder!, slot.Key), target.FolderName, control, wanted));
+            };
+        }
+
+        choose.Click += async (_, _) =>
+        {
+            var dialog = new OpenFolderDialog { Title = "Choose the No Asteroids Demo save folder" };
+            if (dialog.ShowDialog(this) != true) return;
+            folder = dialog.FolderName;
+            await RunAsync(() => "Close the game before changing a save. Each change keeps a backup.");
+        };
+        refresh.Click += async (_, _) => { string text = message.Text; await RunAsync(() => text); };
+        slots.SelectionChanged += async (_, _) =>
+        {
+            if (busy || Slot() is not { } slot) return;
+            try { backups.ItemsSource = await Task.Run(() => NoAsteroidsSave.Backups(slot.Key)); }
+            catch (Exception ex) when (IsSaveOrLaunchError(ex)) { message.Text = ex.Message; }
+        };
+        maxAll.Click += async (_, _) => { if (Slot() is { } slot) await RunAsync(() => "Every control is at its maximum. A backup was kept at " + NoAsteroidsSave.Apply(folder!, slot.Key, "max-all", 0)); };
+        restore.Click += async (_, _) =>
+        {
+            if (Slot() is { } slot && backups.SelectedItem is NoAsteroidsSave.Backup backup)
+                await RunAsync(() => "Backup restored. The replaced save was kept at " + NoAsteroidsSave.Restore(folder!, slot.Key, backup.Folder));
+        };
+        return page;
+    }
 }
