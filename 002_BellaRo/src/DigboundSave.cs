@@ -390,7 +390,7 @@ internal static partial class DigboundSave
     /// <summary>
     /// Capacity is 10000 when DigboundRuntime.Expanded is set, otherwise 60.
     /// </summary>
-    private static int InventoryCapacity(byte[] bytes) => DigboundRuntime.Expanded ? 10000 : 60;
+    internal static int InventoryCapacity(byte[] bytes) => DigboundRuntime.Expanded ? 10000 : 60;
 
     private const string ExeName = "DigboundGame-Win64-Shipping";
     private const int MaxLampCount = 100000;

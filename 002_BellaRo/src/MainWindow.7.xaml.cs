@@ -13,6 +13,27 @@ public partial class MainWindow : Window
 {
     private sealed partial class ArkApplyScope
     {
+        public string path;
+        public ArkSettings.Rate rate;
+        public TextBox edit;
+        public TextBlock feedback;
+        public ArkSettings.State state = new(false, 1);
+
+        /// <summary>Writes the rate on or off with the box's multiplier, as ArkControls' Apply does.</summary>
+        internal async Task ApplyAsync(bool enabled)
+        {
+            try
+            {
+                var value = ArkSettings.Parse(edit.Text);
+                state = await Task.Run(() => ArkSettings.Set(path, rate, enabled, value));
+                feedback.Text = $"{rate.Label} {(state.Enabled ? $"is set to {state.Value}." : "uses the game's value.")}";
+            }
+            catch (Exception ex) when (StackFileError(ex))
+            {
+                feedback.Text = ex.Message;
+            }
+        }
+
         internal async void OnApplyClick(object sender, RoutedEventArgs e)
         {
             await ApplyAsync(true);
@@ -415,6 +436,40 @@ public partial class MainWindow : Window
         {
             // Selection changes are ignored while work runs or while loading is set.
             if (!busy && !loading) await LoadSlotAsync();
+        }
+
+        /// <summary>
+        /// Lists the local saves, keeps the chosen one selected by path and then loads it, as the
+        /// Satisfactory section's refresh does.
+        /// </summary>
+        internal async Task RefreshWorldsAsync()
+        {
+            if (busy) return;
+            var prior = (worlds.SelectedItem as ComboBoxItem)?.Tag as string;
+            // loading stops OnWorldChanged from reading each selection while the list is rebuilt.
+            loading = busy = true;
+            slot = null;
+            Draw(true);
+            try
+            {
+                var found = await Task.Run(DigboundSave.Find);
+                worlds.Items.Clear();
+                foreach (var file in found)
+                    worlds.Items.Add(new ComboBoxItem { Content = Path.GetFileNameWithoutExtension(file), Tag = file, ToolTip = file });
+                worlds.SelectedItem = worlds.Items.OfType<ComboBoxItem>().FirstOrDefault(x => string.Equals(x.Tag as string, prior, StringComparison.OrdinalIgnoreCase));
+                if (found.Length == 1) worlds.SelectedIndex = 0;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                feedback.Text = error.Message;
+                return;
+            }
+            finally
+            {
+                loading = busy = false;
+                Draw(true);
+            }
+            await LoadSlotAsync();
         }
 
         internal async void OnRefreshClick(object sender, RoutedEventArgs e)

@@ -16,6 +16,11 @@ public partial class MainWindow : Window
 {
     private sealed partial class DigboundAction
     {
+        public SaveEditor aqf;
+        public string title;
+        public string action;
+        public Button button;
+
         internal async void Run_Click(object sender, RoutedEventArgs e)
         {
             if (aqf.busy)
@@ -25,7 +30,7 @@ public partial class MainWindow : Window
             // Set before Redraw so the action buttons are disabled for the whole run. A second
             // click is ignored by the check above.
             aqf.busy = true;
-            aqf.Redraw(false);
+            aqf.Draw(false);
             aqf.feedback.Text = title + " is running in Digbound. The saves were backed up first.";
             try
             {
@@ -40,7 +45,7 @@ public partial class MainWindow : Window
             finally
             {
                 aqf.busy = false;
-                aqf.Redraw(true);
+                aqf.Draw(true);
             }
         }
 

@@ -325,6 +325,8 @@ public partial class MainWindow
         panel.Children.Add(new TextBlock { Text = "Digbound save controls. Close the game before applying. Each edit creates a verified backup; changes appear next launch. Upgrade levels are 0–5.", Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 4, 4, 8) });
         var worlds = new ComboBox { Width = 220, Height = 28, Foreground = Foreground, Template = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(LootPickerTemplate) };
         SetAccessibleName(worlds, "Digbound save slot");
+        // Each item is a DigboundSave.Slot, shown by its file path.
+        worlds.DisplayMemberPath = nameof(DigboundSave.Slot.Path);
         var refresh = new Button { Content = "Refresh saves", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
         var selector = new WrapPanel { Margin = new Thickness(6, 3, 0, 5) };
         selector.Children.Add(worlds);
@@ -372,7 +374,7 @@ public partial class MainWindow
                 // The border is highlighted and Apply enabled only when a parsed value differs
                 // from the saved one. For example, saved 3 and typed 5 enables Apply, while typing
                 // 3 again disables it. Text that does not parse leaves both unchanged.
-                if (!loading && slot != null && slot.Values.TryGetValue(field.Key, out int saved) && int.TryParse(input.Text, out int desired))
+                if (!loading && slot != null && slot.Values.TryGetValue(field.Key, out double saved) && int.TryParse(input.Text, out int desired))
                 {
                     input.BorderBrush = Paint(desired != saved ? "#87AFFF" : "#686B80");
                     apply.IsEnabled = !busy && desired != saved;
@@ -384,14 +386,14 @@ public partial class MainWindow
                 {
                     // slot! holds because the input is enabled only while a slot is selected. Run
                     // replaces slot with the returned save.
-                    await Run(() => DigboundSave.Set(slot!, field.Key, amount));
+                    await Run(() => DigboundSave.Set(slot!.Path, field.Key, amount));
                 }
             };
             drawRows.Add(active =>
             {
                 bool has = slot != null;
                 input.IsEnabled = active && has;
-                current.Text = has && slot!.Values.TryGetValue(field.Key, out int value) ? value.ToString() : "—";
+                current.Text = has && slot!.Values.TryGetValue(field.Key, out double value) ? value.ToString() : "—";
                 // Setting the text raises TextChanged. The loading flag skips the comparison, and
                 // the border and Apply are reset explicitly below.
                 loading = true;
@@ -446,7 +448,7 @@ public partial class MainWindow
         {
             if (itemPicker.SelectedItem is KeyValuePair<string, int> pair && int.TryParse(itemValue.Text, out int amount))
             {
-                await Run(() => DigboundSave.SetItem(slot!, pair.Key, amount));
+                await Run(() => DigboundSave.SetItem(slot!.Path, pair.Key, amount));
             }
         };
         drawRows.Add(active =>
@@ -458,10 +460,10 @@ public partial class MainWindow
             if (has)
             {
                 // Lists only items this save records, in InventoryItems order.
-                foreach (var item in DigboundSave.InventoryItems) if (slot!.Items.TryGetValue(item.Key, out int count)) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, count));
+                foreach (var item in slot!.Items) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, (int)item.Value));
                 // If the save records none, every known item is offered at 0, so the picker is
                 // never empty for a selected save.
-                if (itemPicker.Items.Count == 0) foreach (var item in DigboundSave.InventoryItems) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, 0));
+                if (itemPicker.Items.Count == 0) foreach (var item in slot!.Items) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, 0));
                 if (itemPicker.Items.Count > 0) itemPicker.SelectedIndex = 0;
             }
             itemCurrent.Text = itemPicker.SelectedItem is KeyValuePair<string, int> pair ? pair.Value.ToString() : "—";
@@ -473,7 +475,7 @@ public partial class MainWindow
         var addGems = new Button { Content = "Add gem set", FontSize = 11, Margin = new Thickness(6, 0, 0, 0) };
         SetAccessibleName(addGems, "Add one each of emerald, ruby, and diamond");
         panel.Children.Add(Row("\uE7B8", "Gem set", "Add one each of emerald, ruby, and diamond to saved inventory, including gems not found yet. Uses three inventory spaces. These are mining materials, not the three door keys.", addGems));
-        addGems.Click += (_, _) => _ = Run(() => DigboundSave.AddGemSet(slot!));
+        addGems.Click += (_, _) => _ = Run(() => DigboundSave.AddGemSet(slot!.Path));
         drawRows.Add(active =>
         {
             // The gem set needs at least 3 from CanonicalInventorySpace: one space each for
@@ -482,15 +484,15 @@ public partial class MainWindow
             addGems.IsEnabled = active && has;
             addGems.ToolTip = slot == null ? "Select a Digbound save." : CanonicalInventorySpace(slot) < 3 ? "Digbound's canonical inventory does not have room for three gem materials." : null;
         });
-        RecordAction("Expand inventory", "Increase the game's live carrying limit. Close Digbound to prepare the mod, then launch it from BellaRo. The processor may have a separate limit.", path => DigboundSave.Expand(path));
+        RecordAction("Expand inventory", "Increase the game's live carrying limit. Close Digbound to prepare the mod, then launch it from BellaRo. The processor may have a separate limit.", path => new SaveEditor { game = game }.PrepareInGameTools(path));
         var tools = new Button { Content = "Prepare in-game tools", FontSize = 11, Margin = new Thickness(6, 0, 0, 0) };
         panel.Children.Add(Row("\uE7B8", "In-game tools", "Close Digbound and prepare once. Then load your save in the game before clearing or collecting.", tools));
         tools.Click += async (_, _) =>
         {
             feedback.Text = "Preparing game tools…";
-            // A false result is turned into an exception so the shared catch shows it. The finally
+            // Install and Enable throw on failure, and the shared catch shows it. The finally
             // block reloads the saves either way.
-            try { await Task.Run(() => { if (!DigboundGame.PrepareTools()) throw new InvalidOperationException("Could not prepare Digbound in-game tools."); }); feedback.Foreground = Muted; feedback.Text = "Digbound in-game tools are prepared. Load your save in the game before clearing or collecting."; }
+            try { await Task.Run(() => { DigboundRuntime.Install(game.Folder); DigboundRuntime.Enable(); }); feedback.Foreground = Muted; feedback.Text = "Digbound in-game tools are prepared. Load your save in the game before clearing or collecting."; }
             catch (Exception ex) when (StackFileError(ex)) { feedback.Foreground = Brushes.Orange; feedback.Text = ex.Message; }
             finally { UpdateWorlds(); }
         };
@@ -529,12 +531,12 @@ public partial class MainWindow
                 try
                 {
                     // Game commands need Digbound running, the opposite of the save edits in Run.
-                    if (!DigboundGame.IsRunning()) throw new InvalidOperationException("Load your save in Digbound first.");
-                    await Task.Run(() => DigboundGame.Send(command));
+                    if (!DigboundRuntime.Running) throw new InvalidOperationException("Load your save in Digbound first.");
+                    await Task.Run(() => DigboundRuntime.Run(command));
                     feedback.Foreground = Muted;
                     feedback.Text = label + " was sent to the game.";
                 }
-                catch (Exception ex) when (StackFileError(ex))
+                catch (Exception ex) when (StackFileError(ex) || ex is TimeoutException)
                 {
                     feedback.Foreground = Brushes.Orange;
                     feedback.Text = ex.Message;
@@ -560,7 +562,7 @@ public partial class MainWindow
             {
                 // Checked before the write starts, so the save is never edited while the game is
                 // running.
-                if (DigboundGame.IsRunning()) throw new InvalidOperationException("Close Digbound before editing its save.");
+                if (DigboundRuntime.Running) throw new InvalidOperationException("Close Digbound before editing its save.");
                 // The returned save replaces slot, so every row redraws with the written values.
                 slot = await Task.Run(action);
                 feedback.Foreground = Muted;
@@ -580,13 +582,13 @@ public partial class MainWindow
             try
             {
                 // The Id is remembered so the same save stays selected after the list is rebuilt.
-                var selectedId = (worlds.SelectedItem as DigboundSave.Slot)?.Id;
+                var selectedId = (worlds.SelectedItem as DigboundSave.Slot)?.Path;
                 var previous = worlds.Template;
                 worlds.Template = null;
                 // Clear and the new SelectedIndex both raise SelectionChanged, which updates slot
                 // and redraws.
                 worlds.Items.Clear();
-                foreach (var world in DigboundSave.GetSlots()) worlds.Items.Add(world);
+                foreach (var world in DigboundSave.Find()) worlds.Items.Add(DigboundSave.Read(world));
                 worlds.Template = previous;
                 SetCollectionSize(worlds, worlds.Items.Count);
                 SetAccessibleName(worlds, "Digbound save slot");
@@ -594,7 +596,7 @@ public partial class MainWindow
                 {
                     // Reselects the save whose Id matches. For example, if that save is now third,
                     // index 2 is chosen. If it is gone, the first save is used.
-                    worlds.SelectedIndex = worlds.Items.Cast<DigboundSave.Slot>().Select((world, index) => new { world, index }).FirstOrDefault(item => item.world.Id == selectedId)?.index ?? 0;
+                    worlds.SelectedIndex = worlds.Items.Cast<DigboundSave.Slot>().Select((world, index) => new { world, index }).FirstOrDefault(item => item.world.Path == selectedId)?.index ?? 0;
                     // Assigned directly as well, so slot matches the selection even if no
                     // SelectionChanged fires.
                     slot = worlds.SelectedItem as DigboundSave.Slot;
@@ -618,4 +620,11 @@ public partial class MainWindow
             }
         }
     }
+
+    /// <summary>
+    /// Free spaces in the slot's saved inventory: DigboundSave's capacity (which reads nothing from
+    /// the save's bytes) less the amounts already held.
+    /// </summary>
+    private static double CanonicalInventorySpace(DigboundSave.Slot slot)
+        => DigboundSave.InventoryCapacity([]) - slot.Items.Values.Sum();
 }
