@@ -40,7 +40,7 @@ public partial class SaveModel {
         byte[] inventoryId = Slice(Bytes, r03["storage"][0], 8);
         var inventories = Records("cc796d98eafe").Where(r=>Same(Slice(Bytes,r.Start-36,8),inventoryId)).ToList();
         if(inventories.Count!=1) throw new Exception("Character inventory could not be uniquely identified.");
-        Inventory=inventories[0]; ParseInventory(); FindResearch(); FindCurrencies(); FindWarehouse(); FindCisterns(); FindQuests(); FindExploration(); FindBases(); FindFarms(); FindShips(); FindUpdateFeatures(); FindCharacterInfo(); FindRemoteExtraction();
+        Inventory=inventories[0]; ParseInventory(); FindResearch(); FindCurrencies(); FindWarehouse(); FindCisterns(); FindQuests(); FindExploration(); FindBases(); FindFarms(); FindShips(); FindUpdateFeatures(); FindCharacterInfo(); FindContracts(); FindRemoteExtraction();
     }
     void ParseInventory() {
         int n = Inventory.Start+1; InventoryCountOffset=n; int count=ReadInt(Bytes,ref n);

@@ -61,7 +61,7 @@ public void FindExploration()
    // These caps keep each mask within a 32-bit int. There are at most 8 planet slots of 4 POI bits
    // each, and at most 31 route bits, since 1<<32 would wrap to 1 in C#.
    if(w.Planets.Count>8||w.Nears.Count>31)throw new Exception("World exceeds supported discovery bit layout");
-   foreach(var id in w.Planets)if(!WorldPlanets.ContainsKey(id)||WorldPlanets[id].Owner!=w.Id||WorldPlanets[id].POICount>5)throw new Exception("Planet relationship or POI layout is unsupported");
+   foreach(var id in w.Planets)if(!WorldPlanets.ContainsKey(id)||WorldPlanets[id].Owner!=w.Id||WorldPlanets[id].POICount>4)throw new Exception("Planet relationship or POI layout is unsupported");
   }
   // Every planet must be listed by some system, otherwise the counts differ.
   if(WorldSystems.Sum(x=>x.Planets.Count)!=WorldPlanets.Count)throw new Exception("World contains unlinked planets");
@@ -220,7 +220,7 @@ void FindFarms()
  {
   var serial=new JavaScriptSerializer();
   var folder=AppDomain.CurrentDomain.BaseDirectory;
-  var catalog=serial.Deserialize<List<FarmPlant>>(CosmicSpacecraftCatalog.Read(System.IO.Path.Combine(folder,"farm-plants.json"))).ToDictionary(x=>x.Guid,x=>x);
+  var catalog=serial.Deserialize<List<FarmPlant>>(CosmicSpacecraftCatalog.Read(System.IO.Path.Combine(folder,"farm-plants.json"))).ToDictionary(x=>Convert.ToBase64String(GuidBytes(x.Guid)),x=>x);
   var acct=ReferenceRecord("475a1c7f4bd0",Progress.Owner);
   var acctR=AccountRanges(acct,"475a1c7f4bd0","selfCorpo");
   // "joined" is null when there is no corporation, so only the personal base is scanned.

@@ -69,8 +69,7 @@ public partial class SaveModel
             output=before.ApplyBytePatches(output,patches);
             File.WriteAllBytes(temp,output);
             SaveModel cleared=new SaveModel(temp,Items);
-            var amounts=totals.Keys.Where(id=>cleared.Quantities.ContainsKey(id)).ToDictionary(id=>id,id=>totals[id]);
-            output=cleared.Build(new Dictionary<string,decimal>(),amounts,totals,false);
+            output=cleared.Build(new Dictionary<string,decimal>(),new Dictionary<string,int>(),totals,false);
             File.WriteAllBytes(temp,output);
             SaveModel check=new SaveModel(temp,Items);
             // Reloads the patched bytes and checks three things: no selected plot is still ready,

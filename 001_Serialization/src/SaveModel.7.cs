@@ -93,7 +93,7 @@ public partial class SaveModel {
     try{
       System.IO.File.WriteAllBytes(tempPath,output);var model=new SaveModel(tempPath,Items);
       List<Mission> plan=model.MissionPlan(selected);if(plan.Count==0)return output;
-      var values=model.Fields.ToDictionary(x=>x.Name,x=>(decimal)x.Value);
+      var values=model.Fields.ToDictionary(x=>x.Name,x=>x.Credit?x.Value/100m:x.Value);
       values["Personal credits"]+=plan.Sum(x=>x.Credits);
       // Levels rise while XP meets 50*(level+1)^2 and the cap is not reached. For example, level 2
       // needs 450 XP to reach 3, and level 3 needs 800 to reach 4.
@@ -160,6 +160,20 @@ public partial class SaveModel {
       patches.Add(new Patch{Offset=model.Corporation.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(model.Corporation.Length+delta)});
       return model.PatchBytes(patches);
     }finally{System.IO.File.Delete(tempPath);}
+  }
+  /// <summary>
+  /// Lists the joined corporation's contracts with their catalog definitions and the delivered and
+  /// subscribed item lists PrepareContracts rewrites.
+  /// </summary>
+  void FindContracts(){
+    if(Corporation==null)return;
+    int[] range=BaseRanges(baseRecords.Single(x=>x.Start==Corporation.Start),"contracts")["contracts"];int p=range[0],count=ReadInt(Bytes,ref p);
+    for(int i=0;i<count-1;i++){var c=new ActiveContract{Start=p};if(Bytes[p++]!=1)throw new Exception("Unsupported contract");
+      foreach(var f in Schema.structs["st.Contract"].fields){int s=p;SkipBase(f.type,ref p);
+        if(f.name=="guid")c.Definition=Quests.Contracts.Single(x=>Same(GuidBytes(x.guid),Slice(Bytes,s,8)));
+        if(f.name=="delivered"){c.DeliveredStart=s;c.DeliveredEnd=p;}
+        if(f.name=="deliveries"){c.DeliveriesStart=s;c.DeliveriesEnd=p;}}
+      c.End=p;c.Id=c.Definition.id;ActiveContracts.Add(c);}
   }
   private int RemoteInt(int[] range){int offset=range[0];int value=ReadInt(Bytes,ref offset);if(offset!=range[1])throw new Exception("Invalid pod integer field.");return value;}
   /// <summary>

@@ -124,7 +124,7 @@ public partial class SaveModel
                 var patches = new List<Patch>();
                 int removedCount;
                 var removed = temp.PlanShipDeletion(root, patches, out removedCount);
-                foreach (var rec in temp.baseRecords.Where(r => removed.Contains(r.Id) && r.Length > 12))
+                foreach (var rec in temp.baseRecords.Where(r => removed.Contains(r.Id)))
                     patches.Add(new Patch { Offset = rec.Header, Width = rec.End - rec.Header, Bytes = new byte[0] });
                 // The record count at offset 4 drops by the number of removed records.
                 patches.Add(new Patch { Offset = 4, Width = 4, Bytes = BitConverter.GetBytes(temp.baseRecords.Count - removedCount) });

@@ -1,0 +1,141 @@
+using static SpaceCraft.Tests.SpaceCraftSaves;
+
+namespace SpaceCraft.Tests;
+
+public class SpaceCraftLibraryTests
+{
+    static SaveModel Open(byte[] save) => new(save, Items, "");
+
+    static long Value(SaveModel m, string field) => m.Fields.Single(f => f.Name == field).Value;
+
+    /// <summary>An st.Attribute entry: present, name, level, XP.</summary>
+    static byte[] Attribute(string name, int level, int xp) => [1, .. Str(name), .. SaveModel.IntBytes(level), .. SaveModel.IntBytes(xp)];
+
+    [Fact]
+    public void Inspect_ReadsFieldsResearchStacksAndAccount()
+    {
+        var records = SoloRecords(7, 250, progress: new()
+        {
+            ["attributes"] = List(Attribute("Exploration", 2, 210), Attribute("Technology", 0, 0), Attribute("Science", 1, 60), Attribute("Social", 0, 5)),
+            ["knownItems"] = [2, .. Key("Iron"), 2],
+        });
+        records[4] = InventoryRecord(Stack("Water", 12));
+        var m = Open(Container(records));
+        Assert.Equal((2, 60, 7, 250), (Value(m, "Exploration level"), Value(m, "Science XP"), Value(m, "NXT"), Value(m, "Personal credits")));
+        Assert.Equal((2, 12), (m.Research["Iron"], m.Quantities["Water"]));
+        Assert.Equal((1, 0), (m.PersonalInfo.Members, m.ContractorRank));
+        Assert.Null(m.CorporateInfo);
+        Assert.Equal(200, SaveModel.XPAtLevel(2));
+    }
+
+    [Fact]
+    public void Edit_BuildSyncsPermitsResearchAndRank()
+    {
+        var m = Open(Solo(7, 250, progress: new() { ["permits"] = List(Key("PermitC")) }));
+        // Exploration 2 grants its two level permits, Iron at stage 1 its research permit.
+        byte[] raised = m.Build(new() { ["Exploration level"] = 2, ["Exploration XP"] = 200 }, new() { ["Iron"] = 1 }, new() { ["Water"] = 5 }, true);
+        var after = Open(m.SyncContractorRank(raised));
+        Assert.Equal((2, 200, 2), (Value(after, "Exploration level"), Value(after, "Exploration XP"), after.ContractorRank));
+        Assert.Equal((1, 5), (after.Research["Iron"], after.Quantities["Water"]));
+        Assert.Equal(new[] { "PermitC", "LvExplo1", "LvExplo2", "ResIron" }.Select(Permit).Order(), after.ReadProgressionPermitKeys().Order());
+        // Back to 1: LvExplo2 goes, and the tree drops PermitC, which requires it.
+        var lowered = Open(after.Build(new() { ["Exploration level"] = 1 }, new(), new(), true));
+        Assert.Equal(new[] { "LvExplo1", "ResIron" }.Select(Permit).Order(), lowered.ReadProgressionPermitKeys().Order());
+    }
+
+    [Fact]
+    public void PlannerList_ImportStagesAdditionsForBuild()
+    {
+        var records = SoloRecords(0, 0);
+        records[4] = InventoryRecord(Stack("Water", 3));
+        var m = Open(Container(records));
+        var incoming = PlannerList.Parse("# CaptainsToolkit Item List v1\r\nWater\t4\tx\r\nIron\t2\tx\r\nWater\t1\tx\n", Items);
+        var staged = PlannerList.Merge(m.Quantities, new() { ["Iron"] = 1 }, incoming);
+        Assert.Equal(new Dictionary<string, int> { ["Iron"] = 3, ["Water"] = 5 }, staged);
+        var after = Open(m.Build(new(), new(), staged));
+        Assert.Equal((8, 3), (after.Quantities["Water"], after.Quantities["Iron"]));
+        Assert.Throws<Exception>(() => PlannerList.Parse("Water\t1\tx", Items));
+        Assert.Throws<Exception>(() => PlannerList.Parse("# CaptainsToolkit Item List v1\nBlueprint\t1\tx", Items));
+    }
+
+    [Fact]
+    public void Blueprints_AddedOnceThenCounted()
+    {
+        var catalog = new List<Blueprint> { new() { Id = "BP_Drill", Key = Key("BpDrill") } };
+        var m = Open(Solo(0, 0));
+        byte[] once = m.AddBlueprints(m.Bytes, catalog, new() { ["BP_Drill"] = 2 });
+        var after = Open(m.AddBlueprints(once, catalog, new() { ["BP_Drill"] = 3 }));
+        Assert.Equal(5, after.BlueprintQuantities[Permit("BpDrill")]);
+    }
+
+    [Fact]
+    public void UpdatePermits_GrantedOnce()
+    {
+        var m = Open(Solo(0, 0, progress: new() { ["permits"] = List(Key("UpdKey1")) }));
+        var after = Open(m.GrantUpdatePermits(m.Bytes, ["Update1", "Update1"]));
+        Assert.Equal([Permit("UpdKey1"), Permit("UpdKey2")], after.ReadProgressionPermitKeys());
+    }
+
+    [Fact]
+    public void ResearchTree_CascadeAndSetChanges()
+    {
+        var catalog = SaveModel.TreeCatalog();
+        var m = Open(Solo(0, 0));
+        var enabled = SaveModel.Cascade(catalog.Single(p => p.Id == "PDock"), true, m.TreeKeys(false), catalog);
+        Assert.Equal(new[] { Permit("PermitA"), Permit("PermitB") }.Order(), enabled.Order());
+        Assert.Empty(SaveModel.Cascade(catalog.Single(p => p.Id == "PHangar"), false, enabled, catalog));
+        // A permit without its prerequisite is refused; with it, both are written.
+        Assert.Throws<Exception>(() => m.SetTreeChanges(m.Bytes, new() { ["PDock"] = true }));
+        var after = Open(m.SetTreeChanges(m.Bytes, new() { ["PHangar"] = true, ["PDock"] = true }));
+        Assert.Equal(enabled.Order(), after.TreeKeys(false).Order());
+        Assert.Empty(after.TreeKeys(true));
+    }
+
+    [Fact]
+    public void Missions_PlanRestoreAndReset()
+    {
+        var m = Open(Solo(10, 1000));
+        Assert.Equal(["M1", "M2"], m.MissionPlan(["M2"]).Select(x => x.Id));
+        Assert.StartsWith("2 missions (including prerequisites), +150 credits, +60 XP, +6 NXT.", m.MissionPreview(["M2"]));
+        var restored = Open(m.RestoreMissions(m.Bytes, ["M2"]));
+        // 10.00 credits and a 150 reward give 160.00.
+        Assert.Equal((16000, 16, 1, 60, 10), (Value(restored, "Personal credits"), Value(restored, "NXT"), Value(restored, "Science level"), Value(restored, "Science XP"), restored.Quantities["Water"]));
+        Assert.True(restored.CompletedMissions.SetEquals([Permit("Mission1"), Permit("Mission2")]));
+        Assert.Equal([Permit("PermitA")], restored.ReadProgressionPermitKeys());
+        var reset = Open(restored.ResetMissions(restored.Bytes, ["M1"]));
+        Assert.Equal([Permit("Mission2")], reset.CompletedMissions);
+    }
+
+    [Fact]
+    public void Storage_FillWarehousesAndCisterns()
+    {
+        byte[] tag = Id(120), cistern = Id(122);
+        var records = SoloRecords(0, 0);
+        records.AddRange(Base(100, "Depot", Id(99), [1], tag, cistern));
+        // The warehouse: a stock tag listed by the base, and its solid storage owned by the tag.
+        records.Add(Record(tag, "f56170ded468", Id(100), Convert.FromHexString("0a244b28a6549a07")));
+        records.Add(Record(Id(121), "67c907234255", tag, [3], Str("SolidStorage"), List(Stack("Iron", 10))));
+        records.Add(Cistern(cistern, Id(100), "Water", 100));
+        var m = Open(Container(records));
+        var w = Assert.Single(m.Warehouses);
+        var c = Assert.Single(m.Cisterns);
+        Assert.Equal(("Depot", 30.0, Convert.ToBase64String(Id(100))), (w.BaseName, w.Used, m.StorageBaseId(c.Id)));
+        // Null keeps the current item: 2000 / 3 gives 666 Iron; the cistern fills to 4000 Water.
+        var after = Open(m.FillCisterns(m.FillWarehouses(m.Bytes, new() { [w.Id] = null! }), new() { [c.Id] = null! }));
+        Assert.Equal((666, 4000), (after.Warehouses[0].Stacks[0].Value, after.Cisterns[0].Quantity));
+    }
+
+    [Fact]
+    public void BuildingLabels_SetAndReadBack()
+    {
+        var records = SoloRecords(0, 0);
+        records.AddRange(Base(100, "Depot", Id(99), [1], Id(122)));
+        records.Add(Cistern(Id(122), Id(100), "Water", 100));
+        var m = Open(Container(records));
+        var label = Assert.Single(m.BuildingLabels);
+        Assert.Equal(("Cistern", "Depot", ""), (label.Name, label.BaseName, label.Label));
+        var after = Open(m.SetBuildingLabels(m.Bytes, new() { [label.Id] = "Main tank" }));
+        Assert.Equal(("Main tank", 100), (after.BuildingLabels[0].Label, after.Cisterns[0].Quantity));
+        Assert.Throws<Exception>(() => m.SetBuildingLabels(m.Bytes, new() { [label.Id] = new string('x', 81) }));
+    }
+}
