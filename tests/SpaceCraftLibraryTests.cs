@@ -138,4 +138,77 @@ public class SpaceCraftLibraryTests
         Assert.Equal(("Main tank", 100), (after.BuildingLabels[0].Label, after.Cisterns[0].Quantity));
         Assert.Throws<Exception>(() => m.SetBuildingLabels(m.Bytes, new() { [label.Id] = new string('x', 81) }));
     }
+
+    [Fact]
+    public void Bases_ListAndDeleteKeepingContents()
+    {
+        var records = SoloRecords(0, 0);
+        records[3] = Corp(Corporation, 0, [], [Id(100)]);
+        records.AddRange(World(0));
+        records.AddRange(Base(100, "Outpost", PlanetId, [1], Id(122)));
+        records.Add(Cistern(Id(122), Id(100), "Water", 100));
+        byte[] save = Container(records);
+        var m = Open(save);
+        var b = Assert.Single(m.Bases);
+        Assert.Equal(("Outpost", "Sol / Planet 1", 1, null, 4, 1, 100L), (b.Name, b.Location, b.Buildings, b.DeleteError, b.Records, b.Stacks, b.Units));
+        // The root, its routes, shared data and cistern go; the tank's water moves to the inventory.
+        var after = Open(m.DeleteBase(save, b.Id, true));
+        Assert.Empty(after.Bases);
+        Assert.Empty(after.PersonalInfo.Bases);
+        Assert.Equal(100, after.Quantities["Water"]);
+    }
+
+    [Fact]
+    public void Exploration_RevealsPlanetsResourcesPoisAndSectors()
+    {
+        var records = SoloRecords(0, 0);
+        records.AddRange(World(2));
+        var m = Open(Container(records));
+        Assert.StartsWith("1 systems / 1 planets and asteroid fields / 0 with generated", m.ExplorationSummary());
+        var after = Open(m.RevealExploration(m.Bytes, new ExplorationOptions { Planets = true, ResourceTypes = true, PlanetResources = true, POIs = true, Routes = true }));
+        var state = after.ExplorationStates[Convert.ToBase64String(SystemId)];
+        Assert.Equal((1, 3, 0), ((int)state["planetExploredBits"], (int)state["poisDiscoveredBits"], (int)state["travelPathBits"]));
+        byte[] Field(string name) => after.Bytes[after.ProgressRanges[name][0]..after.ProgressRanges[name][1]];
+        Assert.Equal([2, .. Key("Iron"), 0], Field("knownResources"));
+        Assert.Equal([2, .. Key("Sector1"), 0], Field("knownSectors"));
+        // A planet has a 4-bit POI slot, so a fifth POI is refused.
+        records[^2] = World(5)[2];
+        Assert.Equal("Planet relationship or POI layout is unsupported", Open(Container(records)).ExplorationError);
+    }
+
+    [Fact]
+    public void Ships_DeleteAnInactiveShip()
+    {
+        byte[] first = Id(130), second = Id(131);
+        var records = SoloRecords(0, 0);
+        // The account's currentShip is the first ship, its lastShip the second.
+        records[1] = Record(Character, "475a1c7f4bd0", Character, [0], Name, Inventory, Corporation, [0], [1], first, second);
+        records[3] = Corp(Corporation, 0, [first, second], []);
+        records.Add(Record(first, "9d2fab429973", Corporation, [0], [0]));
+        records.Add(Record(second, "9d2fab429973", Corporation, [0], [0]));
+        byte[] save = Container(records);
+        var m = Open(save);
+        Assert.Equal([(true, "Unnamed ship"), (false, "Unnamed ship")], m.Ships.Select(s => (s.Active, s.Name)));
+        Assert.Throws<Exception>(() => m.DeleteShips(save, [m.Ships[0].Id]));
+        // The 38-byte ship record goes, ownedShips loses its id and lastShip shrinks to the null byte.
+        var after = Open(m.DeleteShips(save, [m.Ships[1].Id]));
+        Assert.Equal(save.Length - 38 - 8 - 7, after.Bytes.Length);
+        Assert.Equal("Last owned ship — cannot delete", Assert.Single(after.Ships).Error);
+    }
+
+    [Fact]
+    public void Contracts_PrepareFillsDeliveries()
+    {
+        byte[] joined = Id(140);
+        var records = SoloRecords(0, 0);
+        records[2] = Record(Name, "4a00a980ec61", Character, joined);
+        // One contract: present, its guid, nothing delivered, no deliveries.
+        records.Add(Corp(joined, 0, [], [], List([1, .. Key("Contract1"), 1, 1])));
+        var m = Open(Container(records));
+        Assert.Equal("C1", Assert.Single(m.ActiveContracts).Id);
+        var after = Open(m.PrepareContracts(m.Bytes, ["C1"]));
+        var c = after.ActiveContracts[0];
+        Assert.Equal([2, 1, 20, .. Key("Water")], after.Bytes[c.DeliveredStart..c.DeliveredEnd]);
+        Assert.Equal([2, 2, 20, .. Key("Water"), .. Character], after.Bytes[c.DeliveriesStart..c.DeliveriesEnd]);
+    }
 }

@@ -184,10 +184,10 @@ public partial class SaveModel {
     static string UID(byte[] bytes,int offset)=>Convert.ToBase64String(bytes,offset,8);
     static List<string> UIDs(object x)=>Arr(x).Cast<string>().ToList();
     /// <summary>
-    /// The ids of existing base records found at any byte offset of bytes[start, end), scanned as
-    /// HasRemoved scans.
+    /// The ids of base records (base roots and the records they own) found at any byte offset of
+    /// bytes[start, end), scanned as HasRemoved scans. World records such as the planet are not base records.
     /// </summary>
-    List<string> UIDs(byte[] bytes,int start,int end){var ids=new HashSet<string>(baseRecords.Select(x=>x.Id));var found=new List<string>();for(int i=start;i<=end-8;i++)if(ids.Contains(UID(bytes,i)))found.Add(UID(bytes,i));return found;}
+    List<string> UIDs(byte[] bytes,int start,int end){var roots=baseRecords.Where(x=>SameClass(x.Hash,"b4f39035b9d2")||SameClass(x.Hash,"b4f3119abab6")).Select(x=>x.Id).ToHashSet();var ids=new HashSet<string>(baseRecords.Where(x=>roots.Contains(x.Id)||roots.Contains(x.Owner)).Select(x=>x.Id));var found=new List<string>();for(int i=start;i<=end-8;i++)if(ids.Contains(UID(bytes,i)))found.Add(UID(bytes,i));return found;}
     object ReadWorld(SchemaType t,ref int p) {
         switch(t.tag) {
             case 1: case 17: return ReadInt(Bytes,ref p);
