@@ -211,4 +211,34 @@ public class SpaceCraftLibraryTests
         Assert.Equal([2, 1, 20, .. Key("Water")], after.Bytes[c.DeliveredStart..c.DeliveredEnd]);
         Assert.Equal([2, 2, 20, .. Key("Water"), .. Character], after.Bytes[c.DeliveriesStart..c.DeliveriesEnd]);
     }
+
+    /// <summary>A farm plot: present, durations (main, extra, fruit), plant, progress, death, extra and fruit progress.</summary>
+    static byte[] Plot(string plant, int duration, int progress, int fruitDuration = 0, int fruitProgress = 0) =>
+        [1, (byte)duration, 0, (byte)fruitDuration, .. Key(plant), (byte)progress, 0, 0, (byte)fruitProgress];
+
+    [Fact]
+    public void Farms_CompleteHarvestAndPlan()
+    {
+        byte[] farm = Id(150), store = Id(151), zone = Id(152), cistern = Id(122);
+        var records = SoloRecords(0, 0);
+        records[3] = Corp(Corporation, 0, [], [Id(100)]);
+        records[4] = InventoryRecord(Stack("Grain", 2));
+        records.AddRange(Base(100, "Farmstead", Id(99), [1], farm, cistern));
+        records.Add(Record(farm, "64bf82be2823", Id(100), [1], store));
+        records.Add(Record(store, "fe0308c25559", farm, [1]));
+        records.Add(Record(zone, "e97956a61a35", farm, List(Plot("PlantEink", 100, 40), Plot("PlantEinkR", 100, 100, 1, 3), Plot("PlantEmpty", 0, 0))));
+        records.Add(Cistern(cistern, Id(100), "Water", 100));
+        var m = Open(Container(records));
+        Assert.Equal([("Einkorn", 0), ("Ripe einkorn", 4), ("Empty plot", 3)], m.Crops.Select(c => (c.Name, c.State)));
+        Assert.Equal(m.Crops.Select(c => c.Id), Assert.Single(m.FarmZones).Plots);
+        Assert.Equal(100, Open(m.CompleteCrops(m.Bytes, [m.Crops[0].Id])).Crops[0].Progress);
+        Assert.Equal(new Dictionary<string, int> { ["Grain"] = 3 }, m.CropYield(m.Crops[1]));
+        // The harvest goes to the inventory; research stays as it was.
+        var harvested = Open(m.HarvestCrops(m.Bytes, [m.Crops[1].Id]));
+        Assert.Equal((5, 3), (harvested.Quantities["Grain"], harvested.Crops[1].State));
+        Assert.False(harvested.Research.ContainsKey("Grain"));
+        var plan = harvested.PlanFarmOutcome(Convert.ToBase64String(farm), "Einkorn", "Grain", null!, true, true, false);
+        Assert.Equal([m.Crops[1].Id, m.Crops[2].Id], plan.Plots);
+        Assert.Null(plan.WaterTank);
+    }
 }

@@ -223,9 +223,9 @@ void FindFarms()
   var catalog=serial.Deserialize<List<FarmPlant>>(CosmicSpacecraftCatalog.Read(System.IO.Path.Combine(folder,"farm-plants.json"))).ToDictionary(x=>Convert.ToBase64String(GuidBytes(x.Guid)),x=>x);
   var acct=ReferenceRecord("475a1c7f4bd0",Progress.Owner);
   var acctR=AccountRanges(acct,"475a1c7f4bd0","selfCorpo");
-  // "joined" is null when there is no corporation, so only the personal base is scanned.
+  // "joined" is null when there is no corporation, so only the personal corporation's bases are scanned.
   string personal=UID(Bytes,acctR["selfCorpo"][0]),joined=Corporation==null?null:UID(Bytes,Corporation.Start-36);
-  foreach(var root in baseRecords.Where(x=>x.Id==personal||joined!=null&&x.Id==joined))
+  foreach(var root in baseRecords.Where(x=>(x.Owner==personal||joined!=null&&x.Owner==joined)&&(SameClass(x.Hash,"b4f39035b9d2")||SameClass(x.Hash,"b4f3119abab6"))))
   {
    var rootR=BaseRanges(root,"customName");string rootName=BaseString(rootR["customName"]);
    var members=BaseKeys(rootR["buildings"]);
