@@ -241,4 +241,41 @@ public class SpaceCraftLibraryTests
         Assert.Equal([m.Crops[1].Id, m.Crops[2].Id], plan.Plots);
         Assert.Null(plan.WaterTank);
     }
+
+    /// <summary>
+    /// A schema saved in the save for the given class hash (bytes 2 to 7 of the record id): a skipped
+    /// byte, the field names, then their types, each list led by its count plus one.
+    /// </summary>
+    static byte[] SavedSchema(string hash, params (string Name, byte[] Type)[] fields) =>
+        Record([0x5c, 0x5c, .. Convert.FromHexString(hash)], "000000000000", Character,
+            [[0], SaveModel.IntBytes(fields.Length + 1), .. fields.Select(f => Str(f.Name)), SaveModel.IntBytes(fields.Length + 1), .. fields.Select(f => f.Type)]);
+
+    /// <summary>A saved struct type (tag 10): its fields, each descriptor 4, name, not optional, type.</summary>
+    static byte[] Struct(params (string Name, byte[] Type)[] fields) =>
+        [10, .. SaveModel.IntBytes(fields.Length + 1), .. fields.SelectMany(f => (byte[])[4, .. Str(f.Name), 0, .. f.Type])];
+
+    [Fact]
+    public void RemotePods_CompleteAReturningPodsCycle()
+    {
+        byte[] reference = [6, 1], number = [1];
+        var records = SoloRecords(0, 0);
+        records[3] = Corp(Corporation, 0, [], [Id(100)]);
+        // The pod entry: present, no pod record, its item, the player, slot 0, deployed at 1000, mining 600,
+        // returning 300, status 4 (Returning), 50 Iron aboard.
+        byte[] pod = [1, 0, 1, .. Key("PodItem"), .. Character, 0, .. SaveModel.IntBytes(1000), .. SaveModel.IntBytes(600), .. SaveModel.IntBytes(300), 4, .. Key("Iron"), 50];
+        records.AddRange(Base(100, "Outpost", Id(99), List(pod)));
+        records.Add(SavedSchema("aaaa00000001", ("st.ExtractorPodInfo", Struct(("pod", reference), ("podItem", [23, .. Str("st.ItemBase")]), ("player", reference),
+            ("slotIndex", number), ("deployTime", number), ("miningDuration", number), ("returnDuration", number),
+            ("status", [7, .. Str("ent.ExtractorPodStatus")]), ("cargoItem", [16]), ("cargoAmount", number)))));
+        records.Add(SavedSchema("aaaa00000002", ("Mining", [0]), ("Broken", [0]), ("Abandoned", [0]), ("Returning", [0]), ("Queueing", [0]), ("Returned", [0])));
+        // The one record holding the saved game time, 1500 seconds.
+        records.Add(SavedSchema("aaaa00000003", ("savedTime", [2])));
+        records.Add(Record(Id(160), "aaaa00000003", Character, BitConverter.GetBytes(1500f)));
+        var m = Open(Container(records));
+        var p = Assert.Single(m.RemotePods);
+        Assert.Equal(("Returning", "In transit", "Outpost", "Iron", 400.0, true), (p.Status, p.Location, p.Destination, p.Resource, p.Remaining, p.CanComplete));
+        // Deploy time moves to 1500 - 900 - 5.
+        var after = Assert.Single(Open(m.CompleteRemoteCycles(m.Bytes, [p.Id])).RemotePods);
+        Assert.Equal((595, 0.0), (after.DeployTime, after.Remaining));
+    }
 }
