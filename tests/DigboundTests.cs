@@ -18,6 +18,7 @@ public sealed class DigboundHome : IDisposable
     }
 }
 
+[Collection("User folders")]
 public class DigboundTests : IClassFixture<DigboundHome>
 {
     readonly DigboundHome home;

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace BellaRo.Tests;
 
+[Collection("User folders")]
 public class NoAsteroidsSaveTests : IDisposable
 {
     // BackupRoot is fixed when the class first loads, so the profile it lies under is redirected then.
