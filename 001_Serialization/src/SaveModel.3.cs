@@ -40,7 +40,7 @@ public partial class SaveModel {
         byte[] inventoryId = Slice(Bytes, r03["storage"][0], 8);
         var inventories = Records("cc796d98eafe").Where(r=>Same(Slice(Bytes,r.Start-36,8),inventoryId)).ToList();
         if(inventories.Count!=1) throw new Exception("Character inventory could not be uniquely identified.");
-        Inventory=inventories[0]; ParseInventory(); FindResearch(); FindCurrencies(); FindWarehouse(); FindCisterns(); FindQuests(); FindExploration(); FindBases(); FindFarms(); FindShips(); FindUpdateFeatures(); FindCharacterInfo(); FindRemoteExtraction();
+        Inventory=inventories[0]; ParseInventory(); FindResearch(); FindCurrencies(); FindWarehouse(); FindCisterns(); FindQuests(); FindExploration(); FindBases(); FindFarms(); FindShips(); FindUpdateFeatures(); FindCharacterInfo(); FindContracts(); FindRemoteExtraction();
     }
     void ParseInventory() {
         int n = Inventory.Start+1; InventoryCountOffset=n; int count=ReadInt(Bytes,ref n);
@@ -184,10 +184,10 @@ public partial class SaveModel {
     static string UID(byte[] bytes,int offset)=>Convert.ToBase64String(bytes,offset,8);
     static List<string> UIDs(object x)=>Arr(x).Cast<string>().ToList();
     /// <summary>
-    /// The ids of existing base records found at any byte offset of bytes[start, end), scanned as
-    /// HasRemoved scans.
+    /// The ids of base records (base roots and the records they own) found at any byte offset of
+    /// bytes[start, end), scanned as HasRemoved scans. World records such as the planet are not base records.
     /// </summary>
-    List<string> UIDs(byte[] bytes,int start,int end){var ids=new HashSet<string>(baseRecords.Select(x=>x.Id));var found=new List<string>();for(int i=start;i<=end-8;i++)if(ids.Contains(UID(bytes,i)))found.Add(UID(bytes,i));return found;}
+    List<string> UIDs(byte[] bytes,int start,int end){var roots=baseRecords.Where(x=>SameClass(x.Hash,"b4f39035b9d2")||SameClass(x.Hash,"b4f3119abab6")).Select(x=>x.Id).ToHashSet();var ids=new HashSet<string>(baseRecords.Where(x=>roots.Contains(x.Id)||roots.Contains(x.Owner)).Select(x=>x.Id));var found=new List<string>();for(int i=start;i<=end-8;i++)if(ids.Contains(UID(bytes,i)))found.Add(UID(bytes,i));return found;}
     object ReadWorld(SchemaType t,ref int p) {
         switch(t.tag) {
             case 1: case 17: return ReadInt(Bytes,ref p);
