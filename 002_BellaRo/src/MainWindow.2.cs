@@ -217,7 +217,7 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
   preset.ShowRates(preset.defaults);
   preset.UpdateControls();
   // SelectionChanged is hooked before the list is filled, so the automatic SelectedIndex=0 below
-  // loads that file through WorldChanged.
+  // loads that file through OnWorldChanged.
   preset.world.SelectionChanged+=preset.OnWorldChanged;
   preset.browse.Click+=preset.OnBrowse;
   for(int i=0;i<preset.fields.Length;i++){

@@ -329,6 +329,9 @@ public partial class MainWindow : Window
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException) { status.Text = ex.Message; }
             finally { busy = false; await LoadAlchemyInventoryAsync(); }
         };
+        // The previous panel's Unloaded runs after this field holds the new timer, so its timer is
+        // stopped here.
+        timer?.Stop();
         // Polls the inventory once a second. The busy check in Tick keeps a reload from
         // overlapping a prepare.
         timer = new() { Interval = TimeSpan.FromSeconds(1) };

@@ -45,7 +45,7 @@ public partial class MainWindow
         stack.Children.Add(note);
         var control = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         // SelectedIndex is set before the handler is attached at the end, so the initial choice
-        // does not run ChoiceChanged.
+        // does not run OnModeChanged.
         var mode = new ComboBox
         {
             ItemsSource = RaftSettings.Choices,

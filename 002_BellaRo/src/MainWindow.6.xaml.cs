@@ -33,12 +33,12 @@ public partial class MainWindow : Window
             && (string.Equals(Epic.Artifact, "Fortnite", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(Title, "Fortnite", StringComparison.OrdinalIgnoreCase));
         /// <summary>
-        /// No folder means no launcher. An Epic game without a launch URI also gets none.
-        /// </summary>
-        /// <summary>
         /// The game's main executable: the only .exe at the top of its folder, or null.
         /// </summary>
         public string? Exe => Folder is not null && Directory.Exists(Folder) && Directory.GetFiles(Folder, "*.exe") is [var exe] ? exe : null;
+        /// <summary>
+        /// No folder means no launcher. An Epic game without a launch URI also gets none.
+        /// </summary>
         public string? Launcher => Folder is null
             ? null
             : SteamId == 0 ? (Epic?.LaunchUri is null ? null : "Epic Games") : "Steam";

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            // Set before Redraw so the action buttons are disabled for the whole run. A second
+            // Set before Draw so the action buttons are disabled for the whole run. A second
             // click is ignored by the check above.
             aqf.busy = true;
             aqf.Draw(false);

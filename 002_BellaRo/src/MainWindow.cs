@@ -459,11 +459,8 @@ public partial class MainWindow
             itemPicker.Items.Clear();
             if (has)
             {
-                // Lists only items this save records, in InventoryItems order.
+                // Lists only items this save records, in the save's order.
                 foreach (var item in slot!.Items) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, (int)item.Value));
-                // If the save records none, every known item is offered at 0, so the picker is
-                // never empty for a selected save.
-                if (itemPicker.Items.Count == 0) foreach (var item in slot!.Items) itemPicker.Items.Add(new KeyValuePair<string, int>(item.Key, 0));
                 if (itemPicker.Items.Count > 0) itemPicker.SelectedIndex = 0;
             }
             itemCurrent.Text = itemPicker.SelectedItem is KeyValuePair<string, int> pair ? pair.Value.ToString() : "—";
@@ -583,12 +580,14 @@ public partial class MainWindow
             {
                 // The Id is remembered so the same save stays selected after the list is rebuilt.
                 var selectedId = (worlds.SelectedItem as DigboundSave.Slot)?.Path;
+                // Read first, so a failed read leaves the picker and its template unchanged.
+                var found = DigboundSave.Find().Select(DigboundSave.Read).ToList();
                 var previous = worlds.Template;
                 worlds.Template = null;
                 // Clear and the new SelectedIndex both raise SelectionChanged, which updates slot
                 // and redraws.
                 worlds.Items.Clear();
-                foreach (var world in DigboundSave.Find()) worlds.Items.Add(DigboundSave.Read(world));
+                foreach (var world in found) worlds.Items.Add(world);
                 worlds.Template = previous;
                 SetCollectionSize(worlds, worlds.Items.Count);
                 SetAccessibleName(worlds, "Digbound save slot");
