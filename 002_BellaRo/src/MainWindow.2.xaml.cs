@@ -448,8 +448,9 @@ public partial class MainWindow : Window
 
     async Task ToggleAlchemyEditAsync(int field, bool on)
     {
-        if (on) await ApplyAlchemyEditAsync(field, alchemyEntries[field].Text);
-        else await SetAlchemyValueAsync(field, null);
+        // Before the first draw no row is known; nothing is loaded then either.
+        if (on && alchemyEntries.TryGetValue(field, out var entry)) await ApplyAlchemyEditAsync(field, entry.Text);
+        else if (!on) await SetAlchemyValueAsync(field, null);
         DrawAlchemyRows();
     }
 
