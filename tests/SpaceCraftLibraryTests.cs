@@ -202,8 +202,8 @@ public class SpaceCraftLibraryTests
         byte[] joined = Id(140);
         var records = SoloRecords(0, 0);
         records[2] = Record(Name, "4a00a980ec61", Character, joined);
-        // One contract: present, its guid, nothing delivered, no deliveries.
-        records.Add(Corp(joined, 0, [], [], List([1, .. Key("Contract1"), 1, 1])));
+        // Two contracts (present, guid, nothing delivered, no deliveries); the catalog lacks the second, which is not listed.
+        records.Add(Corp(joined, 0, [], [], List([1, .. Key("Contract1"), 1, 1], [1, .. Key("Contract9"), 1, 1])));
         var m = Open(Container(records));
         Assert.Equal("C1", Assert.Single(m.ActiveContracts).Id);
         var after = Open(m.PrepareContracts(m.Bytes, ["C1"]));

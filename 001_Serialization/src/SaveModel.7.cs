@@ -163,17 +163,17 @@ public partial class SaveModel {
   }
   /// <summary>
   /// Lists the joined corporation's contracts with their catalog definitions and the delivered and
-  /// subscribed item lists PrepareContracts rewrites.
+  /// subscribed item lists PrepareContracts rewrites. Contracts the catalog lacks are not listed.
   /// </summary>
   void FindContracts(){
     if(Corporation==null)return;
     int[] range=BaseRanges(baseRecords.Single(x=>x.Start==Corporation.Start),"contracts")["contracts"];int p=range[0],count=ReadInt(Bytes,ref p);
     for(int i=0;i<count-1;i++){var c=new ActiveContract{Start=p};if(Bytes[p++]!=1)throw new Exception("Unsupported contract");
       foreach(var f in Schema.structs["st.Contract"].fields){int s=p;SkipBase(f.type,ref p);
-        if(f.name=="guid")c.Definition=Quests.Contracts.Single(x=>Same(GuidBytes(x.guid),Slice(Bytes,s,8)));
+        if(f.name=="guid")c.Definition=Quests.Contracts.SingleOrDefault(x=>Same(GuidBytes(x.guid),Slice(Bytes,s,8)));
         if(f.name=="delivered"){c.DeliveredStart=s;c.DeliveredEnd=p;}
         if(f.name=="deliveries"){c.DeliveriesStart=s;c.DeliveriesEnd=p;}}
-      c.End=p;c.Id=c.Definition.id;ActiveContracts.Add(c);}
+      c.End=p;if(c.Definition!=null){c.Id=c.Definition.id;ActiveContracts.Add(c);}}
   }
   private int RemoteInt(int[] range){int offset=range[0];int value=ReadInt(Bytes,ref offset);if(offset!=range[1])throw new Exception("Invalid pod integer field.");return value;}
   /// <summary>
