@@ -25,7 +25,7 @@ internal static class WorldPresetDiscovery
         // A dedicated server is its own install, so the folders beside each game folder count too.
         return [.. installFolders.OfType<string>().Where(Directory.Exists).Select(Path.GetFullPath)
             .SelectMany(folder => Path.GetDirectoryName(folder) is { } parent ? Directory.GetDirectories(parent) : [folder])
-            .Select(folder => Path.Combine(folder, relative)).Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase)];
+            .Distinct(StringComparer.OrdinalIgnoreCase).Select(folder => Path.Combine(folder, relative)).Where(File.Exists)];
     }
 
     /// <summary>

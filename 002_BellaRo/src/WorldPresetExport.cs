@@ -30,7 +30,6 @@ internal static class WorldPresetExport
     {
         // Palworld's rates go through the managed edit with every field on: six decimals, invariant.
         if (id == ManagedWorldPreset.Palworld) return ManagedWorldFields.Apply(id, input, new(true, new(first, second)));
-        _ = ExpectedFile(id);
         var json = JsonNode.Parse(ManagedWorldFields.Decode(input), null, new() { AllowDuplicateProperties = false }) as JsonObject
             ?? throw new InvalidDataException("enshrouded_server.json does not hold a settings object.");
         json["gameSettingsPreset"] = "Custom";
