@@ -1,5 +1,3 @@
-global using System;
-global using System.Runtime.InteropServices;
 global using System.Windows.Automation;
 global using ApplicationIcon = System.Drawing.Icon;
 global using Point = System.Windows.Point;

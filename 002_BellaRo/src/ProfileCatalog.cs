@@ -1,3 +1,5 @@
+global using System;
+global using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
