@@ -2,12 +2,8 @@ using System.Text;
 
 namespace BellaRo.Tests;
 
-public class AlchemyLoreTests : IDisposable
+public class AlchemyLoreTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-alchemy-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     // The stand-in codec's save: the CHAF header with the three coin fields, then the lore lines.
     string Save(string name, string lore)
     {

@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class ArkSettingsTests : IDisposable
+public class ArkSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-ark-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     string Ini(string text)
     {
         var config = Path.Combine(folder, "ShooterGame", "Saved", "Config", "WindowsNoEditor");

@@ -2,12 +2,8 @@ using System.Text;
 
 namespace BellaRo.Tests;
 
-public class CasualPracticeTests : IDisposable
+public class CasualPracticeTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-cs2-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void CasualHostRules_SetAndRestore()
     {

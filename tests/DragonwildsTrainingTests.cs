@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class DragonwildsTrainingTests : IDisposable
+public class DragonwildsTrainingTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-dragonwilds-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void TrainingBonus_SetAndRestore()
     {

@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class FarmingSimulatorSettingsTests : IDisposable
+public class FarmingSimulatorSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-fs22-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void CareerSettings_SetAndRestore()
     {

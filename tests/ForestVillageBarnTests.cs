@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class ForestVillageBarnTests : IDisposable
+public class ForestVillageBarnTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-forest-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void BarnCapacity_OnThenOff()
     {

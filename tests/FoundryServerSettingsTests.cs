@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class FoundryServerSettingsTests : IDisposable
+public class FoundryServerSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-foundry-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void ServerSettings_SetAndRestore()
     {

@@ -1,23 +1,11 @@
 namespace BellaRo.Tests;
 
-public class GameDiscoveryTests : IDisposable
+public class GameDiscoveryTests : TempFolder
 {
-    readonly string root = Directory.CreateTempSubdirectory("bellaro-games-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
-    string Write(string path, string text)
-    {
-        path = Path.Combine(root, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void InstalledGameScan_ReadsSteamLibrariesAndEpicManifests()
     {
-        string steam = Path.Combine(root, "Steam"), games = Path.Combine(root, "Games");
+        string steam = Path.Combine(folder, "Steam"), games = Path.Combine(folder, "Games");
         // The Steam folder is listed too (once in the result), and an "apps" block of id/size pairs is no library.
         Write("Steam/steamapps/libraryfolders.vdf", $$"""
             "libraryfolders"
@@ -49,13 +37,13 @@ public class GameDiscoveryTests : IDisposable
             new InstalledGame("7 Days to Die", "Steam", Path.Combine(steam, "steamapps", "common", "7 Days To Die"), 251570, null),
             new InstalledGame("Raft", "Steam", Path.Combine(games, "steamapps", "common", "Raft"), 648800, null),
             new InstalledGame("Fortnite", "Epic Games", "D:/Fortnite", 0, new EpicApp("Fortnite", "com.epicgames.launcher://apps/fn%3A4fe7%3AFortnite?action=launch&silent=true")),
-        ], GameDiscovery.Find(steam, Path.Combine(root, "Data")));
+        ], GameDiscovery.Find(steam, Path.Combine(folder, "Data")));
     }
 
     [Fact]
     public void InstalledGameScan_MissingLaunchersGiveAnEmptyList()
     {
-        Assert.Empty(GameDiscovery.Find(Path.Combine(root, "no Steam"), Path.Combine(root, "no ProgramData")));
-        Assert.Empty(GameDiscovery.Find(null, root));
+        Assert.Empty(GameDiscovery.Find(Path.Combine(folder, "no Steam"), Path.Combine(folder, "no ProgramData")));
+        Assert.Empty(GameDiscovery.Find(null, folder));
     }
 }

@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class IcarusProspectsTests : IDisposable
+public class IcarusProspectsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-icarus-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void ProspectRules_SetAndRestore()
     {

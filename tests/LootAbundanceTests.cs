@@ -3,16 +3,8 @@ using System.Text;
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class LootAbundanceTests : IDisposable
+public class LootAbundanceTests : SevenDaysInbox
 {
-    readonly string saves = Directory.CreateTempSubdirectory("bellaro-saves-").FullName;
-
-    public void Dispose()
-    {
-        Directory.Delete(saves, true);
-        if (Directory.Exists(SevenDaysInventory.Inbox)) Directory.Delete(SevenDaysInventory.Inbox, true);
-    }
-
     static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
     /// <summary>A world's gameOptions.sdf: loot 100% (DAH), drop on death index 1 (BBB), loss 0 (AWA).</summary>
@@ -32,9 +24,9 @@ public class LootAbundanceTests : IDisposable
     [Fact]
     public void LootAndDeathDrops_ApplyThenRestoreEndsByteIdentical()
     {
-        string file = WriteWorld(saves);
+        string file = WriteWorld(folder);
         byte[] before = File.ReadAllBytes(file);
-        var world = Assert.Single(LootAbundance.FindWorlds(saves));
+        var world = Assert.Single(LootAbundance.FindWorlds(folder));
         Assert.Equal(("Navezgane / MyGame", 100, false, null), (world.Name, world.Percent, world.DropNothing, world.OriginalPercent));
 
         world = LootAbundance.ApplyDropNothing(LootAbundance.Apply(world, 200));
@@ -49,10 +41,10 @@ public class LootAbundanceTests : IDisposable
     [Fact]
     public void LootAndDeathDrops_RefuseUnsupportedMissingOriginalsAndStaleWorlds()
     {
-        var world = LootAbundance.Read(WriteWorld(saves));
+        var world = LootAbundance.Read(WriteWorld(folder));
         // A world whose settings do not parse is left out of the list.
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(saves, "Navezgane", "Broken")).FullName, "gameOptions.sdf"), "junk");
-        Assert.Single(LootAbundance.FindWorlds(saves));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Navezgane", "Broken")).FullName, "gameOptions.sdf"), "junk");
+        Assert.Single(LootAbundance.FindWorlds(folder));
 
         Assert.Throws<ArgumentOutOfRangeException>(() => LootAbundance.Apply(world, 110));
         Assert.Throws<InvalidOperationException>(() => LootAbundance.Restore(world));
@@ -79,7 +71,7 @@ public class LootAbundanceTests : IDisposable
     [Fact]
     public async Task LiveLoot_SendIsAnsweredByTheGame()
     {
-        var world = LootAbundance.Read(WriteWorld(saves));
+        var world = LootAbundance.Read(WriteWorld(folder));
         // No world loaded in the game.
         Assert.Throws<InvalidOperationException>(() => SevenDaysLiveLoot.Send(world, 150));
 

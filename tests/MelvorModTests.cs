@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class MelvorModTests : IDisposable
+public class MelvorModTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-melvor-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void MelvorModRules_SetAndRestore()
     {

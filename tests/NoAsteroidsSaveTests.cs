@@ -3,11 +3,10 @@ using System.Runtime.CompilerServices;
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class NoAsteroidsSaveTests : IDisposable
+public class NoAsteroidsSaveTests : TempFolder
 {
     // BackupRoot is fixed when the class first loads, so the profile it lies under is redirected then.
     static readonly string Profile = Directory.CreateTempSubdirectory("bellaro-noasteroids-profile-").FullName;
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-noasteroids-").FullName;
 
     static NoAsteroidsSaveTests()
     {
@@ -31,9 +30,9 @@ public class NoAsteroidsSaveTests : IDisposable
           "old": {"version": 1, "rev": 6, "label": "Old", "day": 1, "credits": 0, "levels": {}}}}
         """);
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Directory.Delete(folder, true);
+        base.Dispose();
         if (Directory.Exists(Profile)) Directory.Delete(Profile, true);
     }
 

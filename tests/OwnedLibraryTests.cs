@@ -1,18 +1,7 @@
 namespace BellaRo.Tests;
 
-public class OwnedLibraryTests : IDisposable
+public class OwnedLibraryTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-owned-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    string Write(string name, string text)
-    {
-        var path = Path.Combine(folder, name);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void ImportSteamLibrary_ReadsJsonAndXmlExports()
     {

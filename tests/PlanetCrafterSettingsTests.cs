@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class PlanetCrafterSettingsTests : IDisposable
+public class PlanetCrafterSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-crafter-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void WorldModifiers_OnThenRestore()
     {

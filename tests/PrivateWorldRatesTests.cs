@@ -2,20 +2,8 @@ using System.Text;
 
 namespace BellaRo.Tests;
 
-public class PrivateWorldRatesTests : IDisposable
+public class PrivateWorldRatesTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-rates-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    string Write(string relative, byte[] bytes)
-    {
-        var path = Path.Combine(folder, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
     /// <summary>Sets one field through the game's Instance, checks the file shows it, then undoes it.</summary>
     static void SetAndRestore(PrivateWorldRates game, string path, string key, decimal value, string raw, string? written)
     {

@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class RaftSettingsTests : IDisposable
+public class RaftSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-raft-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     string Users => Path.Combine(folder, "Redbeet Interactive", "Raft", "User");
 
     /// <summary>An RGD_Game with a world Guid, a GameMode and a name, written record by record as NRBF.</summary>

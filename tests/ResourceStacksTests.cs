@@ -1,15 +1,11 @@
 namespace BellaRo.Tests;
 
-public class ResourceStacksTests : IDisposable
+public class ResourceStacksTests : TempFolder
 {
-    readonly string root = Directory.CreateTempSubdirectory("bellaro-stacks-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
     /// <summary>A game folder whose items.xml holds the given materials at a stack of 500.</summary>
     string Game(params string[] materials)
     {
-        string game = Path.Combine(root, "Game");
+        string game = Path.Combine(folder, "Game");
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(game, "Data", "Config")).FullName, "items.xml"),
             "<items>" + string.Concat(materials.Select(m => $"<item name=\"{m}\"><property name=\"Stacknumber\" value=\"500\"/></item>")) + "</items>");
         return game;
@@ -19,7 +15,7 @@ public class ResourceStacksTests : IDisposable
     public void ResourceStacks_OnThenOff()
     {
         string game = Game("resourceWood", "resourceRockSmall", "resourceClayLump", "resourceScrapIron");
-        string mod = Path.Combine(root, "Mods", "BellaRoResourceStacks");
+        string mod = Path.Combine(folder, "Mods", "BellaRoResourceStacks");
         Assert.Equal(new ResourceStacks.State(false, null), ResourceStacks.ReadState(mod));
 
         ResourceStacks.SetEnabled(game, 6000, true, mod);
@@ -38,10 +34,10 @@ public class ResourceStacksTests : IDisposable
     [Fact]
     public void ResourceStacks_RefuseEditedFilesAndMissingMaterials()
     {
-        string mod = Path.Combine(root, "Mods", "BellaRoResourceStacks");
+        string mod = Path.Combine(folder, "Mods", "BellaRoResourceStacks");
         Assert.Throws<InvalidDataException>(() => ResourceStacks.SetEnabled(Game("resourceWood"), 6000, true, mod));
         Assert.False(Directory.Exists(mod));
-        Assert.Throws<ArgumentOutOfRangeException>(() => ResourceStacks.SetEnabled(root, 30001, true, mod));
+        Assert.Throws<ArgumentOutOfRangeException>(() => ResourceStacks.SetEnabled(folder, 30001, true, mod));
 
         ResourceStacks.SetEnabled(Game("resourceWood", "resourceRockSmall", "resourceClayLump", "resourceScrapIron"), 6000, true, mod);
         string patch = Path.Combine(mod, "Config", "items.xml");

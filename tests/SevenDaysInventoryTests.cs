@@ -3,22 +3,14 @@ using System.Xml.Linq;
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class SevenDaysInventoryTests : IDisposable
+public class SevenDaysInventoryTests : SevenDaysInbox
 {
-    readonly string root = Directory.CreateTempSubdirectory("bellaro-inventory-").FullName;
-
-    public void Dispose()
-    {
-        Directory.Delete(root, true);
-        if (Directory.Exists(SevenDaysInventory.Inbox)) Directory.Delete(SevenDaysInventory.Inbox, true);
-    }
-
     static string At(string name) => Path.Combine(Directory.CreateDirectory(SevenDaysInventory.Inbox).FullName, name);
 
     [Fact]
     public void Install_WritesTheModIntoTheNamedFolder()
     {
-        string folder = Path.Combine(root, "Mods", "BellaRoInventory");
+        string folder = Path.Combine(this.folder, "Mods", "BellaRoInventory");
         SevenDaysInventory.Install(folder);
         Assert.True(SevenDaysInventory.InstalledAt(folder));
         Assert.Equal("MZ"u8.ToArray(), File.ReadAllBytes(Path.Combine(folder, "BellaRo7DaysMod.dll"))[..2]);
@@ -34,7 +26,7 @@ public class SevenDaysInventoryTests : IDisposable
         Assert.Single(Directory.GetFiles(folder, "ModInfo.disabled.xml.*.bak"));
 
         // A disabled manifest it does not own is preserved and nothing is written.
-        string other = Directory.CreateDirectory(Path.Combine(root, "Mods", "Other")).FullName;
+        string other = Directory.CreateDirectory(Path.Combine(folder, "Mods", "Other")).FullName;
         File.WriteAllText(Path.Combine(other, "ModInfo.disabled.xml"), "<xml><Name value=\"Other\"/></xml>");
         Assert.Throws<IOException>(() => SevenDaysInventory.Install(other));
         Assert.Single(Directory.GetFileSystemEntries(other));
@@ -43,8 +35,8 @@ public class SevenDaysInventoryTests : IDisposable
     [Fact]
     public void CatalogItems_ListsTheGameItemsWithEnglishNames()
     {
-        Assert.Throws<IOException>(() => SevenDaysInventory.CatalogItems(root));
-        string config = Directory.CreateDirectory(Path.Combine(root, "Data", "Config")).FullName;
+        Assert.Throws<IOException>(() => SevenDaysInventory.CatalogItems(folder));
+        string config = Directory.CreateDirectory(Path.Combine(folder, "Data", "Config")).FullName;
         File.WriteAllText(Path.Combine(config, "items.xml"), """
             <items>
               <item name="resourceWood"><property name="Group" value="Resources,Basics"/></item>
@@ -56,7 +48,7 @@ public class SevenDaysInventoryTests : IDisposable
             """);
         File.WriteAllText(Path.Combine(config, "Localization.csv"), "Key,File,english\nresourceWood,items,Wood\ngunPistol,items,\"Pistol, 9mm\"\n");
 
-        var items = SevenDaysInventory.CatalogItems(root);
+        var items = SevenDaysInventory.CatalogItems(folder);
         Assert.Equal(["gunPistol", "gunPistolGold", "resourceWood"], items.Select(i => i.Name));
         Assert.Equal(["Pistol, 9mm", "gunPistolGold", "Wood"], items.Select(i => i.DisplayName));
         Assert.Equal([true, true, false], items.Select(i => i.HasQuality));

@@ -5,17 +5,10 @@ using System.Xml.Linq;
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class SevenDaysModifiersTests : IDisposable
+public class SevenDaysModifiersTests : SevenDaysInbox
 {
-    readonly string root = Directory.CreateTempSubdirectory("bellaro-modifiers-").FullName;
-    string Mods => Path.Combine(root, "Mods");
+    string Mods => Path.Combine(folder, "Mods");
     static string SpeedFlag => Path.Combine(SevenDaysInventory.Inbox, "effect-speed.txt");
-
-    public void Dispose()
-    {
-        Directory.Delete(root, true);
-        if (Directory.Exists(SevenDaysInventory.Inbox)) Directory.Delete(SevenDaysInventory.Inbox, true);
-    }
 
     /// <summary>A game folder with the player and status-buff definitions the hunger option patches.</summary>
     internal static string WriteGame(string root)
@@ -59,7 +52,7 @@ public class SevenDaysModifiersTests : IDisposable
     [Fact]
     public void Modlet_OnThenOff()
     {
-        string game = WriteGame(root);
+        string game = WriteGame(folder);
         Assert.Equal("Enabled. Restart the game to load the change.", SevenDaysModifiers.SetEnabled(game, "hunger", true, modsRoot: Mods));
         Assert.Equal(new SevenDaysModifiers.State(true, null), SevenDaysModifiers.ReadState("hunger", Mods));
         string buffs = File.ReadAllText(Path.Combine(Mods, "BellaRoPlayer_hunger", "Config", "buffs.xml"));

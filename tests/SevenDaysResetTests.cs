@@ -1,21 +1,13 @@
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class SevenDaysResetTests : IDisposable
+public class SevenDaysResetTests : SevenDaysInbox
 {
-    readonly string root = Directory.CreateTempSubdirectory("bellaro-reset-").FullName;
-
-    public void Dispose()
-    {
-        Directory.Delete(root, true);
-        if (Directory.Exists(SevenDaysInventory.Inbox)) Directory.Delete(SevenDaysInventory.Inbox, true);
-    }
-
     [Fact]
     public void Reset_DisablesEverythingAndKeepsABackup()
     {
-        var paths = new SevenDaysReset.Paths(Path.Combine(root, "Mods"), SevenDaysInventory.Inbox, Path.Combine(root, "Saves"), Path.Combine(root, "Backups"));
-        string game = SevenDaysModifiersTests.WriteGame(root);
+        var paths = new SevenDaysReset.Paths(Path.Combine(folder, "Mods"), SevenDaysInventory.Inbox, Path.Combine(folder, "Saves"), Path.Combine(folder, "Backups"));
+        string game = SevenDaysModifiersTests.WriteGame(folder);
         SevenDaysModifiers.SetEnabled(game, "hunger", true, modsRoot: paths.ModsRoot);
         SevenDaysInventory.Install(Path.Combine(paths.ModsRoot, "BellaRoInventory"));
         SevenDaysModifiers.SetEnabled(game, "speed", true, 2, paths.ModsRoot);
@@ -40,13 +32,13 @@ public class SevenDaysResetTests : IDisposable
         Assert.True(File.Exists(Path.Combine(backup, "SevenDays", "duplicate.on")));
         Assert.True(File.Exists(Path.Combine(backup, "WorldOptions", "Navezgane_MyGame", "loot.original.sdf")));
 
-        Assert.Throws<DirectoryNotFoundException>(() => SevenDaysReset.Apply(Path.Combine(root, "NoGame"), paths));
+        Assert.Throws<DirectoryNotFoundException>(() => SevenDaysReset.Apply(Path.Combine(folder, "NoGame"), paths));
     }
 
     [Fact]
     public void Reset_RefusesAnInventoryModItDoesNotOwn()
     {
-        var paths = new SevenDaysReset.Paths(Path.Combine(root, "Mods"), SevenDaysInventory.Inbox, Path.Combine(root, "Saves"), Path.Combine(root, "Backups"));
+        var paths = new SevenDaysReset.Paths(Path.Combine(folder, "Mods"), SevenDaysInventory.Inbox, Path.Combine(folder, "Saves"), Path.Combine(folder, "Backups"));
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(paths.ModsRoot, "BellaRoInventory")).FullName, "ModInfo.xml"),
             "<xml><Name value=\"SomeoneElse\"/></xml>");
         Assert.Throws<IOException>(() => SevenDaysReset.Inspect(paths));

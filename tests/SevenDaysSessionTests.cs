@@ -1,19 +1,15 @@
 namespace BellaRo.Tests;
 
-public class SevenDaysSessionTests : IDisposable
+public class SevenDaysSessionTests : TempFolder
 {
-    readonly string logs = Directory.CreateTempSubdirectory("bellaro-logs-").FullName;
-
-    public void Dispose() => Directory.Delete(logs, true);
-
     [Fact]
     public void LastSession_SummarizesTheNewestClientLog()
     {
-        Assert.Equal("No game session log found. Start a local game, then check again.", SevenDaysSession.ReadLatest(logs));
-        string old = Path.Combine(logs, "output_log_client__old.txt");
+        Assert.Equal("No game session log found. Start a local game, then check again.", SevenDaysSession.ReadLatest(folder));
+        string old = Path.Combine(folder, "output_log_client__old.txt");
         File.WriteAllText(old, "GamePref.GameName = OldGame\n");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-1));
-        File.WriteAllText(Path.Combine(logs, "output_log_client__new.txt"), """
+        File.WriteAllText(Path.Combine(folder, "output_log_client__new.txt"), """
             2026-12-14T01:00:00 INF [MODS] Loaded Mod: BellaRoInventory (1.0.17)
             2026-12-14T01:00:00 INF [MODS] Loaded Mod: BellaRoInventory (1.0.17)
             2026-12-14T01:00:01 INF [MODS] Loaded Mod: BellaRoPlayer_hunger (1.0.0)
@@ -25,12 +21,12 @@ public class SevenDaysSessionTests : IDisposable
             Option LoseItemsOnDeathType: 0/None (default: 0/None)
             """);
 
-        string[] lines = SevenDaysSession.ReadLatest(logs).Split(Environment.NewLine);
+        string[] lines = SevenDaysSession.ReadLatest(folder).Split(Environment.NewLine);
         Assert.StartsWith("MyGame · ", lines[0]);
         Assert.Equal(["Loot abundance: 150%", "Items dropped on death: Nothing   ·   Items destroyed: None", "BellaRo mods loaded: 2",
             "Creative menu: On   ·   Debug mode: Unknown", "Achievement eligibility has not been playtested for these modifiers."], lines[1..]);
 
-        File.WriteAllText(Path.Combine(logs, "output_log_client__new.txt"), "GamePref.LootAbundance = 100\n");
-        Assert.Equal("The latest session has no world settings yet. Load your world and check again.", SevenDaysSession.ReadLatest(logs));
+        File.WriteAllText(Path.Combine(folder, "output_log_client__new.txt"), "GamePref.LootAbundance = 100\n");
+        Assert.Equal("The latest session has no world settings yet. Load your world and check again.", SevenDaysSession.ReadLatest(folder));
     }
 }

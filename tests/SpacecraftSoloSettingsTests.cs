@@ -2,12 +2,8 @@ using SpaceCraft.Tests;
 
 namespace BellaRo.Tests;
 
-public class SpacecraftSoloSettingsTests : IDisposable
+public class SpacecraftSoloSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-spacecraft-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void SoloBalances_SetAndRestore()
     {

@@ -1,11 +1,7 @@
 namespace BellaRo.Tests;
 
-public class StrandedDeepSettingsTests : IDisposable
+public class StrandedDeepSettingsTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-stranded-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void SoloSaveRules_OnThenOff()
     {

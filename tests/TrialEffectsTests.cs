@@ -1,13 +1,8 @@
 namespace BellaRo.Tests;
 
 [Collection("User folders")]
-public class TrialEffectsTests : IDisposable
+public class TrialEffectsTests : SevenDaysInbox
 {
-    public void Dispose()
-    {
-        if (Directory.Exists(SevenDaysInventory.Inbox)) Directory.Delete(SevenDaysInventory.Inbox, true);
-    }
-
     static string At(string name) => Path.Combine(SevenDaysInventory.Inbox, name);
 
     [Fact]

@@ -1,8 +1,7 @@
 namespace BellaRo.Tests;
 
-public class TrialSaveBackupTests : IDisposable
+public class TrialSaveBackupTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-pretrial-").FullName;
     readonly string world, root;
 
     public TrialSaveBackupTests()
@@ -13,8 +12,6 @@ public class TrialSaveBackupTests : IDisposable
         File.WriteAllText(Path.Combine(world, "main.ttw"), "day 1");
         File.WriteAllText(Path.Combine(world, "Region", "r.0.0.7rg"), "blocks");
     }
-
-    public void Dispose() => Directory.Delete(folder, true);
 
     [Fact]
     public void PretrialBackup_CreateRestoreAndDeleteAppBackups()

@@ -2,12 +2,8 @@ using System.Text;
 
 namespace BellaRo.Tests;
 
-public class VrisingPresetTests : IDisposable
+public class VrisingPresetTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-safe-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void SafeWrites_RecoverAnInterruptedSwapOnTheNextEdit()
     {

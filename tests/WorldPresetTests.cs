@@ -3,20 +3,8 @@ using System.Text.Json.Nodes;
 
 namespace BellaRo.Tests;
 
-public class WorldPresetTests : IDisposable
+public class WorldPresetTests : TempFolder
 {
-    readonly string folder = Directory.CreateTempSubdirectory("bellaro-world-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    string Write(string name, string text, bool bom = false)
-    {
-        var path = Path.Combine(folder, name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text, new UTF8Encoding(bom));
-        return path;
-    }
-
     static JsonObject Json(string path) => VrisingPreset.Parse(File.ReadAllBytes(path));
 
     [Fact]
@@ -56,7 +44,7 @@ public class WorldPresetTests : IDisposable
     [Fact]
     public void Enshrouded_MiningMultiplierOnAndOff()
     {
-        var path = Write("enshrouded_server.json", """{"name":"Keep","gameSettingsPreset":"Default","gameSettings":{"miningDamageFactor":1,"playerHealthFactor":1}}""", bom: true);
+        var path = Write("enshrouded_server.json", [.. Encoding.UTF8.Preamble, .. Encoding.UTF8.GetBytes("""{"name":"Keep","gameSettingsPreset":"Default","gameSettings":{"miningDamageFactor":1,"playerHealthFactor":1}}""")]);
         var original = File.ReadAllBytes(path);
         ManagedWorldPreset.Set(ManagedWorldPreset.Enshrouded, path, true, new(1.5, null));
 
