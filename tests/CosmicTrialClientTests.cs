@@ -4,6 +4,7 @@ using System.Net.Sockets;
 
 namespace BellaRo.Tests;
 
+[Collection("User folders")]
 public class CosmicTrialClientTests : IDisposable
 {
     public void Dispose() => Environment.SetEnvironmentVariable("BELLARO_ACCOUNT_API", null);

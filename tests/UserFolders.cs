@@ -23,6 +23,6 @@ static class UserFolders
     }
 }
 
-/// <summary>Tests that share the redirected user folders (the mod inbox) run one at a time.</summary>
+/// <summary>Tests that share the redirected user folders (the mod inbox) or set environment variables run one at a time.</summary>
 [CollectionDefinition("User folders", DisableParallelization = true)]
 public class UserFoldersCollection;
