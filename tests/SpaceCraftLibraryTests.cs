@@ -80,7 +80,11 @@ public class SpaceCraftLibraryTests
     public void ResearchTree_CascadeAndSetChanges()
     {
         var catalog = SaveModel.TreeCatalog();
-        var m = Open(Solo(0, 0));
+        var records = SoloRecords(0, 0);
+        // A joined corporation with no unlocks and no contracts.
+        records[2] = Record(Name, "4a00a980ec61", Character, Id(140));
+        records.Add(Corp(Id(140), 0, [], [], [1]));
+        var m = Open(Container(records));
         var enabled = SaveModel.Cascade(catalog.Single(p => p.Id == "PDock"), true, m.TreeKeys(false), catalog);
         Assert.Equal(new[] { Permit("PermitA"), Permit("PermitB") }.Order(), enabled.Order());
         Assert.Empty(SaveModel.Cascade(catalog.Single(p => p.Id == "PHangar"), false, enabled, catalog));
@@ -89,6 +93,10 @@ public class SpaceCraftLibraryTests
         var after = Open(m.SetTreeChanges(m.Bytes, new() { ["PHangar"] = true, ["PDock"] = true }));
         Assert.Equal(enabled.Order(), after.TreeKeys(false).Order());
         Assert.Empty(after.TreeKeys(true));
+        // A PCorpo_ permit is written to the joined corporation's unlocks, not the character's permits.
+        var corporate = Open(after.SetTreeChanges(after.Bytes, new() { ["PCorpo_Freight"] = true }));
+        Assert.Equal(Permit("CorpoFrt"), Assert.Single(corporate.TreeKeys(true)));
+        Assert.Equal(enabled.Order(), corporate.TreeKeys(false).Order());
     }
 
     [Fact]
@@ -102,6 +110,7 @@ public class SpaceCraftLibraryTests
         Assert.Equal((16000, 16, 1, 60, 10), (Value(restored, "Personal credits"), Value(restored, "NXT"), Value(restored, "Science level"), Value(restored, "Science XP"), restored.Quantities["Water"]));
         Assert.True(restored.CompletedMissions.SetEquals([Permit("Mission1"), Permit("Mission2")]));
         Assert.Equal([Permit("PermitA")], restored.ReadProgressionPermitKeys());
+        Assert.Equal([2, .. Key("CustoTrader")], restored.Bytes[restored.ProgressRanges["unlockedCustos"][0]..restored.ProgressRanges["unlockedCustos"][1]]);
         var reset = Open(restored.ResetMissions(restored.Bytes, ["M1"]));
         Assert.Equal([Permit("Mission2")], reset.CompletedMissions);
     }
@@ -113,8 +122,7 @@ public class SpaceCraftLibraryTests
         var records = SoloRecords(0, 0);
         records.AddRange(Base(100, "Depot", Id(99), [1], tag, cistern));
         // The warehouse: a stock tag listed by the base, and its solid storage owned by the tag.
-        records.Add(Record(tag, "f56170ded468", Id(100), Convert.FromHexString("0a244b28a6549a07")));
-        records.Add(Record(Id(121), "67c907234255", tag, [3], Str("SolidStorage"), List(Stack("Iron", 10))));
+        records.AddRange(Warehouse(tag, Id(121), Id(100), Stack("Iron", 10)));
         records.Add(Cistern(cistern, Id(100), "Water", 100));
         var m = Open(Container(records));
         var w = Assert.Single(m.Warehouses);
@@ -144,18 +152,27 @@ public class SpaceCraftLibraryTests
     {
         var records = SoloRecords(0, 0);
         records[3] = Corp(Corporation, 0, [], [Id(100)]);
-        records.AddRange(World(0));
-        records.AddRange(Base(100, "Outpost", PlanetId, [1], Id(122)));
+        // The system and the planet list the base among their buildings.
+        records.AddRange(World(0, Id(100)));
+        var outpost = Base(100, "Outpost", PlanetId, [1], Id(120), Id(122), Id(123));
+        // One transport route, with no cargo aboard.
+        outpost[1] = Record(Id(101), "857b76292a35", Id(100), List([1, 1]), [1]);
+        records.AddRange(outpost);
+        records.AddRange(Warehouse(Id(120), Id(121), Id(100), Stack("Iron", 10)));
         records.Add(Cistern(Id(122), Id(100), "Water", 100));
+        records.Add(Cistern(Id(123), Id(100), "FToiL", 50, ftl: true));
         byte[] save = Container(records);
         var m = Open(save);
         var b = Assert.Single(m.Bases);
-        Assert.Equal(("Outpost", "Sol / Planet 1", 1, null, 4, 1, 100L), (b.Name, b.Location, b.Buildings, b.DeleteError, b.Records, b.Stacks, b.Units));
-        // The root, its routes, shared data and cistern go; the tank's water moves to the inventory.
+        Assert.Equal(("Outpost", "Sol / Planet 1", 3, null, 7, 3, 160L), (b.Name, b.Location, b.Buildings, b.DeleteError, b.Records, b.Stacks, b.Units));
+        // The root, its routes, shared data, warehouse, storage and both cisterns go; their contents
+        // move to the inventory, and the system and planet no longer list the base.
         var after = Open(m.DeleteBase(save, b.Id, true));
         Assert.Empty(after.Bases);
         Assert.Empty(after.PersonalInfo.Bases);
-        Assert.Equal(100, after.Quantities["Water"]);
+        Assert.Equal((100, 10, 50), (after.Quantities["Water"], after.Quantities["Iron"], after.Quantities["FToiL"]));
+        Assert.Empty(Assert.Single(after.WorldSystems).Buildings);
+        Assert.Null(after.ExplorationError);
     }
 
     [Fact]
@@ -240,6 +257,9 @@ public class SpaceCraftLibraryTests
         var plan = harvested.PlanFarmOutcome(Convert.ToBase64String(farm), "Einkorn", "Grain", null!, true, true, false);
         Assert.Equal([m.Crops[1].Id, m.Crops[2].Id], plan.Plots);
         Assert.Null(plan.WaterTank);
+        // Without replace, only the selected empty plot is planned; the growing einkorn stays.
+        var selected = harvested.PlanFarmOutcome(Convert.ToBase64String(farm), "Einkorn", "Grain", [m.Crops[2].Id], false, false, false);
+        Assert.Equal([m.Crops[2].Id], selected.Plots);
     }
 
     /// <summary>

@@ -88,15 +88,17 @@ static class SpaceCraftSaves
 
     /// <summary>
     /// One sector, its system "Sol" and the system's one planet with an Iron resource row and the
-    /// given number of POIs, and the planet's resource manager with nothing generated.
+    /// given number of POIs, and the planet's resource manager with nothing generated. The given bases
+    /// stand in the system's buildings and the planet's ground buildings.
     /// </summary>
-    internal static byte[][] World(int pois) =>
+    internal static byte[][] World(int pois, params byte[][] bases) =>
     [
         Record(SectorId, "d2bfc67fae62", SystemId, Key("Sector1")),
         // inf (name present), sector, planets, buildings, nears
-        Record(SystemId, "c2bd26e85825", SectorId, [2], Str("Sol"), SectorId, List(PlanetId), [1], [1]),
-        // inf (name and resources present; the row names a resource), data (pois present)
-        Record(PlanetId, "3bd9517b9557", SystemId, [4], Str("Terra"), List([2, .. Str("Iron")]), [2], List(Enumerable.Range(900, pois).Select(Id).ToArray())),
+        Record(SystemId, "c2bd26e85825", SectorId, [2], Str("Sol"), SectorId, List(PlanetId), List(bases), [1]),
+        // inf (name and resources present; the row names a resource), data (pois present), space
+        // bases, ground buildings, empty ships
+        Record(PlanetId, "3bd9517b9557", SystemId, [4], Str("Terra"), List([2, .. Str("Iron")]), [2], List(Enumerable.Range(900, pois).Select(Id).ToArray()), [1], List(bases), [1]),
         // planet, no generated resources, empty summary
         Record(Id(93), "999beea95893", PlanetId, PlanetId, [0], [1]),
     ];
@@ -113,9 +115,16 @@ static class SpaceCraftSaves
         Record(Id(n + 2), "5d0a7ad00001", Id(n), shared),
     ];
 
-    /// <summary>A cistern building owned by a base: its item key, custom data with no label, its tank.</summary>
-    internal static byte[] Cistern(byte[] id, byte[] owner, string liquid, int amount) =>
-        Record(id, "14caa3a90285", owner, Key("BCistern"), [1], [1, .. Key(liquid), .. SaveModel.IntBytes(4000), .. SaveModel.IntBytes(amount)]);
+    /// <summary>A cistern building owned by a base (stock, or FTL for FToiL): its item key, custom data with no label, its tank.</summary>
+    internal static byte[] Cistern(byte[] id, byte[] owner, string liquid, int amount, bool ftl = false) =>
+        Record(id, ftl ? "50b942e13e40" : "14caa3a90285", owner, Key(ftl ? "BFTLCistern" : "BCistern"), [1], [1, .. Key(liquid), .. SaveModel.IntBytes(ftl ? 2000 : 4000), .. SaveModel.IntBytes(amount)]);
+
+    /// <summary>A stock warehouse building owned by a base, and its solid storage (owned by the building) with the stacks.</summary>
+    internal static byte[][] Warehouse(byte[] id, byte[] storage, byte[] owner, params byte[][] stacks) =>
+    [
+        Record(id, "f56170ded468", owner, Convert.FromHexString("0a244b28a6549a07")),
+        Record(storage, "67c907234255", id, [3], Str("SolidStorage"), List(stacks)),
+    ];
 
     internal static byte[] Solo(int nxt, long credits, byte solo = 0, Dictionary<string, byte[]>? progress = null) =>
         Container(SoloRecords(nxt, credits, solo, progress));

@@ -34,16 +34,16 @@ public partial class SaveModel
         if (allowed.Count == 0) throw new Exception("Select empty plots, or use the whole-farm button");
         if (allowed.Any(id => zones.All(z => !z.Plots.Contains(id)))) throw new Exception("Selected plots belong to a different farm");
         if (!wholeFarm && replace) throw new Exception("Replacing crops is available only for an explicit whole-farm plan");
-        if (!replace && allowed.Any(id => crops.Any(c => c.Id == id))) throw new Exception("Selected plots must be empty. Existing crops are preserved.");
+        if (!replace && allowed.Any(id => crops.Any(c => c.Id == id && c.State != 3))) throw new Exception("Selected plots must be empty. Existing crops are preserved.");
         // Every crop that stays must be this plant or its Gather form. Any other crop refuses the
-        // plan.
-        foreach (var c in crops.Where(x => !(replace && allowed.Contains(x.Id)))) if (c.PlantId != d.Plant && c.PlantId != d.Gather) throw new Exception("This farm contains " + c.Name + " in plot " + c.Plot + ". Shared temperature/light and crop spreading make a mixed-outcome plan unsafe. Use another farm, harvest/clear it, or explicitly replace the whole farm.");
+        // plan; empty plots are not crops that stay.
+        foreach (var c in crops.Where(x => x.State != 3 && !(replace && allowed.Contains(x.Id)))) if (c.PlantId != d.Plant && c.PlantId != d.Gather) throw new Exception("This farm contains " + c.Name + " in plot " + c.Plot + ". Shared temperature/light and crop spreading make a mixed-outcome plan unsafe. Use another farm, harvest/clear it, or explicitly replace the whole farm.");
         var chosen = new HashSet<string>();
         bool spaced = NeedsSpacing(d);
         foreach (var z in zones)
         {
-            // Plots counted as empty are crop entries in state 3.
-            var empty = crops.Where(x => x.ZoneId == z.Id && x.State == 3).ToArray();
+            // Plots counted as empty are crop entries in state 3; only the allowed ones are planned.
+            var empty = crops.Where(x => x.ZoneId == z.Id && x.State == 3 && allowed.Contains(x.Id)).ToArray();
             if (empty.Length == 0) continue;
             if (wholeFarm && spaced)
             {
