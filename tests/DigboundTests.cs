@@ -140,7 +140,7 @@ public class DigboundTests : IClassFixture<DigboundHome>
     }
 
     [Fact]
-    public void CollectAll_AddsTheGemsAndPutsBackAMissingMissionsBlock()
+    public void CollectAll_AddsTheGemsAndPutsBackAMissingMissionsBlockThenRefusesTheMarking()
     {
         var first = Write("1", Save(0));
         var second = Write("2", Save(0));
@@ -153,11 +153,12 @@ public class DigboundTests : IClassFixture<DigboundHome>
         DigboundSave.AddGemSet(second);
         var expected = File.ReadAllBytes(second);
 
-        Backed(first, DigboundSave.CollectAll);
+        // The skulls and door keys are not marked, and the user is told so.
+        Assert.Throws<InvalidOperationException>(() => DigboundSave.CollectAll(first));
         Assert.Equal(expected, File.ReadAllBytes(first));
 
         // A save with the gems and a Missions block is left as it is.
-        DigboundSave.CollectAll(second);
+        Assert.Throws<InvalidOperationException>(() => DigboundSave.CollectAll(second));
         Assert.Equal(expected, File.ReadAllBytes(second));
     }
 

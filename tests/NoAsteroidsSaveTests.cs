@@ -66,6 +66,8 @@ public class NoAsteroidsSaveTests : TempFolder
         Assert.Throws<InvalidDataException>(() => NoAsteroidsSave.Read(folder, "old"));
         Assert.Equal("No save \"c\" in this folder.", Assert.Throws<IOException>(() => NoAsteroidsSave.Apply(folder, "c", "credits", 1)).Message);
         Assert.Throws<ArgumentException>(() => NoAsteroidsSave.Apply(folder, "a", "skill:flight", 1));
+        // The panel passes -1 for a box that is not a number.
+        Assert.Throws<ArgumentOutOfRangeException>(() => NoAsteroidsSave.Apply(folder, "a", "skill:air", -1));
         var summary = NoAsteroidsSave.Read(folder, "a");
         var hammer = NoAsteroidsSave.Controls.Single(c => c.Id == "tool:hammer");
         Assert.Throws<ArgumentOutOfRangeException>(() => NoAsteroidsSave.Export(summary, folder, hammer, 0));

@@ -26,8 +26,10 @@ public class ProfileCatalogTests
         foreach (var name in new[] { "BellaRo.SteamFeatures", "BellaRo.LibraryCompatibility", "BellaRo.CompetitorCatalog" })
             Assert.NotNull(typeof(ProfileCatalog).Assembly.GetManifestResourceStream(name));
         Assert.Contains("Steam Workshop", ProfileCatalog.Features(346110)!.Categories);
-        Assert.Null(ProfileCatalog.Compatibility(0, true));
+        Assert.Equal("Fortnite", ProfileCatalog.Compatibility(0, true)!.Title);
         Assert.True(ProfileCatalog.HasGameControls(251570));
-        Assert.NotNull(CompetitorCatalog.Read());
+        // Directory titles are ones with no BellaRo guides.
+        Assert.NotEmpty(CompetitorCatalog.Read());
+        Assert.All(CompetitorCatalog.Read(), entry => Assert.Empty(ProfileCatalog.For(0, entry.Title)));
     }
 }

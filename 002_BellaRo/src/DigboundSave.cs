@@ -572,12 +572,14 @@ internal static partial class DigboundSave
 
     /// <summary>
     /// The skulls-and-door-keys step of CollectAll: a save without a Missions block gets the player
-    /// template's one in front of Money. A save that already has one is left as it is.
+    /// template's one in front of Money. A save that already has one is left as it is. Nothing in
+    /// this repository names the skull and door key entries, so the marking then refuses with a
+    /// message the panel shows.
     /// </summary>
     private static Slot MarkCollectibles(string path)
     {
         EnsureMissions(path);
-        return Read(path);
+        throw new InvalidOperationException("Added the gem set, but BellaRo cannot mark Digbound's skulls and door keys yet.");
     }
 
     private static void EnsureMissions(string path)

@@ -425,6 +425,9 @@ public partial class MainWindow : Window
         toggle.IsChecked = mark != null;
         state.Text = mark == null ? "Off" : mark.Expected == saved ? "On" : "Changed in game";
         apply.Visibility = mark != null ? Visibility.Visible : Visibility.Collapsed;
+        // A value waiting for confirmation keeps what was typed, so it is the value written;
+        // rewriting the box would also clear acknowledged.
+        if (acknowledged && mark == null) return;
         if (!value.IsKeyboardFocusWithin) value.Text = (mark?.Expected ?? rule.Suggested).ToString(CultureInfo.CurrentCulture);
     }
 

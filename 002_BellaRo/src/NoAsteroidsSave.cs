@@ -133,6 +133,8 @@ internal static class NoAsteroidsSave
         RequireClosed();
         // "max-all" is the only id accepted here that is not in Controls.
         if (controlId != "max-all" && !Controls.Any(x => x.Id == controlId)) throw new ArgumentException("Choose a listed control.");
+        // A listed control's value is held to the range Export applies, before the bridge writes.
+        if (Controls.FirstOrDefault(x => x.Id == controlId) is { } control) RequireInRange(control, value);
         using var document = JsonDocument.Parse(RunLive("apply", folder, saveKey, controlId,
             value.ToString(System.Globalization.CultureInfo.InvariantCulture), BackupRoot));
         return document.RootElement.GetProperty("backup").GetString()!;
@@ -162,14 +164,22 @@ internal static class NoAsteroidsSave
         return new Summary(Path.GetFullPath(folder), saveKey, root.GetProperty("day").GetInt32(), root.GetProperty("credits").GetInt32());
     }
 
+    /// <summary>
+    /// Unlock controls accept exactly 1 and open slots accept at least 1. Everything else
+    /// accepts 0 up to Max, so "skill:luck" allows 0 to 20 and "tool:hammer" allows only 1.
+    /// </summary>
+    private static void RequireInRange(Control control, int value)
+    {
+        if (value < (control.Id == "slotsOpen" ? 1 : 0) || value > control.Max || (control.Unlock && value != 1))
+            throw new ArgumentOutOfRangeException(null, "Enter a whole number within this row's range.");
+    }
+
     internal static string Export(Summary source, string destination, Control control, int value)
     {
         // Records compare by value, so a Control rebuilt with the same Id, Label, Max and Unlock
         // passes this check.
         if (!Controls.Contains(control)) throw new ArgumentOutOfRangeException(nameof(control));
-        // Unlock controls accept exactly 1 and open slots accept at least 1. Everything else
-        // accepts 0 up to Max, so "skill:luck" allows 0 to 20 and "tool:hammer" allows only 1.
-        if (value < (control.Id == "slotsOpen" ? 1 : 0) || value > control.Max || (control.Unlock && value != 1)) throw new ArgumentOutOfRangeException(nameof(value));
+        RequireInRange(control, value);
         RequireClosed();
         using var document = JsonDocument.Parse(Run("export", source.Folder, source.SaveKey, control.Id,
             value.ToString(System.Globalization.CultureInfo.InvariantCulture), destination));
