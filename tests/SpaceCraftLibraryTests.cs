@@ -180,11 +180,14 @@ public class SpaceCraftLibraryTests
     {
         var records = SoloRecords(0, 0);
         records.AddRange(World(2));
+        // The system also lists an asteroid field: no name, a Metals generation-group row, one POI.
+        records[^3] = Record(SystemId, "c2bd26e85825", SectorId, [2], Str("Sol"), SectorId, List(PlanetId, Id(94)), List(), [1]);
+        records.Insert(records.Count - 3, Record(Id(94), "aa235fb40274", SystemId, [3], List([3, .. Str("Metals")]), [2], List(Id(910)), [1], [1], [1]));
         var m = Open(Container(records));
-        Assert.StartsWith("1 systems / 1 planets and asteroid fields / 0 with generated", m.ExplorationSummary());
+        Assert.StartsWith("1 systems / 2 planets and asteroid fields / 0 with generated", m.ExplorationSummary());
         var after = Open(m.RevealExploration(m.Bytes, new ExplorationOptions { Planets = true, ResourceTypes = true, PlanetResources = true, POIs = true, Routes = true }));
         var state = after.ExplorationStates[Convert.ToBase64String(SystemId)];
-        Assert.Equal((1, 3, 0), ((int)state["planetExploredBits"], (int)state["poisDiscoveredBits"], (int)state["travelPathBits"]));
+        Assert.Equal((3, 0x13, 0), ((int)state["planetExploredBits"], (int)state["poisDiscoveredBits"], (int)state["travelPathBits"]));
         byte[] Field(string name) => after.Bytes[after.ProgressRanges[name][0]..after.ProgressRanges[name][1]];
         Assert.Equal([2, .. Key("Iron"), 0], Field("knownResources"));
         Assert.Equal([2, .. Key("Sector1"), 0], Field("knownSectors"));

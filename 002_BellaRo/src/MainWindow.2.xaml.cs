@@ -443,7 +443,7 @@ public partial class MainWindow : Window
         if (rule.Label.EndsWith("(test)", StringComparison.Ordinal) && !acknowledged)
         {
             acknowledged = true;
-            message.Text = rule.Detail + " Select Apply again to write it.";
+            message.Text = rule.Detail + " Repeat to write it.";
             return;
         }
         await SetAlchemyValueAsync(field, value);
