@@ -38,6 +38,8 @@ public class SpaceCraftLibraryTests
         Assert.Equal((2, 200, 2), (Value(after, "Exploration level"), Value(after, "Exploration XP"), after.ContractorRank));
         Assert.Equal((1, 5), (after.Research["Iron"], after.Quantities["Water"]));
         Assert.Equal(new[] { "PermitC", "LvExplo1", "LvExplo2", "ResIron" }.Select(Permit).Order(), after.ReadProgressionPermitKeys().Order());
+        // ResEinkorn is not granted (no Grain research), so its plant stays unknown.
+        Assert.Equal([1], after.Bytes[after.ProgressRanges["knownPlants"][0]..after.ProgressRanges["knownPlants"][1]]);
         // Back to 1: LvExplo2 goes, and the tree drops PermitC, which requires it.
         var lowered = Open(after.Build(new() { ["Exploration level"] = 1 }, new(), new(), true));
         Assert.Equal(new[] { "LvExplo1", "ResIron" }.Select(Permit).Order(), lowered.ReadProgressionPermitKeys().Order());
@@ -263,6 +265,9 @@ public class SpaceCraftLibraryTests
         // Without replace, only the selected empty plot is planned; the growing einkorn stays.
         var selected = harvested.PlanFarmOutcome(Convert.ToBase64String(farm), "Einkorn", "Grain", [m.Crops[2].Id], false, false, false);
         Assert.Equal([m.Crops[2].Id], selected.Plots);
+        // A crop with one supplement tops it up to 25 for its zone, 5 of the store's 20 storage units.
+        var supplied = harvested.PlanFarmOutcome(Convert.ToBase64String(farm), "SourEinkorn", "Grain", null!, true, true, false);
+        Assert.Equal(new Dictionary<string, int> { ["Demi-sun"] = 25 }, supplied.SupplyAdds);
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public partial class SaveModel
                     names[id]=name;
                 }
             }
-            catch { continue; }
+            catch(Exception e) when(e.Message!="Ambiguous base membership") { continue; }
         }
         BaseNames=names;
         var warehouses=Records("67c907234255").ToList();

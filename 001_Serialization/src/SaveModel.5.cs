@@ -77,7 +77,7 @@ public partial class SaveModel
         // with preferred 0 gives 1.
         if ((d.TemperatureMask & (1 << temperature)) == 0) temperature = Enumerable.Range(0,4).First(v=>(d.TemperatureMask&(1<<v))!=0);
         if ((d.LightMask & (1 << light)) == 0) light = Enumerable.Range(0,3).First(v=>(d.LightMask&(1<<v))!=0);
-        if (d.Supplements.Any(s => s == "Demi-sun" || s == "Sulfanucus")) throw new Exception("Contradictory supplement definitions");
+        if (d.Supplements.Contains("Demi-sun") && d.Supplements.Contains("Sulfanucus")) throw new Exception("Contradictory supplement definitions");
         var zoneIds = zones.Where(x => x.Plots.Any(p => chosen.Contains(p))).Select(x => x.Id).ToArray();
         var stock = FarmStock(farm, out var _);
         var add = new Dictionary<string, int>();
@@ -90,10 +90,10 @@ public partial class SaveModel
             int existing = stock.ContainsKey(id) ? stock[id] : 0;
             if (existing < target) add[id] = target - existing;
         }
-        double required = add.Sum(x => x.Value);
-        double occupied = stock.Sum(x => x.Value);
-        // All stock counts against the 20-unit capacity, not only supplements. The small tolerance
-        // absorbs double rounding.
+        double required = add.Sum(x => x.Value * Items.Single(i => i.Id == x.Key).Storage);
+        double occupied = stock.Sum(x => x.Value * Items.Single(i => i.Id == x.Key).Storage);
+        // All stock counts against the 20-unit capacity, not only supplements, each unit at its
+        // item's storage size. The small tolerance absorbs double rounding.
         if (required > 0 && occupied + required > 20.000001) throw new Exception("The farm's supplement storage has insufficient free space. Move unused supplies out before guided planting; existing supplies will not be deleted or overfilled.");
         string water = null;
         int waterTarget = zoneIds.Length * 49;

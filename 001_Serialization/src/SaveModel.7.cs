@@ -31,7 +31,7 @@ public partial class SaveModel {
     // entry is an 8-byte key followed by an int.
     for(int i=0;i<known_count-1;i++){known_keys.Add(Convert.ToBase64String(Bytes,offset,8));offset+=8;known_values.Add(ReadInt(Bytes,ref offset));}
     if(offset!=known[1])throw new Exception("Unsupported known plant list");
-    foreach(var permit in researchPermits.Where(r=>r.Type=="Plant"&&r.PlantGuid!=null)){
+    foreach(var permit in researchPermits.Where(r=>r.Type=="Plant"&&r.PlantGuid!=null&&keys.Contains(Convert.ToBase64String(GuidBytes(r.Guid))))){
       string id=Convert.ToBase64String(GuidBytes(permit.PlantGuid));
       if(!known_keys.Contains(id)){known_keys.Add(id);known_values.Add(0);}
     }

@@ -234,12 +234,12 @@ public partial class SaveModel
             }
             if(fields.Any(x=>x.name=="tank"&&x.type.name=="st.FluidTank"))
             {
-                var range=BaseRanges(r,"tank");int p=range["tank"][0];if(Bytes[p++]==0)continue;
+                var range=BaseRanges(r,"tank");int p=range["tank"][0];if(Bytes[p++]!=0){
                 byte[] fluid=Slice(Bytes,p,8);p+=8;ReadInt(Bytes,ref p);int amount=ReadInt(Bytes,ref p);
                 if(p!=range["tank"][1]||amount<0)throw new Exception("Unsupported tank layout.");
                 // Tank fluid becomes a synthetic entry: present flag 1, kind 1, the 8-byte fluid
                 // key, and the amount.
-                if(amount>0)AddBaseContent(info,new byte[]{1,1}.Concat(fluid).Concat(IntBytes(amount)).ToArray());
+                if(amount>0)AddBaseContent(info,new byte[]{1,1}.Concat(fluid).Concat(IntBytes(amount)).ToArray());}
             }
             if(fields.Any(x=>x.name=="blueprint"&&x.type.name=="st.ItemBase"))
             {
