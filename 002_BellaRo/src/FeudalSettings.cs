@@ -29,7 +29,7 @@ internal sealed class FeudalSettings : PrivateWorldRates
 
         // At a drive root there is no parent, so the sibling server folder is looked for inside
         // the install folder itself.
-        string root = Directory.GetParent(install)?.FullName ?? install;
+        string root = Directory.GetParent(Path.TrimEndingDirectorySeparator(install))?.FullName ?? install;
         string[] predecessorDirectories =
             [
                 Path.Combine(install, "config"),

@@ -232,8 +232,10 @@ public partial class MainWindow : Window
         busy = false;
         loading = false;
         rows = [];
-        for (var field = 0; field < AlchemyLore.Rules.Length; field++)
+        for (var index = 0; index < AlchemyLore.Rules.Length; index++)
         {
+            // A copy per row, so each row's handlers act on their own rule.
+            var field = index;
             var rule = AlchemyLore.Rules[field];
             var value = new TextBox
             { Width = 88, Height = 27, MaxLength = 22, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White };
@@ -329,17 +331,16 @@ public partial class MainWindow : Window
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException) { status.Text = ex.Message; }
             finally { busy = false; await LoadAlchemyInventoryAsync(); }
         };
-        // The previous panel's Unloaded runs after this field holds the new timer, so its timer is
-        // stopped here.
+        // The previous panel's timer is stopped here; its Unloaded stops only its own timer.
         timer?.Stop();
         // Polls the inventory once a second. The busy check in Tick keeps a reload from
         // overlapping a prepare.
-        timer = new() { Interval = TimeSpan.FromSeconds(1) };
+        DispatcherTimer poll = timer = new() { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += async (_, _) => { if (!busy) await LoadAlchemyInventoryAsync(); };
         // The timer starts only after the first load completes, and it stops when the panel leaves
         // the tree. A later Loaded loads again and restarts it.
-        panel.Loaded += async (_, _) => { await LoadAlchemyInventoryAsync(); timer.Start(); };
-        panel.Unloaded += (_, _) => timer.Stop();
+        panel.Loaded += async (_, _) => { await LoadAlchemyInventoryAsync(); poll.Start(); };
+        panel.Unloaded += (_, _) => poll.Stop();
         return panel;
 
         Button Button(string label) => new Button { Content = label, FontSize = 11, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(4, 0, 0, 0) };

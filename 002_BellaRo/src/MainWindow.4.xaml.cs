@@ -110,11 +110,11 @@ public partial class MainWindow : Window
         if (ready) return;
         try { prefs = JsonSerializer.Deserialize<Preferences>(File.ReadAllText(prefsFile)) ?? new(); }
         catch (Exception ex) when(ex is IOException or UnauthorizedAccessException or JsonException) { }
-        // Deserialized sets come back with the default comparer, so they are rebuilt to match
-        // favorites without regard to case.
+        // Deserialized sets and results come back with the default comparer, so they are rebuilt to
+        // match favorites and results without regard to case.
         prefs.Favorites = new(prefs.Favorites ?? [], StringComparer.OrdinalIgnoreCase);
         prefs.StreamerGames = new(prefs.StreamerGames ?? [], StringComparer.OrdinalIgnoreCase);
-        prefs.Results ??= [];
+        prefs.Results = new((prefs.Results ?? []).DistinctBy(r => r.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         GlassToggle.IsChecked = prefs.LiveGlass;
         FrostToggle.IsChecked = prefs.FrostGlass;
         // The slider range is 0 to 75. Clamping before assigning keeps a hand-edited file from

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         public bool Motion { get; set; } = true;
         public HashSet<string> StreamerGames { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         public int ResourceStackLimit { get; set; } = 12000;
-        public Dictionary<string, string> Results { get; set; } = new();
+        public Dictionary<string, string> Results { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -268,7 +268,7 @@ public partial class MainWindow
                     values = set(path!, rule, toggle.IsChecked == true ? CasualPractice.Parse(box.Text, rule) : null);
                     Draw();
                     feedback.Foreground = Muted;
-                    feedback.Text = $"{rule.Label} {(rule.SwitchOnly ? "is enabled" : values.ContainsKey(rule.Key) ? $"uses {values[rule.Key]}" : "uses the game's value")}. Starts applying at {effective}.";
+                    feedback.Text = $"{rule.Label} {(rule.SwitchOnly && values.ContainsKey(rule.Key) ? "is enabled" : values.ContainsKey(rule.Key) ? $"uses {values[rule.Key]}" : "uses the game's value")}. Starts applying at {effective}.";
                 }
                 catch (Exception ex) when (StackFileError(ex))
                 {
@@ -488,10 +488,10 @@ public partial class MainWindow
         {
             feedback.Text = "Preparing game tools…";
             // Install and Enable throw on failure, and the shared catch shows it. The finally
-            // block reloads the saves either way.
+            // block reloads the saves either way and keeps this message unless the reload shows its own.
             try { await Task.Run(() => { DigboundRuntime.Install(game.Folder); DigboundRuntime.Enable(); }); feedback.Foreground = Muted; feedback.Text = "Digbound in-game tools are prepared. Load your save in the game before clearing or collecting."; }
             catch (Exception ex) when (StackFileError(ex)) { feedback.Foreground = Brushes.Orange; feedback.Text = ex.Message; }
-            finally { UpdateWorlds(); }
+            finally { var shown = (feedback.Text, feedback.Foreground); UpdateWorlds(); if (feedback.Text.Length == 0) (feedback.Text, feedback.Foreground) = shown; }
         };
         GameAction("Clear mine", "In the loaded game, expose buried materials first, then clear dirt across the nine mine sections. Materials remain available to pick up.", "clear");
         GameAction("Collect mine materials", "In the loaded game, pick up exposed rock, coal, gold, emeralds, rubies, and diamonds into your expanded inventory.", "collect");
@@ -545,7 +545,6 @@ public partial class MainWindow
 
         void Draw()
         {
-            feedback.Foreground = Muted;
             foreach (var draw in drawRows) draw(!busy);
         }
 
