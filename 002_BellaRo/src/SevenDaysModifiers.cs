@@ -79,9 +79,9 @@ internal static class SevenDaysModifiers
     internal static bool MigrateLegacySpeed(string? modsRoot = null)
     {
         if (LootAbundance.IsGameRunning()) throw new InvalidOperationException("Close the game before migrating the old speed mod.");
-        return Locked("speed", modsRoot, (_, folder) =>
+        return Locked("speed", modsRoot, (option, folder) =>
         {
-            var current = Inspect(_, folder);
+            var current = Inspect(option, folder);
             if (current is null) return false;
             var retained = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalmeRio", "BellaRo", "Backups", "7DaysSpeed");
             Directory.CreateDirectory(retained);
@@ -127,8 +127,8 @@ internal static class SevenDaysModifiers
     {
         // DTDs and external resolution are refused, and document size is capped by the caller: 64K
         // characters for manifests, 1M for patches and 100M for game files.
-        var input = file; var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, IgnoreWhitespace = true, XmlResolver = null, MaxCharactersInDocument = max };
-        using var reader = XmlReader.Create(input, settings);
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, IgnoreWhitespace = true, XmlResolver = null, MaxCharactersInDocument = max };
+        using var reader = XmlReader.Create(file, settings);
         return XDocument.Load(reader);
     }
     private static XElement Manifest(Option option)
@@ -281,10 +281,10 @@ internal static class SevenDaysModifiers
             var hits = entities.XPathSelectElements(selector).ToArray();
             // Set fails when nothing matches or a match lacks a value. The emitted xpath targets
             // every match.
-            if (hits.Length == 0 || hits.Any(kv => kv.Attribute("value") is null)) throw new InvalidDataException("A required player setting was not found in this installation.");
+            if (hits.Length == 0 || hits.Any(hit => hit.Attribute("value") is null)) throw new InvalidDataException("A required player setting was not found in this installation.");
             entityPatches.Add(new XElement("set", new XAttribute("xpath", selector + "/@value"), value));
         }
-        var add = new Dictionary<string, XElement> { ["entityclasses.xml"] = entityPatches };
+        var patches = new Dictionary<string, XElement> { ["entityclasses.xml"] = entityPatches };
         if (option.Id == "speed")
         {
             foreach (var name in new[] { "WalkSpeed", "RunSpeed" })
@@ -298,7 +298,7 @@ internal static class SevenDaysModifiers
                     throw new InvalidDataException("A required movement speed was missing or nonnumeric.");
                 Set(selector, (value * (decimal)rate).ToString("0.##########", Culture));
             }
-            return add;
+            return patches;
         }
         if (option.Id == "backpack")
         {
@@ -314,7 +314,7 @@ internal static class SevenDaysModifiers
             foreach (var name in new[] { "BagSize", "CarryCapacity" })
                 Set("/entity_classes/entity_class[@name='playerMale']/effect_group/passive_effect[@name='" + name + "' and @operation='base_set']",
                     existing.ToString(Culture));
-            return add;
+            return patches;
         }
         var buffs = ReadXml(Path.Combine(config, "buffs.xml"), 100_000_000);
         string? stat;
@@ -328,10 +328,10 @@ internal static class SevenDaysModifiers
         var update = buffs.XPathSelectElement("/buffs/buff[@name='buffStatusCheck01']/update_rate");
         // The refill value is copied from the god buff's own set action, so the patch fills the
         // stat to the amount the game itself uses.
-        var update2 = (string?)buffs.XPathSelectElement("/buffs/buff[@name='god']/effect_group/triggered_effect[@trigger='onSelfBuffUpdate' and @action='ModifyStats' and @stat='" + stat + "' and @operation='set']")?.Attribute("value");
+        var refillValue = (string?)buffs.XPathSelectElement("/buffs/buff[@name='god']/effect_group/triggered_effect[@trigger='onSelfBuffUpdate' and @action='ModifyStats' and @stat='" + stat + "' and @operation='set']")?.Attribute("value");
         // The patch appends to buffStatusCheck01, so the player must actually carry that buff.
         if (!((string?)player.XPathSelectElement("property[@name='Buffs']")?.Attribute("value") ?? "").Split(',').Contains("buffStatusCheck01")
-            || update is null || !int.TryParse(update2, NumberStyles.None, Culture, out var refill) || refill < 1)
+            || update is null || !int.TryParse(refillValue, NumberStyles.None, Culture, out var refill) || refill < 1)
             throw new InvalidDataException("The installed game's player-status update or refill action could not be verified.");
         var group = new XElement("effect_group");
         if (option.Id == "stamina")
@@ -357,7 +357,7 @@ internal static class SevenDaysModifiers
         // The stat is set both when the status buff starts and on every update.
         foreach (var operation in new[] { "onSelfBuffStart", "onSelfBuffUpdate" })
             group.Add(new XElement("triggered_effect", new XAttribute("trigger", operation), new XAttribute("action", "ModifyStats"), new XAttribute("stat", stat), new XAttribute("operation", "set"), new XAttribute("value", refill)));
-        add.Add("buffs.xml", new XElement("configs", new XElement("append", new XAttribute("xpath", Status), group)));
-        return add;
+        patches.Add("buffs.xml", new XElement("configs", new XElement("append", new XAttribute("xpath", Status), group)));
+        return patches;
     }
 }
