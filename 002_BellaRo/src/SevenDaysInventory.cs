@@ -316,8 +316,8 @@ internal static class SevenDaysInventory
         if (File.Exists(disabled))
         {
             // Ticks-level stamp keeps repeated backup names distinct.
-            string enabled = disabled + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff", CultureInfo.InvariantCulture) + ".bak";
-            File.Move(disabled, enabled);
+            string backup = disabled + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff", CultureInfo.InvariantCulture) + ".bak";
+            File.Move(disabled, backup);
         }
         // The manifest is written last, so InstalledAt, which needs both the manifest and the DLL,
         // turns true only once the DLL exists.
