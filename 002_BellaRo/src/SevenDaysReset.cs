@@ -74,10 +74,10 @@ internal static class SevenDaysReset
             EnsureClosed();
             string resourceFolder = Path.Combine(paths.ModsRoot, "BellaRoResourceStacks");
             // The limit read from the folder is passed on, with 12000 used when none is recorded.
-            ResourceStacks.SetEnabled(gameFolder, ResourceStacks.ReadState(resourceFolder).Limit ?? 12000,
+            ResourceStacks.SetEnabled(gameFolder, ResourceStacks.ReadState(resourceFolder).Limit ?? ResourceStacks.DefaultLimit,
                 false, resourceFolder);
             foreach (SevenDaysModifiers.Option option in SevenDaysModifiers.Options)
-                SevenDaysModifiers.SetEnabled(gameFolder, option.Id, false, 1.5, paths.ModsRoot);
+                SevenDaysModifiers.SetEnabled(gameFolder, option.Id, false, SevenDaysModifiers.DefaultSpeed, paths.ModsRoot);
             foreach (string name in Flags)
             {
                 string path = Path.Combine(paths.Inbox, name);
