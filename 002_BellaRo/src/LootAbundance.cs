@@ -232,7 +232,7 @@ static class LootAbundance
             {
                 // Each triplet is two base-26 letters for the id and one letter for the value
                 // index. Loot 78 is 3*26+0, so "DAH" means loot index 7, which is 100%.
-                var id = (code[i] - 'A') * DeathPenalty + code[i + 1] - 'A'; var value = code[i + 2] - 'A';
+                var id = (code[i] - 'A') * 26 + code[i + 1] - 'A'; var value = code[i + 2] - 'A';
                 // Duplicate ids are rejected. Values must be in range: loot within Values, drop at
                 // most 6, loss at most 5, and the DeathPenalty option at most 3.
                 if (!result.TryAdd(id, value) || (id == Loot && value >= Values.Length) || (id == Drop && value > 6) || (id == Loss && value > 5) || (id == DeathPenalty && value > 3)) throw new InvalidDataException("Invalid sandbox option index.");
@@ -245,7 +245,7 @@ static class LootAbundance
             var result = new System.Text.StringBuilder("A"); var remaining = new Dictionary<int, int?>(updates);
             for (var i = 1; i < Code.Length; i += 3)
             {
-                var id = (Code[i] - 'A') * DeathPenalty + Code[i + 1] - 'A';
+                var id = (Code[i] - 'A') * 26 + Code[i + 1] - 'A';
                 // Unlisted ids are copied as they are, and listed ones get a new value letter. A
                 // null value drops the triplet, so the option falls back to the game default. Ids
                 // not yet in the code are appended, so loot index 9 (150%) adds "DAJ".
@@ -254,7 +254,7 @@ static class LootAbundance
             }
             foreach (var pair in remaining)
                 if (pair.Value is not null)
-                    result.Append((char)('A' + pair.Key / DeathPenalty)).Append((char)('A' + pair.Key % DeathPenalty)).Append((char)('A' + pair.Value.Value));
+                    result.Append((char)('A' + pair.Key / 26)).Append((char)('A' + pair.Key % 26)).Append((char)('A' + pair.Value.Value));
             return result.ToString();
         }
 
