@@ -90,9 +90,9 @@ internal static class IcarusProspects
             throw new IOException("This rule changed outside BellaRo. Its current value was preserved.");
         // Original always comes from the first receipt, so a restore returns the value from before
         // any edit by this tool.
-        string original8 = existing?.Original ?? current.Raw;
+        string originalRaw = existing?.Original ?? current.Raw;
         // A null value means restoring that original.
-        direct ??= original8;
+        direct ??= originalRaw;
         Visible(key, direct);
         // Nothing to write to the save. A restore drops the receipt, and any other choice records
         // a receipt with Before equal to After.
@@ -101,9 +101,9 @@ internal static class IcarusProspects
             if (value is null) File.Delete(fieldReceipt);
             else
             {
-                byte[] no = JsonSerializer.SerializeToUtf8Bytes(new Receipt(original8, direct, direct));
-                if (existing is null) VrisingPreset.WriteNew(fieldReceipt, no);
-                else VrisingPreset.ReplaceIfUnchanged(fieldReceipt, File.ReadAllBytes(fieldReceipt), no);
+                byte[] receiptBytes = JsonSerializer.SerializeToUtf8Bytes(new Receipt(originalRaw, direct, direct));
+                if (existing is null) VrisingPreset.WriteNew(fieldReceipt, receiptBytes);
+                else VrisingPreset.ReplaceIfUnchanged(fieldReceipt, File.ReadAllBytes(fieldReceipt), receiptBytes);
             }
             return Read(path);
         }
@@ -126,7 +126,7 @@ internal static class IcarusProspects
         // The receipt is written before the save is replaced, with Before as the old value and
         // After as the new one. Either value passes the conflict check, so an interruption between
         // the two writes is still accepted.
-        Receipt plan = new(original8, current.Raw, direct, value is null);
+        Receipt plan = new(originalRaw, current.Raw, direct, value is null);
         byte[] planBytes = JsonSerializer.SerializeToUtf8Bytes(plan);
         if (existing is null) VrisingPreset.WriteNew(fieldReceipt, planBytes);
         else VrisingPreset.ReplaceIfUnchanged(fieldReceipt, File.ReadAllBytes(fieldReceipt), planBytes);
@@ -230,7 +230,7 @@ internal static class IcarusProspects
         if (!json.Read() || json.TokenType != JsonTokenType.StartObject) throw Invalid();
         Dictionary<string, Token> fields = [];
         string? name = null, state = null;
-        bool found = false, root = false;
+        bool found = false, blobFound = false;
         HashSet<string> rootNames = [];
         while (json.Read() && json.TokenType == JsonTokenType.PropertyName)
         {
@@ -238,7 +238,7 @@ internal static class IcarusProspects
             // Duplicate names are rejected because edits go by byte offset, and a repeated key
             // would make the target ambiguous.
             if (!rootNames.Add(part) || !json.Read()) throw Invalid();
-            if (part == "ProspectBlob" && json.TokenType == JsonTokenType.StartObject) root = true;
+            if (part == "ProspectBlob" && json.TokenType == JsonTokenType.StartObject) blobFound = true;
             if (part != "ProspectInfo") { json.Skip(); continue; }
             if (json.TokenType != JsonTokenType.StartObject || found) throw Invalid();
             found = true;
@@ -256,7 +256,7 @@ internal static class IcarusProspects
         }
         // After the loop the reader must sit on the root's closing brace with nothing after it.
         // The root must also contain a ProspectBlob object and an Active state.
-        if (json.TokenType != JsonTokenType.EndObject || json.Read() || !root || string.IsNullOrWhiteSpace(name) ||
+        if (json.TokenType != JsonTokenType.EndObject || json.Read() || !blobFound || string.IsNullOrWhiteSpace(name) ||
             state != "Active" || !fields.ContainsKey(Difficulty) || !fields.ContainsKey(Respawns))
             throw Invalid();
         foreach ((string key, Token current) in fields) Visible(key, current.Raw);
