@@ -15,10 +15,10 @@ internal static class AlchemyLore
             Environment.SpecialFolder.LocalApplicationData),
             "AlchemyFactory", "Saved", "SaveGames");
         if (!Directory.Exists(root)) return [];
-        var ignored = new EnumerationOptions { IgnoreInaccessible = true,
+        var options = new EnumerationOptions { IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.ReparsePoint, RecurseSubdirectories = true,
             MaxRecursionDepth = 3 };
-        return Directory.EnumerateFiles(root, "*.sav", ignored).Where(Slot)
+        return Directory.EnumerateFiles(root, "*.sav", options).Where(Slot)
             .OrderByDescending(File.GetLastWriteTimeUtc).ToArray();
     }
 
@@ -264,8 +264,8 @@ internal static class AlchemyLore
             var none = FStr("None"); byte[] terminator = [.. none, .. none];
             // Account headers sit immediately after the package prefix. Scanning a deliberately bounded
             // prefix avoids confusing the duplicated player state later in the container with a header.
-            var minimumHeader = Math.Min(source.Length, 1_048_576);
-            var headerEnd = source.AsSpan(12, minimumHeader - 12).IndexOf(terminator);
+            var scanEnd = Math.Min(source.Length, 1_048_576);
+            var headerEnd = source.AsSpan(12, scanEnd - 12).IndexOf(terminator);
             if (headerEnd < 0) throw new InvalidDataException("Missing CHAF header terminator.");
             var end = 12 + headerEnd + terminator.Length;
             int At(string name)
@@ -286,7 +286,7 @@ internal static class AlchemyLore
             byte[] Tag(string name) { var n = FStr(name); var t = FStr("IntProperty"); var r = new byte[n.Length + t.Length + 9]; n.CopyTo(r, 0); t.CopyTo(r, n.Length); BinaryPrimitives.WriteInt32LittleEndian(r.AsSpan(n.Length + t.Length + 4), 4); return r; }
             // A second terminator inside the scanned prefix leaves the header boundary unclear, so
             // the save is refused.
-            if (source.AsSpan(end, minimumHeader - end).IndexOf(terminator) >= 0)
+            if (source.AsSpan(end, scanEnd - end).IndexOf(terminator) >= 0)
                 throw new InvalidDataException("Ambiguous CHAF header terminator.");
             return [At("Gold"), At("GoldSilver"), At("GoldGold")];
         }
