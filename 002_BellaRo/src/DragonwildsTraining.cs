@@ -142,7 +142,7 @@ internal static class DragonwildsTraining
         var offset = bytes.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? 3 : 0;
         using var doc = JsonDocument.Parse(bytes.AsMemory(offset), new JsonDocumentOptions { AllowDuplicateProperties = false });
         var root = doc.RootElement;
-        if (!root.TryGetProperty("Version", out var combinedVersion) || !combinedVersion.TryGetInt32(out var version) || version != 80
+        if (!root.TryGetProperty("Version", out var rootVersion) || !rootVersion.TryGetInt32(out var version) || version != 80
             || !root.TryGetProperty("meta_data", out var meta) || !meta.TryGetProperty("char_guid", out var id)
             || id.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(id.GetString())
             || !root.TryGetProperty("GameProgress", out var progress)

@@ -30,13 +30,13 @@ internal sealed class FeudalSettings : PrivateWorldRates
         // At a drive root there is no parent, so the sibling server folder is looked for inside
         // the install folder itself.
         string root = Directory.GetParent(Path.TrimEndingDirectorySeparator(install))?.FullName ?? install;
-        string[] predecessorDirectories =
+        string[] configDirectories =
             [
                 Path.Combine(install, "config"),
                 Path.Combine(root, "Life Is Feudal Your Own Dedicated Server", "config"),
             ];
         var configs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string directory in predecessorDirectories.Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (string directory in configDirectories.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (!Directory.Exists(directory)) continue;
             var option = new EnumerationOptions
@@ -134,12 +134,12 @@ internal sealed class FeudalSettings : PrivateWorldRates
             // LinePosition is 1-based and points at the element name, one character after '<'. An
             // element at column 2 of a line starting at offset 10 therefore gives 10 + 2 - 2 = 10,
             // which is the '<'.
-            int value = lineStarts[line.LineNumber - 1] + line.LinePosition - 2;
+            int start = lineStarts[line.LineNumber - 1] + line.LinePosition - 2;
             // \G pins the match to that exact offset, so the number is taken from this element and
             // not from a look-alike elsewhere in the text.
             Match raw = new Regex(@"\G<" + field.Key
                + @"\s*>\s*(?<n>[+-]?(?:\d+(?:\.\d*)?|\.\d+)(?:[Ee][+-]?\d+)?)\s*</" + field.Key
-               + @"\s*>", RegexOptions.CultureInvariant).Match(text, value);
+               + @"\s*>", RegexOptions.CultureInvariant).Match(text, start);
             Group group = raw.Groups["n"];
             // The regex allows a sign, but negative values are dropped here. Over-long digit runs
             // are dropped too.

@@ -24,7 +24,7 @@ internal static class FoundryServerSettings
         // Null and relative paths are dropped. Each install is checked along with two sibling
         // server folder names.
         var configs = installs.OfType<string>().Where(Path.IsPathFullyQualified)
-            .SelectMany(install => Path.GetDirectoryName(install) is not { } value ? [] : new[] { install, Path.Combine(value, "FOUNDRY Dedicated Server"), Path.Combine(value, "FoundryDedicatedServer") }
+            .SelectMany(install => Path.GetDirectoryName(install) is not { } parent ? [] : new[] { install, Path.Combine(parent, "FOUNDRY Dedicated Server"), Path.Combine(parent, "FoundryDedicatedServer") }
                 .Select(dir => Path.Combine(dir, "App.cfg")))
             .Where(path => File.Exists(path) && File.Exists(Path.Combine(Path.GetDirectoryName(path)!, "FoundryDedicatedServer.exe")))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
