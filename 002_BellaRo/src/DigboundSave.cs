@@ -272,7 +272,7 @@ internal static partial class DigboundSave
             var level = BitConverter.ToDouble(bytes, value);
             // InventorySize may read up to 1000, and the other upgrades up to 5. All must be whole
             // and non-negative.
-            if (!double.IsFinite(level) || level < 0 || level > (upgrades[index] == "InventorySize" ? 1000 : 5) || level != Math.Truncate(level))
+            if (!double.IsFinite(level) || level < 0 || level > (upgrades[index] == "InventorySize" ? 1000 : MaxUpgrade) || level != Math.Truncate(level))
                 throw new InvalidDataException("Digbound upgrade level is outside the expected range.");
             result.Add(upgrades[index], (value, level));
             previous = value + 8;
