@@ -21,17 +21,17 @@ static class ManagedWorldFields
     /// </summary>
     static string[] Keys(uint id) => id switch
     {
-        1604030 => ["MaterialYieldModifier_Global", "CraftRateModifier"],
-        1623730 => ["ExpRate", "PlayerStaminaDecreaceRate"],
+        ManagedWorldPreset.VRising => ["MaterialYieldModifier_Global", "CraftRateModifier"],
+        ManagedWorldPreset.Palworld => ["ExpRate", "PlayerStaminaDecreaceRate"],
         _ => ["miningDamageFactor"],
     };
     internal static byte[] Apply(uint id, byte[] baseline, ManagedWorldPreset.State state)
     {
         // A disabled preset returns the baseline array itself, not a copy.
         if (!state.Enabled) return baseline;
-        if (id == 1203620) return WorldPresetExport.Transform(id, baseline, state.Rates.First, null, true);
+        if (id == ManagedWorldPreset.Enshrouded) return WorldPresetExport.Transform(id, baseline, state.Rates.First, null, true);
         string[] keys = Keys(id);
-        if (id == 1604030)
+        if (id == ManagedWorldPreset.VRising)
         {
             var json = VrisingPreset.Parse(baseline);
             for (int i = 0; i < keys.Length; i++) if (state.IsOn(i)) json[keys[i]] = state.Rates.At(i);
@@ -55,7 +55,7 @@ static class ManagedWorldFields
         // original is returned as is.
         if (current.AsSpan().SequenceEqual(Apply(id, original, state))) return original;
         string[] keys = Keys(id);
-        if (id == 1623730)
+        if (id == ManagedWorldPreset.Palworld)
         {
             Dictionary<string, string> capturedOld = new(StringComparer.OrdinalIgnoreCase), capturedNew = new(StringComparer.OrdinalIgnoreCase), changes = new(StringComparer.OrdinalIgnoreCase);
             // Both calls pass empty changes, so they only read the current values into the capture
@@ -71,7 +71,7 @@ static class ManagedWorldFields
             }
             return Pal(current, changes);
         }
-        if (id == 1604030)
+        if (id == ManagedWorldPreset.VRising)
         {
             JsonObject previous = VrisingPreset.Parse(original), actual = VrisingPreset.Parse(current);
             for (int i = 0; i < keys.Length; i++) if (state.IsOn(i))
