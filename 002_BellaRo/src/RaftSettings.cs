@@ -138,7 +138,7 @@ internal static partial class RaftSettings
 		// read blocks the edit.
 		if (current != selection) throw new IOException("The host world changed. Refresh before editing.");
 		if (current.Conflict) throw new IOException("Another editor changed the world difficulty. Its value was preserved.");
-		if (d.Mode == 2) throw new IOException("Creative worlds use different generation rules. Select a survival world.");
+		if (d.Mode == PresetMode.Creative) throw new IOException("Creative worlds use different generation rules. Select a survival world.");
 		// With no record there is nothing to restore, so turning off leaves the world unchanged.
 		if (r is null && !on) return current;
 		var next = on ? requestedMode : r!.Original;
