@@ -74,7 +74,7 @@ static class MelvorMod
         // A pending file left beside the script is handled under the lock before reading.
         if (File.Exists(script + ".bellaro.pending"))
         {
-            using var temporaryRoot = VrisingPreset.Lock(script);
+            using var locked = VrisingPreset.Lock(script);
             VrisingPreset.RecoverPending(script);
         }
         return ReadScript(script, out _);

@@ -35,14 +35,14 @@ abstract class PrivateWorldRates
     internal World Read(string path)
     {
         uint id = CheckPath(path);
-        using var stored = VrisingPreset.Lock(path);
+        using var locked = VrisingPreset.Lock(path);
         VrisingPreset.RecoverPending(path);
         return State(path, Load(path, id));
     }
 
     internal World Set(World selected, Field field, decimal? value)
     {
-        if (!Fields.Contains(field) || value is { } near && !Accepts(field, near))
+        if (!Fields.Contains(field) || value is { } requested && !Accepts(field, requested))
             throw new ArgumentOutOfRangeException(nameof(value), "The value is outside this setting’s supported range.");
         foreach (string name in HostProcesses)
         {
@@ -52,7 +52,7 @@ abstract class PrivateWorldRates
         }
         string path = selected.Path;
         uint id = CheckPath(path);
-        using var stored = VrisingPreset.Lock(path);
+        using var locked = VrisingPreset.Lock(path);
         VrisingPreset.RecoverPending(path);
         var doc = Load(path, id);
         if (!doc.Tokens.TryGetValue(field.Key, out var token) || !selected.Settings.TryGetValue(field.Key, out var known))
@@ -113,7 +113,7 @@ abstract class PrivateWorldRates
             throw new InvalidDataException("The existing world restore record is not supported.");
         var saved = JsonSerializer.Deserialize<Journal>(File.ReadAllBytes(file));
         if (saved is null || saved.Version != 1 || saved.WorldId != id || saved.Key != field.Key ||
-            !known(saved.Before) || !known(saved.After) || !number(saved.Was) || !number(saved.Next))
+            !IsKnown(saved.Before) || !IsKnown(saved.After) || !IsNumber(saved.Was) || !IsNumber(saved.Next))
             throw new InvalidDataException("The existing world restore record is not recognized.");
         if (saved.Pending)
         {
@@ -154,8 +154,8 @@ abstract class PrivateWorldRates
 
     protected static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
-    internal static bool number(string? v) => v is { Length: > 0 and <= 64 } && decimal.TryParse(v, System.Globalization.NumberStyles.Float, Invariant, out _);
-    static bool known(Original? v) => v is null || number(v.Raw) && number(v.Applied);
+    internal static bool IsNumber(string? v) => v is { Length: > 0 and <= 64 } && decimal.TryParse(v, System.Globalization.NumberStyles.Float, Invariant, out _);
+    static bool IsKnown(Original? v) => v is null || IsNumber(v.Raw) && IsNumber(v.Applied);
 
     internal sealed record Field(string Key, string Label, string Unit, decimal Min, decimal Max, bool Whole, decimal Suggested, string? Hint = null, int? Decimals = null);
 
