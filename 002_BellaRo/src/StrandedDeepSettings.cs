@@ -70,8 +70,8 @@ internal static class StrandedDeepSettings
         }
         string name = new FileInfo(path).Directory!.Name;
         // Slot0 shows as "Slot 1". Legacy folder names are all digits and never start with "Slot".
-        string mode = name.StartsWith("Slot", StringComparison.OrdinalIgnoreCase) ? "Slot " + (name[4] - '0' + 1) : "Legacy solo save";
-        return new Slot(path, mode, Convert.ToHexString(SHA256.HashData(doc.Bytes)), settings);
+        string title = name.StartsWith("Slot", StringComparison.OrdinalIgnoreCase) ? "Slot " + (name[4] - '0' + 1) : "Legacy solo save";
+        return new Slot(path, title, Convert.ToHexString(SHA256.HashData(doc.Bytes)), settings);
     }
     internal static Slot Set(Slot slot, Option option, bool on)
     {
@@ -80,7 +80,7 @@ internal static class StrandedDeepSettings
         foreach (var name in new[] { "Stranded_Deep", "Stranded_Deep_x64", "Stranded_Deep_x86", "Stranded Deep", "StrandedDeep" })
         {
             var processes = Process.GetProcessesByName(name);
-            foreach (var cpi in processes) cpi.Dispose();
+            foreach (var process in processes) process.Dispose();
             if (processes.Length != 0) throw new IOException("Close Stranded Deep before editing a solo save.");
         }
         string path = Check(slot.Path);
@@ -92,7 +92,7 @@ internal static class StrandedDeepSettings
         // Version is the hash taken at Read, so any byte change since then forces a refresh.
         if (slot.Version != Convert.ToHexString(SHA256.HashData(doc.Bytes))) throw new IOException("The save changed. Refresh the slot and try again.");
         var field = doc.Fields[option.Key];
-        var receipt = Record(path, option, out byte[]? oldController);
+        var receipt = Record(path, option, out byte[]? oldBytes);
         if (receipt is not null && (doc.Seed != receipt.Seed || (field.Original != receipt.After && field.Original != receipt.Before)))
             throw new IOException("The game or another editor changed this rule. Its current value was preserved.");
         // With no receipt there is nothing to restore, so switching off changes nothing.
@@ -105,7 +105,7 @@ internal static class StrandedDeepSettings
         // before the first change, not an intermediate one.
         var next = new Receipt(doc.Seed, option.Key, receipt?.Original ?? field.Original, value, field.Original, on, wasOn == true);
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(next);
-        if (oldController is null) VrisingPreset.WriteNew(sidecar, bytes); else VrisingPreset.ReplaceIfUnchanged(sidecar, oldController, bytes);
+        if (oldBytes is null) VrisingPreset.WriteNew(sidecar, bytes); else VrisingPreset.ReplaceIfUnchanged(sidecar, oldBytes, bytes);
         if (field.Original != value)
         {
             var change = Encoding.UTF8.GetBytes(value);
