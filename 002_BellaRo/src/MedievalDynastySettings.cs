@@ -170,10 +170,10 @@ sealed class MedievalDynastySettings : PrivateWorldRates
             }
             // Time, Technology and Buildings must have these exact shapes. Together with the check
             // after the loop, they mark the file as a world save.
-            bool retained = (key == "Time" && (type != "StructProperty" || structName != "ST_Time"))
+            bool misshapen = (key == "Time" && (type != "StructProperty" || structName != "ST_Time"))
                 || key == "Technology" && (type != "StructProperty" || structName != "ST_SAVE_TechnologyData")
                 || key == "Buildings" && (type != "ArrayProperty" || structName != "StructProperty");
-            if (retained) throw InvalidSave();
+            if (misshapen) throw InvalidSave();
             byte guid = reader.ReadByte();
             // Any guid flag other than 0 or 1 means the layout is not understood.
             if (guid == 1) Skip(reader, 16); else if (guid != 0) throw InvalidSave();

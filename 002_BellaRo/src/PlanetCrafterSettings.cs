@@ -184,7 +184,7 @@ internal static class PlanetCrafterSettings {
     private static void EnsureOffline() { var p = Process.GetProcessesByName("Planet Crafter"); foreach (var x in p) x.Dispose(); if (p.Length != 0) throw new InvalidOperationException("Close The Planet Crafter before changing this world."); }
     private static Config Parse(byte[] bytes) {
         Config? result = null;
-        int start = 0, newlines = 0;
+        int start = 0, separators = 0;
         for (int i = 0; i < bytes.Length; i++) {
             // A separator is a lone '@' on its own line. An '@' inside JSON text is not split on.
             if (bytes[i] != (byte)'@' || i > 0 && bytes[i-1] is not (10 or 13) || i + 1 < bytes.Length && bytes[i+1] is not (10 or 13)) continue;
@@ -193,10 +193,10 @@ internal static class PlanetCrafterSettings {
                 if (result is not null) throw new InvalidDataException("Duplicate world settings sections.");
                 result = ParseConfig(part, start);
             }
-            newlines++; start = i + 1;
+            separators++; start = i + 1;
         }
         // At least 8 separators are required, and nothing but whitespace may follow the last one.
-        if (newlines < 8 || bytes.AsSpan(start).IndexOfAnyExcept((byte)10, (byte)13, (byte)' ') >= 0 || result is null)
+        if (separators < 8 || bytes.AsSpan(start).IndexOfAnyExcept((byte)10, (byte)13, (byte)' ') >= 0 || result is null)
             throw new InvalidDataException("This world does not contain a supported modern settings section.");
         return result;
     }
