@@ -41,8 +41,7 @@ internal static class SatisfactorySaves
         var mark = world.State?.Marks.SingleOrDefault(m => m.Field == field && m.Player == player);
         if (field == Tickets)
         {
-            if (world.Save.Tickets is not { } t0) return null;
-            int t = t0;
+            if (world.Save.Tickets is not { } t) return null;
             return new Target(t, int.MaxValue, "", -1, mark is not null, mark is not null && mark.Applied != t);
         }
         string id = Item(field);
