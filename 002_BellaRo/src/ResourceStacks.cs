@@ -74,7 +74,7 @@ internal static class ResourceStacks
         if (!legacy && !XNode.DeepEquals(manifest, new XDocument(CurrentManifest))) throw Changed();
         string config = Path.Combine(folder, "Config"), file = Path.Combine(config, "items.xml");
         if (!ExistsWithoutLink(config) || !ExistsWithoutLink(file)) throw Changed();
-        var documents = ReadXml(file, 1_000_000); var root = documents.Root;
+        var document = ReadXml(file, 1_000_000); var root = document.Root;
         if (root?.Name != "configs" || root.HasAttributes) throw Changed();
         var required = Materials.Select(XPath).ToHashSet(StringComparer.Ordinal);
         var values = new List<int>();
@@ -86,9 +86,9 @@ internal static class ResourceStacks
                 value is < MinLimit or > MaxLimit) throw Changed();
             values.Add(value);
         }
-        bool signed = documents.Nodes().OfType<XComment>().Any();
-        if (!(signed ? XNode.DeepEquals(documents, new XDocument(new XComment(Signature(root)), root)) :
-            legacy && XNode.DeepEquals(documents, new XDocument(root))) ||
+        bool signed = document.Nodes().OfType<XComment>().Any();
+        if (!(signed ? XNode.DeepEquals(document, new XDocument(new XComment(Signature(root)), root)) :
+            legacy && XNode.DeepEquals(document, new XDocument(root))) ||
             values.Count == 0 || (signed && (values.Count != Materials.Length || values.Distinct().Count() != 1))) throw Changed();
         return new(new(enabled, values.Distinct().Count() == 1 ? values[0] : null), root, signed, legacy);
     }

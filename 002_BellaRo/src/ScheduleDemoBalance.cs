@@ -50,16 +50,16 @@ internal sealed class ScheduleDemoBalance : PrivateWorldRates
         if (!Path.IsPathFullyQualified(path)) throw WrongFile();
         var file = new FileInfo(path);
         var slot = file.Directory;
-        var id = slot?.Parent;
+        var saves = slot?.Parent;
         // The numeric account folder is optional, matching the two layouts Find accepts.
-        if (id?.Name.All(char.IsAsciiDigit) == true) id = id.Parent;
+        if (saves?.Name.All(char.IsAsciiDigit) == true) saves = saves.Parent;
         if (!file.Name.Equals("Money.json", StringComparison.OrdinalIgnoreCase)
             || slot is null || !Slot.IsMatch(slot.Name)
-            || id?.Name.Equals("Saves", StringComparison.OrdinalIgnoreCase) != true
-            || id.Parent?.Name.Equals(GameFolder, StringComparison.OrdinalIgnoreCase) != true)
+            || saves?.Name.Equals("Saves", StringComparison.OrdinalIgnoreCase) != true
+            || saves.Parent?.Name.Equals(GameFolder, StringComparison.OrdinalIgnoreCase) != true)
             throw WrongFile();
         // Refuse symbolic links and junctions anywhere below the publisher folder.
-        var steam = id.Parent.Parent;
+        var steam = saves.Parent.Parent;
         for (DirectoryInfo? d = slot; d is not null && d.FullName != steam?.FullName; d = d.Parent)
             if (d.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw WrongFile();
         if (file.Exists && file.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw WrongFile();
