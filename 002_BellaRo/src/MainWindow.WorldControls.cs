@@ -263,17 +263,17 @@ namespace BellaRo
             var pickerTemplate = (ControlTemplate)XamlReader.Parse(LootPickerTemplate);
             var prospects = Picker("Local Icarus prospect", 215);
             var refresh = CreateActionButton("Refresh prospects");
-            var label = new WrapPanel { Margin = new Thickness(7, 4, 0, 4) };
-            label.Children.Add(prospects); label.Children.Add(refresh);
-            page.Children.Add(label);
+            var pickers = new WrapPanel { Margin = new Thickness(7, 4, 0, 4) };
+            pickers.Children.Add(prospects); pickers.Children.Add(refresh);
+            page.Children.Add(pickers);
             var message = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 4, 4, 6) };
             AutomationProperties.SetLiveSetting(message, AutomationLiveSetting.Polite);
             var rows = new List<Action>();
             var level = Picker("Prospect difficulty", 88);
-            foreach (var difficulty in IcarusProspects.Difficulties) ((ItemsControl)level).Items.Add(difficulty);
+            foreach (var difficulty in IcarusProspects.Difficulties) level.Items.Add(difficulty);
             var icarus = new dz { owner = this, pickerTemplate = pickerTemplate, prospects = prospects, refresh = refresh, rows = rows, level = level, message = message, panel = page };
             // This local function is called above its declaration. That compiles only while
-            // pickerTemplate is assigned before the first call, so line 499 must stay ahead of
+            // pickerTemplate is assigned before the first call, so that assignment must stay ahead of
             // those calls.
             ComboBox Picker(string name, double width)
             {
