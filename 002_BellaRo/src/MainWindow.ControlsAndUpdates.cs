@@ -166,12 +166,11 @@ public partial class MainWindow
             message.Text = ex.Message;
             return stack;
         }
-        bool busy = false;
         bool installed = game.Folder != null;
         // A stored preference outside 1–30,000 falls back to 12000.
-        int preferred = prefs.ResourceStackLimit is >= 1 and <= 30000
+        int preferred = prefs.ResourceStackLimit is >= ResourceStacks.MinLimit and <= ResourceStacks.MaxLimit
             ? prefs.ResourceStackLimit
-            : 12000;
+            : ResourceStacks.DefaultLimit;
         // A single limit already in the file wins over the preference. ToString with no format
         // writes no group separators, so the text parses back under NumberStyles.None.
         quantity.Text = (state.Limit ?? preferred).ToString(CultureInfo.CurrentCulture);
@@ -181,7 +180,7 @@ public partial class MainWindow
                 : "Changes take effect next launch. Split oversized stacks before lowering the limit or switching it off."
             : "Install 7 Days to Die on this PC to use this control.";
 
-        var section = new ResourceStackSection { owner = this, game = game, profile = profile, quantity = quantity, toggle = toggle, state = state, installed = installed, busy = busy, label = label, apply = apply, preferred = preferred, message = message };
+        var section = new ResourceStackSection { owner = this, game = game, profile = profile, quantity = quantity, toggle = toggle, state = state, installed = installed, busy = false, label = label, apply = apply, preferred = preferred, message = message };
         details.Click += section.OnShowProfile;
         quantity.TextChanged += section.OnQuantityChanged;
         quantity.LostKeyboardFocus += section.OnQuantityLostFocus;

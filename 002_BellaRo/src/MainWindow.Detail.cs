@@ -71,7 +71,7 @@ public partial class MainWindow
         ResetGameButton.Visibility = sevenDays && game.Folder != null ? Visibility.Visible : Visibility.Collapsed;
         bool ark = game.SteamId is 346110 or 2399830;
         bool planetCrafter = game.SteamId == 1284190;
-        bool managed = game.SteamId is 1203620 or 1604030 or 1623730;
+        bool managed = game.SteamId is ManagedWorldPreset.Enshrouded or ManagedWorldPreset.VRising or ManagedWorldPreset.Palworld;
         bool gameControls = ProfileCatalog.HasGameControls(game.SteamId);
         DetailLabel.Text = gameControls ? "GAME CONTROLS" : "GAME PROFILE";
         SessionReportButton.Visibility = sevenDays ? Visibility.Visible : Visibility.Collapsed;

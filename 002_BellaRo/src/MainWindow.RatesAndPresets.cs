@@ -156,15 +156,15 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
   preset.fields=ManagedWorldPreset.Fields(preset.id);
   // Only this id counts as a private world. Every other id is treated as a dedicated server, which
   // changes the picker's accessible name.
-  preset.isWorld=preset.id==1604030u;
+  preset.isWorld=preset.id==ManagedWorldPreset.VRising;
   var panel=new StackPanel{Margin=new(0,0,0,8)};
   preset.world=new ComboBox{MinWidth=150,MaxWidth=280,VerticalContentAlignment=VerticalAlignment.Center};
   SetAccessibleName(preset.world,preset.isWorld?"Select private world":"Select dedicated server");
   preset.browse=new Button{Content="Browse…",FontSize=11,Margin=new(5,0,0,0)};
   // Any id not listed here falls through to the experience and stamina heading.
   var title=preset.id switch{
-    1203620u=>"Mining effectiveness",
-    1604030u=>"Gathering and crafting",
+    ManagedWorldPreset.Enshrouded=>"Mining effectiveness",
+    ManagedWorldPreset.VRising=>"Gathering and crafting",
     _=>"Experience and stamina"};
   var heading=Text(title,14,Foreground);
   heading.Margin=new(8,2,0,4);
@@ -195,7 +195,7 @@ FrameworkElement ManagedPresetControl(Game game,GameProfile profile){
     controls.Children.Add(preset.labels[i]);
     controls.Children.Add(preset.toggles[i]);
     // The range note appears on every row, and only this id adds the extra suffix.
-    var range=$"{field.Min}–{field.Max}×"+(preset.id==1623730u?" · BellaRo range":"");
+    var range=$"{field.Min}–{field.Max}×"+(preset.id==ManagedWorldPreset.Palworld?" · BellaRo range":"");
     panel.Children.Add(Row("\uE9E9",field.Label,range,controls));
   }
   var details=new Button{Content="Test details",FontSize=11,Padding=new(5,0,5,0)};
