@@ -271,7 +271,7 @@ namespace BellaRo
             var rows = new List<Action>();
             var level = Picker("Prospect difficulty", 88);
             foreach (var difficulty in IcarusProspects.Difficulties) ((ItemsControl)level).Items.Add(difficulty);
-            var icarus = new dz { owner = this, pickerTemplate = pickerTemplate, prospects = prospects, refresh = refresh, rows = rows, level = level, message = message, panel = page };
+            var icarus = new IcarusProspectsSection { owner = this, pickerTemplate = pickerTemplate, prospects = prospects, refresh = refresh, rows = rows, level = level, message = message, panel = page };
             // This local function is called above its declaration. That compiles only while
             // pickerTemplate is assigned before the first call, so line 499 must stay ahead of
             // those calls.
@@ -289,7 +289,7 @@ namespace BellaRo
             level.SelectionChanged += icarus.OnLevelChanged;
             prospects.SelectionChanged += icarus.OnProspectChanged;
             refresh.Click += icarus.OnRefresh;
-            _ = icarus.ati(); return page;
+            _ = icarus.RefreshAsync(); return page;
         }
     }
 }

@@ -334,7 +334,7 @@ public partial class MainWindow
         internal async void OnSave(object sender, RoutedEventArgs e) => await ApplyAsync(true);
     }
 
-    private sealed partial class dz
+    private sealed partial class IcarusProspectsSection
     {
         public MainWindow owner;
         public ControlTemplate pickerTemplate;
@@ -403,7 +403,7 @@ public partial class MainWindow
 
         internal void AddRow(string key, string title, string description)
         {
-            var row = new eb { atm = this, key = key };
+            var row = new ProspectRuleRow { section = this, key = key };
             var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             row.toggle = new CheckBox { Style = (Style)owner.Resources["Switch"] };
             row.actual = owner.Text("Off", 11, owner.Muted);
@@ -423,9 +423,9 @@ public partial class MainWindow
             row.row = owner.Row("\uE7BA", title, description, controls);
             panel.Children.Add(row.row);
             // Registered so Draw refreshes this row together with the others.
-            rows.Add(row.atn);
-            row.apply.Click += row.ato;
-            row.toggle.Click += row.atp;
+            rows.Add(row.Draw);
+            row.apply.Click += row.OnApply;
+            row.toggle.Click += row.OnToggle;
         }
 
         internal void OnLevelChanged(object sender, SelectionChangedEventArgs e) => Draw();
@@ -471,7 +471,7 @@ public partial class MainWindow
         /// Lists the local prospects, newest first, keeping the earlier choice when it is still
         /// there, then loads the chosen one.
         /// </summary>
-        internal async Task ati()
+        internal async Task RefreshAsync()
         {
             string previous = (prospects.SelectedItem as ComboBoxItem)?.Tag as string;
             refreshing = true;
@@ -495,37 +495,37 @@ public partial class MainWindow
             await LoadAsync();
         }
 
-        internal async void OnRefresh(object sender, RoutedEventArgs e) => await ati();
+        internal async void OnRefresh(object sender, RoutedEventArgs e) => await RefreshAsync();
     }
 
     /// <summary>
     /// One prospect rule: the difficulty row applies the picked level, the other rules switch
     /// "On", and switching off restores the rule's original value.
     /// </summary>
-    private sealed class eb
+    private sealed class ProspectRuleRow
     {
-        public dz atm;
+        public IcarusProspectsSection section;
         public string key;
         public CheckBox toggle;
         public TextBlock actual;
         public Button apply;
         public Border row;
 
-        internal void atn()
+        internal void Draw()
         {
-            var setting = atm.selected?.Settings.GetValueOrDefault(key);
-            bool usable = setting != null && !setting.Conflict && !atm.busy;
+            var setting = section.selected?.Settings.GetValueOrDefault(key);
+            bool usable = setting != null && !setting.Conflict && !section.busy;
             toggle.IsChecked = setting?.Modified ?? false;
             toggle.IsEnabled = apply.IsEnabled = usable;
-            if (key == "Difficulty") atm.level.IsEnabled = usable;
+            if (key == "Difficulty") section.level.IsEnabled = usable;
             actual.Text = setting == null ? "Off" : setting.Conflict ? "Changed outside BellaRo" : (setting.Modified ? "On · " : "Off · ") + setting.Value;
             apply.Visibility = setting?.Modified == true ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        internal async void ato(object sender, RoutedEventArgs e) => await atm.SaveAsync(key, atm.level.SelectedItem as string);
+        internal async void OnApply(object sender, RoutedEventArgs e) => await section.SaveAsync(key, section.level.SelectedItem as string);
 
-        internal async void atp(object sender, RoutedEventArgs e)
-            => await atm.SaveAsync(key, toggle.IsChecked != true ? null : key == "Difficulty" ? atm.level.SelectedItem as string : "On");
+        internal async void OnToggle(object sender, RoutedEventArgs e)
+            => await section.SaveAsync(key, toggle.IsChecked != true ? null : key == "Difficulty" ? section.level.SelectedItem as string : "On");
     }
 
     /// <summary>
