@@ -16,42 +16,42 @@ public partial class MainWindow : Window
 {
     private sealed partial class DigboundAction
     {
-        public SaveEditor aqf;
+        public SaveEditor editor;
         public string title;
         public string action;
         public Button button;
 
         internal async void Run_Click(object sender, RoutedEventArgs e)
         {
-            if (aqf.busy)
+            if (editor.busy)
             {
                 return;
             }
             // Set before Draw so the action buttons are disabled for the whole run. A second
             // click is ignored by the check above.
-            aqf.busy = true;
-            aqf.Draw(false);
-            aqf.feedback.Text = title + " is running in Digbound. The saves were backed up first.";
+            editor.busy = true;
+            editor.Draw(false);
+            editor.feedback.Text = title + " is running in Digbound. The saves were backed up first.";
             try
             {
                 // The action's result message replaces the running notice. Errors of other types
                 // are not caught here, but the finally still clears busy.
-                aqf.feedback.Text = await Task.Run(() => DigboundRuntime.Run(action));
+                editor.feedback.Text = await Task.Run(() => DigboundRuntime.Run(action));
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is InvalidOperationException || exception is InvalidDataException || exception is TimeoutException)
             {
-                aqf.feedback.Text = exception.Message;
+                editor.feedback.Text = exception.Message;
             }
             finally
             {
-                aqf.busy = false;
-                aqf.Draw(true);
+                editor.busy = false;
+                editor.Draw(true);
             }
         }
 
         internal void Draw(bool refresh)
         {
-            button.IsEnabled = !aqf.busy;
+            button.IsEnabled = !editor.busy;
         }
     }
 
