@@ -25,7 +25,7 @@ public partial class MainWindow
             apply.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
             // With no state the box shows 15000, the upper limit SaveAsync accepts. Only a reset
             // overwrites the text, so rejected input stays on screen to be corrected.
-            if (reset) capacity.Text = (state?.Capacity ?? 15000).ToString(CultureInfo.CurrentCulture);
+            if (reset) capacity.Text = (state?.Capacity ?? ForestVillageBarn.Maximum).ToString(CultureInfo.CurrentCulture);
         }
 
         internal void Load()
@@ -104,7 +104,7 @@ public partial class MainWindow
             // Turning the script off skips validation and writes the stored capacity again.
             // Turning it on needs plain digits (NumberStyles.None allows no sign, spaces or
             // separators) from 1000 to 15000 inclusive.
-            if (enabled && (!int.TryParse(capacity.Text, NumberStyles.None, CultureInfo.CurrentCulture, out amount) || amount < 1000 || amount > 15000))
+            if (enabled && (!int.TryParse(capacity.Text, NumberStyles.None, CultureInfo.CurrentCulture, out amount) || amount < ForestVillageBarn.Minimum || amount > ForestVillageBarn.Maximum))
             {
                 info.Text = "Enter a whole number from 1,000 to 15,000.";
                 Draw(false);
