@@ -254,8 +254,7 @@ public partial class MainWindow : Window
             feedback.Text = "Backing up and updating the inventory…";
             try
             {
-                var saved = await Task.Run(() => DigboundSave.SetItem(path, key, amount));
-                slot = saved;
+                slot = await Task.Run(() => DigboundSave.SetItem(path, key, amount));
                 feedback.Text = "Inventory saved for next launch.";
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or InvalidDataException)
@@ -318,8 +317,7 @@ public partial class MainWindow : Window
                 feedback.Text = "Backing up and updating the save…";
                 try
                 {
-                    var saved = await Task.Run(() => edit(path));
-                    slot = saved;
+                    slot = await Task.Run(() => edit(path));
                     feedback.Text = title + " saved. Check it in-game on next launch.";
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or InvalidDataException)
@@ -518,8 +516,7 @@ public partial class MainWindow : Window
             editor.feedback.Text = "Backing up and updating the save…";
             try
             {
-                var saved = await Task.Run(() => DigboundSave.Set(path, field.Key, amount));
-                editor.slot = saved;
+                editor.slot = await Task.Run(() => DigboundSave.Set(path, field.Key, amount));
                 editor.feedback.Text = field.Label + " saved for next launch.";
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or InvalidDataException)
