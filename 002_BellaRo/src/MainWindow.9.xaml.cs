@@ -158,7 +158,7 @@ namespace BellaRo
 			internal void Render(bool inputs)
 			{
 				SatisfactorySaves.Target target = ((owner.selected == null) ? null : SatisfactorySaves.For(owner.selected, field, owner.SelectedPlayer()));
-				bool flag = target != null && !target.Conflict && !owner.busy;
+				bool usable = target != null && !target.Conflict && !owner.busy;
 				if (inputs && target != null)
 				{
 					// A managed row shows its current amount. Otherwise tickets default to at
@@ -172,15 +172,15 @@ namespace BellaRo
 				}
 				amount.Text = ((target == null) ? "—" : target.Current.ToString("N0", CultureInfo.CurrentCulture));
 				amount.ToolTip = ((target == null) ? "Unavailable" : ((!(field == "AWESOME tickets")) ? "Saved amount in slot " + (target.Index + 1) : "Saved ticket count"));
-				entry.IsEnabled = flag;
+				entry.IsEnabled = usable;
 				// Tickets may be set to 0 but other stacks need at least 1. The value must not
 				// exceed Maximum and must differ from Current, so saving an unchanged amount is
 				// never offered.
-				apply.IsEnabled = flag && TryReadEntry(out var n) && n >= ((field == "AWESOME tickets") ? 0 : 1) && n <= target.Maximum && n != target.Current;
+				apply.IsEnabled = usable && TryReadEntry(out var n) && n >= ((field == "AWESOME tickets") ? 0 : 1) && n <= target.Maximum && n != target.Current;
 				toggle.IsChecked = target?.Managed ?? false;
 				// A managed row stays switchable during a conflict so the override can still be
 				// released.
-				toggle.IsEnabled = !owner.busy && (flag || (target?.Managed ?? false));
+				toggle.IsEnabled = !owner.busy && (usable || (target?.Managed ?? false));
 				apply.Visibility = ((target?.Managed == true && apply.IsEnabled) ? Visibility.Visible : Visibility.Collapsed);
 				toggle.ToolTip = ((target?.Conflict == true) ? "Switch off to release this override and keep the current contents." : "Off restores the original value.");
 			}
