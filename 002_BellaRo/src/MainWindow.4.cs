@@ -13,21 +13,21 @@ namespace BellaRo
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class en
+        private sealed partial class LootSection
         {
-            internal ComboBox auv(string name, double width)
+            internal ComboBox CreatePicker(string name, double width)
             {
                 ComboBox result = new ComboBox();
                 result.Width = width;
                 result.Height = 28.0;
                 result.FontSize = 12.0;
-                result.FontFamily = auu.FontFamily;
-                result.Foreground = auu.Foreground;
+                result.FontFamily = owner.FontFamily;
+                result.Foreground = owner.Foreground;
                 result.Template = pickerTemplate;
                 result.MaxDropDownHeight = 240.0;
 
                 Style itemStyle = new Style(typeof(ComboBoxItem));
-                itemStyle.Setters.Add(new Setter(Control.ForegroundProperty, auu.Foreground));
+                itemStyle.Setters.Add(new Setter(Control.ForegroundProperty, owner.Foreground));
                 itemStyle.Setters.Add(new Setter(Control.BackgroundProperty, MainWindow.Paint("#242735")));
                 itemStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8.0, 4.0, 8.0, 4.0)));
                 result.ItemContainerStyle = itemStyle;
@@ -35,14 +35,14 @@ namespace BellaRo
                 return result;
             }
 
-            internal CheckBox auw(string name, StackPanel parent, TextBlock label)
+            internal CheckBox AddSwitch(string name, StackPanel parent, TextBlock label)
             {
                 label.Margin = new Thickness(8.0, 0.0, 3.0, 0.0);
                 label.VerticalAlignment = VerticalAlignment.Center;
 
                 CheckBox result = new CheckBox
                 {
-                    Style = (Style)auu.Resources["Switch"]
+                    Style = (Style)owner.Resources["Switch"]
                 };
                 MainWindow.SetAccessibleName(result, name);
                 parent.Children.Add(label);
@@ -50,7 +50,7 @@ namespace BellaRo
                 return result;
             }
 
-            internal void aux(GameProfile option)
+            internal void AddDetailsButton(GameProfile option)
             {
                 if (option == null)
                 {
@@ -68,24 +68,24 @@ namespace BellaRo
                 MainWindow.SetAccessibleName(details, option.Title + " test details");
                 details.Click += delegate (object _, RoutedEventArgs __)
                 {
-                    auu.ShowProfile(game, option);
+                    owner.ShowProfile(game, option);
                 };
                 panel.Children.Add(details);
             }
 
-            internal LootWorld? auy()
+            internal LootWorld? SelectedWorld()
             {
                 return (worldPicker.SelectedItem as ComboBoxItem)?.Tag as LootWorld;
             }
 
-            internal int? auz()
+            internal int? SelectedPercent()
             {
                 return (percent.SelectedItem as ComboBoxItem)?.Tag as int?;
             }
 
-            internal void ava()
+            internal void UpdateControls()
             {
-                LootWorld? selected = auy();
+                LootWorld? selected = SelectedWorld();
                 bool active = selected != null && !busy;
                 bool liveMatches = selected != null && liveState?.Matches(selected) == true;
                 // While the game runs, the loot switch reflects the live override only when the
@@ -106,18 +106,18 @@ namespace BellaRo
                 // The death-drop rule is changed only in the file, so it needs the game closed.
                 deathSwitch.IsEnabled = active && !gameOpen;
                 // The switch can always be turned off. Turning it on needs a percentage chosen.
-                lootSwitch.IsEnabled = active && (!gameOpen || liveMatches) && (on || auz() != null);
+                lootSwitch.IsEnabled = active && (!gameOpen || liveMatches) && (on || SelectedPercent() != null);
                 // Apply shows only while loot is on and the chosen percentage differs from the
                 // effective one: live when the game runs, saved otherwise.
-                apply.Visibility = on && auz() != (gameOpen ? liveState?.Percent : selected?.Percent)
+                apply.Visibility = on && SelectedPercent() != (gameOpen ? liveState?.Percent : selected?.Percent)
                     ? Visibility.Visible
                     : Visibility.Collapsed;
-                apply.IsEnabled = active && (!gameOpen || liveMatches) && auz() != null;
+                apply.IsEnabled = active && (!gameOpen || liveMatches) && SelectedPercent() != null;
             }
 
-            internal void avb()
+            internal void ShowSelected()
             {
-                LootWorld? selected = auy();
+                LootWorld? selected = SelectedWorld();
                 bool liveMatches = selected != null && liveState?.Matches(selected) == true;
                 // This picks the live percentage when an override is active for this world, else
                 // the saved percentage once changed, else 200. If no item is tagged with the
@@ -147,10 +147,10 @@ namespace BellaRo
                 }
                 // This always ends by updating controls so they follow the new selection and
                 // message.
-                ava();
+                UpdateControls();
             }
 
-            internal async Task avc()
+            internal async Task RefreshWorldsAsync()
             {
                 if (busy)
                 {
@@ -159,11 +159,11 @@ namespace BellaRo
 
                 // The path is captured before the list is cleared so the same world can be
                 // reselected, ignoring case.
-                string? previous = auy()?.FilePath;
+                string? previous = SelectedWorld()?.FilePath;
                 // Busy is set and controls refreshed before the await, so input stays locked
                 // during the read.
                 busy = true;
-                ava();
+                UpdateControls();
                 message.Text = "Reading saved worlds…";
                 try
                 {
@@ -198,7 +198,7 @@ namespace BellaRo
                     // The disabled placeholder sits at index 0, so a lone world is Items[1]. A
                     // previous path that is null or gone restores nothing.
                     worldPicker.SelectedItem = restore ?? (worlds.Count == 1 ? worldPicker.Items[1] : placeholder);
-                    avb();
+                    ShowSelected();
                 }
                 catch (Exception ex) when (MainWindow.IsSettingsError(ex))
                 {
@@ -209,20 +209,20 @@ namespace BellaRo
                 finally
                 {
                     busy = false;
-                    ava();
+                    UpdateControls();
                 }
             }
 
-            internal async Task avd(Func<LootWorld, LootWorld> change, Func<LootWorld, string> confirmation)
+            internal async Task WriteWorldAsync(Func<LootWorld, LootWorld> change, Func<LootWorld, string> confirmation)
             {
-                if (busy || auy() is not LootWorld target)
+                if (busy || SelectedWorld() is not LootWorld target)
                 {
-                    ava();
+                    UpdateControls();
                     return;
                 }
 
                 busy = true;
-                ava();
+                UpdateControls();
                 try
                 {
                     LootWorld updated = await Task.Run(() =>
@@ -239,8 +239,8 @@ namespace BellaRo
                     ((ComboBoxItem)worldPicker.SelectedItem).Tag = updated;
                     // The check inside the task just passed, so the game is known to be closed.
                     gameOpen = false;
-                    avb();
-                    // This is set after avb, which overwrites message.Text.
+                    ShowSelected();
+                    // This is set after ShowSelected, which overwrites message.Text.
                     message.Text = updated.Name + " · " + confirmation(updated);
                 }
                 catch (Exception ex) when (MainWindow.IsSettingsError(ex))
@@ -250,32 +250,32 @@ namespace BellaRo
                 finally
                 {
                     busy = false;
-                    ava();
+                    UpdateControls();
                 }
             }
 
-            internal async Task ave(bool enable)
+            internal async Task ApplyAsync(bool enable)
             {
                 // This checks the process at call time rather than the cached gameOpen, so the
                 // live or file route follows the game's current state.
                 if (LootAbundance.IsGameRunning())
                 {
-                    if (busy || auy() is not LootWorld target)
+                    if (busy || SelectedWorld() is not LootWorld target)
                     {
-                        ava();
+                        UpdateControls();
                         return;
                     }
-                    if (enable && auz() is not int)
+                    if (enable && SelectedPercent() is not int)
                     {
-                        ava();
+                        UpdateControls();
                         message.Text = "Choose a loot percentage.";
                         return;
                     }
 
                     // A null amount tells Send to turn the live override off.
-                    int? selectedAmount = enable ? auz() : null;
+                    int? selectedAmount = enable ? SelectedPercent() : null;
                     busy = true;
-                    ava();
+                    UpdateControls();
                     try
                     {
                         liveState = await Task.Run(() => SevenDaysLiveLoot.Send(target, selectedAmount));
@@ -294,7 +294,7 @@ namespace BellaRo
                     finally
                     {
                         busy = false;
-                        ava();
+                        UpdateControls();
                     }
                     // The live route ends here and never falls through to editing the file.
                     return;
@@ -302,63 +302,63 @@ namespace BellaRo
 
                 if (!enable)
                 {
-                    await avd(LootAbundance.Restore, (LootWorld w) => $"Original loot abundance restored to {w.Percent}%.");
+                    await WriteWorldAsync(LootAbundance.Restore, (LootWorld w) => $"Original loot abundance restored to {w.Percent}%.");
                     return;
                 }
 
-                if (auz() is not int value)
+                if (SelectedPercent() is not int value)
                 {
-                    ava();
+                    UpdateControls();
                     message.Text = "Choose a loot percentage.";
                     return;
                 }
-                await avd((LootWorld w) => LootAbundance.Apply(w, value), (LootWorld w) => $"Loot abundance set to {w.Percent}% for the next load.");
+                await WriteWorldAsync((LootWorld w) => LootAbundance.Apply(w, value), (LootWorld w) => $"Loot abundance set to {w.Percent}% for the next load.");
             }
 
-            internal void avf(object sender, SelectionChangedEventArgs e)
+            internal void OnWorldChanged(object sender, SelectionChangedEventArgs e)
             {
                 // Clearing and refilling the list during a refresh raises SelectionChanged. Those
-                // events are skipped because avc calls avb itself once the list is rebuilt.
+                // events are skipped because RefreshWorldsAsync calls ShowSelected itself once the list is rebuilt.
                 if (!busy)
                 {
-                    avb();
+                    ShowSelected();
                 }
             }
 
-            internal void avg(object sender, SelectionChangedEventArgs e)
+            internal void OnPercentChanged(object sender, SelectionChangedEventArgs e)
             {
-                ava();
+                UpdateControls();
             }
 
-            internal async void avh(object sender, RoutedEventArgs e)
+            internal async void OnApply(object sender, RoutedEventArgs e)
             {
-                await ave(true);
+                await ApplyAsync(true);
             }
 
-            internal async void avi(object sender, RoutedEventArgs e)
+            internal async void OnLootToggle(object sender, RoutedEventArgs e)
             {
                 // The switch has already toggled, so its new state is the request.
-                await ave(lootSwitch.IsChecked == true);
+                await ApplyAsync(lootSwitch.IsChecked == true);
             }
 
-            internal async void avj(object sender, RoutedEventArgs e)
+            internal async void OnDeathToggle(object sender, RoutedEventArgs e)
             {
                 if (deathSwitch.IsChecked == true)
                 {
-                    await avd(LootAbundance.ApplyDropNothing, (LootWorld _) => "Drop nothing on death is set for the next load.");
+                    await WriteWorldAsync(LootAbundance.ApplyDropNothing, (LootWorld _) => "Drop nothing on death is set for the next load.");
                 }
                 else
                 {
-                    await avd(LootAbundance.RestoreDropNothing, (LootWorld _) => "Original death-drop setting restored.");
+                    await WriteWorldAsync(LootAbundance.RestoreDropNothing, (LootWorld _) => "Original death-drop setting restored.");
                 }
             }
 
-            internal async void avk(object sender, RoutedEventArgs e)
+            internal async void OnRefresh(object sender, RoutedEventArgs e)
             {
-                await avc();
+                await RefreshWorldsAsync();
             }
 
-            internal void avl(object sender, EventArgs e)
+            internal void OnTick(object sender, EventArgs e)
             {
                 if (busy)
                 {
@@ -368,7 +368,7 @@ namespace BellaRo
                 bool running = LootAbundance.IsGameRunning();
                 LiveLootState? live = running ? SevenDaysLiveLoot.Read() : null;
                 // Polling runs every tick, but the selection and message are rebuilt only when the
-                // running flag or the live state differs by Equals. avb resets the percentage
+                // running flag or the live state differs by Equals. ShowSelected resets the percentage
                 // picker, so rebuilding on every tick would discard a percentage the user chose
                 // but has not applied.
                 bool changed = running != gameOpen || !Equals(live, liveState);
@@ -376,11 +376,11 @@ namespace BellaRo
                 liveState = live;
                 if (changed)
                 {
-                    avb();
+                    ShowSelected();
                 }
             }
 
-            internal async void avm(object sender, RoutedEventArgs e)
+            internal async void OnPanelLoaded(object sender, RoutedEventArgs e)
             {
                 // The timer restarts on every load, but worlds are read only on the first.
                 liveTimer.Start();
@@ -389,16 +389,16 @@ namespace BellaRo
                     return;
                 }
                 populated = true;
-                await avc();
+                await RefreshWorldsAsync();
             }
 
-            internal void avn(object sender, RoutedEventArgs e)
+            internal void OnPanelUnloaded(object sender, RoutedEventArgs e)
             {
                 // Polling stops while the window is unloaded.
                 liveTimer.Stop();
             }
         }
-        private FrameworkElement DragonwildsControls() => BonusControls(new ev
+        private FrameworkElement DragonwildsControls() => BonusControls(new BonusSection
         {
             find = DragonwildsTraining.Find,
             read = path => TrainingBonus(DragonwildsTraining.Read(path)),
@@ -408,7 +408,7 @@ namespace BellaRo
             units = "experience"
         }, "Dragonwilds character", "Training bonus", "Experience added to the skills this character has trained · switch off to remove it");
 
-        private FrameworkElement MoonControls() => BonusControls(new ev
+        private FrameworkElement MoonControls() => BonusControls(new BonusSection
         {
             find = MoonWallet.Find,
             read = path => WalletBonus(MoonWallet.Read(path)),
@@ -422,7 +422,7 @@ namespace BellaRo
         /// Builds the slot picker, the amount box, Apply and the switch of a bonus panel, hooks
         /// them to the panel and starts its first listing.
         /// </summary>
-        private FrameworkElement BonusControls(ev bonus, string slotName, string title, string description)
+        private FrameworkElement BonusControls(BonusSection bonus, string slotName, string title, string description)
         {
             var page = new StackPanel();
             bonus.worlds = new ComboBox { MinWidth = 170, MaxWidth = 290, MinHeight = 26 };
@@ -450,17 +450,17 @@ namespace BellaRo
             bonus.feedback = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(7, 1, 3, 5) };
             System.Windows.Automation.AutomationProperties.SetLiveSetting(bonus.feedback, System.Windows.Automation.AutomationLiveSetting.Polite);
             page.Children.Add(bonus.feedback);
-            bonus.worlds.SelectionChanged += bonus.awc;
-            bonus.refresh.Click += bonus.awd;
-            bonus.amount.TextChanged += bonus.awe;
-            bonus.amount.KeyDown += bonus.awf;
-            bonus.apply.Click += bonus.awg;
-            bonus.toggle.Click += bonus.awh;
-            _ = bonus.awa();
+            bonus.worlds.SelectionChanged += bonus.OnSlotChanged;
+            bonus.refresh.Click += bonus.OnRefresh;
+            bonus.amount.TextChanged += bonus.OnAmountChanged;
+            bonus.amount.KeyDown += bonus.OnAmountKeyDown;
+            bonus.apply.Click += bonus.OnApply;
+            bonus.toggle.Click += bonus.OnToggle;
+            _ = bonus.RefreshSlotsAsync();
             return page;
         }
 
-        private sealed class ev
+        private sealed class BonusSection
         {
             public ComboBox worlds = null!;
 
@@ -492,12 +492,12 @@ namespace BellaRo
 
             public Func<string, int, BonusState> write = null!;
 
-            internal string? avw()
+            internal string? SelectedSlot()
             {
                 return (worlds.SelectedItem as ComboBoxItem)?.Tag as string;
             }
 
-            internal bool avx(out int value)
+            internal bool TryReadAmount(out int value)
             {
                 // NumberStyles.None accepts digits only, with no sign, spaces or group separators.
                 // So "1,000" and "-5" fail, as does anything beyond int range; the accepted range
@@ -507,7 +507,7 @@ namespace BellaRo
                     && value <= max;
             }
 
-            internal void avy()
+            internal void UpdateControls()
             {
                 bool active = wallet?.Amount > 0;
                 toggle.IsChecked = active;
@@ -519,18 +519,18 @@ namespace BellaRo
                 // read.
                 amount.IsEnabled = toggle.IsEnabled = apply.IsEnabled = editable;
                 // Apply shows while on and the text is invalid or differs from the stored amount.
-                apply.Visibility = active && (!avx(out int value) || value != wallet?.Amount)
+                apply.Visibility = active && (!TryReadAmount(out int value) || value != wallet?.Amount)
                     ? Visibility.Visible
                     : Visibility.Collapsed;
             }
 
-            internal async Task avz()
+            internal async Task LoadSelectedAsync()
             {
-                string? path = avw();
+                string? path = SelectedSlot();
                 // Clearing wallet first keeps the editing controls disabled if the read fails.
                 wallet = null;
                 busy = true;
-                avy();
+                UpdateControls();
                 try
                 {
                     if (path == null)
@@ -553,19 +553,19 @@ namespace BellaRo
                 finally
                 {
                     busy = false;
-                    avy();
+                    UpdateControls();
                 }
             }
 
-            internal async Task awa()
+            internal async Task RefreshSlotsAsync()
             {
                 if (busy)
                 {
                     return;
                 }
                 busy = true;
-                avy();
-                string? previous = avw();
+                UpdateControls();
+                string? previous = SelectedSlot();
                 try
                 {
                     string[] slots = await Task.Run(find);
@@ -593,33 +593,33 @@ namespace BellaRo
                     wallet = null;
                     feedback.Text = ex.Message;
                     busy = false;
-                    avy();
+                    UpdateControls();
                     return;
                 }
                 // On success busy is cleared only after the list settles, so selection events
                 // raised above were ignored and the read happens once, here.
                 busy = false;
-                await avz();
+                await LoadSelectedAsync();
             }
 
-            internal async Task awb(bool on)
+            internal async Task ApplyAsync(bool on)
             {
-                if (busy || wallet == null || avw() is not { } path)
+                if (busy || wallet == null || SelectedSlot() is not { } path)
                 {
                     return;
                 }
 
                 // Turning the bonus off writes 0.
                 int value = 0;
-                if (on && !avx(out value))
+                if (on && !TryReadAmount(out value))
                 {
                     feedback.Text = $"Enter a whole number from 1 to {max:N0} {units}.";
-                    avy();
+                    UpdateControls();
                     return;
                 }
 
                 busy = true;
-                avy();
+                UpdateControls();
                 try
                 {
                     wallet = await Task.Run(() => write(path, value));
@@ -632,28 +632,28 @@ namespace BellaRo
                 finally
                 {
                     busy = false;
-                    avy();
+                    UpdateControls();
                 }
             }
-            internal async void awc(object sender, SelectionChangedEventArgs e)
+            internal async void OnSlotChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (!busy)
                 {
-                    await avz();
+                    await LoadSelectedAsync();
                 }
             }
 
-            internal async void awd(object sender, RoutedEventArgs e)
+            internal async void OnRefresh(object sender, RoutedEventArgs e)
             {
-                await awa();
+                await RefreshSlotsAsync();
             }
 
-            internal void awe(object sender, TextChangedEventArgs e)
+            internal void OnAmountChanged(object sender, TextChangedEventArgs e)
             {
-                avy();
+                UpdateControls();
             }
 
-            internal async void awf(object sender, KeyEventArgs e)
+            internal async void OnAmountKeyDown(object sender, KeyEventArgs e)
             {
                 // Enter applies only while the bonus is already on, and Handled stops further
                 // processing of the key.
@@ -662,23 +662,23 @@ namespace BellaRo
                     return;
                 }
                 e.Handled = true;
-                await awb(true);
+                await ApplyAsync(true);
             }
 
-            internal async void awg(object sender, RoutedEventArgs e)
+            internal async void OnApply(object sender, RoutedEventArgs e)
             {
-                await awb(true);
+                await ApplyAsync(true);
             }
 
-            internal async void awh(object sender, RoutedEventArgs e)
+            internal async void OnToggle(object sender, RoutedEventArgs e)
             {
-                await awb(toggle.IsChecked == true);
+                await ApplyAsync(toggle.IsChecked == true);
             }
         }
         private FrameworkElement MooseMinersControls()
         {
             var page = new StackPanel();
-            var live = new fa
+            var live = new MooseMinersSection
             {
                 amount = new TextBox { Width = 60, Height = 26, MaxLength = 5, Text = "100", TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
                     Foreground = Foreground, Background = Paint("#262837"), BorderBrush = Paint("#686B80"), CaretBrush = System.Windows.Media.Brushes.White },
@@ -696,27 +696,27 @@ namespace BellaRo
             controls.Children.Add(live.normal);
             page.Children.Add(Row("\uE7B8", "Live percentage", "0–100% · sent to the running game · Normal returns the game's own value", controls));
             page.Children.Add(live.feedback);
-            live.amount.TextChanged += live.awq;
+            live.amount.TextChanged += live.OnAmountChanged;
             live.connect.Click += live.OnConnect;
             live.normal.Click += live.OnNormal;
             live.apply.Click += live.OnApply;
-            live.awo();
+            live.UpdateControls();
             return page;
         }
 
-        private sealed partial class fa
+        private sealed partial class MooseMinersSection
         {
-            internal async void OnConnect(object sender, RoutedEventArgs e) => await awp(MooseMiners.Connect, "Connected to Moose Miners.");
+            internal async void OnConnect(object sender, RoutedEventArgs e) => await SendAsync(MooseMiners.Connect, "Connected to Moose Miners.");
 
-            internal async void OnNormal(object sender, RoutedEventArgs e) => await awp(MooseMiners.Normal, "Moose Miners is back to its own value.");
+            internal async void OnNormal(object sender, RoutedEventArgs e) => await SendAsync(MooseMiners.Normal, "Moose Miners is back to its own value.");
 
             internal async void OnApply(object sender, RoutedEventArgs e)
             {
-                if (awn(out decimal percent)) await awp(() => MooseMiners.SetPercent(percent), $"Sent {percent}% to Moose Miners.");
+                if (TryReadPercent(out decimal percent)) await SendAsync(() => MooseMiners.SetPercent(percent), $"Sent {percent}% to Moose Miners.");
             }
         }
 
-        private sealed partial class fa
+        private sealed partial class MooseMinersSection
         {
             public TextBox amount = null!;
 
@@ -730,7 +730,7 @@ namespace BellaRo
 
             public TextBlock feedback = null!;
 
-            internal bool awn(out decimal percent)
+            internal bool TryReadPercent(out decimal percent)
             {
                 // At most one decimal place is allowed, from 0 to 100. For example, "12.5" and
                 // "12.50" pass because decimal compares by value, while "12.55" fails since
@@ -739,22 +739,22 @@ namespace BellaRo
                     && percent >= 0.0m && percent <= 100.0m && decimal.Round(percent, 1) == percent;
             }
 
-            internal void awo()
+            internal void UpdateControls()
             {
                 bool enabled = !busy;
                 normal.IsEnabled = connect.IsEnabled = amount.IsEnabled = enabled;
                 // Apply needs a valid percentage as well as an idle state.
-                apply.IsEnabled = enabled && awn(out _);
+                apply.IsEnabled = enabled && TryReadPercent(out _);
             }
 
-            internal async Task awp(Action action, string success)
+            internal async Task SendAsync(Action action, string success)
             {
                 if (busy)
                 {
                     return;
                 }
                 busy = true;
-                awo();
+                UpdateControls();
                 feedback.Text = "Connecting to Moose Miners…";
                 try
                 {
@@ -768,13 +768,13 @@ namespace BellaRo
                 finally
                 {
                     busy = false;
-                    awo();
+                    UpdateControls();
                 }
             }
 
-            internal void awq(object sender, TextChangedEventArgs e)
+            internal void OnAmountChanged(object sender, TextChangedEventArgs e)
             {
-                awo();
+                UpdateControls();
             }
         }
 
@@ -784,15 +784,15 @@ namespace BellaRo
         /// </summary>
         private FrameworkElement LootAbundanceControl(Game game, GameProfile profile)
         {
-            var loot = new en { auu = this, game = game, pickerTemplate = (ControlTemplate)Xaml.Parse(LootPickerTemplate) };
+            var loot = new LootSection { owner = this, game = game, pickerTemplate = (ControlTemplate)Xaml.Parse(LootPickerTemplate) };
             loot.panel = new StackPanel { Margin = new Thickness(0, 0, 0, 7) };
-            loot.worldPicker = loot.auv("7 Days to Die saved world", 230.0);
+            loot.worldPicker = loot.CreatePicker("7 Days to Die saved world", 230.0);
             loot.refresh = new Button { Content = "Refresh worlds", FontSize = 11, Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(6, 0, 0, 0) };
             var picker = new WrapPanel { Margin = new Thickness(8, 4, 0, 4) };
             picker.Children.Add(loot.worldPicker);
             picker.Children.Add(loot.refresh);
             loot.panel.Children.Add(picker);
-            loot.percent = loot.auv("Loot percentage", 80.0);
+            loot.percent = loot.CreatePicker("Loot percentage", 80.0);
             foreach (int value in LootAbundance.Supported)
             {
                 loot.percent.Items.Add(new ComboBoxItem { Content = value + "%", Tag = value });
@@ -802,12 +802,12 @@ namespace BellaRo
             lootControls.Children.Add(loot.percent);
             lootControls.Children.Add(loot.apply);
             loot.lootLabel = Text("—", 11, Muted);
-            loot.lootSwitch = loot.auw(profile.Title, lootControls, loot.lootLabel);
+            loot.lootSwitch = loot.AddSwitch(profile.Title, lootControls, loot.lootLabel);
             loot.panel.Children.Add(Row("\uE7B8", profile.Title, "Loot percentage · Live in a loaded local world, otherwise next load", lootControls));
-            loot.aux(profile);
+            loot.AddDetailsButton(profile);
             var deathControls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             loot.deathLabel = Text("—", 11, Muted);
-            loot.deathSwitch = loot.auw("Drop nothing on death", deathControls, loot.deathLabel);
+            loot.deathSwitch = loot.AddSwitch("Drop nothing on death", deathControls, loot.deathLabel);
             loot.panel.Children.Add(Row("\uE7B8", "Drop nothing on death", "Keep carried items when you die · Game closed · Next load", deathControls));
             loot.permadeath = new TextBlock { Text = "This world uses permanent death. Dropping nothing does not change the death penalty.", Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 0, 4, 3) };
             loot.panel.Children.Add(loot.permadeath);
@@ -815,22 +815,22 @@ namespace BellaRo
             AutomationProperties.SetLiveSetting(loot.message, AutomationLiveSetting.Polite);
             loot.panel.Children.Add(loot.message);
             loot.liveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            loot.worldPicker.SelectionChanged += loot.avf;
-            loot.percent.SelectionChanged += loot.avg;
-            loot.apply.Click += loot.avh;
-            loot.lootSwitch.Click += loot.avi;
-            loot.deathSwitch.Click += loot.avj;
-            loot.refresh.Click += loot.avk;
-            loot.liveTimer.Tick += loot.avl;
-            loot.panel.Loaded += loot.avm;
-            loot.panel.Unloaded += loot.avn;
-            loot.ava();
+            loot.worldPicker.SelectionChanged += loot.OnWorldChanged;
+            loot.percent.SelectionChanged += loot.OnPercentChanged;
+            loot.apply.Click += loot.OnApply;
+            loot.lootSwitch.Click += loot.OnLootToggle;
+            loot.deathSwitch.Click += loot.OnDeathToggle;
+            loot.refresh.Click += loot.OnRefresh;
+            loot.liveTimer.Tick += loot.OnTick;
+            loot.panel.Loaded += loot.OnPanelLoaded;
+            loot.panel.Unloaded += loot.OnPanelUnloaded;
+            loot.UpdateControls();
             return loot.panel;
         }
 
-        private sealed partial class en
+        private sealed partial class LootSection
         {
-            public MainWindow auu = null!;
+            public MainWindow owner = null!;
 
             public ControlTemplate pickerTemplate = null!;
 
