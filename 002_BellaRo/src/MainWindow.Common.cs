@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         public int GlassTint { get; set; } = 25;
         public bool Motion { get; set; } = true;
         public HashSet<string> StreamerGames { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-        public int ResourceStackLimit { get; set; } = 12000;
+        public int ResourceStackLimit { get; set; } = ResourceStacks.DefaultLimit;
         public Dictionary<string, string> Results { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 

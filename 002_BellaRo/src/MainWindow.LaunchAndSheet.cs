@@ -182,7 +182,7 @@ public partial class MainWindow : Window
 		long launchRequestedAt;
 		// TickCount64 is monotonic, so clock changes cannot stretch or skip the cooldown. A
 		// missing entry counts as not requested.
-		return this.launchRequests.TryGetValue(game.Id, out launchRequestedAt) && (double)(Environment.TickCount64 - launchRequestedAt) < (double)MainWindow.LaunchCooldown.TotalMilliseconds;
+		return this.launchRequests.TryGetValue(game.Id, out launchRequestedAt) && Environment.TickCount64 - launchRequestedAt < MainWindow.LaunchCooldown.TotalMilliseconds;
 	}
 
 	private void SetLaunchAction(MainWindow.Game game)
@@ -223,20 +223,19 @@ public partial class MainWindow : Window
 		} else {
 			launchUri = "https://store.steampowered.com/app/" + game.SteamId.ToString() + "/";
 		}
-		string uri = launchUri;
 		if (alchemy) {
 			// The inventory tools must be installed before the game starts. If installing fails,
 			// the game is not opened and no cooldown is recorded.
 			try {
 				AlchemyInventory.Install(game.Folder);
-				did = OpenPath(uri);
+				did = OpenPath(launchUri);
 			} catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidDataException)
 			{
 				GameStatus.Text = "Could not prepare Alchemy inventory tools: " + ex2.Message;
 				did = false;
 			}
 		} else {
-			did = (localMod ? LaunchSevenDaysWithMods(game.Folder) : OpenPath(uri));
+			did = (localMod ? LaunchSevenDaysWithMods(game.Folder) : OpenPath(launchUri));
 		}
 		if (!did || game.Launcher == null) {
 			return;
@@ -290,10 +289,9 @@ public partial class MainWindow : Window
 			}
 			finally
 			{
-				IDisposable disposable = process;
-				if (disposable != null)
+				if (process != null)
 				{
-					disposable.Dispose();
+					process.Dispose();
 				}
 			}
 		} catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is System.InvalidOperationException || ex is System.IO.IOException || ex is System.UnauthorizedAccessException) {
@@ -369,8 +367,7 @@ public partial class MainWindow : Window
 		{
 			EasingMode = EasingMode.EaseInOut
 		};
-		DoubleAnimation doubleAnimation = glow;
-		LaunchAura.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
+		LaunchAura.BeginAnimation(UIElement.OpacityProperty, glow);
 	}
 
 	/// <summary>

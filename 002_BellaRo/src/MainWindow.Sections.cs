@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         {
             // NumberStyles.None accepts digits only, with no sign, spaces or separators. The valid
             // range is 1 to 30000 inclusive.
-            if (int.TryParse(quantity.Text.Trim(), NumberStyles.None, CultureInfo.CurrentCulture, out value)) { int v = value; return v >= 1 && v <= 30000; }
+            if (int.TryParse(quantity.Text.Trim(), NumberStyles.None, CultureInfo.CurrentCulture, out value)) { return value >= ResourceStacks.MinLimit && value <= ResourceStacks.MaxLimit; }
             return false;
         }
         internal void UpdateControls()
