@@ -425,11 +425,11 @@ namespace BellaRo
         private FrameworkElement BonusControls(BonusSection bonus, string slotName, string title, string description)
         {
             var page = new StackPanel();
-            bonus.worlds = new ComboBox { MinWidth = 170, MaxWidth = 290, MinHeight = 26 };
-            SetAccessibleName(bonus.worlds, slotName);
+            bonus.slotPicker = new ComboBox { MinWidth = 170, MaxWidth = 290, MinHeight = 26 };
+            SetAccessibleName(bonus.slotPicker, slotName);
             bonus.refresh = new Button { Content = "Refresh", FontSize = 11, Margin = new Thickness(5, 0, 0, 0) };
             var picker = new WrapPanel { Margin = new Thickness(7, 4, 2, 5) };
-            picker.Children.Add(bonus.worlds);
+            picker.Children.Add(bonus.slotPicker);
             picker.Children.Add(bonus.refresh);
             page.Children.Add(picker);
             bonus.amount = new TextBox { Width = 80, Height = 26, MaxLength = 9, TextAlignment = TextAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
@@ -450,7 +450,7 @@ namespace BellaRo
             bonus.feedback = new TextBlock { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(7, 1, 3, 5) };
             System.Windows.Automation.AutomationProperties.SetLiveSetting(bonus.feedback, System.Windows.Automation.AutomationLiveSetting.Polite);
             page.Children.Add(bonus.feedback);
-            bonus.worlds.SelectionChanged += bonus.OnSlotChanged;
+            bonus.slotPicker.SelectionChanged += bonus.OnSlotChanged;
             bonus.refresh.Click += bonus.OnRefresh;
             bonus.amount.TextChanged += bonus.OnAmountChanged;
             bonus.amount.KeyDown += bonus.OnAmountKeyDown;
@@ -462,7 +462,7 @@ namespace BellaRo
 
         private sealed class BonusSection
         {
-            public ComboBox worlds = null!;
+            public ComboBox slotPicker = null!;
 
             public TextBox amount = null!;
 
@@ -494,7 +494,7 @@ namespace BellaRo
 
             internal string? SelectedSlot()
             {
-                return (worlds.SelectedItem as ComboBoxItem)?.Tag as string;
+                return (slotPicker.SelectedItem as ComboBoxItem)?.Tag as string;
             }
 
             internal bool TryReadAmount(out int value)
@@ -512,7 +512,7 @@ namespace BellaRo
                 bool active = wallet?.Amount > 0;
                 toggle.IsChecked = active;
                 state.Text = active ? "On" : "Off";
-                worlds.IsEnabled = !busy && worlds.Items.Count > 0;
+                slotPicker.IsEnabled = !busy && slotPicker.Items.Count > 0;
                 refresh.IsEnabled = !busy;
                 bool editable = !busy && wallet != null;
                 // Amount box, switch and Apply are enabled together, only once a slot has been
@@ -535,7 +535,7 @@ namespace BellaRo
                 {
                     if (path == null)
                     {
-                        feedback.Text = worlds.Items.Count == 0
+                        feedback.Text = slotPicker.Items.Count == 0
                             ? "No local saves found. Save your game, then refresh."
                             : "Choose a save slot.";
                         // Returning here still runs finally, which clears busy.
@@ -569,10 +569,10 @@ namespace BellaRo
                 try
                 {
                     string[] slots = await Task.Run(find);
-                    worlds.Items.Clear();
+                    slotPicker.Items.Clear();
                     foreach (string slot in slots)
                     {
-                        worlds.Items.Add(new ComboBoxItem
+                        slotPicker.Items.Add(new ComboBoxItem
                         {
                             Content = slotLabel(slot),
                             Tag = slot,
@@ -580,11 +580,11 @@ namespace BellaRo
                         });
                     }
                     // Slot paths match by exact string, unlike the case-insensitive world match.
-                    worlds.SelectedItem = worlds.Items.OfType<ComboBoxItem>()
+                    slotPicker.SelectedItem = slotPicker.Items.OfType<ComboBoxItem>()
                         .FirstOrDefault((ComboBoxItem item) => Equals(item.Tag, previous));
-                    if (worlds.SelectedItem == null && worlds.Items.Count == 1)
+                    if (slotPicker.SelectedItem == null && slotPicker.Items.Count == 1)
                     {
-                        worlds.SelectedIndex = 0;
+                        slotPicker.SelectedIndex = 0;
                     }
                 }
                 catch (Exception ex) when (MainWindow.IsSaveValueError(ex))
