@@ -328,8 +328,8 @@ IEnumerable<CropInfo> FarmNeighbors(CropInfo crop)
 {
  // Plots are 1-based and row-major with 5 columns. For example, plot 7 is row 1, column 1, and its
  // neighbors are plots 2, 6, 8 and 12.
- int index=(int)(crop.Plot-1);int row=index/5,col=index%5;
- return Crops.Where(x=>x.ZoneId==crop.ZoneId&&Math.Abs((int)(x.Plot-1)/5-row)+Math.Abs((int)(x.Plot-1)%5-col)==1);
+ int index=crop.Plot-1;int row=index/5,col=index%5;
+ return Crops.Where(x=>x.ZoneId==crop.ZoneId&&Math.Abs((x.Plot-1)/5-row)+Math.Abs((x.Plot-1)%5-col)==1);
 }
 
 bool NeedsSpacing(FarmOutcome d)

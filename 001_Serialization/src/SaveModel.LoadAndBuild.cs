@@ -108,7 +108,7 @@ public partial class SaveModel {
     public byte[] Build(Dictionary<string,decimal> values,Dictionary<string,int> research,Dictionary<string,int> additions,bool syncProgression=false) {
         // Validate all inventory additions BEFORE any patch is built or written,
         // so a rejected request can never leave a partially-edited image behind.
-        foreach (var add in additions) { int cur = Quantities.ContainsKey(add.Key) ? Quantities[add.Key] : 0; if ((long)cur + add.Value < 0 || (long)cur + add.Value > 2147483647L) throw new Exception("Inventory quantity is outside the supported range."); }
+        foreach (var add in additions) { int cur = Quantities.ContainsKey(add.Key) ? Quantities[add.Key] : 0; if ((long)cur + add.Value < 0 || (long)cur + add.Value > int.MaxValue) throw new Exception("Inventory quantity is outside the supported range."); }
         var patches=new List<Patch>(); int progressDelta=0,inventoryDelta=0,corporationDelta=0;
         foreach(var field in Fields)
             if(!field.Missing && values.ContainsKey(field.Name)) {

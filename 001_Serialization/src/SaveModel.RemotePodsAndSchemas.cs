@@ -162,7 +162,7 @@ public partial class SaveModel {
             foreach (RemotePodInfo pod in RemotePods) {
                 // Summed as doubles so the int fields cannot overflow. Deploy 1000, mining 600,
                 // return 300 and saved time 1500 leave 400, and negative results are clamped to 0.
-                pod.Remaining = Math.Max(0d, (double)pod.DeployTime + (double)pod.MiningDuration + pod.ReturnDuration - RemoteSavedTime);
+                pod.Remaining = Math.Max(0d, (double)pod.DeployTime + pod.MiningDuration + pod.ReturnDuration - RemoteSavedTime);
             }
         } catch (Exception ex) {
             // Any failure drops every pod, so a partial list is never shown.
@@ -391,7 +391,7 @@ public partial class SaveModel {
         SchemaType[] destroyedTypes = savedSchemas.Values.SelectMany(x => x).Where(x => x.name == "st.ItemDestroyed" && x.type.tag == 10).Select(x => x.type).ToArray();
         if (destroyedTypes.Length != 0) {
             // Only a single field named iid of tag 16 is accepted for destroyed items.
-            if (destroyedTypes.Any(x => x.fields == null || x.fields.Count != 1 || x.fields[0].name != "iid" || !(x.fields[0].type.tag == 16))) {
+            if (destroyedTypes.Any(x => x.fields == null || x.fields.Count != 1 || x.fields[0].name != "iid" || x.fields[0].type.tag != 16)) {
                 throw new Exception("Unsupported destroyed item schema.");
             }
             Schema.structs["st.ItemDestroyed"] = destroyedTypes[0];

@@ -331,7 +331,7 @@ public partial class SaveModel
     /// </summary>
     bool Nullable(SchemaType t)
     {
-        return t.tag != 1 && t.tag != 2 && t.tag != 3 && t.tag != 16 && !(t.tag == 17);
+        return t.tag != 1 && t.tag != 2 && t.tag != 3 && t.tag != 16 && t.tag != 17;
     }
 
     void Skip(SchemaType t, ref int p)
