@@ -79,8 +79,8 @@ public partial class SaveModel
                 throw new Exception("Harvest plot verification failed");
             foreach(var item in totals)
             {
-                int before2=before.Quantities.ContainsKey(item.Key)?before.Quantities[item.Key]:0;
-                if(check.Quantities[item.Key]!=before2+item.Value) throw new Exception("Harvest inventory verification failed");
+                int beforeQuantity=before.Quantities.ContainsKey(item.Key)?before.Quantities[item.Key]:0;
+                if(check.Quantities[item.Key]!=beforeQuantity+item.Value) throw new Exception("Harvest inventory verification failed");
             }
             foreach(var crop in before.Crops.Where(x=>!selected.Contains(x.Id)))
             {
@@ -231,8 +231,8 @@ public partial class SaveModel
             patches.Add(new Patch{Offset=pinnedRange[0],Width=pinnedRange[1]-pinnedRange[0],Bytes=pinnedBytes});
             delta=pinnedBytes.Length-(pinnedRange[1]-pinnedRange[0]);
             if(delta!=0)patches.Add(new Patch{Offset=pins.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(pins.Length+delta)});
-            output=m.PatchBytes(patches);File.WriteAllBytes(temp,output);SaveModel o=new SaveModel(temp,Items);
-            if(o.CompletedMissions.Overlaps(ids)||o.ActiveMissions.Any(x=>ids.Contains(x.Key)))throw new Exception("Quest reset verification failed");
+            output=m.PatchBytes(patches);File.WriteAllBytes(temp,output);SaveModel check=new SaveModel(temp,Items);
+            if(check.CompletedMissions.Overlaps(ids)||check.ActiveMissions.Any(x=>ids.Contains(x.Key)))throw new Exception("Quest reset verification failed");
             return output;
         }
         finally{File.Delete(temp);}

@@ -35,9 +35,9 @@ public partial class SaveModel {
             Fields.Add(new Field{Name=type+" level",Offset=start,Width=n-start,Value=levelValue,Level=true});
             start=n; int xpValue=ReadInt(Bytes,ref n); Fields.Add(new Field{Name=type+" XP",Offset=start,Width=n-start,Value=xpValue});
         }
-        var lr03 = ReferenceRecord("475a1c7f4bd0", Progress.Owner);
-        var r03 = AccountRanges(lr03, "475a1c7f4bd0", "storage");
-        byte[] inventoryId = Slice(Bytes, r03["storage"][0], 8);
+        var account = ReferenceRecord("475a1c7f4bd0", Progress.Owner);
+        var accountFields = AccountRanges(account, "475a1c7f4bd0", "storage");
+        byte[] inventoryId = Slice(Bytes, accountFields["storage"][0], 8);
         var inventories = Records("cc796d98eafe").Where(r=>Same(Slice(Bytes,r.Start-36,8),inventoryId)).ToList();
         if(inventories.Count!=1) throw new Exception("Character inventory could not be uniquely identified.");
         Inventory=inventories[0]; ParseInventory(); FindResearch(); FindCurrencies(); FindWarehouse(); FindCisterns(); FindQuests(); FindExploration(); FindBases(); FindFarms(); FindShips(); FindUpdateFeatures(); FindCharacterInfo(); FindContracts(); FindRemoteExtraction();
@@ -98,12 +98,12 @@ public partial class SaveModel {
         int off = AccountRanges(selfCorpo, "d4ea060c7243", "__credits")["__credits"][0];
         Fields.Add(new Field{Name="Personal credits",Offset=off,Width=8,Value=BitConverter.ToInt64(Bytes,off),Credit=true});
         byte[] nameUid = Slice(Bytes, accountFields["nameRef"][0], 8);
-        var acctR = ReferenceRecord("4a00a980ec61", nameUid);
-        var acctF = AccountRanges(acctR, "4a00a980ec61", "corpo");
-        var cu=acctF["corpo"][0]; if(acctF["corpo"][1]-cu==1) return;
-        byte[] corpoUid=Slice(Bytes,cu,8);
+        var nameRecord = ReferenceRecord("4a00a980ec61", nameUid);
+        var nameFields = AccountRanges(nameRecord, "4a00a980ec61", "corpo");
+        var corpoOffset=nameFields["corpo"][0]; if(nameFields["corpo"][1]-corpoOffset==1) return;
+        byte[] corpoUid=Slice(Bytes,corpoOffset,8);
         if(Same(corpoUid, selfCorpoUid)) return;
-        Corporation=ReferenceRecord("d4ea060c7243", corpoUid); var cc=AccountRanges(Corporation,"d4ea060c7243","__credits"); off=cc["licensePoints"][0]; int cp=off; int lp=ReadInt(Bytes,ref cp); Fields.Add(new Field{Name="License Points",Offset=off,Width=cp-off,Value=lp}); off=cc["__credits"][0]; Fields.Add(new Field{Name="Corpo Credits",Offset=off,Width=8,Value=BitConverter.ToInt64(Bytes,off),Credit=true});
+        Corporation=ReferenceRecord("d4ea060c7243", corpoUid); var corporationFields=AccountRanges(Corporation,"d4ea060c7243","__credits"); off=corporationFields["licensePoints"][0]; int next=off; int licensePoints=ReadInt(Bytes,ref next); Fields.Add(new Field{Name="License Points",Offset=off,Width=next-off,Value=licensePoints}); off=corporationFields["__credits"][0]; Fields.Add(new Field{Name="Corpo Credits",Offset=off,Width=8,Value=BitConverter.ToInt64(Bytes,off),Credit=true});
     }
     public byte[] Build(Dictionary<string,decimal> values,Dictionary<string,int> research,Dictionary<string,int> additions,bool syncProgression=false) {
         // Validate all inventory additions BEFORE any patch is built or written,
@@ -153,7 +153,7 @@ public partial class SaveModel {
         progressDelta+=countBytes.Length+bytesList.Count-(ResearchEnd-ResearchCountOffset);
         if(additions.Count>0) {
             pos=Inventory.Start+1; ReadInt(Bytes,ref pos);
-            var bytesOut=new List<byte>(); int created2=0;
+            var bytesOut=new List<byte>(); int createdStacks=0;
             for(int i=0;i<InventoryCount;i++) {
                 int start=pos; pos++; int cat=Bytes[pos++]; byte[] key=Slice(Bytes,pos,8); pos+=8;
                 if(cat==4) pos+=8; else if(cat!=1) { pos-=9; SkipInventoryItem(Bytes,ref pos); }
@@ -162,8 +162,8 @@ public partial class SaveModel {
                 if(item!=null && additions.ContainsKey(item.Id)) { bytesOut.AddRange(Bytes.Skip(start).Take(qp-start)); bytesOut.AddRange(IntBytes(checked(qty+additions[item.Id]))); }
                 else bytesOut.AddRange(Bytes.Skip(start).Take(pos-start));
             }
-            foreach(var pair in additions) if(!Quantities.ContainsKey(pair.Key)) { var item=Items.First(x=>x.Id==pair.Key); bytesOut.Add(1); bytesOut.Add(1); bytesOut.AddRange(item.Key); bytesOut.AddRange(IntBytes(pair.Value)); created2++; }
-            byte[] full=IntBytes(InventoryCount+created2+1).Concat(bytesOut).ToArray();
+            foreach(var pair in additions) if(!Quantities.ContainsKey(pair.Key)) { var item=Items.First(x=>x.Id==pair.Key); bytesOut.Add(1); bytesOut.Add(1); bytesOut.AddRange(item.Key); bytesOut.AddRange(IntBytes(pair.Value)); createdStacks++; }
+            byte[] full=IntBytes(InventoryCount+createdStacks+1).Concat(bytesOut).ToArray();
             patches.Add(new Patch{Offset=InventoryCountOffset,Width=InventoryEnd-InventoryCountOffset,Bytes=full});
             inventoryDelta=full.Length-(InventoryEnd-InventoryCountOffset);
         }
@@ -175,8 +175,8 @@ public partial class SaveModel {
         Buffer.BlockCopy(Bytes,source,output,target,Bytes.Length-source); return output;
     }
     internal void ConfirmPlayerModeEncoding() {
-        var corpAcct = ReferenceRecord("475a1c7f4bd0", Progress.Owner);
-        var solo = AccountRanges(corpAcct, "475a1c7f4bd0", "solo")["solo"];
+        var account = ReferenceRecord("475a1c7f4bd0", Progress.Owner);
+        var solo = AccountRanges(account, "475a1c7f4bd0", "solo")["solo"];
         if (solo[1]-solo[0]!=1 || Bytes[solo[0]]>1) throw new System.IO.InvalidDataException("Unsupported SpaceCraft save-mode encoding.");
     }
     static Dictionary<string,object> Obj(object x)=>(Dictionary<string,object>)x;

@@ -125,18 +125,18 @@ public partial class SaveModel {
       // checked makes a credit total past int range throw instead of wrapping.
       o=model.ProgressRanges["softMoney"][0];n=ReadInt(model.Bytes,ref o);RangePatchFor(model,patches,"softMoney",IntBytes(checked(n+(int)plan.Sum(x=>x.Nxt))));
       int progressDelta=patches.Sum(x=>x.Bytes.Length-x.Width);
-      var progress=model.ReferenceRecord("475a1c7f4bd0",model.Progress.Owner);
-      int[] trackedRange=model.AccountRanges(progress,"475a1c7f4bd0","pinnedMissions")["pinnedMissions"];
+      var pins=model.ReferenceRecord("475a1c7f4bd0",model.Progress.Owner);
+      int[] trackedRange=model.AccountRanges(pins,"475a1c7f4bd0","pinnedMissions")["pinnedMissions"];
       o=trackedRange[0];int count=ReadInt(model.Bytes,ref o);
       // Pinned entries for restored missions are dropped by UID, and all other pins are kept.
       var remaining=new List<int>();var restoredUids=new HashSet<int>(model.ActiveMissions.Where(s=>ids.Contains(s.Key)).Select(s=>s.UID));
       for(int i=0;i<count-1;i++){int uid=ReadInt(model.Bytes,ref o);if(!restoredUids.Contains(uid))remaining.Add(uid);}
       byte[] trackedBytes=IntBytes(remaining.Count+1).Concat(remaining.SelectMany(IntBytes)).ToArray();
       patches.Add(new Patch{Offset=trackedRange[0],Width=trackedRange[1]-trackedRange[0],Bytes=trackedBytes});
-      int progressDelta2=trackedBytes.Length-(trackedRange[1]-trackedRange[0]);
-      // The pinned list lives in the referenced progress record, so its own length field absorbs
+      int pinnedDelta=trackedBytes.Length-(trackedRange[1]-trackedRange[0]);
+      // The pinned list lives in the pins record, so its own length field absorbs
       // only that list's growth.
-      if(progressDelta2!=0)patches.Add(new Patch{Offset=progress.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(progress.Length+progressDelta2)});
+      if(pinnedDelta!=0)patches.Add(new Patch{Offset=pins.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(pins.Length+pinnedDelta)});
       // progressDelta is summed before the pinned patch is added, so it covers only the range
       // patches above.
       patches.Add(new Patch{Offset=model.Progress.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(model.Progress.Length+progressDelta)});

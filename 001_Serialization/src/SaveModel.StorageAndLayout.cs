@@ -13,7 +13,7 @@ public partial class SaveModel
     byte[] TransferBaseContents(List<byte[]> contents)
     {
         var donorCounts = new Dictionary<string,int>();
-        var missing = new List<byte[]>();
+        var unmerged = new List<byte[]>();
         foreach (var entry in contents)
         {
             int i = 2;
@@ -21,10 +21,10 @@ public partial class SaveModel
             // Only entries whose second byte is 1 are merged by item id. The checked sum throws if
             // a total overflows. Other entries are appended to the inventory unchanged.
             if (entry[1] == 1) { int q = ReadInt(entry, ref i); donorCounts[item.Id] = checked((donorCounts.ContainsKey(item.Id)?donorCounts[item.Id]:0) + q); }
-            else missing.Add(entry);
+            else unmerged.Add(entry);
         }
         byte[] normal = Build(new Dictionary<string,decimal>(), new Dictionary<string,int>(), donorCounts, false);
-        if (missing.Count == 0) return normal;
+        if (unmerged.Count == 0) return normal;
         string tmp = System.IO.Path.GetTempFileName();
         try
         {
@@ -40,7 +40,7 @@ public partial class SaveModel
                 // SkipInventoryItem walk them.
                 int start=p; if (normal[p++] != 1) throw new Exception("Unsupported inventory entry."); int kind=normal[p++]; p+=8; if(kind==4)p+=8; else if(kind!=1){p-=9;receiver.SkipInventoryItem(normal,ref p);} ReadInt(normal,ref p); entries.Add(Slice(normal,start,p-start));
             }
-            foreach(var m in missing) entries.Add(m);
+            foreach(var m in unmerged) entries.Add(m);
             // The count is stored as entries+1.
             byte[] inv=(IntBytes(entries.Count+1)).Concat(entries.SelectMany(x=>x)).ToArray();
             // The inventory record's length field must grow or shrink by the same amount as the
@@ -194,11 +194,11 @@ public partial class SaveModel
             // The tank tail is 1, an 8-byte liquid key, max and amount. It is between 11 bytes
             // (every small int takes one byte) and 19 bytes. For example, max 4000 with amount
             // 4000 takes 1+8+5+5, so scanning the last 24 bytes is enough.
-            for(int tag=Math.Max(r.Start,r.Start+r.Length-24);tag<r.Start+r.Length-10;tag++)
+            for(int tankStart=Math.Max(r.Start,r.Start+r.Length-24);tankStart<r.Start+r.Length-10;tankStart++)
             {
                 try
                 {
-                    int p=tag;if(Bytes[p++]!=1)continue;
+                    int p=tankStart;if(Bytes[p++]!=1)continue;
                     byte[] key=Slice(Bytes,p,8);
                     Item liquid=Items.FirstOrDefault(x=>Same(x.Key,key));p+=8;
                     // An all-zero key marks an empty tank. A quantum tank accepts only FToiL, and
@@ -208,7 +208,7 @@ public partial class SaveModel
                     // The tail must end exactly at the record end. Max is 2000 for quantum tanks
                     // and 4000 for stock tanks.
                     if(p!=r.Start+r.Length||max!=(isQuantum?2000:4000)||amount<0)continue;
-                    found.Add(new CisternInfo{Id=id,BaseName=BaseNames[id],MagPlasma=isQuantum,Record=r,Item=liquid,Capacity=max,Quantity=amount,TankStart=tag});
+                    found.Add(new CisternInfo{Id=id,BaseName=BaseNames[id],MagPlasma=isQuantum,Record=r,Item=liquid,Capacity=max,Quantity=amount,TankStart=tankStart});
                 }
                 catch { continue; }
             }

@@ -265,9 +265,9 @@ public partial class SaveModel
     }
     BaseInfo PlanBase(BaseRecord root,bool keep)
     {
-        var pld=ReferenceRecord("475a1c7f4bd0",Progress.Owner);
-        var pldFields=AccountRanges(pld,"475a1c7f4bd0","selfCorpo");
-        string ownCorporation=UID(Bytes,pldFields["selfCorpo"][0]);
+        var account=ReferenceRecord("475a1c7f4bd0",Progress.Owner);
+        var accountFields=AccountRanges(account,"475a1c7f4bd0","selfCorpo");
+        string ownCorporation=UID(Bytes,accountFields["selfCorpo"][0]);
         // The base must be owned by the player's own corporation or by the joined corporation. The
         // record header of the joined corporation sits 36 bytes before its payload.
         if(root.Owner!=ownCorporation && (Corporation==null || root.Owner!=UID(Bytes,Corporation.Start-36)))
