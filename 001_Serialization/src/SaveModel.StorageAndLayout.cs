@@ -156,9 +156,9 @@ public partial class SaveModel
                 // Count 2 means one stack, followed by the stack markers 1 and 1, the key and the
                 // quantity.
                 byte[] body=new byte[]{2,1,1}.Concat(item.Key).Concat(IntBytes(quantity)).ToArray();
-                int currentWidth=destination.EntryEnd-destination.CountOffset,delta2=body.Length-currentWidth;
+                int currentWidth=destination.EntryEnd-destination.CountOffset,bodyDelta=body.Length-currentWidth;
                 patches.Add(new Patch{Offset=destination.CountOffset,Width=currentWidth,Bytes=body});
-                if(delta2!=0)patches.Add(new Patch{Offset=destination.Record.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(destination.Record.Length+delta2)});
+                if(bodyDelta!=0)patches.Add(new Patch{Offset=destination.Record.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(destination.Record.Length+bodyDelta)});
             }
             // The output size is the input size plus each patch's size change.
             byte[] outBytes=new byte[output.Length+patches.Sum(x=>x.Bytes.Length-x.Width)];
