@@ -53,7 +53,7 @@ public static class CosmicSpacecraftSolo
     /// <summary>
     /// Credit fields hold hundredths, so a stored 12345 shows as 123.45.
     /// </summary>
-    static decimal Display(Field field) { return field.Credit ? ((decimal)field.Value) / 100m : (decimal)field.Value; }
+    static decimal Display(Field field) { return field.Credit ? field.Value / 100m : field.Value; }
     public static Dictionary<string, decimal> Inspect(byte[] bytes)
     {
         SaveModel m = Open(bytes);

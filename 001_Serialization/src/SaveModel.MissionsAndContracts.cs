@@ -123,10 +123,10 @@ public partial class SaveModel {
       RangePatchFor(model,patches,"permits",model.AppendGuids("permits",plan.Where(x=>!string.IsNullOrEmpty(x.Permit)).Select(q=>GuidBytes(model.Quests.Permits[q.Permit]))));
       RangePatchFor(model,patches,"unlockedCustos",model.AppendGuids("unlockedCustos",plan.Where(x=>!string.IsNullOrEmpty(x.Custo)).Select(q=>GuidBytes(model.Quests.Custos[q.Custo]))));
       // checked makes a credit total past int range throw instead of wrapping.
-      o=model.ProgressRanges["softMoney"][0];n=ReadInt(model.Bytes,ref o);RangePatchFor(model,patches,"softMoney",IntBytes(checked(n+(int)plan.Sum(x=>x.Nxt))));
+      o=model.ProgressRanges["softMoney"][0];n=ReadInt(model.Bytes,ref o);RangePatchFor(model,patches,"softMoney",IntBytes(checked(n+plan.Sum(x=>x.Nxt))));
       int progressDelta=patches.Sum(x=>x.Bytes.Length-x.Width);
-      var pins=model.ReferenceRecord("475a1c7f4bd0",model.Progress.Owner);
-      int[] trackedRange=model.AccountRanges(pins,"475a1c7f4bd0","pinnedMissions")["pinnedMissions"];
+      var account=model.ReferenceRecord("475a1c7f4bd0",model.Progress.Owner);
+      int[] trackedRange=model.AccountRanges(account,"475a1c7f4bd0","pinnedMissions")["pinnedMissions"];
       o=trackedRange[0];int count=ReadInt(model.Bytes,ref o);
       // Pinned entries for restored missions are dropped by UID, and all other pins are kept.
       var remaining=new List<int>();var restoredUids=new HashSet<int>(model.ActiveMissions.Where(s=>ids.Contains(s.Key)).Select(s=>s.UID));
@@ -134,9 +134,9 @@ public partial class SaveModel {
       byte[] trackedBytes=IntBytes(remaining.Count+1).Concat(remaining.SelectMany(IntBytes)).ToArray();
       patches.Add(new Patch{Offset=trackedRange[0],Width=trackedRange[1]-trackedRange[0],Bytes=trackedBytes});
       int pinnedDelta=trackedBytes.Length-(trackedRange[1]-trackedRange[0]);
-      // The pinned list lives in the pins record, so its own length field absorbs
+      // The pinned list lives in the account record, so its own length field absorbs
       // only that list's growth.
-      if(pinnedDelta!=0)patches.Add(new Patch{Offset=pins.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(pins.Length+pinnedDelta)});
+      if(pinnedDelta!=0)patches.Add(new Patch{Offset=account.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(account.Length+pinnedDelta)});
       // progressDelta is summed before the pinned patch is added, so it covers only the range
       // patches above.
       patches.Add(new Patch{Offset=model.Progress.LengthOffset,Width=4,Bytes=BitConverter.GetBytes(model.Progress.Length+progressDelta)});
