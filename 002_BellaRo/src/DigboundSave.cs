@@ -278,7 +278,7 @@ internal static partial class DigboundSave
             previous = value + 8;
         }
         var doubleType = System.Text.Encoding.ASCII.GetBytes("DoubleProperty\0");
-        foreach (var field in new[] { ("Money", 1000000000d), ("LampCount", (double)MaxLampCount) })
+        foreach (var field in new[] { ("Money", 1000000000d), ("LampCount", MaxLampCount) })
         {
             var pattern = System.Text.Encoding.ASCII.GetBytes(field.Item1 + "\0");
             var offset = Unique(bytes, pattern);

@@ -229,9 +229,9 @@ public partial class MainWindow : Window
 			try {
 				AlchemyInventory.Install(game.Folder);
 				did = OpenPath(launchUri);
-			} catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidDataException)
+			} catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException)
 			{
-				GameStatus.Text = "Could not prepare Alchemy inventory tools: " + ex2.Message;
+				GameStatus.Text = "Could not prepare Alchemy inventory tools: " + ex.Message;
 				did = false;
 			}
 		} else {

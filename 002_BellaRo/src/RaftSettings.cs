@@ -61,7 +61,7 @@ internal static partial class RaftSettings
 			|| !string.Equals(user.Parent?.Parent?.Name, "Raft", StringComparison.OrdinalIgnoreCase)
 			|| !string.Equals(user.Parent?.Parent?.Parent?.Name, "Redbeet Interactive", StringComparison.OrdinalIgnoreCase))
 			throw new InvalidDataException("Choose the matching world file in Raft/User/User_…/World/<world>/<timestamp>-Latest.");
-		for (var p = latest as DirectoryInfo; p is not null; p = p.Parent)
+		for (var p = latest; p is not null; p = p.Parent)
 			if (p.Exists && (p.Attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("Choose the world folder directly.");
 		if (world.GetDirectories("*-Latest").Length != 1) throw new IOException("The world must have exactly one current -Latest folder.");
 		return world;
